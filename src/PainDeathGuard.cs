@@ -23,7 +23,7 @@ namespace PainMod {
                 var g = PainGravity.Get(r.victimBody);
                 if (!g) return;
                 string tag = g.tag;
-                if (g.enabled && g.mode != PainKind.None) g.EndControl(false);
+                if (g.enabled && g.mode != GravMode.None) g.EndControl(false);
                 Watch(r.victimBody, tag);
             } catch (Exception e) { Plugin.Log.LogWarning("PAIN_DEATH guard " + e.Message); }
         }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Runtime.Serialization.Json;
 
 namespace PainMod
@@ -51,5 +53,18 @@ namespace PainMod
         public BoneData[] bones;
         public MeshData[] meshes;
         public ClipData[] clips;
+    }
+
+    /// <summary>
+    /// A model pack is one JSON object of role to model, read into the classes above.
+    /// </summary>
+    public static class PainPack
+    {
+        public static Dictionary<string, ModelData> Load(string path)
+        {
+            var settings = new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true };
+            using (FileStream f = File.OpenRead(path))
+                return (Dictionary<string, ModelData>)new DataContractJsonSerializer(typeof(Dictionary<string, ModelData>), settings).ReadObject(f);
+        }
     }
 }

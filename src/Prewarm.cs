@@ -25,7 +25,7 @@ namespace PainMod
                 catch (Exception e) { Plugin.Log.LogWarning("PAIN_PREWARM " + id + " " + e.Message); }
             }
             // One try covers all the effects, so the first one that throws skips the rest.
-            try { ChibakuSatellite.Meshes(); MissileFxC.Warm(); PathActor.WarmProps(); var wp = RockKit.Chunks; var ct = CrackTex.Tex; var cd = CataDomeFx.BigDust; var rm = RockKit.Mat;  var wt = DustWall.Tex; var wb = DustWall.Band; var wr = DustWall.Ring; var wrt = DustWall.RingTex; var ctx = CataFx.CrackTex; var ctm = CataFx.CraterTex; var pfd = PainFx.Distort, pfp = PainFx.DustPool, pfg = PainFx.GritPool; }
+            try { ChibakuSatellite.Meshes(); MissileFxC.Warm(); PathActor.WarmProps(); var wp = RockKit.Chunks; var ct = CrackTex.Tex; var cd = CataDomeFx.BigDust; var rm = RockKit.Mat;  var wt = DustWall.Tex; var wb = DustWall.Band; var wr = DustWall.Ring; var wrt = DustWall.RingTex; var ctx = CataFx.CrackTex; var ctm = CataFx.CraterTex; var pfd = PainFx.Distort; var pfp = PainFx.DustPool; var pfg = PainFx.GritPool; }
             catch (Exception e) { Plugin.Log.LogWarning("PAIN_PREWARM fx " + e.Message); }
             Plugin.Log.LogInfo("PAIN_PREWARM rigs=" + rigs + " ms=" + sw.ElapsedMilliseconds);
         }

@@ -100,7 +100,7 @@ namespace PainMod
                 Combat.Source = "M1.airpush.ranged";
                 CharacterBody v = hp.healthComponent.body;
                 Vector3 at = Combat.Point(hp, a + dir * front);
-                if (Combat.Deal(owner, hp, at, coef, M1Proc.Value, crit))
+                if (Combat.Deal(owner, hp, at, coef, M1Proc.Value, crit, Vector3.zero))
                 {
                     landed++;
                     Fx.Emit(Fx.Hit, v ? v.corePosition : at, 1.4f, at - dir);

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("PainMod")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+04e7ea81fac92b6c4bc8fc300370e5c2b13f9c64")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+8e2642673005b348b0c7332c194d29c2a7557f83")]
 [assembly: System.Reflection.AssemblyProductAttribute("PainMod")]
 [assembly: System.Reflection.AssemblyTitleAttribute("PainMod")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
