@@ -178,10 +178,33 @@ namespace RoR2
     public class UserProfile
     {
         public string fileName, name = "Player";
-        public Rewired.KeyboardMap keyboardMap = new Rewired.KeyboardMap();
+        public Rewired.KeyboardMap keyboardMap = DefaultKeyboardMap();
         public Loadout loadout = new Loadout();
         public int saveRequests;
         public void RequestEventualSave() { saveRequests++; }
+
+        // The game's stock keys, and ExtraSkillSlots' four extra actions on keys 1 to 4.
+        static Rewired.KeyboardMap DefaultKeyboardMap()
+        {
+            var map = new Rewired.KeyboardMap();
+            void Bind(int action, KeyCode key, Rewired.Pole pole = Rewired.Pole.Positive)
+            {
+                map.CreateElementMap(action, pole, key, Rewired.ModifierKeyFlags.None);
+            }
+            Bind(RewiredConsts.Action.PrimarySkill, KeyCode.Mouse0);
+            Bind(RewiredConsts.Action.SecondarySkill, KeyCode.Mouse1);
+            Bind(RewiredConsts.Action.UtilitySkill, KeyCode.LeftShift);
+            Bind(RewiredConsts.Action.SpecialSkill, KeyCode.R);
+            Bind(RewiredConsts.Action.Jump, KeyCode.Space);
+            Bind(RewiredConsts.Action.Sprint, KeyCode.LeftControl);
+            Bind(RewiredConsts.Action.MoveVertical, KeyCode.W);
+            Bind(RewiredConsts.Action.MoveVertical, KeyCode.S, Rewired.Pole.Negative);
+            Bind(RewiredConsts.Action.MoveHorizontal, KeyCode.D);
+            Bind(RewiredConsts.Action.MoveHorizontal, KeyCode.A, Rewired.Pole.Negative);
+            foreach (ExtraSkillSlots.RewiredAction a in ExtraSkillSlots.RewiredAction.All)
+                Bind(a.ActionId, (KeyCode)a.DefaultKeyboardKey);
+            return map;
+        }
     }
 
     public class LocalUser
