@@ -286,7 +286,7 @@ namespace PainMod
             }
             float amp = level == 1 ? .5f : level == 2 ? 1.2f : 2.6f;
             // The shake reaches 20 units beyond the wave range.
-            RoR2.ShakeEmitter.CreateSimpleShakeEmitter(data.origin, new Wave { amplitude = amp, frequency = 20f }, level == 3 ? .55f : .3f, range + 20f);
+            RoR2.ShakeEmitter.CreateSimpleShakeEmitter(data.origin, new Wave { amplitude = amp, frequency = 20f }, level == 3 ? .55f : .3f, range + 20f, true);
         }
 
         private GameObject[] lenses;
@@ -372,7 +372,7 @@ namespace PainMod
             for (int i = 0; i < Mathf.RoundToInt(12 * size); i++)
                 Fx.One(PainFx.GritPool, data.origin, (n + Random.insideUnitSphere * .9f) * Random.Range(6f, 13f) * size, Random.Range(.05f, .12f), Random.Range(.4f, .8f), 0f);
             Fx.Debris(data.origin, .4f * size, Mathf.RoundToInt(3 + 3 * size), 6f * size);
-            RoR2.ShakeEmitter.CreateSimpleShakeEmitter(data.origin, new Wave { amplitude = .6f * size, frequency = 22f }, .22f, 30f);
+            RoR2.ShakeEmitter.CreateSimpleShakeEmitter(data.origin, new Wave { amplitude = .6f * size, frequency = 22f }, .22f, 30f, true);
             RoR2.Util.PlaySound("Play_Pain_S_Impact", gameObject);
         }
     }
@@ -506,6 +506,72 @@ namespace PainMod
             // With scale 1, t=.5 gives 1.1*.75 = .825. The (1-t*t) factor brings it back to zero
             // at .4 s.
             lens.transform.localScale = Vector3.one * Mathf.Max(.01f, data.scale * (.3f + 1.6f * t)) * (1f - t * t);
+            if (t >= 1f) lens.SetActive(false);
+        }
+    }
+
+    // the impale opener: grit thrown through the victim along the strike from the hand, and a
+    // lens pinned on the victim's core that shrinks away.
+    public sealed class ImpaleFx : FxBase
+    {
+        GameObject lens;
+        Transform root;
+
+        protected override void Begin()
+        {
+            life = .5f;
+            root = data.rootObject != null ? data.rootObject.transform : null;
+            // start is Pain's hand and origin the victim's core, so n runs along the strike.
+            Vector3 n = (data.origin - data.start).normalized;
+            for (int i = 0; i < 10; i++)
+                Fx.One(PainFx.GritPool, data.origin, (n + Random.insideUnitSphere * .7f) * Random.Range(5f, 10f), Random.Range(.05f, .1f), Random.Range(.3f, .6f), 0f);
+            var d = PainFx.Distort;
+            if (d != null) lens = PainFx.MeshObj(transform, PainFx.Sphere, d, "lens");
+        }
+
+        void LateUpdate()
+        {
+            if (lens == null) return;
+            if (root != null)
+            {
+                var cb = root.GetComponent<CharacterBody>();
+                transform.position = cb != null ? cb.corePosition : root.position;
+            }
+            // The lens starts at 1.8 victim radii (scale held to .5..4) and is gone at .4 s.
+            float t = Mathf.Clamp01(Age / .4f);
+            lens.transform.localScale = Vector3.one * Mathf.Max(.01f, Mathf.Clamp(data.scale, .5f, 4f) * 1.8f * (1f - t * t));
+            if (t >= 1f) lens.SetActive(false);
+        }
+    }
+
+    // the mass pull: ground dust drawn in from the pull radius towards Pain, and a lens between
+    // his hands that swells and collapses.
+    public sealed class PullBigFx : FxBase
+    {
+        GameObject lens;
+
+        protected override void Begin()
+        {
+            life = .8f;
+            float r = Mathf.Max(2f, data.scale);
+            for (int i = 0; i < 24; i++)
+            {
+                // 24 directions around the radius; each puff is fast enough to cover it in .7 s.
+                float a = i / 24f * Mathf.PI * 2f; Vector3 d = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
+                Vector3 g;
+                if (Combat.TryGround(data.origin + d * r + Vector3.up * 2f, 7f, out g))
+                    Fx.One(PainFx.DustPool, g + Vector3.up * .3f, -d * (r / .7f) * Random.Range(.7f, 1f), Random.Range(1.2f, 2.2f), .7f, 1f);
+            }
+            var mat = PainFx.Distort;
+            if (mat != null) { lens = PainFx.MeshObj(transform, PainFx.Sphere, mat, "lens"); lens.transform.position = data.start; }
+        }
+
+        void LateUpdate()
+        {
+            if (lens == null) return;
+            // Swells to 2.4 at .3 s and collapses back to nothing at .6 s.
+            float t = Mathf.Clamp01(Age / .6f);
+            lens.transform.localScale = Vector3.one * Mathf.Max(.01f, 2.4f * Mathf.Sin(t * Mathf.PI));
             if (t >= 1f) lens.SetActive(false);
         }
     }

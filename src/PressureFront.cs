@@ -73,9 +73,9 @@ namespace PainMod
                 // Unity's null check is also true for a destroyed pool, so the pool is rebuilt
                 // then.
                 if (!endDust) endDust = Fx.Pool("PainFrontEndDust", PainFx.DustMat, 900, -0.015f, 0.9f,
-                    curve: AnimationCurve.EaseInOut(0, 0.55f, 1f, 1.5f),
-                    grad: Fx.Grad(0, new Color(.56f, .53f, .48f, 0f), .12f, new Color(.56f, .53f, .48f, .72f),
-                                  .7f, new Color(.54f, .51f, .47f, .5f), 1, new Color(.54f, .51f, .47f, 0f)));
+                    size: AnimationCurve.EaseInOut(0, 0.55f, 1f, 1.5f),
+                    col: Fx.Grad(0f, new Color(.56f, .53f, .48f, 0f), .12f, new Color(.56f, .53f, .48f, .72f),
+                                  .7f, new Color(.54f, .51f, .47f, .5f), 1f, new Color(.54f, .51f, .47f, 0f)));
                 return endDust;
             }
         }
@@ -85,9 +85,9 @@ namespace PainMod
             get
             {
                 if (!torrent) torrent = Fx.Pool("PainFrontTorrent", PainFx.DustMat, 2600, -0.03f, 1.15f,
-                    curve: AnimationCurve.EaseInOut(0, 0.5f, 1f, 1.35f),
-                    grad: Fx.Grad(0, new Color(.31f, .29f, .26f, 0f), .1f, new Color(.31f, .29f, .26f, .82f),
-                                  .55f, new Color(.28f, .265f, .24f, .58f), 1, new Color(.28f, .265f, .24f, 0f)));
+                    size: AnimationCurve.EaseInOut(0, 0.5f, 1f, 1.35f),
+                    col: Fx.Grad(0f, new Color(.31f, .29f, .26f, 0f), .1f, new Color(.31f, .29f, .26f, .82f),
+                                  .55f, new Color(.28f, .265f, .24f, .58f), 1f, new Color(.28f, .265f, .24f, 0f)));
                 return torrent;
             }
         }
@@ -97,9 +97,9 @@ namespace PainMod
             get
             {
                 if (!haze) haze = Fx.Pool("PainFrontHaze", PainFx.DustMat, 500, -0.01f, 0.6f,
-                    curve: AnimationCurve.EaseInOut(0, 0.7f, 1f, 1.2f),
-                    grad: Fx.Grad(0, new Color(.46f, .44f, .4f, 0f), .25f, new Color(.46f, .44f, .4f, .22f),
-                                  1, new Color(.46f, .44f, .4f, 0f)));
+                    size: AnimationCurve.EaseInOut(0, 0.7f, 1f, 1.2f),
+                    col: Fx.Grad(0f, new Color(.46f, .44f, .4f, 0f), .25f, new Color(.46f, .44f, .4f, .22f),
+                                  1f, new Color(.46f, .44f, .4f, 0f)));
                 return haze;
             }
         }

@@ -356,7 +356,7 @@ namespace PainMod
                     // The destination is re-evaluated while pulling. If the caster is gone, the
                     // target stays where it is.
                     Func<Vector3> dest = () => (self && cb0) ? RingPoint(self, cb0, bearing, extra) : (cb0 ? cb0.corePosition : Vector3.zero);
-                    var g = PainGravity.Pull(self, cb, dest, Tuning.BanshoSpeed.Value, 0.06f, DamageSource.Utility, "X.mass", OnArrive, forceTranslate: false);
+                    var g = PainGravity.Pull(self, cb, dest, Tuning.BanshoSpeed.Value, 0.06f, DamageSource.Utility, "X.mass", OnArrive, suspend: false);
                     if (g) { started++; Fx.Emit(PainFx.Pull, self.corePosition + v.normalized * 0.8f + Vector3.up * 0.2f, 0.7f, cb.corePosition); PathActors.NotifyPull(self, cb, g); }
                 }
                 Plugin.Log.LogInfo("PAIN_BANSHO pull hold360 started=" + started + "/" + targets.Count);
@@ -404,7 +404,7 @@ namespace PainMod
                     return p;
                 };
                 var g = PainGravity.Pull(self, cb, dest, Tuning.BanshoSpeed.Value, Tuning.BanshoHold.Value + (mass ? 0.2f : 0f), DamageSource.Utility, mass ? "X.mass" : "X",
-                    OnArrive, forceTranslate: true);
+                    OnArrive, suspend: true);
                 if (g)
                 {
                     started++;

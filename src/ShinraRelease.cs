@@ -183,7 +183,7 @@ namespace PainMod
                         Vector3.zero, DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Secondary)) hits++;
                     // Knockback only applies to targets that survived the hit.
                     if (t.healthComponent && t.healthComponent.alive)
-                        PainGravity.Repel(caster, t, d * Tuning.ShinraL1Speed.Value, 1.2f, 1f, DamageSource.Secondary, "M2.1", force: true);
+                        PainGravity.Repel(caster, t, d * Tuning.ShinraL1Speed.Value, 1.2f, 1f, DamageSource.Secondary, "M2.1", breakHold: true);
                     Fx.Emit(Fx.Hit, t.corePosition, 1.3f, d);
                 }
             }
@@ -237,7 +237,7 @@ namespace PainMod
                         if (!air) aim = (Aim.Flat(aim) + Vector3.up * (level == 3 ? 0.78f : 0.62f)).normalized;
                         else aim = (aim + Vector3.up * 0.25f).normalized;
                         PainGravity.Repel(caster, vbody, aim * speed * Mathf.Lerp(1f, 0.7f, tpMag / range),
-                            level == 3 ? 1.5f : 1.2f, 1f, DamageSource.Secondary, "M2." + level, force: true);
+                            level == 3 ? 1.5f : 1.2f, 1f, DamageSource.Secondary, "M2." + level, breakHold: true);
                     }
                 }
                 }

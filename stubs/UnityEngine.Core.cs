@@ -319,7 +319,7 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject m_GameObject;
-        internal bool awoken;
+        internal bool m_Awoken;
         public GameObject gameObject { get { return m_GameObject; } internal set { m_GameObject = value; } }
         public Transform transform { get { return m_GameObject != null ? m_GameObject.transform : null; } }
         internal override string NameOf() { return m_GameObject != null ? m_GameObject.name : base.NameOf(); }
@@ -345,7 +345,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         bool m_Enabled = true;
-        internal bool started, enableCalled;
+        internal bool m_Started, m_EnableCalled;
         public bool enabled
         {
             get { return m_Enabled; }
@@ -649,9 +649,9 @@ namespace UnityEngine
 
         internal static void Awaken(Component c)
         {
-            if (!c.awoken)
+            if (!c.m_Awoken)
             {
-                c.awoken = true;
+                c.m_Awoken = true;
                 Messages.Of(c.GetType()).Call(c, "Awake");
             }
             if (c is Behaviour b && b.enabled && !b.m_Destroyed && b.gameObject.activeInHierarchy) Enable(b);
@@ -659,15 +659,15 @@ namespace UnityEngine
 
         internal static void Enable(Behaviour b)
         {
-            if (b.enableCalled) return;
-            b.enableCalled = true;
+            if (b.m_EnableCalled) return;
+            b.m_EnableCalled = true;
             Messages.Of(b.GetType()).Call(b, "OnEnable");
         }
 
         internal static void Disable(Behaviour b)
         {
-            if (!b.enableCalled) return;
-            b.enableCalled = false;
+            if (!b.m_EnableCalled) return;
+            b.m_EnableCalled = false;
             Messages.Of(b.GetType()).Call(b, "OnDisable");
         }
 
@@ -721,7 +721,7 @@ namespace UnityEngine
         {
             if (c.m_Destroyed) return;
             if (c is Behaviour b) Disable(b);
-            if (c.awoken) Messages.Of(c.GetType()).Call(c, "OnDestroy");
+            if (c.m_Awoken) Messages.Of(c.GetType()).Call(c, "OnDestroy");
             c.OnDestroyedByEngine();
             if (c.gameObject != null) c.gameObject.components.Remove(c);
         }
@@ -743,7 +743,7 @@ namespace UnityEngine
             {
                 if (go.m_Destroyed || !go.activeInHierarchy) continue;
                 foreach (Component c in go.components)
-                    if (c is Behaviour b && b.enabled && b.awoken && !b.m_Destroyed) list.Add(b);
+                    if (c is Behaviour b && b.enabled && b.m_Awoken && !b.m_Destroyed) list.Add(b);
             }
             // Stable order: execution order first, then the order the objects were made in.
             var indexed = new List<KeyValuePair<int, Behaviour>>();
@@ -760,8 +760,8 @@ namespace UnityEngine
         {
             foreach (Behaviour b in live)
             {
-                if (b.started || !b.isActiveAndEnabled) continue;
-                b.started = true;
+                if (b.m_Started || !b.isActiveAndEnabled) continue;
+                b.m_Started = true;
                 Messages.Of(b.GetType()).Call(b, "Start");
             }
         }
@@ -772,7 +772,7 @@ namespace UnityEngine
             RunStarts(live);
             foreach (Behaviour b in live)
             {
-                if (!b.isActiveAndEnabled || !b.started) continue;
+                if (!b.isActiveAndEnabled || !b.m_Started) continue;
                 Messages m = Messages.Of(b.GetType());
                 if (message == "FixedUpdate" ? m.fixedUpdate : message == "Update" ? m.update : m.lateUpdate)
                     m.Call(b, message);
@@ -782,6 +782,8 @@ namespace UnityEngine
         /// <summary>One frame of dt seconds: due fixed steps, Update, Invoke, LateUpdate, pre-cull, destroys.</summary>
         internal static void Frame(float dt)
         {
+            // What was destroyed between frames is gone before this frame starts.
+            RunDestroys();
             float target = Time.time + dt * Time.timeScale;
             Time.unscaledDeltaTime = dt;
             Time.frameCount++;
@@ -814,6 +816,11 @@ namespace UnityEngine
             }
             Phase("LateUpdate");
             AfterLate?.Invoke();
+            RunDestroys();
+        }
+
+        static void RunDestroys()
+        {
             foreach (var p in pendingDestroy.ToArray())
             {
                 if (p.Value > Time.time + 1e-5f) continue;

@@ -8,6 +8,7 @@ using RoR2;
 using RoR2.Navigation;
 using UnityEngine;
 
+BepInEx.Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "config");
 Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "PainMod.dll"));
 new GameObject("RoR2Application").AddComponent<RoR2Application>();
 
