@@ -234,7 +234,6 @@ namespace RoR2
         public static RoR2Application instance;
         public static event Action onLoad;
         public static bool loadFinished;
-        public static readonly List<string> log = new List<string>();
 
         // The game's start: its project gravity, its global event manager, content loading,
         // then onLoad.
