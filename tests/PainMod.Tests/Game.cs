@@ -19,6 +19,8 @@ namespace PainMod.Tests
     {
         public static readonly List<string> Log = new List<string>();
         public static List<string> BootLog;
+        /// <summary>Damage dealt on the server since the stage started, by victim.</summary>
+        public static readonly List<DamageReport> Hits = new List<DamageReport>();
         static readonly HashSet<GameObject> kept = new HashSet<GameObject>();
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         static int users;
@@ -32,6 +34,7 @@ namespace PainMod.Tests
             BepInEx.Logging.Logger.LogEvent += (s, e) => { lock (Log) Log.Add(e.Data + ""); };
             Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "PainMod.dll"));
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
+            GlobalEventManager.onServerDamageDealt += r => Hits.Add(r);
             Driver.Frame();
             foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>()) kept.Add(t.root.gameObject);
             BootLog = new List<string>(Log);
@@ -71,6 +74,7 @@ namespace PainMod.Tests
             Aim(Vector3.forward);
             Driver.Step(0.2f);
             Log.Clear();
+            Hits.Clear();
             return body;
         }
 
@@ -93,6 +97,13 @@ namespace PainMod.Tests
             Step(seconds);
             Release(key);
             Driver.Frame();
+        }
+
+        public static float DamageTo(CharacterBody victim)
+        {
+            float sum = 0f;
+            foreach (DamageReport r in Hits) if (r.victimBody == victim) sum += r.damageDealt;
+            return sum;
         }
 
         public static bool Logged(string text)
