@@ -757,6 +757,9 @@ namespace RoR2
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             if (!bodyPrefab) return null;
+            // A player's master takes the loadout chosen in its user's profile.
+            NetworkUser user = playerCharacterMasterController ? playerCharacterMasterController.networkUser : null;
+            if (user && user.localUser != null && user.localUser.userProfile != null) user.localUser.userProfile.loadout.Copy(loadout);
             GameObject go = UnityEngine.Object.Instantiate(bodyPrefab, position, rotation);
             body = go.GetComponent<CharacterBody>();
             body.master = this;
