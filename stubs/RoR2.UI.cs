@@ -137,7 +137,8 @@ namespace RoR2.UI
     }
 
     /// <summary>The character select loadout panel: a skin row, then a row for each of the
-    /// body's skill slots with a choice, rebuilt when the displayed body changes.</summary>
+    /// body's skill slots not hidden in character select, rebuilt when the displayed body
+    /// changes.</summary>
     public class LoadoutPanelController : MonoBehaviour
     {
         public struct DisplayData
@@ -170,7 +171,7 @@ namespace RoR2.UI
             for (int i = 0; i < slots.Length; i++)
             {
                 SkillFamily family = slots[i] ? slots[i].skillFamily : null;
-                if (!family || family.variants.Length <= 1 || slots[i].hideInCharacterSelect) continue;
+                if (!family || slots[i].hideInCharacterSelect) continue;
                 rows.Add(Row.FromSkillSlot(this, body, i, slots[i]));
             }
         }
