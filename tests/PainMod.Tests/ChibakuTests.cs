@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using RoR2;
 using UnityEngine;
 using Xunit;
@@ -10,6 +11,11 @@ namespace PainMod.Tests
         public void SatelliteCapturesAndTicksThenRecastCrushesAndReleasesTheSurvivor()
         {
             CharacterBody pain = Game.Start();
+            // The satellite's look (rocks, shell, crush effects) runs in LateUpdate; an exception
+            // there reaches only the engine's log.
+            var errors = new List<string>();
+            Application.LogCallback onLog = (text, stack, type) => { if (type == LogType.Exception) errors.Add(text); };
+            Application.logMessageReceived += onLog;
             CharacterBody beetle = Game.Beetle(new Vector3(3f, 0f, 30f));
             CharacterBody tough = Game.Beetle(new Vector3(-5f, 0f, 36f));
             tough.baseMaxHealth = 5000f;
@@ -49,6 +55,8 @@ namespace PainMod.Tests
             Game.Step(6f);
             Assert.False(s);
             Assert.Null(ChibakuEvent.For(pain));
+            Application.logMessageReceived -= onLog;
+            Assert.Empty(errors);
         }
 
         [Fact]
