@@ -71,6 +71,9 @@ namespace PainMod.Tests
             master.bodyPrefab = Plugin.Body;
             master.GetComponent<PlayerCharacterMasterController>().networkUser = User.currentNetworkUser;
             CharacterBody body = master.SpawnBody(new Vector3(0f, 0.92f, 0f), Quaternion.identity);
+            // No critical strikes, so that damage checks are exact.
+            body.baseCrit = 0f;
+            body.RecalculateStats();
             Aim(Vector3.forward);
             Driver.Step(0.2f);
             Log.Clear();
