@@ -58,7 +58,7 @@ namespace PainMod
             // A hit that is already non-lethal cannot kill, so it passes through untouched.
             if ((info.damageType.damageType & DamageType.NonLethal) != 0) { orig(self, info); return; }
 
-            float before = self.combinedHealth;
+            float before = self.health;
             DamageTypeCombo oldType = info.damageType;
             // Forcing NonLethal makes a killing hit leave the body at 1 health. The finally puts
             // the caller's damage type back even if orig throws.
