@@ -93,6 +93,7 @@ namespace PainMod
             // KeyboardShortcut.IsDown is per-frame, so the keys are polled from Update and not
             // from a fixed step.
             PathKeys.Tick();
+            TestKeys.Tick();
         }
 
         static void Tokens()
