@@ -193,9 +193,9 @@ namespace PainMod
         {
             born = Time.time;
             if (!PathActors.Live.Contains(this)) PathActors.Live.Add(this);
-            // Lifetimes in seconds. Asura gets 0.6 s beyond its setting, and Human's is extended
-            // further by its run.
-            duration = Kind == ActorKind.Asura ? Tuning.AsuraDuration.Value + 0.6f
+            // Lifetimes in seconds, unless the spawning code set one. Asura gets 0.6 s beyond its
+            // setting, and Human's is extended further by its run.
+            if (duration <= 0f) duration = Kind == ActorKind.Asura ? Tuning.AsuraDuration.Value + 0.6f
                 : Kind == ActorKind.Animal ? 2.2f
                 : Kind == ActorKind.Preta ? Tuning.PretaDuration.Value
                 : Kind == ActorKind.Human ? 2.6f
