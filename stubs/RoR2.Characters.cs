@@ -894,7 +894,7 @@ namespace RoR2.CharacterAI
         public float fullVision = 60f;
         void Awake() { master = GetComponent<CharacterMaster>(); }
 
-        // Picks the nearest visible enemy of another team when it has none.
+        // Picks the nearest enemy of another team when it has none.
         void FixedUpdate()
         {
             enemyAttention -= Time.fixedDeltaTime;
