@@ -408,7 +408,9 @@ namespace RoR2
                 var esm = go.AddComponent<EntityStateMachine>();
                 esm.customName = m;
                 Type main = m == "Body" ? typeof(GenericCharacterMain) : typeof(Idle);
-                esm.initialStateType = new SerializableEntityStateType(main);
+                // The game's bodies start in a spawn state that hands over to the main state; the
+                // stand-in has none, so the Body machine starts in its main state.
+                if (m != "Body") esm.initialStateType = new SerializableEntityStateType(main);
                 esm.mainStateType = new SerializableEntityStateType(main);
                 esms.Add(esm);
             }
