@@ -59,10 +59,13 @@ namespace PainMod.Tests
             Application.logMessageReceived += onLog;
             try
             {
+                // A shorter Catastrophe cooldown, so its end comes within the test.
                 Tuning.CataCooldown.Value = 12f;
                 CharacterBody near = Game.Beetle(new Vector3(0f, 0f, 70f)), far = Game.Beetle(new Vector3(20f, 0f, 85f));
                 foreach (CharacterBody b in new[] { near, far }) { b.baseMaxHealth = 5000f; b.RecalculateStats(); b.healthComponent.health = b.maxHealth; }
                 Vector3 nearAt = near.transform.position, farAt = far.transform.position;
+                Game.Hold(KeyCode.Alpha3, 0.1f);
+                Assert.True(PathActors.AnyLive(pain));
                 pain.characterMotor.Motor.SetPosition(new Vector3(0f, 80f, 0f));
                 Game.Hold(KeyCode.Space, 0.4f);
                 Assert.True(PainFlight.Flying(pain));
@@ -72,6 +75,7 @@ namespace PainMod.Tests
                 Game.Step(1f);
                 Assert.True(Game.Logged("PAIN_SHINRA release level=4"));
                 Assert.True(SixPaths.For(pain).Suppressed);
+                Assert.False(PathActors.AnyLive(pain));
                 Game.Step(Tuning.CataExpand.Value);
                 Assert.True(Game.Log.Exists(l => l.Contains("PAIN_CATA front done") && l.EndsWith(" hits=2")));
                 Assert.True(Game.DamageTo(near) > Game.DamageTo(far) && Game.DamageTo(far) > 0f);
@@ -79,8 +83,10 @@ namespace PainMod.Tests
                 Assert.True(far.transform.position.x > farAt.x + 10f && far.transform.position.z > farAt.z + 5f, "far moved " + (far.transform.position - farAt));
                 Assert.True(Catastrophe.CooldownLeft(pain) > 0f);
 
-                Game.Step(2f);
+                // Shinra's own cooldown ends 6 s after the release; the Catastrophe's is 12 s.
+                Game.Step(3.5f);
                 Game.Hold(KeyCode.Mouse1, Tuning.ShinraL3Time.Value + 0.2f);
+                Game.Step(0.1f);
                 Assert.True(Game.Logged("PAIN_SHINRA release level=3"));
                 Assert.Single(Game.Log.FindAll(l => l.Contains("PAIN_CATA used")));
                 Game.Step(Catastrophe.CooldownLeft(pain) + 0.1f);
