@@ -49,10 +49,7 @@ namespace BepInEx
     // Folders of the loader. The host may point them elsewhere before loading plug-ins.
     public static class Paths
     {
-        static string root = Directory.GetCurrentDirectory();
-        public static string BepInExRootPath { get { return root; } set { root = value; } }
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "config");
-        public static string PluginPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "plugins");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -141,12 +138,9 @@ namespace BepInEx.Logging
             LogEvent?.Invoke(this, e);
             Logger.Publish(this, e);
         }
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
-        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
     }
 
     // Every source's lines go to the console and to LogEvent (tests listen there).
@@ -217,7 +211,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -239,7 +232,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-        public override bool IsValid(object value) { return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0; }
         public override string ToDescriptionString()
         {
             return "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " +
@@ -361,22 +353,6 @@ namespace BepInEx.Configuration
             owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
-        }
-
-        public ICollection<ConfigDefinition> Keys { get { return entries.Keys.ToList(); } }
-        public int Count { get { return entries.Count; } }
-        public bool ContainsKey(ConfigDefinition key) { return entries.ContainsKey(key); }
-        public ConfigEntryBase this[ConfigDefinition key] { get { return entries[key]; } }
-        public ConfigEntryBase this[string section, string key] { get { return entries[new ConfigDefinition(section, key)]; } }
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            entry = entries.TryGetValue(configDefinition, out ConfigEntryBase e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            return TryGetEntry(new ConfigDefinition(section, key), out entry);
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -507,9 +483,6 @@ namespace BepInEx.Configuration
             throw new InvalidOperationException("Cannot convert to type " + type);
         }
 
-        public static T ConvertToValue<T>(string value) { return (T)ConvertToValue(value, typeof(T)); }
-        public static string ConvertToString<T>(T value) { return ConvertToString(value, typeof(T)); }
-
         static string Escape(string s)
         {
             return s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t").Replace("\"", "\\\"");
@@ -558,8 +531,6 @@ namespace BepInEx.Configuration
             return true;
         }
         public bool IsDown() { return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld(); }
-        public bool IsPressed() { return MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld(); }
-        public bool IsUp() { return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld(); }
 
         public string Serialize()
         {

@@ -17,13 +17,11 @@ namespace EntityStates
     {
         public string _typeName;
         public SerializableEntityStateType(Type stateType) { _typeName = stateType != null ? stateType.AssemblyQualifiedName : ""; }
-        public SerializableEntityStateType(string typeName) { _typeName = typeName; }
         public Type stateType
         {
             get { return string.IsNullOrEmpty(_typeName) ? null : Type.GetType(_typeName) ?? EntityStateCatalog.Find(_typeName); }
             set { _typeName = value != null ? value.AssemblyQualifiedName : ""; }
         }
-        public string typeName { get { return _typeName; } }
     }
 
     public class EntityState
@@ -36,15 +34,9 @@ namespace EntityStates
         public CharacterBody characterBody { get { return outer ? outer.commonComponents.characterBody : null; } }
         public CharacterMotor characterMotor { get { return outer ? outer.commonComponents.characterMotor : null; } }
         public CharacterDirection characterDirection { get { return outer ? outer.commonComponents.characterDirection : null; } }
-        public RigidbodyMotor rigidbodyMotor { get { return outer ? outer.commonComponents.rigidbodyMotor : null; } }
-        public Rigidbody rigidbody { get { return outer ? outer.commonComponents.rigidbody : null; } }
         public InputBankTest inputBank { get { return outer ? outer.commonComponents.inputBank : null; } }
-        public HealthComponent healthComponent { get { return outer ? outer.commonComponents.healthComponent : null; } }
         public SkillLocator skillLocator { get { return outer ? outer.commonComponents.skillLocator : null; } }
-        public TeamComponent teamComponent { get { return outer ? outer.commonComponents.teamComponent : null; } }
-        public ModelLocator modelLocator { get { return outer ? outer.commonComponents.modelLocator : null; } }
         public bool isAuthority { get { return outer && outer.networkIdentity ? outer.networkIdentity.hasAuthority : true; } }
-        public bool isServer { get { return NetworkServer.active; } }
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -53,18 +45,8 @@ namespace EntityStates
         public virtual InterruptPriority GetMinimumInterruptPriority() { return InterruptPriority.Any; }
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
-        public virtual void ModifyNextState(EntityState nextState) { }
 
         public T GetComponent<T>() where T : Component { return outer ? outer.GetComponent<T>() : null; }
-        public Transform GetModelTransform() { return modelLocator ? modelLocator.modelTransform : null; }
-        public Animator GetModelAnimator() { Transform t = GetModelTransform(); return t ? t.GetComponent<Animator>() : null; }
-        public ChildLocator GetModelChildLocator() { Transform t = GetModelTransform(); return t ? t.GetComponent<ChildLocator>() : null; }
-        public Transform FindModelChild(string name) { ChildLocator l = GetModelChildLocator(); return l ? l.FindChild(name) : null; }
-        public void PlayAnimation(string layer, string animation) { }
-        public void PlayAnimation(string layer, string animation, string playbackRate, float duration) { }
-        public void PlayCrossfade(string layer, string animation, float duration) { }
-        public void PlayCrossfade(string layer, string animation, string playbackRate, float duration, float crossfade) { }
-        public static void Destroy(UnityEngine.Object obj) { UnityEngine.Object.Destroy(obj); }
     }
 
     public class BaseState : EntityState
@@ -94,25 +76,11 @@ namespace EntityStates
                 characterDirection.forward = aimRay.direction;
             if (characterBody) characterBody.SetAimTimer(duration);
         }
-        public bool RollCrit() { return characterBody && characterBody.RollCrit(); }
-        public bool isGrounded { get { return !characterMotor || characterMotor.isGrounded; } }
     }
 
     public class BaseSkillState : BaseState
     {
         public GenericSkill activatorSkillSlot;
-        public bool IsKeyDownAuthority()
-        {
-            if (!skillLocator || !inputBank || activatorSkillSlot == null) return false;
-            switch (skillLocator.FindSkillSlot(activatorSkillSlot))
-            {
-                case SkillSlot.Primary: return inputBank.skill1.down;
-                case SkillSlot.Secondary: return inputBank.skill2.down;
-                case SkillSlot.Utility: return inputBank.skill3.down;
-                case SkillSlot.Special: return inputBank.skill4.down;
-            }
-            return false;
-        }
     }
 
     public class Idle : EntityState { }
@@ -307,7 +275,6 @@ namespace RoR2
             if (old != null) Try(old.OnExit);
             Try(newState.OnEnter);
         }
-        public bool IsInMainState() { return state != null && state.GetType() == mainStateType.stateType; }
 
         static void Try(Action a)
         {
@@ -349,10 +316,8 @@ namespace RoR2
     public static class EntityStateCatalog
     {
         static readonly List<Type> types = new List<Type>();
-        public static int stateTypeCount { get { return types.Count; } }
         internal static void SetTypes(IEnumerable<Type> all) { types.Clear(); types.AddRange(all); }
         public static int GetStateIndex(Type t) { return types.IndexOf(t); }
-        public static Type GetStateType(int index) { return index >= 0 && index < types.Count ? types[index] : null; }
         public static EntityState InstantiateState(ref SerializableEntityStateType serializableStateType)
         {
             Type t = serializableStateType.stateType;

@@ -33,7 +33,7 @@ namespace R2API
         {
             public float baseHealthAdd, healthMultAdd, baseShieldAdd, baseRegenAdd, regenMultAdd, baseMoveSpeedAdd, moveSpeedMultAdd,
                 moveSpeedReductionMultAdd, baseJumpPowerAdd, jumpPowerMultAdd, baseDamageAdd, damageMultAdd, baseAttackSpeedAdd,
-                attackSpeedMultAdd, critAdd, armorAdd, cooldownMultAdd;
+                attackSpeedMultAdd, critAdd, armorAdd;
             public int jumpCountAdd;
         }
         public delegate void StatHookEventHandler(CharacterBody sender, StatHookEventArgs args);

@@ -63,9 +63,7 @@ namespace Rewired
         public sealed class MappingHelper
         {
             readonly List<InputAction> actions = new List<InputAction>();
-            public IList<InputAction> Actions { get { return actions.AsReadOnly(); } }
             public InputAction GetAction(int actionId) { return actions.FirstOrDefault(a => a.id == actionId); }
-            public InputAction GetAction(string actionName) { return actions.FirstOrDefault(a => a.name == actionName); }
 
             // Stand-in: the game's and the mods' actions are registered here at start.
             public void AddAction(InputAction action)
@@ -79,8 +77,6 @@ namespace Rewired
     // A player reads the keyboard through its keyboard map (stand-in: one map, set by the game).
     public class Player
     {
-        public int id;
-        public string name = "Player0";
         public KeyboardMap keyboardMap = new KeyboardMap();
 
         public bool GetButton(int actionId)
@@ -193,7 +189,6 @@ namespace Rewired
         }
 
         public IEnumerable<ActionElementMap> AllMaps { get { return maps.ToArray(); } }
-        public IEnumerable<ActionElementMap> ButtonMaps { get { return maps.Where(m => m.elementType == ControllerElementType.Button).ToArray(); } }
         public ActionElementMap[] GetElementMapsWithAction(int actionId) { return maps.Where(m => m.actionId == actionId).ToArray(); }
 
         public bool CreateElementMap(int actionId, Pole axisContribution, KeyCode keyCode, ModifierKeyFlags modifierKeyFlags)
@@ -221,14 +216,6 @@ namespace Rewired
 
         public bool DeleteElementMap(int elementMapId) { return maps.RemoveAll(m => m.id == elementMapId) > 0; }
         public bool DeleteElementMapsWithAction(int actionId) { return maps.RemoveAll(m => m.actionId == actionId) > 0; }
-        public void ClearElementMaps() { maps.Clear(); }
-
-        // Stand-in: the enabled maps whose element is this key, i.e. the actions the key fires.
-        public ActionElementMap[] GetElementMapsFiredBy(KeyCode key)
-        {
-            int element = ElementIdOf(key);
-            return maps.Where(m => m.enabled && element >= 0 && m.elementIdentifierId == element).ToArray();
-        }
 
         static readonly KeyCode[] lowKeys = { KeyCode.Backspace, KeyCode.Tab, KeyCode.Clear, KeyCode.Return, KeyCode.Pause, KeyCode.Escape };
 

@@ -47,15 +47,11 @@ namespace RoR2
             damageSource = source;
         }
         public static implicit operator DamageTypeCombo(DamageType t) { return new DamageTypeCombo(t, DamageTypeExtended.Generic, DamageSource.NoneSpecified); }
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
-        public static DamageTypeCombo operator &(DamageTypeCombo a, DamageType b) { a.damageType &= b; return a; }
         public static bool operator ==(DamageTypeCombo a, DamageType b) { return a.damageType == b; }
         public static bool operator !=(DamageTypeCombo a, DamageType b) { return a.damageType != b; }
         public override bool Equals(object o) { return o is DamageTypeCombo c && c.damageType == damageType && c.damageSource == damageSource; }
         public override int GetHashCode() { return (int)damageType; }
     }
-
-    public struct ProcChainMask { public uint mask; }
 
     public class DamageInfo
     {
@@ -67,14 +63,6 @@ namespace RoR2
         public float procCoefficient = 1f;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
-        public ProcChainMask procChainMask;
-        public bool canRejectForce = true;
-        public DotController.DotIndex dotIndex = DotController.DotIndex.None;
-    }
-
-    public static class DotController
-    {
-        public enum DotIndex { None = -1 }
     }
 
     public class DamageReport
@@ -87,7 +75,6 @@ namespace RoR2
         public TeamIndex victimTeamIndex, attackerTeamIndex;
         public float damageDealt;
         public BodyIndex victimBodyIndex;
-        public bool isFallDamage;
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {
             this.damageInfo = damageInfo;
@@ -106,26 +93,16 @@ namespace RoR2
 
     public class BuffDef : ScriptableObject
     {
-        public Sprite iconSprite;
         public Color buffColor = Color.white;
-        public bool canStack, isDebuff, isCooldown, isHidden, ignoreGrowthNectar, isDOT, flags;
+        public bool canStack, isDebuff, isHidden;
         public BuffIndex buffIndex = BuffIndex.None;
-        public EliteDef eliteDef;
-        public NetworkSoundEventDef startSfx;
     }
-    public class EliteDef : ScriptableObject { }
-    public class NetworkSoundEventDef : ScriptableObject { public string eventName; }
 
     public static class BuffCatalog
     {
         internal static BuffDef[] buffDefs = new BuffDef[0];
         public static int buffCount { get { return buffDefs.Length; } }
         public static BuffDef GetBuffDef(BuffIndex i) { return i >= 0 && (int)i < buffDefs.Length ? buffDefs[(int)i] : null; }
-        public static BuffIndex FindBuffIndex(string name)
-        {
-            for (int i = 0; i < buffDefs.Length; i++) if (buffDefs[i].name == name) return (BuffIndex)i;
-            return BuffIndex.None;
-        }
         internal static void SetBuffDefs(IEnumerable<BuffDef> defs)
         {
             buffDefs = new List<BuffDef>(defs).ToArray();
@@ -156,7 +133,6 @@ namespace RoR2
     public class TeamComponent : MonoBehaviour
     {
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
-        public bool hideAllyCardDisplay;
         public CharacterBody body { get; private set; }
         public TeamIndex teamIndex
         {
@@ -179,12 +155,6 @@ namespace RoR2
         void Awake() { body = GetComponent<CharacterBody>(); }
         void OnEnable() { Add(); }
         void OnDisable() { Remove(); }
-        public static bool AreTeamsFriendly(TeamIndex a, TeamIndex b) { return a == b && a != TeamIndex.None; }
-    }
-
-    public static class TeamManager
-    {
-        public static bool IsTeamEnemy(TeamIndex a, TeamIndex b) { return a != b; }
     }
 
     public static class FriendlyFireManager
@@ -197,23 +167,17 @@ namespace RoR2
             TeamComponent tc = victim.GetComponent<TeamComponent>();
             return friendlyFireMode != FriendlyFireMode.Off || !tc || tc.teamIndex != attackerTeam;
         }
-        public static bool ShouldSplashHitProceed(HealthComponent victim, TeamIndex attackerTeam) { return ShouldDirectHitProceed(victim, attackerTeam); }
     }
 
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye, isSniperTarget;
+        public bool isBullseye;
         public short indexInGroup = -1;
-        public DamageModifier damageModifier;
         public TeamIndex teamIndex = TeamIndex.None;
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
         Collider m_Collider;
         public Collider collider { get { if (!m_Collider) m_Collider = GetComponent<Collider>(); return m_Collider; } }
-        public Vector3 center { get { return collider ? collider.bounds.center : transform.position; } }
-
-        public static void FindEntityObject(HurtBox hb) { }
     }
 
     public class HurtBoxGroup : MonoBehaviour
@@ -221,7 +185,6 @@ namespace RoR2
         public HurtBox[] hurtBoxes = new HurtBox[0];
         public HurtBox mainHurtBox;
         public int bullseyeCount;
-        public int hurtBoxesDeactivatorCounter;
         public void OnValidate() { }
     }
 
@@ -234,29 +197,12 @@ namespace RoR2
             public Transform transform;
         }
         public NameTransformPair[] transformPairs = new NameTransformPair[0];
-        public int Count { get { return transformPairs.Length; } }
-        public int FindChildIndex(string childName)
-        {
-            for (int i = 0; i < transformPairs.Length; i++) if (transformPairs[i].name == childName) return i;
-            return -1;
-        }
-        public int FindChildIndex(Transform t)
-        {
-            for (int i = 0; i < transformPairs.Length; i++) if (transformPairs[i].transform == t) return i;
-            return -1;
-        }
-        public Transform FindChild(string childName) { return FindChild(FindChildIndex(childName)); }
-        public Transform FindChild(int index) { return index >= 0 && index < transformPairs.Length ? transformPairs[index].transform : null; }
-        public GameObject FindChildGameObject(string childName) { Transform t = FindChild(childName); return t ? t.gameObject : null; }
-        public string FindChildName(int index) { return index >= 0 && index < transformPairs.Length ? transformPairs[index].name : null; }
-        public T FindChildComponent<T>(string childName) where T : Component { Transform t = FindChild(childName); return t ? t.GetComponent<T>() : null; }
     }
 
     public class ModelLocator : MonoBehaviour
     {
         [SerializeField] Transform _modelTransform;
         public Transform modelBaseTransform;
-        public bool autoUpdateModelTransform = true, dontDetatchFromParent, noCorpse, dontReleaseModelOnDeath, preserveModel, normalizeToFloor;
         public Transform modelParentTransform { get { return modelBaseTransform; } }
         public Transform modelTransform
         {
@@ -274,22 +220,13 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath, ignoresMaterialOverrides;
-        }
-        [Serializable]
-        public struct LightInfo
-        {
-            public Light light;
-            public Color defaultColor;
+            public bool ignoreOverlays;
         }
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
-        public LightInfo[] baseLightInfos = new LightInfo[0];
-        public bool autoPopulateLightInfos = true;
         public SkinnedMeshRenderer mainSkinnedMeshRenderer;
         public int invisibilityCount;
-        public bool isGhost, isDoppelganger;
         public VisibilityLevel visibility = VisibilityLevel.Visible;
         public enum VisibilityLevel { Invisible, Cloaked, Revealed, Visible }
 
@@ -311,15 +248,12 @@ namespace RoR2
     [Serializable]
     public struct ItemDisplayRule
     {
-        public GameObject followerPrefab;
-        public string childName;
-        public Vector3 localPos, localAngles, localScale;
     }
 
     public class CharacterDirection : MonoBehaviour
     {
         public Vector3 moveVector;
-        public Transform targetTransform, overrideAnimatorForwardTransform;
+        public Transform targetTransform;
         public float turnSpeed = 720f;
         public float yaw;
         public Vector3 forward
@@ -332,7 +266,6 @@ namespace RoR2
                 Apply();
             }
         }
-        public Vector3 animatorForward { get { return forward; } }
         void Start() { if (!targetTransform) { ModelLocator ml = GetComponent<ModelLocator>(); if (ml) targetTransform = ml.modelBaseTransform; } }
         void Apply() { if (targetTransform) targetTransform.rotation = Quaternion.Euler(0f, yaw, 0f); }
         void FixedUpdate()
@@ -350,7 +283,6 @@ namespace RoR2
         public struct ButtonState
         {
             public bool down, wasDown, hasPressBeenClaimed;
-            public bool justReleased { get { return !down && wasDown; } }
             public bool justPressed { get { return down && !wasDown; } }
             public void PushState(bool newState)
             {
@@ -359,10 +291,9 @@ namespace RoR2
                 down = newState;
             }
         }
-        public ButtonState skill1, skill2, skill3, skill4, interact, jump, sprint, activateEquipment, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
         public Vector3 moveVector;
         Vector3 m_AimDirection = Vector3.forward;
-        public float lookPitch, lookYaw;
         CharacterBody body;
         void Awake() { body = GetComponent<CharacterBody>(); }
         public Vector3 aimDirection
@@ -371,8 +302,6 @@ namespace RoR2
             set { m_AimDirection = value.sqrMagnitude > 1e-8f ? value.normalized : Vector3.forward; }
         }
         public Vector3 aimOrigin { get { return body ? body.aimOrigin : transform.position; } }
-        public Ray GetAimRay() { return new Ray(aimOrigin, aimDirection); }
-        public bool CheckAnyButtonDown() { return skill1.down || skill2.down || skill3.down || skill4.down || jump.down || sprint.down; }
     }
 
     public class CharacterDeathBehavior : MonoBehaviour
@@ -397,8 +326,7 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public bool canBeHitStunned = true, canBeStunned = true, canBeFrozen = true;
-        public SerializableEntityStateType hurtState;
+        public bool canBeStunned = true;
         public void SetStun(float duration)
         {
             if (!canBeStunned || !targetStateMachine) return;
@@ -412,7 +340,6 @@ namespace RoR2
         public static GlobalEventManager instance;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onServerDamageDealt;
-        public static event Action<DamageReport> onClientDamageNotified;
         void Awake() { instance = this; }
         public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
@@ -439,13 +366,11 @@ namespace RoR2
         public float baseArmor, levelArmor;
         public int baseJumpCount = 1;
         public float sprintingSpeedMultiplier = 1.45f;
-        public bool isChampion, autoCalculateLevelStats, hideCrosshair;
+        public bool isChampion;
         public Color bodyColor = Color.white;
         public Texture portraitIcon;
         public HullClassification hullClassification;
         public Transform aimOriginTransform, coreTransform;
-        public GameObject preferredPodPrefab;
-        public SerializableEntityStateType preferredInitialStateType;
         public float bestFitRadius = 1f;
 
         public float level = 1f;
@@ -472,12 +397,7 @@ namespace RoR2
         public RigidbodyMotor rigidbodyMotor { get; private set; }
         public NetworkIdentity networkIdentity { get; private set; }
         public Rigidbody rigidbody { get; private set; }
-        public GameObject masterObject { get { return master ? master.gameObject : null; } }
-        public bool isPlayerControlled { get { return master && master.playerCharacterMasterController; } }
         public bool isBoss { get { return master && master.isBoss; } }
-        public bool isElite { get { return false; } }
-        public bool outOfDanger { get { return true; } }
-        public bool isSkin { get; set; }
         public bool hasEffectiveAuthority { get { return hasAuthority || NetworkServer.active && (!master || !master.playerCharacterMasterController); } }
         public Vector3 corePosition { get { return coreTransform ? coreTransform.position : transform.position; } }
         public Vector3 footPosition
@@ -499,9 +419,6 @@ namespace RoR2
                 return bestFitRadius;
             }
         }
-        public float bestFitActualRadius { get { return radius; } }
-        public string GetDisplayName() { return Language.GetString(baseNameToken); }
-        public string GetUserName() { return master && master.playerCharacterMasterController && master.playerCharacterMasterController.networkUser ? master.playerCharacterMasterController.networkUser.userName : GetDisplayName(); }
         public event Action onJump;
         public static event Action<CharacterBody> onBodyStartGlobal;
         static readonly List<CharacterBody> instances = new List<CharacterBody>();
@@ -586,7 +503,6 @@ namespace RoR2
 
         public bool HasBuff(BuffDef def) { return def && HasBuff(def.buffIndex); }
         public bool HasBuff(BuffIndex i) { return GetBuffCount(i) > 0; }
-        public int GetBuffCount(BuffDef def) { return def ? GetBuffCount(def.buffIndex) : 0; }
         public int GetBuffCount(BuffIndex i) { return i >= 0 && (int)i < buffs.Length ? buffs[(int)i] : 0; }
         public void AddBuff(BuffDef def) { if (def) AddBuff(def.buffIndex); }
         public void AddBuff(BuffIndex i)
@@ -619,20 +535,13 @@ namespace RoR2
             AddBuff(def);
             timedBuffs.Add(new TimedBuff { buff = def.buffIndex, timer = duration });
         }
-        public void AddTimedBuff(BuffIndex i, float duration) { AddTimedBuff(BuffCatalog.GetBuffDef(i), duration); }
-        public void ClearTimedBuffs(BuffDef def)
-        {
-            for (int k = timedBuffs.Count - 1; k >= 0; k--)
-                if (timedBuffs[k].buff == def.buffIndex) { timedBuffs.RemoveAt(k); RemoveBuff(def); }
-        }
     }
 
     public class HealthComponent : NetworkBehaviour
     {
         public float health = -1f, shield, barrier;
         public float Networkhealth { get { return health; } set { health = value; } }
-        public bool godMode, dontShowHealthbar;
-        public float globalDeathEventChanceCoefficient = 1f;
+        public bool godMode;
         public GameObject lastHitAttacker;
         public float lastHitTime;
         bool m_Alive = true;
@@ -644,8 +553,6 @@ namespace RoR2
         public float fullCombinedHealth { get { return fullHealth + fullShield; } }
         public float combinedHealth { get { return health + shield + barrier; } }
         public float combinedHealthFraction { get { return combinedHealth / Mathf.Max(1f, fullCombinedHealth); } }
-        public bool isHealthLow { get { return health / Mathf.Max(1f, fullHealth) < 0.25f; } }
-        public bool isInFrozenState { get; set; }
 
         void Awake() { body = GetComponent<CharacterBody>(); }
         void Start() { if (health < 0f && body) health = body.maxHealth; }
@@ -714,15 +621,6 @@ namespace RoR2
             if (body && body.characterMotor) body.characterMotor.ApplyForce(force, alwaysApply, disableAirControlUntilCollision);
             else if (body && body.rigidbody) body.rigidbody.velocity += force / Mathf.Max(1f, body.rigidbody.mass);
         }
-
-        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
-        {
-            if (!m_Alive || amount <= 0f) return 0f;
-            float before = health;
-            health = Mathf.Min(fullHealth, health + amount);
-            return health - before;
-        }
-        public float HealFraction(float fraction, ProcChainMask procChainMask) { return Heal(fraction * fullHealth, procChainMask); }
         public void AddBarrier(float value) { if (m_Alive) barrier = Mathf.Min(fullBarrier, barrier + value); }
     }
 
@@ -730,12 +628,11 @@ namespace RoR2
     {
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
-        public bool isBoss, destroyOnBodyDeath = true, spawnOnStart;
+        public bool isBoss;
         public Loadout loadout = new Loadout();
         public Inventory inventory;
         CharacterBody body;
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
-        public bool hasBody { get { return body; } }
         public event Action<CharacterBody> onBodyStart;
         public event Action onBodyDeath;
         public static event Action<CharacterMaster> onStartGlobal;
@@ -752,7 +649,6 @@ namespace RoR2
         void Start() { onStartGlobal?.Invoke(this); }
 
         public CharacterBody GetBody() { return body; }
-        public GameObject GetBodyObject() { return body ? body.gameObject : null; }
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -773,8 +669,6 @@ namespace RoR2
             return body;
         }
 
-        public void TransformBody(string bodyName) { }
-
         internal void OnBodyDeath(CharacterBody b)
         {
             onBodyDeath?.Invoke();
@@ -783,7 +677,6 @@ namespace RoR2
 
     public class Inventory : NetworkBehaviour
     {
-        public int GetItemCount(int itemIndex) { return 0; }
     }
 
     public class PlayerCharacterMasterController : NetworkBehaviour
@@ -861,8 +754,8 @@ namespace RoR2
     {
         public static class Action
         {
-            public const int MoveHorizontal = 0, MoveVertical = 1, AimHorizontalMouse = 2, AimVerticalMouse = 3, Jump = 4, Sprint = 18,
-                PrimarySkill = 7, SecondarySkill = 8, UtilitySkill = 9, SpecialSkill = 10, Interact = 5, Equipment = 6, Ping = 28;
+            public const int MoveHorizontal = 0, MoveVertical = 1, Jump = 4, Sprint = 18,
+                PrimarySkill = 7, SecondarySkill = 8, UtilitySkill = 9, SpecialSkill = 10;
         }
     }
 }
@@ -877,8 +770,6 @@ namespace RoR2.CharacterAI
             public CharacterBody characterBody;
             public HealthComponent healthComponent;
             public HurtBox bestHurtBox;
-            public float unset;
-            public void Reset() { gameObject = null; characterBody = null; healthComponent = null; bestHurtBox = null; }
             public void Set(GameObject go)
             {
                 gameObject = go;

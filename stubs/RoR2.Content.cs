@@ -31,7 +31,6 @@ namespace RoR2.ContentManagement
     public class GetContentPackAsyncArgs : ProgressArgs
     {
         public ContentPack output;
-        public int retriesRemaining;
     }
     public class FinalizeAsyncArgs : ProgressArgs { }
 
@@ -39,8 +38,6 @@ namespace RoR2.ContentManagement
     {
         readonly List<T> items = new List<T>();
         public void Add(T[] assets) { items.AddRange(assets); }
-        public int Length { get { return items.Count; } }
-        public T this[int i] { get { return items[i]; } }
         public void CopyFrom(NamedAssetCollection<T> other) { items.Clear(); items.AddRange(other.items); }
         public IEnumerator<T> GetEnumerator() { return items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
@@ -138,7 +135,6 @@ namespace RoR2.ContentManagement
 namespace RoR2
 {
     public enum SurvivorIndex { None = -1 }
-    public enum MasterIndex { None = -1 }
     public enum EffectIndex { Invalid = -1 }
 
     public class SurvivorDef : ScriptableObject
@@ -148,7 +144,6 @@ namespace RoR2
         public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public bool hidden;
         public SurvivorIndex survivorIndex = SurvivorIndex.None;
     }
 
@@ -156,8 +151,6 @@ namespace RoR2
     {
         static GameObject[] bodyPrefabs = new GameObject[0];
         static GenericSkill[][] skillSlots = new GenericSkill[0][];
-        public static int bodyCount { get { return bodyPrefabs.Length; } }
-        public static IEnumerable<GameObject> allBodyPrefabs { get { return bodyPrefabs; } }
         internal static void SetBodyPrefabs(List<GameObject> prefabs)
         {
             bodyPrefabs = prefabs.ToArray();
@@ -176,36 +169,19 @@ namespace RoR2
             if (b && b.bodyIndex != BodyIndex.None) return b.bodyIndex;
             return (BodyIndex)Array.IndexOf(bodyPrefabs, bodyObject);
         }
-        public static BodyIndex FindBodyIndex(CharacterBody body) { return body ? FindBodyIndex(body.gameObject) : BodyIndex.None; }
-        public static BodyIndex FindBodyIndex(string bodyName)
-        {
-            for (int i = 0; i < bodyPrefabs.Length; i++) if (bodyPrefabs[i].name == bodyName) return (BodyIndex)i;
-            return BodyIndex.None;
-        }
         public static GameObject GetBodyPrefab(BodyIndex i) { return i >= 0 && (int)i < bodyPrefabs.Length ? bodyPrefabs[(int)i] : null; }
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex i) { GameObject p = GetBodyPrefab(i); return p ? p.GetComponent<CharacterBody>() : null; }
         public static GenericSkill[] GetBodyPrefabSkillSlots(BodyIndex i) { return i >= 0 && (int)i < skillSlots.Length ? skillSlots[(int)i] : new GenericSkill[0]; }
-        public static string GetBodyName(BodyIndex i) { GameObject p = GetBodyPrefab(i); return p ? p.name : null; }
-        public static GameObject FindBodyPrefab(string bodyName) { return GetBodyPrefab(FindBodyIndex(bodyName)); }
     }
 
     public static class MasterCatalog
     {
         static GameObject[] masterPrefabs = new GameObject[0];
-        public static IEnumerable<GameObject> allMasters { get { return masterPrefabs; } }
         internal static void SetMasterPrefabs(List<GameObject> prefabs) { masterPrefabs = prefabs.ToArray(); }
-        public static GameObject FindMasterPrefab(string name)
-        {
-            foreach (GameObject m in masterPrefabs) if (m.name == name) return m;
-            return null;
-        }
     }
 
     public static class SurvivorCatalog
     {
         static SurvivorDef[] survivorDefs = new SurvivorDef[0];
-        public static int survivorCount { get { return survivorDefs.Length; } }
-        public static IEnumerable<SurvivorDef> allSurvivorDefs { get { return survivorDefs; } }
         internal static void SetSurvivorDefs(List<SurvivorDef> defs)
         {
             survivorDefs = defs.ToArray();
@@ -217,11 +193,6 @@ namespace RoR2
             return SurvivorIndex.None;
         }
         public static SurvivorDef GetSurvivorDef(SurvivorIndex i) { return i >= 0 && (int)i < survivorDefs.Length ? survivorDefs[(int)i] : null; }
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject body)
-        {
-            foreach (SurvivorDef d in survivorDefs) if (d.bodyPrefab == body) return d;
-            return null;
-        }
     }
 
     internal static class NetworkPrefabCatalog
@@ -253,8 +224,6 @@ namespace RoR2
     public static class Language
     {
         internal static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
-        public static string GetString(string token) { return token != null && strings.TryGetValue(token, out string s) ? s : token; }
-        public static string GetStringFormatted(string token, params object[] args) { return string.Format(GetString(token), args); }
     }
 
     public static class LegacyResourcesAPI
@@ -474,32 +443,26 @@ namespace RoR2
     public class TeamFilter : NetworkBehaviour
     {
         public TeamIndex teamIndex = TeamIndex.None;
-        public TeamIndex defaultTeam = TeamIndex.None;
     }
 
     public struct LayerIndex
     {
         public int intVal;
         public LayerMask mask { get { return intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0; } }
-        public LayerMask collisionMask { get { return mask; } }
         LayerIndex(int i) { intVal = i; }
         public static readonly LayerIndex defaultLayer = new LayerIndex(0);
-        public static readonly LayerIndex ragdoll = new LayerIndex(8);
         public static readonly LayerIndex debris = new LayerIndex(9);
-        public static readonly LayerIndex pickups = new LayerIndex(10);
         public static readonly LayerIndex world = new LayerIndex(11);
         public static readonly LayerIndex projectile = new LayerIndex(12);
         public static readonly LayerIndex collideWithCharacterHullOnly = new LayerIndex(13);
         public static readonly LayerIndex entityPrecise = new LayerIndex(14);
-        public static readonly LayerIndex fakeActor = new LayerIndex(15);
         public static readonly LayerIndex body = new LayerIndex(17);
     }
 
     [Serializable]
     public struct Wave
     {
-        public float amplitude, frequency, cycleOffset;
-        public float Evaluate(float t) { return Mathf.Sin(2f * Mathf.PI * (frequency * t + cycleOffset)) * amplitude; }
+        public float amplitude, frequency;
     }
 }
 
@@ -525,8 +488,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         readonly T result;
         public AsyncOperationHandle(T result) { this.result = result; }
-        public T Result { get { return result; } }
-        public bool IsDone { get { return true; } }
         public T WaitForCompletion() { return result; }
     }
 }

@@ -17,11 +17,8 @@ namespace RoR2
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f, genericFloat;
         public uint genericUInt;
-        public bool genericBool;
         public Color32 color = new Color32(255, 255, 255, 255);
         public GameObject rootObject;
-        public int modelChildIndex = -1;
-        public EffectIndex effectIndex = EffectIndex.Invalid;
         public EffectData Clone() { return (EffectData)MemberwiseClone(); }
     }
 
@@ -29,7 +26,6 @@ namespace RoR2
     {
         public GameObject prefab;
         public EffectIndex index = EffectIndex.Invalid;
-        public string prefabName { get { return prefab ? prefab.name : null; } }
         public EffectComponent prefabEffectComponent { get; private set; }
         public VFXAttributes prefabVfxAttributes { get; private set; }
         public EffectDef() { }
@@ -44,7 +40,6 @@ namespace RoR2
     public static class EffectCatalog
     {
         static EffectDef[] defs = new EffectDef[0];
-        public static int effectCount { get { return defs.Length; } }
         internal static void SetEffectDefs(List<EffectDef> all)
         {
             defs = all.ToArray();
@@ -54,31 +49,20 @@ namespace RoR2
                 if (defs[i].prefabEffectComponent) defs[i].prefabEffectComponent.effectIndex = (EffectIndex)i;
             }
         }
-        public static EffectIndex FindEffectIndexFromPrefab(GameObject prefab)
-        {
-            for (int i = 0; i < defs.Length; i++) if (defs[i].prefab == prefab) return (EffectIndex)i;
-            return EffectIndex.Invalid;
-        }
-        public static EffectDef GetEffectDef(EffectIndex i) { return i >= 0 && (int)i < defs.Length ? defs[(int)i] : null; }
     }
 
     public class EffectComponent : MonoBehaviour
     {
         public EffectIndex effectIndex = EffectIndex.Invalid;
         public EffectData effectData;
-        public bool positionAtReferencedTransform, parentToReferencedTransform, applyScale, disregardZScale;
-        public string soundName;
+        public bool parentToReferencedTransform, applyScale;
     }
 
     public class VFXAttributes : MonoBehaviour
     {
         public enum VFXPriority { Low, Medium, Always }
-        public enum VFXIntensity { Low, Medium, High }
         public VFXPriority vfxPriority;
-        public VFXIntensity vfxIntensity;
-        public bool DoNotPool, DoNotCullPool;
-        public Light[] optionalLights = new Light[0];
-        public ParticleSystem[] secondaryParticleSystem = new ParticleSystem[0];
+        public bool DoNotPool;
     }
 
     public static class EffectManager
@@ -97,21 +81,12 @@ namespace RoR2
                 if (ec.parentToReferencedTransform && effectData.rootObject) go.transform.SetParent(effectData.rootObject.transform, true);
             }
         }
-        public static void SpawnEffect(EffectIndex effectIndex, EffectData effectData, bool transmit)
-        {
-            EffectDef def = EffectCatalog.GetEffectDef(effectIndex);
-            if (def != null) SpawnEffect(def.prefab, effectData, transmit);
-        }
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
-        {
-            SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
-        }
     }
 
     public class ShakeEmitter : MonoBehaviour
     {
         public static readonly List<ShakeEmitter> instances = new List<ShakeEmitter>();
-        public bool shakeOnStart = true, shakeOnEnable, scaleShakeRadiusWithLocalScale, amplitudeTimeDecay = true;
+        public bool amplitudeTimeDecay = true;
         public Wave wave;
         public float duration, radius;
         float started;
@@ -134,33 +109,15 @@ namespace RoR2
     public static class Util
     {
         public static uint PlaySound(string soundString, GameObject gameObject) { return AkSoundEngine.PostEvent(soundString, gameObject); }
-        public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue)
-        {
-            return AkSoundEngine.PostEvent(soundString, gameObject);
-        }
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward)
         {
             return forward.sqrMagnitude > 1e-8f ? Quaternion.LookRotation(forward) : Quaternion.identity;
-        }
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards)
-        {
-            return forward.sqrMagnitude > 1e-8f ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
         }
         public static bool CheckRoll(float percentChance, CharacterMaster master = null)
         {
             return percentChance > 0f && UnityEngine.Random.Range(0f, 100f) < percentChance;
         }
         public static GameObject FindNetworkObject(NetworkInstanceId networkInstanceId) { return ClientScene.FindLocalObject(networkInstanceId); }
-        public static string GetBestBodyName(GameObject bodyObject)
-        {
-            CharacterBody b = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return b ? b.GetDisplayName() : "???";
-        }
-        public static bool HasEffectiveAuthority(GameObject go)
-        {
-            NetworkIdentity id = go ? go.GetComponent<NetworkIdentity>() : null;
-            return !id || id.hasAuthority || NetworkServer.active;
-        }
     }
 
     public static class InstanceTracker
@@ -177,7 +134,7 @@ namespace RoR2
 
     public class UserProfile
     {
-        public string fileName, name = "Player";
+        public string fileName;
         public Rewired.KeyboardMap keyboardMap = DefaultKeyboardMap();
         public Loadout loadout = new Loadout();
         public int saveRequests;
@@ -217,7 +174,6 @@ namespace RoR2
         public bool isUIFocused;
         public MPEventSystem eventSystem;
         public int id;
-        public CharacterMaster cachedMaster { get { return cachedBody ? cachedBody.master : null; } }
 
         public void ApplyUserProfileBindingsToRewiredPlayer() { On.RoR2.LocalUser.CallApplyUserProfileBindingsToRewiredPlayer(this, Apply); }
         void Apply(LocalUser self) { if (inputPlayer != null && userProfile != null) inputPlayer.keyboardMap = userProfile.keyboardMap; }
@@ -233,7 +189,6 @@ namespace RoR2
         static readonly List<LocalUser> users = new List<LocalUser>();
         public static IReadOnlyList<LocalUser> readOnlyLocalUsersList { get { return users; } }
         public static LocalUser GetFirstLocalUser() { return users.Count > 0 ? users[0] : null; }
-        public static bool isAnyUserSignedIn { get { return users.Count > 0; } }
 
         /// <summary>Signs a profile in as a local user: a Rewired player reading the keyboard
         /// through the profile's keyboard map, with the profile's bindings applied.</summary>
@@ -251,15 +206,11 @@ namespace RoR2
     {
         static readonly List<NetworkUser> instances = new List<NetworkUser>();
         public static IReadOnlyList<NetworkUser> readOnlyInstancesList { get { return instances; } }
-        public static IReadOnlyList<NetworkUser> readOnlyLocalPlayersList { get { return instances.FindAll(n => n.isLocalPlayer); } }
         public LocalUser localUser;
         public BodyIndex bodyIndexPreference = BodyIndex.None;
-        public string userName = "Player";
-        public CharacterMaster master;
         public new bool isLocalPlayer { get { return localUser != null; } }
         void OnEnable() { instances.Add(this); if (localUser != null) localUser.currentNetworkUser = this; }
         void OnDisable() { instances.Remove(this); }
-        public CharacterBody GetCurrentBody() { return master ? master.GetBody() : null; }
     }
 
     public class Loadout
@@ -285,7 +236,6 @@ namespace RoR2
                 v[skillSlot] = variant;
             }
             public uint GetSkinIndex(BodyIndex bodyIndex) { return skins.TryGetValue(bodyIndex, out uint s) ? s : 0u; }
-            public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex) { skins[bodyIndex] = skinIndex; }
         }
         public void Copy(Loadout dest)
         {
@@ -295,32 +245,25 @@ namespace RoR2
 
     public class SkinDef : ScriptableObject
     {
-        [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
-        [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public struct ProjectileGhostReplacement { public GameObject projectilePrefab, projectileGhostReplacementPrefab; }
-        [Serializable] public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        [Serializable] public struct GameObjectActivation { }
+        [Serializable] public struct MeshReplacement { }
+        [Serializable] public struct ProjectileGhostReplacement { }
+        [Serializable] public struct MinionSkinReplacement { }
         public SkinDef[] baseSkins = new SkinDef[0];
         public Sprite icon;
-        public string nameToken, unlockableName;
+        public string nameToken;
         public GameObject rootObject;
         public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
         public GameObjectActivation[] gameObjectActivations = new GameObjectActivation[0];
         public MeshReplacement[] meshReplacements = new MeshReplacement[0];
         public ProjectileGhostReplacement[] projectileGhostReplacements = new ProjectileGhostReplacement[0];
         public MinionSkinReplacement[] minionSkinReplacements = new MinionSkinReplacement[0];
-        public void Apply(GameObject modelObject) { }
     }
 
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = new SkinDef[0];
         public int currentSkinIndex = -1;
-        public void ApplySkin(int skinIndex)
-        {
-            if (skinIndex < 0 || skinIndex >= skins.Length) return;
-            currentSkinIndex = skinIndex;
-            skins[skinIndex].Apply(gameObject);
-        }
     }
 
     public class ModelPanelParameters : MonoBehaviour
@@ -341,18 +284,9 @@ namespace RoR2
         public GameObject target;
         public LocalUser localUserViewer;
         public UI.HUD hud;
-        public float baseFov = 60f;
         public CameraModes.CameraModeBase cameraMode = CameraModes.CameraModePlayerBasic.playerBasic;
         public Quaternion aimRotation { get { return transform.rotation; } set { transform.rotation = value; } }
         public CharacterBody targetBody { get { return target ? target.GetComponent<CharacterBody>() : null; } }
-        public Vector3 crosshairWorldPosition
-        {
-            get
-            {
-                Ray r = new Ray(transform.position, aimRotation * Vector3.forward);
-                return Physics.Raycast(r, out RaycastHit hit, 1000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : r.GetPoint(1000f);
-            }
-        }
         void Awake()
         {
             if (!sceneCam) sceneCam = GetComponent<Camera>() ?? gameObject.AddComponent<Camera>();
@@ -383,11 +317,9 @@ namespace RoR2
     public class SceneInfo : MonoBehaviour
     {
         public static SceneInfo instance;
-        public NodeGraph groundNodes, airNodes;
-        public string sceneName = "stage";
+        public NodeGraph groundNodes;
         void Awake() { instance = this; }
         void OnDestroy() { if (instance == this) instance = null; }
-        public NodeGraph GetNodeGraph(MapNodeGroup.GraphType type) { return type == MapNodeGroup.GraphType.Air ? airNodes : groundNodes; }
     }
 
     public static class PauseManager
@@ -448,10 +380,6 @@ namespace RoR2.CameraModes
 
 namespace RoR2.Navigation
 {
-    public class MapNodeGroup : MonoBehaviour
-    {
-        public enum GraphType { Ground, Air, Rail }
-    }
 
     /// <summary>A stage's node graph: nodes the stage sets, each a position.</summary>
     public class NodeGraph : ScriptableObject
@@ -495,7 +423,6 @@ namespace RoR2.Navigation
             position = nodes[nodeIndex.nodeIndex].position;
             return true;
         }
-        public int GetNodeCount() { return nodes.Length; }
     }
 }
 
@@ -510,8 +437,6 @@ namespace RoR2.Projectile
         public bool crit;
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo? damageTypeOverride;
-        public float? speedOverride;
-        public float procChainMask;
     }
 
     public class ProjectileManager : MonoBehaviour
@@ -548,9 +473,8 @@ namespace RoR2.Projectile
 
     public class ProjectileController : NetworkBehaviour
     {
-        public GameObject owner, ghostPrefab;
+        public GameObject owner;
         public TeamFilter teamFilter;
-        public float procCoefficient = 1f;
         void Awake() { if (!teamFilter) teamFilter = GetComponent<TeamFilter>(); }
         void OnEnable() { InstanceTracker.Add(this); }
         void OnDisable() { InstanceTracker.Remove(this); }
@@ -586,7 +510,8 @@ namespace RoR2.Projectile
     }
 }
 
-// Namespaces that src/ names in using directives and takes nothing from.
-namespace RoR2.Orbs { public class OrbManager : UnityEngine.MonoBehaviour { public static OrbManager instance; } }
+// Namespaces that src/ names in using directives and takes nothing from: each holds one type so
+// that the namespace exists.
+namespace RoR2.Orbs { public class OrbManager : UnityEngine.MonoBehaviour { } }
 namespace RoR2.Stats { public class StatSheet { } }
 namespace HG { public static class ArrayUtils { } }

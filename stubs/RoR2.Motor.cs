@@ -21,14 +21,8 @@ namespace KinematicCharacterController
         public float CapsuleRadius = 0.5f, CapsuleHeight = 1.8f;
         public float MaxStableSlopeAngle = 55f;
         public CharacterGroundingReport GroundingStatus, LastGroundingStatus;
-        public Vector3 BaseVelocity;
-        public bool playerCharacter;
         internal float ungroundUntil;
         internal int collisionMask = 1 << 11;
-
-        public Vector3 TransientPosition { get { return transform.position; } }
-        public Vector3 CharacterUp { get { return Vector3.up; } }
-        public Vector3 CharacterForward { get { return transform.forward; } }
 
         void Awake()
         {
@@ -42,12 +36,6 @@ namespace KinematicCharacterController
             GroundingStatus = default(CharacterGroundingReport);
         }
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) { transform.position = position; }
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true)
-        {
-            transform.position = position;
-            transform.rotation = rotation;
-        }
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true) { transform.rotation = rotation; }
 
         float HalfHeight { get { return Mathf.Max(CapsuleHeight * 0.5f, CapsuleRadius); } }
         Vector3 Center { get { return transform.position + (Capsule ? Capsule.center : Vector3.zero); } }
@@ -143,9 +131,9 @@ namespace RoR2
 
     public class CharacterMotor : NetworkBehaviour
     {
-        public Vector3 velocity, moveDirection, rootMotion;
+        public Vector3 velocity, moveDirection;
         public float airControl = 0.25f, mass = 100f, gravityScale = 1f;
-        public bool disableAirControlUntilCollision, generateParametersOnAwake = true;
+        public bool disableAirControlUntilCollision;
         public int jumpCount;
         public CharacterGravityParameters _gravityParameters;
         public CharacterFlightParameters _flightParameters;
@@ -212,9 +200,7 @@ namespace RoR2
 
     public class RigidbodyMotor : NetworkBehaviour
     {
-        public Vector3 moveVector;
         public Rigidbody rigid;
-        public float canTakeImpactDamage;
         void Awake() { if (!rigid) rigid = GetComponent<Rigidbody>(); }
     }
 }

@@ -12,7 +12,6 @@ namespace RoR2.Skills
     public class SkillDef : ScriptableObject
     {
         public string skillName, skillNameToken, skillDescriptionToken;
-        public string[] keywordTokens = new string[0];
         public Sprite icon;
         public SerializableEntityStateType activationState;
         public string activationStateMachineName;
@@ -20,8 +19,7 @@ namespace RoR2.Skills
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
         public bool resetCooldownTimerOnUse, fullRestockOnAssign = true, dontAllowPastMaxStocks, beginSkillCooldownOnSkillEnd;
-        public bool isCombatSkill = true, mustKeyPress, cancelSprintingOnActivation = true, canceledFromSprinting, forceSprintDuringState;
-        public bool attackSpeedBuffsRestockSpeed, autoHandleLuminousShot;
+        public bool isCombatSkill = true, mustKeyPress, cancelSprintingOnActivation = true, canceledFromSprinting;
         public int skillIndex = -1;
 
         public virtual Sprite GetCurrentIcon(GenericSkill skillSlot) { return icon; }
@@ -66,7 +64,6 @@ namespace RoR2.Skills
         public struct Variant
         {
             public SkillDef skillDef;
-            public string unlockableName;
             public ViewablesCatalog.Node viewableNode;
         }
         public Variant[] variants = new Variant[0];
@@ -79,17 +76,6 @@ namespace RoR2.Skills
     {
         static SkillDef[] skillDefs = new SkillDef[0];
         static SkillFamily[] skillFamilies = new SkillFamily[0];
-        public static IEnumerable<SkillDef> allSkillDefs { get { return skillDefs; } }
-        public static IEnumerable<SkillFamily> allSkillFamilies { get { return skillFamilies; } }
-        public static int skillCount { get { return skillDefs.Length; } }
-        public static SkillDef GetSkillDef(int index) { return index >= 0 && index < skillDefs.Length ? skillDefs[index] : null; }
-        public static int FindSkillIndexByName(string name)
-        {
-            for (int i = 0; i < skillDefs.Length; i++) if (skillDefs[i].skillName == name) return i;
-            return -1;
-        }
-        public static SkillFamily GetSkillFamily(int index) { return index >= 0 && index < skillFamilies.Length ? skillFamilies[index] : null; }
-        public static string GetSkillName(int index) { SkillDef d = GetSkillDef(index); return d ? d.skillName : ""; }
         internal static void Set(IEnumerable<SkillDef> defs, IEnumerable<SkillFamily> families)
         {
             skillDefs = new List<SkillDef>(defs).ToArray();
@@ -153,8 +139,6 @@ namespace RoR2
         public float finalRechargeInterval { get { return Mathf.Max(0.5f, baseRechargeInterval * cooldownScale - flatCooldownReduction) + temporaryCooldownPenalty; } }
         public float cooldownRemaining { get { return stock >= maxStock ? 0f : finalRechargeInterval - rechargeStopwatch; } }
         public Sprite icon { get { return skillDef ? skillDef.GetCurrentIcon(this) : null; } }
-        public bool isCombatSkill { get { return skillDef && skillDef.isCombatSkill; } }
-        public bool mustKeyPress { get { return skillDef && skillDef.mustKeyPress; } }
 
         void Awake() { characterBody = GetComponent<CharacterBody>(); }
         void Start() { if (skillDef) stock = maxStock; }
@@ -168,11 +152,6 @@ namespace RoR2
             def.OnAssigned(this);
             if (def.fullRestockOnAssign) stock = maxStock;
         }
-
-        public void SetBaseSkill(SkillDef def) { m_BaseSkill = def; m_SkillDef = null; Assign(m_Override ? m_Override : def); }
-        public void SetSkillOverride(object source, SkillDef def, SkillOverridePriority priority) { m_Override = def; m_SkillDef = null; Assign(def); }
-        public void UnsetSkillOverride(object source, SkillDef def, SkillOverridePriority priority) { m_Override = null; m_SkillDef = null; Assign(baseSkill); }
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Contextual, Network }
 
         void FixedUpdate() { if (skillDef) skillDef.OnFixedUpdate(this, Time.fixedDeltaTime); }
 
@@ -188,7 +167,6 @@ namespace RoR2
         }
 
         public bool CanExecute() { return skillDef && skillDef.CanExecute(this); }
-        public bool IsReady() { return skillDef && skillDef.IsReady(this); }
         public bool ExecuteIfReady()
         {
             if (!CanExecute()) return false;
@@ -197,8 +175,6 @@ namespace RoR2
         }
         public void DeductStock(int count) { stock = Mathf.Max(0, stock - count); }
         public void AddOneStock() { stock = Mathf.Min(maxStock, stock + 1); }
-        public void Reset() { rechargeStopwatch = 0f; stock = maxStock; }
-        public void RecalculateValues() { }
     }
 
     public class SkillLocator : MonoBehaviour
@@ -207,23 +183,11 @@ namespace RoR2
         public struct PassiveSkill
         {
             public bool enabled;
-            public string skillNameToken, skillDescriptionToken, keywordToken;
+            public string skillNameToken, skillDescriptionToken;
             public Sprite icon;
         }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        public GenericSkill[] allSkills { get { return GetComponents<GenericSkill>(); } }
-        public int skillSlotCount { get { return allSkills.Length; } }
-
-        public SkillSlot FindSkillSlot(GenericSkill skill)
-        {
-            if (!skill) return SkillSlot.None;
-            if (skill == primary) return SkillSlot.Primary;
-            if (skill == secondary) return SkillSlot.Secondary;
-            if (skill == utility) return SkillSlot.Utility;
-            if (skill == special) return SkillSlot.Special;
-            return SkillSlot.None;
-        }
         public GenericSkill GetSkill(SkillSlot slot)
         {
             switch (slot)
@@ -235,11 +199,5 @@ namespace RoR2
             }
             return null;
         }
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (GenericSkill s in allSkills) if (s.skillName == skillName) return s;
-            return null;
-        }
-        public void ResetSkills() { foreach (GenericSkill s in allSkills) s.Reset(); }
     }
 }

@@ -28,7 +28,7 @@ namespace RoR2.UI
     {
         public GenericSkill targetSkill;
         public Image iconImage;
-        public TextMeshProUGUI cooldownText, stockText;
+        public TextMeshProUGUI cooldownText;
         public SkillSlot targetSkillSlot;
         void Update()
         {

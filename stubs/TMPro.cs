@@ -20,18 +20,8 @@ namespace TMPro
         Converted = 65535
     }
 
-    [Flags]
-    public enum FontStyles
-    {
-        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32,
-        Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512
-    }
-
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
-
     public abstract class TMP_Asset : ScriptableObject
     {
-        public Material material;
     }
 
     public class TMP_FontAsset : TMP_Asset
@@ -44,35 +34,15 @@ namespace TMPro
         [SerializeField] protected TMP_FontAsset m_fontAsset;
         [SerializeField] protected Material m_sharedMaterial;
         [SerializeField] protected float m_fontSize = 36f;
-        [SerializeField] protected float m_fontSizeMin = 18f;
-        [SerializeField] protected float m_fontSizeMax = 72f;
-        [SerializeField] protected bool m_enableAutoSizing;
-        [SerializeField] protected FontStyles m_fontStyle;
         [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
         [SerializeField] protected bool m_enableWordWrapping = true;
-        [SerializeField] protected TextOverflowModes m_overflowMode;
-        [SerializeField] protected bool m_isRichText = true;
-        [SerializeField] protected float m_characterSpacing;
-        [SerializeField] protected Vector4 m_margin;
-        [SerializeField] protected float m_outlineWidth;
-        [SerializeField] protected bool m_autoSizeTextContainer;
 
         public virtual string text { get { return m_text; } set { m_text = value ?? ""; } }
         public TMP_FontAsset font { get { return m_fontAsset; } set { m_fontAsset = value; } }
         public virtual Material fontSharedMaterial { get { return m_sharedMaterial; } set { m_sharedMaterial = value; } }
         public float fontSize { get { return m_fontSize; } set { m_fontSize = value; } }
-        public float fontSizeMin { get { return m_fontSizeMin; } set { m_fontSizeMin = value; } }
-        public float fontSizeMax { get { return m_fontSizeMax; } set { m_fontSizeMax = value; } }
-        public bool enableAutoSizing { get { return m_enableAutoSizing; } set { m_enableAutoSizing = value; } }
-        public FontStyles fontStyle { get { return m_fontStyle; } set { m_fontStyle = value; } }
         public TextAlignmentOptions alignment { get { return m_textAlignment; } set { m_textAlignment = value; } }
         public bool enableWordWrapping { get { return m_enableWordWrapping; } set { m_enableWordWrapping = value; } }
-        public TextOverflowModes overflowMode { get { return m_overflowMode; } set { m_overflowMode = value; } }
-        public bool richText { get { return m_isRichText; } set { m_isRichText = value; } }
-        public float characterSpacing { get { return m_characterSpacing; } set { m_characterSpacing = value; } }
-        public virtual Vector4 margin { get { return m_margin; } set { m_margin = value; } }
-        public float outlineWidth { get { return m_outlineWidth; } set { m_outlineWidth = value; } }
-        public virtual bool autoSizeTextContainer { get { return m_autoSizeTextContainer; } set { m_autoSizeTextContainer = value; } }
     }
 
     public class TextMeshProUGUI : TMP_Text

@@ -11,7 +11,6 @@ namespace UnityEngine
 {
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
     public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
-    public enum AnimationBlendMode { Blend = 0, Additive = 1 }
     public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
 
     public class TrackedReference
@@ -43,13 +42,7 @@ namespace UnityEngine
         public float weight { get { return m_Weight; } set { m_Weight = value; fadeTarget = -1f; } }
         public WrapMode wrapMode { get; set; }
         public int layer { get; set; }
-        public AnimationBlendMode blendMode { get; set; }
         public float length { get { return clip != null ? clip.length : 0f; } }
-        public float normalizedTime
-        {
-            get { float l = length; return l > 0f ? time / l : 0f; }
-            set { time = value * length; }
-        }
 
         internal void FadeTo(float target, float seconds)
         {
@@ -271,16 +264,12 @@ namespace UnityEngine
         [SerializeField] List<string> m_Names = new List<string>();
         [SerializeField] WrapMode m_WrapMode;
         [SerializeField] bool m_PlayAutomatically = true;
-        [SerializeField] bool m_AnimatePhysics;
         [SerializeField] AnimationCullingType m_CullingType;
 
         // Runtime states, made from the clips on first use.
         [NonSerialized] List<AnimationState> m_States;
 
         public AnimationClip clip { get { return m_Animation; } set { m_Animation = value; } }
-        public WrapMode wrapMode { get { return m_WrapMode; } set { m_WrapMode = value; } }
-        public bool playAutomatically { get { return m_PlayAutomatically; } set { m_PlayAutomatically = value; } }
-        public bool animatePhysics { get { return m_AnimatePhysics; } set { m_AnimatePhysics = value; } }
         public AnimationCullingType cullingType { get { return m_CullingType; } set { m_CullingType = value; } }
 
         List<AnimationState> States
@@ -333,29 +322,11 @@ namespace UnityEngine
             }
         }
 
-        public void RemoveClip(string clipName)
-        {
-            int i = m_Names.IndexOf(clipName);
-            if (i < 0) return;
-            List<AnimationState> states = States;
-            m_Animations.RemoveAt(i);
-            m_Names.RemoveAt(i);
-            states.RemoveAt(i);
-        }
-
-        public void RemoveClip(AnimationClip clip)
-        {
-            for (int i = m_Animations.Count - 1; i >= 0; i--)
-                if (m_Animations[i] == clip) RemoveClip(m_Names[i]);
-        }
-
         public AnimationClip GetClip(string name)
         {
             int i = m_Names.IndexOf(name);
             return i >= 0 ? m_Animations[i] : null;
         }
-
-        public int GetClipCount() { return m_Animations.Count; }
 
         public IEnumerator GetEnumerator() { return States.ToArray().GetEnumerator(); }
 
@@ -384,8 +355,6 @@ namespace UnityEngine
             if (m_Animation != null) AddClip(m_Animation, m_Animation.name);
             return m_Animation != null ? m_Animation.name : null;
         }
-
-        public void CrossFade(string animation) { CrossFade(animation, 0.3f, PlayMode.StopSameLayer); }
         public void CrossFade(string animation, float fadeLength) { CrossFade(animation, fadeLength, PlayMode.StopSameLayer); }
         public void CrossFade(string animation, float fadeLength, PlayMode mode)
         {
@@ -401,24 +370,9 @@ namespace UnityEngine
             target.FadeTo(1f, fadeLength);
         }
 
-        public void Blend(string animation) { Blend(animation, 1f, 0.3f); }
-        public void Blend(string animation, float targetWeight) { Blend(animation, targetWeight, 0.3f); }
-        public void Blend(string animation, float targetWeight, float fadeLength)
-        {
-            AnimationState s = Find(animation);
-            if (s == null) return;
-            s.enabled = true;
-            s.FadeTo(targetWeight, fadeLength);
-        }
-
         public void Stop()
         {
             foreach (AnimationState s in States) s.Halt();
-        }
-
-        public void Stop(string name)
-        {
-            Find(name)?.Halt();
         }
 
         /// <summary>Poses the transforms from the strongest enabled state at its current time.</summary>
@@ -456,18 +410,7 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         [SerializeField] RuntimeAnimatorController m_Controller;
-        [NonSerialized] Dictionary<string, float> floats;
-        [NonSerialized] Dictionary<string, bool> bools;
 
         public RuntimeAnimatorController runtimeAnimatorController { get { return m_Controller; } set { m_Controller = value; } }
-        public float speed { get; set; } = 1f;
-
-        public float GetFloat(string name) { return floats != null && floats.TryGetValue(name, out float v) ? v : 0f; }
-        public void SetFloat(string name, float value) { (floats = floats ?? new Dictionary<string, float>())[name] = value; }
-        public bool GetBool(string name) { return bools != null && bools.TryGetValue(name, out bool v) && v; }
-        public void SetBool(string name, bool value) { (bools = bools ?? new Dictionary<string, bool>())[name] = value; }
-        public void SetTrigger(string name) { SetBool(name, true); }
-        public void ResetTrigger(string name) { SetBool(name, false); }
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) { }
     }
 }

@@ -26,7 +26,6 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         static readonly Dictionary<KeyCode, int> downAt = new Dictionary<KeyCode, int>();
         static readonly Dictionary<KeyCode, int> upAt = new Dictionary<KeyCode, int>();
-        public static Vector3 mousePosition;
 
         // A change made between frames counts for the next frame, as a device read at frame start.
         internal static void Set(KeyCode key, bool down)
@@ -38,9 +37,5 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return downAt.TryGetValue(key, out int f) && f == Time.frameCount; }
-        public static bool GetKeyUp(KeyCode key) { return upAt.TryGetValue(key, out int f) && f == Time.frameCount; }
-        public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool anyKey { get { return held.Count > 0; } }
     }
 }

@@ -15,7 +15,6 @@ namespace UnityEngine.Networking
         public NetworkInstanceId(uint value) { m_Value = value; }
         public uint Value { get { return m_Value; } }
         public bool IsEmpty() { return m_Value == 0; }
-        public static readonly NetworkInstanceId Invalid = new NetworkInstanceId(uint.MaxValue);
         public static readonly NetworkInstanceId Zero = new NetworkInstanceId(0);
         public bool Equals(NetworkInstanceId other) { return m_Value == other.m_Value; }
         public override bool Equals(object obj) { return obj is NetworkInstanceId o && Equals(o); }
@@ -30,20 +29,11 @@ namespace UnityEngine.Networking
     {
         static uint nextId = 1;
         static readonly Dictionary<uint, NetworkIdentity> live = new Dictionary<uint, NetworkIdentity>();
-
-        [SerializeField] bool m_ServerOnly;
-        [SerializeField] bool m_LocalPlayerAuthority;
         NetworkInstanceId m_NetId;
-        internal bool m_IsLocalPlayer;
 
         public NetworkInstanceId netId { get { return m_NetId; } }
-        public bool isServer { get { return NetworkServer.active; } }
-        public bool isClient { get { return true; } }
         // On the host every object is under this process's authority.
         public bool hasAuthority { get; internal set; } = true;
-        public bool isLocalPlayer { get { return m_IsLocalPlayer; } }
-        public bool serverOnly { get { return m_ServerOnly; } set { m_ServerOnly = value; } }
-        public bool localPlayerAuthority { get { return m_LocalPlayerAuthority; } set { m_LocalPlayerAuthority = value; } }
 
         void Awake() { EnsureId(); }
         void OnDestroy()
@@ -68,7 +58,6 @@ namespace UnityEngine.Networking
     [RequireComponent(typeof(NetworkIdentity))]
     public class NetworkBehaviour : MonoBehaviour
     {
-        uint m_SyncVarDirtyBits;
         NetworkIdentity m_Identity;
 
         NetworkIdentity identity
@@ -79,18 +68,7 @@ namespace UnityEngine.Networking
                 return m_Identity;
             }
         }
-        public bool isServer { get { return NetworkServer.active; } }
-        public bool isClient { get { return true; } }
-        public bool isLocalPlayer { get { return identity && identity.isLocalPlayer; } }
         public bool hasAuthority { get { return !identity || identity.hasAuthority; } }
-        public bool localPlayerAuthority { get { return identity && identity.localPlayerAuthority; } }
-        public NetworkInstanceId netId { get { return identity ? identity.netId : NetworkInstanceId.Zero; } }
-        protected uint syncVarDirtyBits { get { return m_SyncVarDirtyBits; } }
-        public void SetDirtyBit(uint dirtyBit) { m_SyncVarDirtyBits |= dirtyBit; }
-        public void ClearAllDirtyBits() { m_SyncVarDirtyBits = 0; }
-
-        public virtual bool OnSerialize(NetworkWriter writer, bool initialState) { return false; }
-        public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
         public virtual void OnStartServer() { }
         public virtual void OnStartClient() { }
     }
@@ -132,8 +110,6 @@ namespace UnityEngine.Networking
         {
             if (obj) Object.Destroy(obj);
         }
-
-        public static GameObject FindLocalObject(NetworkInstanceId netId) { return NetworkIdentity.Find(netId); }
     }
 
     public static class ClientScene
@@ -148,17 +124,6 @@ namespace UnityEngine.Networking
         int position;
 
         public NetworkWriter() { buffer = new byte[64]; }
-        public NetworkWriter(byte[] buffer) { this.buffer = buffer; }
-
-        public short Position { get { return (short)position; } }
-        public void SeekZero() { position = 0; }
-        public byte[] ToArray()
-        {
-            var copy = new byte[position];
-            Array.Copy(buffer, copy, position);
-            return copy;
-        }
-        public byte[] AsArray() { return buffer; }
 
         void Put(byte b)
         {
@@ -171,27 +136,9 @@ namespace UnityEngine.Networking
         }
 
         public void Write(byte value) { Put(value); }
-        public void Write(sbyte value) { Put((byte)value); }
         public void Write(bool value) { Put(value ? (byte)1 : (byte)0); }
-        public void Write(short value) { PutBits((ushort)value, 2); }
-        public void Write(ushort value) { PutBits(value, 2); }
-        public void Write(int value) { PutBits((uint)value, 4); }
         public void Write(uint value) { PutBits(value, 4); }
-        public void Write(long value) { PutBits((ulong)value, 8); }
-        public void Write(ulong value) { PutBits(value, 8); }
         public void Write(float value) { Write(BitConverter.ToUInt32(BitConverter.GetBytes(value), 0)); }
-        public void Write(double value) { Write(BitConverter.DoubleToInt64Bits(value)); }
-        public void Write(string value)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(value ?? "");
-            if (bytes.Length > ushort.MaxValue) throw new IndexOutOfRangeException("Serialize(string) too long: " + bytes.Length);
-            Write((ushort)bytes.Length);
-            foreach (byte b in bytes) Put(b);
-        }
-        public void Write(byte[] buffer, int count)
-        {
-            for (int i = 0; i < count; i++) Put(buffer[i]);
-        }
         public void WritePackedUInt32(uint value)
         {
             do
@@ -201,10 +148,7 @@ namespace UnityEngine.Networking
                 Put(value != 0 ? (byte)(b | 0x80) : b);
             } while (value != 0);
         }
-        public void Write(Vector2 value) { Write(value.x); Write(value.y); }
         public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
-        public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
-        public void Write(Color value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
         public void Write(NetworkInstanceId value) { WritePackedUInt32(value.Value); }
         public void Write(NetworkIdentity value) { Write(value ? value.netId : NetworkInstanceId.Zero); }
         public void Write(GameObject value)
@@ -222,11 +166,6 @@ namespace UnityEngine.Networking
 
         public NetworkReader() : this(new byte[0]) { }
         public NetworkReader(byte[] buffer) { this.buffer = buffer; length = buffer.Length; }
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
-
-        public uint Position { get { return (uint)position; } }
-        public int Length { get { return length; } }
-        public void SeekZero() { position = 0; }
 
         byte Take()
         {
@@ -241,30 +180,9 @@ namespace UnityEngine.Networking
         }
 
         public byte ReadByte() { return Take(); }
-        public sbyte ReadSByte() { return (sbyte)Take(); }
         public bool ReadBoolean() { return Take() != 0; }
-        public short ReadInt16() { return (short)TakeBits(2); }
-        public ushort ReadUInt16() { return (ushort)TakeBits(2); }
-        public int ReadInt32() { return (int)TakeBits(4); }
         public uint ReadUInt32() { return (uint)TakeBits(4); }
-        public long ReadInt64() { return (long)TakeBits(8); }
-        public ulong ReadUInt64() { return TakeBits(8); }
         public float ReadSingle() { return BitConverter.ToSingle(BitConverter.GetBytes(ReadUInt32()), 0); }
-        public double ReadDouble() { return BitConverter.Int64BitsToDouble(ReadInt64()); }
-        public string ReadString()
-        {
-            int n = ReadUInt16();
-            if (position + n > length) throw new IndexOutOfRangeException("NetworkReader: string past the end");
-            string s = Encoding.UTF8.GetString(buffer, position, n);
-            position += n;
-            return s;
-        }
-        public byte[] ReadBytes(int count)
-        {
-            var r = new byte[count];
-            for (int i = 0; i < count; i++) r[i] = Take();
-            return r;
-        }
         public uint ReadPackedUInt32()
         {
             uint v = 0;
@@ -275,20 +193,12 @@ namespace UnityEngine.Networking
                 if ((b & 0x80) == 0) return v;
             }
         }
-        public Vector2 ReadVector2() { return new Vector2(ReadSingle(), ReadSingle()); }
         public Vector3 ReadVector3() { return new Vector3(ReadSingle(), ReadSingle(), ReadSingle()); }
-        public Quaternion ReadQuaternion() { return new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle()); }
-        public Color ReadColor() { return new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle()); }
         public NetworkInstanceId ReadNetworkId() { return new NetworkInstanceId(ReadPackedUInt32()); }
         public GameObject ReadGameObject()
         {
             NetworkInstanceId id = ReadNetworkId();
             return id.IsEmpty() ? null : NetworkIdentity.Find(id);
-        }
-        public NetworkIdentity ReadNetworkIdentity()
-        {
-            GameObject go = ReadGameObject();
-            return go ? go.GetComponent<NetworkIdentity>() : null;
         }
     }
 }

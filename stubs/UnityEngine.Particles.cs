@@ -17,7 +17,6 @@ namespace UnityEngine
     }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
     public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3, Depth = 4 }
-    public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Facing = 3, Velocity = 4 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
 
@@ -41,7 +40,6 @@ namespace UnityEngine
         {
             public bool enabled = true;
             public MinMaxCurve rateOverTime = 10f;
-            public Burst[] bursts = new Burst[0];
         }
 
         [Serializable]
@@ -105,32 +103,6 @@ namespace UnityEngine
             if (m_Main.playOnAwake) Play(false);
         }
 
-        public bool isPlaying { get { return playing && !paused; } }
-        public bool isEmitting { get { return playing && !paused; } }
-        public bool isPaused { get { return paused; } }
-        public bool isStopped { get { return !playing && !paused; } }
-
-        public int particleCount
-        {
-            get
-            {
-                Prune();
-                return particles.Count;
-            }
-        }
-
-        public float time
-        {
-            get
-            {
-                if (!playing && !paused) return 0f;
-                float t = Now - playStart;
-                float d = Mathf.Max(1e-4f, m_Main.duration);
-                return m_Main.loop ? t % d : Mathf.Min(t, d);
-            }
-            set { playStart = Now - value; }
-        }
-
         void Prune()
         {
             float now = Now;
@@ -142,8 +114,6 @@ namespace UnityEngine
             if (!withChildren) return new[] { this };
             return GetComponentsInChildren<ParticleSystem>(true);
         }
-
-        public void Play() { Play(true); }
         public void Play(bool withChildren)
         {
             foreach (ParticleSystem ps in Systems(withChildren))
@@ -157,9 +127,6 @@ namespace UnityEngine
                 ps.playing = true;
             }
         }
-
-        public void Stop() { Stop(true, ParticleSystemStopBehavior.StopEmitting); }
-        public void Stop(bool withChildren) { Stop(withChildren, ParticleSystemStopBehavior.StopEmitting); }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem ps in Systems(withChildren))
@@ -171,43 +138,6 @@ namespace UnityEngine
                 }
                 ps.playing = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.particles.Clear();
-            }
-        }
-
-        public void Pause() { Pause(true); }
-        public void Pause(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Systems(withChildren))
-            {
-                if (ps.paused) continue;
-                ps.pausedAt = Time.time;
-                ps.paused = true;
-            }
-        }
-
-        public void Clear() { Clear(true); }
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Systems(withChildren)) ps.particles.Clear();
-        }
-
-        /// <summary>Moves the particles' clock on by t seconds and leaves the system paused, as in Unity.</summary>
-        public void Simulate(float t) { Simulate(t, true, true, true); }
-        public void Simulate(float t, bool withChildren) { Simulate(t, withChildren, true, true); }
-        public void Simulate(float t, bool withChildren, bool restart) { Simulate(t, withChildren, restart, true); }
-        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
-        {
-            foreach (ParticleSystem ps in Systems(withChildren))
-            {
-                if (restart) ps.particles.Clear();
-                if (!ps.paused)
-                {
-                    ps.pausedAt = Time.time;
-                    ps.paused = true;
-                }
-                if (restart || !ps.playing) ps.playStart = ps.Now;
-                ps.playing = true;
-                ps.advance += t;
             }
         }
 
@@ -259,8 +189,6 @@ namespace UnityEngine
 
             public bool enabled { get { return D.enabled; } set { D.enabled = value; } }
             public MinMaxCurve rateOverTime { get { return D.rateOverTime; } set { D.rateOverTime = value; } }
-            public int burstCount { get { return D.bursts.Length; } }
-            public void SetBursts(Burst[] bursts) { D.bursts = (Burst[])bursts.Clone(); }
         }
 
         public struct ShapeModule
@@ -335,24 +263,6 @@ namespace UnityEngine
                 m_CurveMultiplier = multiplier;
                 m_CurveMax = curve;
             }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
-            {
-                m_Mode = ParticleSystemCurveMode.TwoCurves;
-                m_CurveMultiplier = multiplier;
-                m_CurveMin = min;
-                m_CurveMax = max;
-            }
-
-            public ParticleSystemCurveMode mode { get { return m_Mode; } set { m_Mode = value; } }
-            public float constant { get { return m_ConstantMax; } set { m_ConstantMax = value; } }
-            public float constantMin { get { return m_ConstantMin; } set { m_ConstantMin = value; } }
-            public float constantMax { get { return m_ConstantMax; } set { m_ConstantMax = value; } }
-            public float curveMultiplier { get { return m_CurveMultiplier; } set { m_CurveMultiplier = value; } }
-            public AnimationCurve curve { get { return m_CurveMax; } set { m_CurveMax = value; } }
-            public AnimationCurve curveMin { get { return m_CurveMin; } set { m_CurveMin = value; } }
-            public AnimationCurve curveMax { get { return m_CurveMax; } set { m_CurveMax = value; } }
-
-            public float Evaluate(float time) { return Evaluate(time, 1f); }
             public float Evaluate(float time, float lerpFactor)
             {
                 switch (m_Mode)
@@ -374,8 +284,8 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             [SerializeField] ParticleSystemGradientMode m_Mode;
-            [SerializeField] Gradient m_GradientMin, m_GradientMax;
-            [SerializeField] Color m_ColorMin, m_ColorMax;
+            [SerializeField] Gradient m_GradientMax;
+            [SerializeField] Color m_ColorMax;
 
             public MinMaxGradient(Color color) : this()
             {
@@ -387,68 +297,9 @@ namespace UnityEngine
                 m_Mode = ParticleSystemGradientMode.Gradient;
                 m_GradientMax = gradient;
             }
-            public MinMaxGradient(Color min, Color max) : this()
-            {
-                m_Mode = ParticleSystemGradientMode.TwoColors;
-                m_ColorMin = min;
-                m_ColorMax = max;
-            }
-            public MinMaxGradient(Gradient min, Gradient max) : this()
-            {
-                m_Mode = ParticleSystemGradientMode.TwoGradients;
-                m_GradientMin = min;
-                m_GradientMax = max;
-            }
-
-            public ParticleSystemGradientMode mode { get { return m_Mode; } set { m_Mode = value; } }
-            public Color color { get { return m_ColorMax; } set { m_ColorMax = value; } }
-            public Color colorMin { get { return m_ColorMin; } set { m_ColorMin = value; } }
-            public Color colorMax { get { return m_ColorMax; } set { m_ColorMax = value; } }
-            public Gradient gradient { get { return m_GradientMax; } set { m_GradientMax = value; } }
-            public Gradient gradientMin { get { return m_GradientMin; } set { m_GradientMin = value; } }
-            public Gradient gradientMax { get { return m_GradientMax; } set { m_GradientMax = value; } }
-
-            public Color Evaluate(float time) { return Evaluate(time, 1f); }
-            public Color Evaluate(float time, float lerpFactor)
-            {
-                switch (m_Mode)
-                {
-                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor);
-                    case ParticleSystemGradientMode.Gradient:
-                    case ParticleSystemGradientMode.RandomColor: return m_GradientMax != null ? m_GradientMax.Evaluate(time) : Color.white;
-                    case ParticleSystemGradientMode.TwoGradients:
-                        Color a = m_GradientMin != null ? m_GradientMin.Evaluate(time) : Color.white;
-                        Color b = m_GradientMax != null ? m_GradientMax.Evaluate(time) : Color.white;
-                        return Color.Lerp(a, b, lerpFactor);
-                    default: return m_ColorMax;
-                }
-            }
 
             public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
             public static implicit operator MinMaxGradient(Gradient gradient) { return new MinMaxGradient(gradient); }
-        }
-
-        [Serializable]
-        public struct Burst
-        {
-            [SerializeField] float m_Time, m_RepeatInterval;
-            [SerializeField] MinMaxCurve m_Count;
-            [SerializeField] int m_CycleCount;
-
-            public Burst(float time, short count) : this(time, new MinMaxCurve(count)) { }
-            public Burst(float time, MinMaxCurve count) : this(time, count, 1, 0.01f) { }
-            public Burst(float time, MinMaxCurve count, int cycleCount, float repeatInterval)
-            {
-                m_Time = time;
-                m_Count = count;
-                m_CycleCount = cycleCount;
-                m_RepeatInterval = repeatInterval;
-            }
-
-            public float time { get { return m_Time; } set { m_Time = value; } }
-            public MinMaxCurve count { get { return m_Count; } set { m_Count = value; } }
-            public int cycleCount { get { return m_CycleCount; } set { m_CycleCount = value; } }
-            public float repeatInterval { get { return m_RepeatInterval; } set { m_RepeatInterval = value; } }
         }
 
         /// <summary>Per-emit overrides: each property set here replaces the system's start value.</summary>
@@ -474,12 +325,7 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public ParticleSystemSortMode sortMode { get; set; }
-        public ParticleSystemRenderSpace alignment { get; set; }
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public Material trailMaterial { get; set; }
-        public Mesh mesh { get; set; }
     }
 }

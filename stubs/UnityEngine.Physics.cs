@@ -8,9 +8,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
 
     [Flags]
     public enum RigidbodyConstraints
@@ -22,39 +19,8 @@ namespace UnityEngine
     public struct LayerMask
     {
         int m_Mask;
-
-        // The game's layers (RoR2.LayerIndex uses the same indices).
-        static readonly string[] names = MakeNames();
-        static string[] MakeNames()
-        {
-            var n = new string[32];
-            for (int i = 0; i < 32; i++) n[i] = "";
-            n[0] = "Default"; n[1] = "TransparentFX"; n[2] = "Ignore Raycast"; n[4] = "Water"; n[5] = "UI";
-            n[8] = "Ragdoll"; n[9] = "Debris"; n[10] = "Pickups"; n[11] = "World"; n[12] = "Projectile";
-            n[13] = "CollideWithCharacterHullOnly"; n[14] = "EntityPrecise"; n[15] = "Fake Actor"; n[16] = "Noncollidable"; n[17] = "Body";
-            return n;
-        }
-
-        public int value { get { return m_Mask; } set { m_Mask = value; } }
         public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
         public static implicit operator LayerMask(int intVal) { LayerMask m; m.m_Mask = intVal; return m; }
-        public static string LayerToName(int layer) { return layer >= 0 && layer < 32 ? names[layer] : ""; }
-        public static int NameToLayer(string layerName)
-        {
-            if (string.IsNullOrEmpty(layerName)) return -1;
-            return Array.IndexOf(names, layerName);
-        }
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            if (layerNames == null) return 0;
-            foreach (string n in layerNames)
-            {
-                int l = NameToLayer(n);
-                if (l >= 0) mask |= 1 << l;
-            }
-            return mask;
-        }
     }
 
     public struct RaycastHit
@@ -67,16 +33,6 @@ namespace UnityEngine
         public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
         public float distance { get { return m_Distance; } set { m_Distance = value; } }
         public Collider collider { get { return m_Collider; } }
-        public Rigidbody rigidbody { get { return m_Collider ? m_Collider.attachedRigidbody : null; } }
-        // The rigidbody's transform when the collider belongs to one, else the collider's.
-        public Transform transform
-        {
-            get
-            {
-                Rigidbody rb = rigidbody;
-                return rb ? rb.transform : m_Collider ? m_Collider.transform : null;
-            }
-        }
     }
 
     public class Collider : Component
@@ -99,26 +55,10 @@ namespace UnityEngine
             }
         }
 
-        public Bounds bounds
-        {
-            get
-            {
-                if (!GetShape(out ColliderShape s)) return new Bounds(transform.position, Vector3.zero);
-                PhysicsMath.Aabb(s, out Vector3 min, out Vector3 max);
-                return new Bounds((min + max) * 0.5f, max - min);
-            }
-        }
-
         // Closest point on or in the shape; a point inside is returned as it is.
         public Vector3 ClosestPoint(Vector3 position)
         {
             return GetShape(out ColliderShape s) ? PhysicsMath.ClosestPoint(s, position) : position;
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            Bounds b = bounds;
-            return Vector3.Max(b.min, Vector3.Min(b.max, position));
         }
 
         internal void MarkSized() { m_Sized = true; }
@@ -154,8 +94,6 @@ namespace UnityEngine
     public class BoxCollider : Collider
     {
         Vector3 m_Center, m_Size = Vector3.one;
-        public Vector3 center { get { return m_Center; } set { m_Center = value; MarkSized(); } }
-        public Vector3 size { get { return m_Size; } set { m_Size = value; MarkSized(); } }
 
         internal override void FitTo(Mesh mesh)
         {
@@ -171,7 +109,6 @@ namespace UnityEngine
     {
         Vector3 m_Center;
         float m_Radius = 0.5f;
-        public Vector3 center { get { return m_Center; } set { m_Center = value; MarkSized(); } }
         public float radius { get { return m_Radius; } set { m_Radius = value; MarkSized(); } }
 
         internal override void FitTo(Mesh mesh)
@@ -232,7 +169,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         internal override void FitTo(Mesh mesh) { if (sharedMesh == null) sharedMesh = mesh; }
         internal override bool GetShape(out ColliderShape s)
@@ -261,37 +197,12 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
         public float maxAngularVelocity { get; set; } = 7f;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-
-        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
-        public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
-
-        // Applied at the next physics step, as in Unity.
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { m_PendingDv += Change(force, mode); }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { m_PendingDw += Change(torque, mode); }
-        public void MovePosition(Vector3 position) { m_MovePosition = position; m_HasMovePosition = true; }
-        public void MoveRotation(Quaternion rot) { m_MoveRotation = rot; m_HasMoveRotation = true; }
-
-        Vector3 Change(Vector3 f, ForceMode mode)
-        {
-            float m = mass > 1e-6f ? mass : 1e-6f;
-            switch (mode)
-            {
-                case ForceMode.Force: return f * (Time.fixedDeltaTime / m);
-                case ForceMode.Acceleration: return f * Time.fixedDeltaTime;
-                case ForceMode.Impulse: return f / m;
-                default: return f;
-            }
-        }
     }
 
     public struct SoftJointLimit
     {
         public float limit { get; set; }
-        public float bounciness { get; set; }
-        public float contactDistance { get; set; }
     }
 
     // Joints hold their settings; they are not solved.
@@ -299,25 +210,14 @@ namespace UnityEngine
     public class Joint : Component
     {
         public Rigidbody connectedBody { get; set; }
-        public Vector3 anchor { get; set; }
-        public Vector3 connectedAnchor { get; set; }
-        public Vector3 axis { get; set; } = Vector3.right;
-        public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public bool enableCollision { get; set; }
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
     }
 
     public class CharacterJoint : Joint
     {
-        public Vector3 swingAxis { get; set; } = Vector3.up;
         public SoftJointLimit lowTwistLimit { get; set; }
         public SoftJointLimit highTwistLimit { get; set; }
         public SoftJointLimit swing1Limit { get; set; }
-        public SoftJointLimit swing2Limit { get; set; }
         public bool enableProjection { get; set; }
-        public float projectionDistance { get; set; } = 0.1f;
-        public float projectionAngle { get; set; } = 180f;
     }
 
     public static class Physics
@@ -402,11 +302,6 @@ namespace UnityEngine
         {
             return RaycastNearest(origin, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         }
-        public static bool Raycast(Ray ray, float maxDistance = Inf, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastNearest(ray.origin, ray.direction, out RaycastHit _, maxDistance, layerMask, queryTriggerInteraction);
-        }
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -438,11 +333,6 @@ namespace UnityEngine
         {
             return RaycastNearest(start, end - start, out RaycastHit _, (end - start).magnitude, layerMask, queryTriggerInteraction);
         }
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastNearest(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
-        }
 
         // ---- Sphere casts: as documented, colliders the sphere overlaps at its start are not hit ----
 
@@ -470,16 +360,6 @@ namespace UnityEngine
         {
             return SphereCastNearest(origin, radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         }
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = Inf, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SphereCastNearest(ray.origin, radius, ray.direction, out RaycastHit _, maxDistance, layerMask, queryTriggerInteraction);
-        }
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Inf,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SphereCastNearest(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
 
         // Every collider along the sweep, unsorted. As documented for the "all" sweeps, a collider the
         // sphere overlaps at its start gives distance 0, point zero and the normal against the sweep.
@@ -498,11 +378,6 @@ namespace UnityEngine
                     results[n++] = Hit(c, point, nrm, t);
             }
             return n;
-        }
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Inf,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         // ---- Overlaps ----
@@ -534,24 +409,10 @@ namespace UnityEngine
         {
             return Overlap(Capsule(start, end, radius), null, layerMask, queryTriggerInteraction, true) > 0;
         }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var list = new List<Collider>();
-            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
-                if (c.GetShape(out ColliderShape s) && PhysicsMath.Penetration(Capsule(position, position, radius), s, out Vector3 _, out float _))
-                    list.Add(c);
-            return list.ToArray();
-        }
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return results == null ? 0 : Overlap(Capsule(position, position, radius), results, layerMask, queryTriggerInteraction, false);
-        }
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results)
-        {
-            return OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
         }
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation,
             int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -576,10 +437,6 @@ namespace UnityEngine
         {
             if (ReferenceEquals(collider1, null) || ReferenceEquals(collider2, null)) return;
             if (ignore) ignoredPairs.Add(Pair(collider1, collider2)); else ignoredPairs.Remove(Pair(collider1, collider2));
-        }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
-        {
-            return !ReferenceEquals(collider1, null) && !ReferenceEquals(collider2, null) && ignoredPairs.Contains(Pair(collider1, collider2));
         }
 
         // ---- The step: after the FixedUpdates of each fixed step ----

@@ -13,7 +13,6 @@ namespace UnityEngine
 {
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
@@ -24,11 +23,7 @@ namespace UnityEngine
         RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20,
         BC7 = 25, RG16 = 62, R8 = 63
     }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
     public enum LineAlignment { View = 0, Local = 1, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
@@ -43,7 +38,6 @@ namespace UnityEngine
         public Mesh mesh;
         public int subMeshIndex;
         public Matrix4x4 transform;
-        public Vector4 lightmapScaleOffset, realtimeLightmapScaleOffset;
     }
 
     // ---------------------------------------------------------------- Mesh
@@ -63,7 +57,6 @@ namespace UnityEngine
         public Mesh() { }
 
         public IndexFormat indexFormat { get; set; }
-        public bool isReadable { get { return true; } }
         public int vertexCount { get { return m_Vertices.Length; } }
         public Bounds bounds { get { return m_Bounds; } set { m_Bounds = value; } }
 
@@ -76,23 +69,7 @@ namespace UnityEngine
         public Vector4[] tangents { get { return Copy(m_Tangents); } set { m_Tangents = Copy(value); } }
         public Vector2[] uv { get { return GetUV(0); } set { m_UVs[0] = Copy(value); } }
         public Vector2[] uv2 { get { return GetUV(1); } set { m_UVs[1] = Copy(value); } }
-        public Vector2[] uv3 { get { return GetUV(2); } set { m_UVs[2] = Copy(value); } }
-        public Vector2[] uv4 { get { return GetUV(3); } set { m_UVs[3] = Copy(value); } }
         public Color[] colors { get { return Copy(m_Colors); } set { m_Colors = Copy(value); } }
-        public Color32[] colors32
-        {
-            get
-            {
-                var c = new Color32[m_Colors.Length];
-                for (int i = 0; i < c.Length; i++) c[i] = m_Colors[i];
-                return c;
-            }
-            set
-            {
-                m_Colors = new Color[value == null ? 0 : value.Length];
-                for (int i = 0; i < m_Colors.Length; i++) m_Colors[i] = value[i];
-            }
-        }
         public BoneWeight[] boneWeights { get { return Copy(m_BoneWeights); } set { m_BoneWeights = Copy(value); } }
         public Matrix4x4[] bindposes { get { return Copy(m_Bindposes); } set { m_Bindposes = Copy(value); } }
 
@@ -136,45 +113,16 @@ namespace UnityEngine
             m_Bounds = new Bounds();
         }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
         public void RecalculateTangents() { }
 
         public void SetVertices(List<Vector3> inVertices) { m_Vertices = Copy(inVertices); }
-        public void SetVertices(Vector3[] inVertices) { m_Vertices = Copy(inVertices); }
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(m_Vertices); }
         public void SetNormals(List<Vector3> inNormals) { m_Normals = Copy(inNormals); }
-        public void SetNormals(Vector3[] inNormals) { m_Normals = Copy(inNormals); }
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(m_Normals); }
-        public void SetTangents(List<Vector4> inTangents) { m_Tangents = Copy(inTangents); }
-        public void SetTangents(Vector4[] inTangents) { m_Tangents = Copy(inTangents); }
-        public void SetColors(List<Color> inColors) { m_Colors = Copy(inColors); }
-        public void SetColors(Color[] inColors) { m_Colors = Copy(inColors); }
-        public void SetColors(List<Color32> inColors) { colors32 = Copy(inColors); }
-        public void GetColors(List<Color> result) { result.Clear(); result.AddRange(m_Colors); }
         public void SetUVs(int channel, List<Vector2> uvs) { m_UVs[channel] = Copy(uvs); }
-        public void SetUVs(int channel, Vector2[] uvs) { m_UVs[channel] = Copy(uvs); }
-        public void SetUVs(int channel, List<Vector3> uvs) { m_UVs[channel] = uvs == null ? new Vector2[0] : uvs.ConvertAll(v => new Vector2(v.x, v.y)).ToArray(); }
-        public void SetUVs(int channel, List<Vector4> uvs) { m_UVs[channel] = uvs == null ? new Vector2[0] : uvs.ConvertAll(v => new Vector2(v.x, v.y)).ToArray(); }
-        public void GetUVs(int channel, List<Vector2> result) { result.Clear(); if (m_UVs[channel] != null) result.AddRange(m_UVs[channel]); }
-
-        public int[] GetTriangles(int submesh) { return Copy(m_SubMeshes[submesh]); }
         public int[] GetIndices(int submesh) { return Copy(m_SubMeshes[submesh]); }
-        public void GetTriangles(List<int> result, int submesh) { result.Clear(); result.AddRange(m_SubMeshes[submesh]); }
-        public uint GetIndexCount(int submesh) { return (uint)m_SubMeshes[submesh].Length; }
         public MeshTopology GetTopology(int submesh) { return m_Topology[submesh]; }
 
         public void SetTriangles(int[] triangles, int submesh) { SetIndices(triangles, MeshTopology.Triangles, submesh, true, 0); }
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0)
-        {
-            SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
-        }
         public void SetTriangles(List<int> triangles, int submesh) { SetIndices(Copy(triangles), MeshTopology.Triangles, submesh, true, 0); }
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex = 0)
-        {
-            SetIndices(Copy(triangles), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
-        }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) { SetIndices(indices, topology, submesh, true, 0); }
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex = 0)
         {
             if (submesh < 0) throw new IndexOutOfRangeException("Submesh index is out of bounds.");
@@ -184,10 +132,6 @@ namespace UnityEngine
             m_SubMeshes[submesh] = copy;
             m_Topology[submesh] = topology;
             if (calculateBounds) RecalculateBounds();
-        }
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
-        {
-            SetIndices(Copy(indices), topology, submesh, calculateBounds, baseVertex);
         }
 
         public void RecalculateBounds()
@@ -217,9 +161,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_Normals = n;
         }
-
-        public void CombineMeshes(CombineInstance[] combine) { CombineMeshes(combine, true, true, false); }
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) { CombineMeshes(combine, mergeSubMeshes, true, false); }
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices) { CombineMeshes(combine, mergeSubMeshes, useMatrices, false); }
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices, bool hasLightmapData)
         {
@@ -440,11 +381,7 @@ namespace UnityEngine
         int m_RenderQueue = 2000;
 
         Shader() { }
-
-        public bool isSupported { get { return true; } }
         public int renderQueue { get { return m_RenderQueue; } }
-        public int maximumLOD { get; set; } = -1;
-        public int passCount { get { return 1; } }
 
         /// <summary>Any name gives a shader (cached per name); common ones know their properties.</summary>
         public static Shader Find(string name)
@@ -467,10 +404,7 @@ namespace UnityEngine
 
         public int GetPropertyCount() { return properties.Count; }
         public string GetPropertyName(int index) { return properties[index].name; }
-        public int GetPropertyNameId(int index) { return PropertyToID(properties[index].name); }
         public ShaderPropertyType GetPropertyType(int index) { return properties[index].type; }
-        public float GetPropertyDefaultFloatValue(int index) { return properties[index].value.x; }
-        public Vector4 GetPropertyDefaultVectorValue(int index) { return properties[index].value; }
         public int FindPropertyIndex(string name) { return properties.FindIndex(p => p.name == name); }
         internal bool Has(string name) { return FindPropertyIndex(name) >= 0; }
 
@@ -552,28 +486,12 @@ namespace UnityEngine
         }
         public bool enableInstancing { get; set; }
         public bool doubleSidedGI { get; set; }
-        public int passCount { get { return 1; } }
 
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } set { SetTextureScale("_MainTex", value); } }
-        public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
-
-        public string[] shaderKeywords
-        {
-            get { return m_Keywords.ToArray(); }
-            set { m_Keywords.Clear(); if (value != null) foreach (string k in value) EnableKeyword(k); }
-        }
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
-
-        public void SetOverrideTag(string tag, string val) { m_Tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks) { return GetTag(tag, searchFallbacks, ""); }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue)
-        {
-            return m_Tags.TryGetValue(tag, out string v) ? v : defaultValue;
-        }
 
         /// <summary>True for a property that was set on this material or that its shader declares.</summary>
         public bool HasProperty(string name) { return HasProperty(Shader.PropertyToID(name)); }
@@ -596,22 +514,12 @@ namespace UnityEngine
         public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public float GetFloat(int nameID) { return m_Floats.TryGetValue(nameID, out float f) ? f : Default(nameID).x; }
         public void SetInt(string name, int value) { SetFloat(name, value); }
-        public void SetInt(int nameID, int value) { SetFloat(nameID, value); }
-        public int GetInt(string name) { return (int)GetFloat(name); }
-        public int GetInt(int nameID) { return (int)GetFloat(nameID); }
-        public void SetInteger(string name, int value) { SetFloat(name, value); }
-        public int GetInteger(string name) { return (int)GetFloat(name); }
 
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { m_Vectors[nameID] = new Vector4(value.r, value.g, value.b, value.a); }
         public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
         public Color GetColor(int nameID) { Vector4 v = GetVector(nameID); return new Color(v.x, v.y, v.z, v.w); }
-        public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
-        public void SetVector(int nameID, Vector4 value) { m_Vectors[nameID] = value; }
-        public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
         public Vector4 GetVector(int nameID) { return m_Vectors.TryGetValue(nameID, out Vector4 v) ? v : Default(nameID); }
-        public void SetMatrix(string name, Matrix4x4 value) { m_Matrices[Shader.PropertyToID(name)] = value; }
-        public Matrix4x4 GetMatrix(string name) { return m_Matrices.TryGetValue(Shader.PropertyToID(name), out Matrix4x4 m) ? m : Matrix4x4.identity; }
 
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
         public void SetTexture(int nameID, Texture value) { m_Textures[nameID] = value; }
@@ -621,14 +529,6 @@ namespace UnityEngine
         public void SetTextureScale(string name, Vector2 value) { int id = Shader.PropertyToID(name); Vector4 s = ST(id); m_TextureST[id] = new Vector4(value.x, value.y, s.z, s.w); }
         public void SetTextureOffset(string name, Vector2 value) { int id = Shader.PropertyToID(name); Vector4 s = ST(id); m_TextureST[id] = new Vector4(s.x, s.y, value.x, value.y); }
         public Vector2 GetTextureScale(string name) { Vector4 s = ST(Shader.PropertyToID(name)); return new Vector2(s.x, s.y); }
-        public Vector2 GetTextureOffset(string name) { Vector4 s = ST(Shader.PropertyToID(name)); return new Vector2(s.z, s.w); }
-
-        public void SetFloatArray(string name, float[] values) { m_FloatArrays[Shader.PropertyToID(name)] = (float[])values.Clone(); }
-        public void SetFloatArray(string name, List<float> values) { m_FloatArrays[Shader.PropertyToID(name)] = values.ToArray(); }
-        public float[] GetFloatArray(string name) { return m_FloatArrays.TryGetValue(Shader.PropertyToID(name), out float[] a) ? (float[])a.Clone() : null; }
-        public void SetVectorArray(string name, Vector4[] values) { m_VectorArrays[Shader.PropertyToID(name)] = (Vector4[])values.Clone(); }
-        public void SetVectorArray(string name, List<Vector4> values) { m_VectorArrays[Shader.PropertyToID(name)] = values.ToArray(); }
-        public Vector4[] GetVectorArray(string name) { return m_VectorArrays.TryGetValue(Shader.PropertyToID(name), out Vector4[] a) ? (Vector4[])a.Clone() : null; }
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
@@ -653,33 +553,9 @@ namespace UnityEngine
         readonly Dictionary<int, float> m_Floats = new Dictionary<int, float>();
         readonly Dictionary<int, Vector4> m_Vectors = new Dictionary<int, Vector4>();
         readonly Dictionary<int, Texture> m_Textures = new Dictionary<int, Texture>();
-
-        public bool isEmpty { get { return m_Floats.Count == 0 && m_Vectors.Count == 0 && m_Textures.Count == 0; } }
         public void Clear() { m_Floats.Clear(); m_Vectors.Clear(); m_Textures.Clear(); }
-
-        public void SetFloat(string name, float value) { m_Floats[Shader.PropertyToID(name)] = value; }
-        public void SetFloat(int nameID, float value) { m_Floats[nameID] = value; }
-        public void SetInt(string name, int value) { SetFloat(name, value); }
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { m_Vectors[nameID] = new Vector4(value.r, value.g, value.b, value.a); }
-        public void SetVector(string name, Vector4 value) { m_Vectors[Shader.PropertyToID(name)] = value; }
-        public void SetVector(int nameID, Vector4 value) { m_Vectors[nameID] = value; }
-        public void SetTexture(string name, Texture value) { m_Textures[Shader.PropertyToID(name)] = value; }
-        public void SetTexture(int nameID, Texture value) { m_Textures[nameID] = value; }
-
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
-        public float GetFloat(int nameID) { return m_Floats.TryGetValue(nameID, out float f) ? f : 0f; }
-        public int GetInt(string name) { return (int)GetFloat(name); }
-        public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
-        public Color GetColor(int nameID) { Vector4 v = GetVector(nameID); return new Color(v.x, v.y, v.z, v.w); }
-        public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
-        public Vector4 GetVector(int nameID) { return m_Vectors.TryGetValue(nameID, out Vector4 v) ? v : Vector4.zero; }
-        public Texture GetTexture(string name) { return m_Textures.TryGetValue(Shader.PropertyToID(name), out Texture t) ? t : null; }
-        public bool HasProperty(string name)
-        {
-            int id = Shader.PropertyToID(name);
-            return m_Floats.ContainsKey(id) || m_Vectors.ContainsKey(id) || m_Textures.ContainsKey(id);
-        }
 
         internal void CopyTo(MaterialPropertyBlock dest)
         {
@@ -703,10 +579,7 @@ namespace UnityEngine
         public TextureWrapMode wrapModeW { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount { get { return 1; } }
-        public virtual bool isReadable { get { return true; } }
-        public Vector2 texelSize { get { return new Vector2(1f / Math.Max(1, m_Width), 1f / Math.Max(1, m_Height)); } }
     }
 
     /// <summary>Pixels kept per mip level (level 0 real; lower levels box-filtered on demand).</summary>
@@ -748,7 +621,7 @@ namespace UnityEngine
             }
         }
 
-        static Texture2D s_White, s_Black, s_Gray, s_Red;
+        static Texture2D s_White;
         static Texture2D Solid(ref Texture2D slot, Color c, string n)
         {
             if (slot) return slot;
@@ -759,9 +632,6 @@ namespace UnityEngine
             return slot;
         }
         public static Texture2D whiteTexture { get { return Solid(ref s_White, Color.white, "UnityWhite"); } }
-        public static Texture2D blackTexture { get { return Solid(ref s_Black, new Color(0f, 0f, 0f, 0f), "UnityBlack"); } }
-        public static Texture2D grayTexture { get { return Solid(ref s_Gray, new Color(0.5f, 0.5f, 0.5f, 0.5f), "UnityGrey"); } }
-        public static Texture2D redTexture { get { return Solid(ref s_Red, Color.red, "UnityRed"); } }
 
         int W(int level) { return Math.Max(1, m_Width >> level); }
         int H(int level) { return Math.Max(1, m_Height >> level); }
@@ -802,41 +672,8 @@ namespace UnityEngine
             else for (int i = 1; i < m_Levels.Length; i++) if (!m_Authored[i]) m_Levels[i] = null;
         }
 
-        public void SetPixel(int x, int y, Color color) { SetPixel(x, y, color, 0); }
-        public void SetPixel(int x, int y, Color color, int mipLevel)
-        {
-            int w = W(mipLevel), h = H(mipLevel);
-            if (x < 0 || y < 0 || x >= w || y >= h) return;
-            Level(mipLevel)[y * w + x] = color;
-            Written(mipLevel);
-        }
-        public Color GetPixel(int x, int y) { return GetPixel(x, y, 0); }
-        public Color GetPixel(int x, int y, int mipLevel)
-        {
-            int w = W(mipLevel), h = H(mipLevel);
-            x = Wrap(x, w, wrapModeU); y = Wrap(y, h, wrapModeV);
-            return Level(mipLevel)[y * w + x];
-        }
-        static int Wrap(int i, int n, TextureWrapMode mode)
-        {
-            if (mode == TextureWrapMode.Repeat) { i %= n; return i < 0 ? i + n : i; }
-            return Math.Max(0, Math.Min(n - 1, i));
-        }
-        public Color GetPixelBilinear(float u, float v) { return GetPixelBilinear(u, v, 0); }
-        public Color GetPixelBilinear(float u, float v, int mipLevel)
-        {
-            int w = W(mipLevel), h = H(mipLevel);
-            float fx = u * w - 0.5f, fy = v * h - 0.5f;
-            int x = (int)Math.Floor(fx), y = (int)Math.Floor(fy);
-            float tx = fx - x, ty = fy - y;
-            Color a = Color.Lerp(GetPixel(x, y, mipLevel), GetPixel(x + 1, y, mipLevel), tx);
-            Color b = Color.Lerp(GetPixel(x, y + 1, mipLevel), GetPixel(x + 1, y + 1, mipLevel), tx);
-            return Color.Lerp(a, b, ty);
-        }
-
         public void SetPixels(Color[] colors) { SetPixels(colors, 0); }
         public void SetPixels(Color[] colors, int miplevel) { SetPixels(0, 0, W(miplevel), H(miplevel), colors, miplevel); }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors) { SetPixels(x, y, blockWidth, blockHeight, colors, 0); }
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel)
         {
             if (colors == null) throw new ArgumentNullException(nameof(colors));
@@ -861,14 +698,6 @@ namespace UnityEngine
         }
         public Color[] GetPixels() { return GetPixels(0); }
         public Color[] GetPixels(int miplevel) { return (Color[])Level(miplevel).Clone(); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight) { return GetPixels(x, y, blockWidth, blockHeight, 0); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel)
-        {
-            var res = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) res[j * blockWidth + i] = GetPixel(x + i, y + j, miplevel);
-            return res;
-        }
         public Color32[] GetPixels32() { return GetPixels32(0); }
         public Color32[] GetPixels32(int miplevel)
         {
@@ -886,14 +715,6 @@ namespace UnityEngine
             if (!updateMipmaps) return;
             for (int i = 1; i < m_Levels.Length; i++) { m_Levels[i] = null; m_Authored[i] = false; }
         }
-
-        public bool Reinitialize(int width, int height) { Reset(width, height); return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            m_Format = format; m_MipChain = hasMipMap; Reset(width, height); return true;
-        }
-        public bool Resize(int width, int height) { return Reinitialize(width, height); }
-        public void Compress(bool highQuality) { }
 
         /// <summary>Takes an encoded image's size now and its pixels when first read.</summary>
         internal bool Load(byte[] data)
@@ -919,8 +740,6 @@ namespace UnityEngine
             if (data == null || data.Length == 0) return false;
             return tex.Load(data);
         }
-        /// <summary>Stored (uncompressed) PNG of the texture's pixels.</summary>
-        public static byte[] EncodeToPNG(this Texture2D tex) { return ImageDecoder.EncodePng(tex.width, tex.height, tex.GetPixels32()); }
     }
 
     /// <summary>PNG decoding (8-bit, non-interlaced) and JPEG size reading, for LoadImage.</summary>
@@ -1026,50 +845,6 @@ namespace UnityEngine
             int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
             return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
         }
-
-        public static byte[] EncodePng(int w, int h, Color32[] px)
-        {
-            var raw = new MemoryStream();
-            for (int row = 0; row < h; row++)
-            {
-                raw.WriteByte(0);
-                int y = h - 1 - row;
-                for (int x = 0; x < w; x++) { Color32 c = px[y * w + x]; raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a); }
-            }
-            byte[] data = raw.ToArray();
-            var z = new MemoryStream();
-            z.WriteByte(0x78); z.WriteByte(0x01);
-            using (var dz = new DeflateStream(z, CompressionLevel.Fastest, true)) dz.Write(data, 0, data.Length);
-            uint s1 = 1, s2 = 0;
-            foreach (byte b in data) { s1 = (s1 + b) % 65521; s2 = (s2 + s1) % 65521; }
-            uint adler = s2 << 16 | s1;
-            z.WriteByte((byte)(adler >> 24)); z.WriteByte((byte)(adler >> 16)); z.WriteByte((byte)(adler >> 8)); z.WriteByte((byte)adler);
-            var o = new MemoryStream();
-            o.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
-            var ihdr = new byte[13];
-            Put(ihdr, 0, w); Put(ihdr, 4, h); ihdr[8] = 8; ihdr[9] = 6;
-            Chunk(o, "IHDR", ihdr); Chunk(o, "IDAT", z.ToArray()); Chunk(o, "IEND", new byte[0]);
-            return o.ToArray();
-        }
-        static void Put(byte[] b, int o, int v) { b[o] = (byte)(v >> 24); b[o + 1] = (byte)(v >> 16); b[o + 2] = (byte)(v >> 8); b[o + 3] = (byte)v; }
-        static void Chunk(Stream o, string type, byte[] data)
-        {
-            var head = new byte[8];
-            Put(head, 0, data.Length);
-            byte[] t = System.Text.Encoding.ASCII.GetBytes(type);
-            Array.Copy(t, 0, head, 4, 4);
-            o.Write(head, 0, 8); o.Write(data, 0, data.Length);
-            uint crc = 0xFFFFFFFF;
-            for (int i = 4; i < 8 + data.Length; i++)
-            {
-                crc ^= i < 8 ? head[i] : data[i - 8];
-                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-            }
-            crc ^= 0xFFFFFFFF;
-            var c = new byte[4];
-            Put(c, 0, (int)crc);
-            o.Write(c, 0, 4);
-        }
     }
 
     public sealed class Sprite : Object
@@ -1083,9 +858,6 @@ namespace UnityEngine
         Sprite() { }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero); }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) { return Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero); }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) { return Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero); }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) { return Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero); }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null) return null;
@@ -1097,21 +869,6 @@ namespace UnityEngine
         }
 
         public Texture2D texture { get { return m_Texture; } }
-        public Rect rect { get { return m_Rect; } }
-        public Rect textureRect { get { return m_Rect; } }
-        /// <summary>In pixels from the rect's bottom-left corner, as in Unity.</summary>
-        public Vector2 pivot { get { return m_Pivot; } }
-        public float pixelsPerUnit { get { return m_PixelsPerUnit; } }
-        public Vector4 border { get { return m_Border; } }
-        public Bounds bounds
-        {
-            get
-            {
-                Vector2 size = new Vector2(m_Rect.width, m_Rect.height) / m_PixelsPerUnit;
-                Vector2 c = (new Vector2(m_Rect.width * 0.5f, m_Rect.height * 0.5f) - m_Pivot) / m_PixelsPerUnit;
-                return new Bounds(new Vector3(c.x, c.y, 0f), new Vector3(size.x, size.y, 0.2f));
-            }
-        }
     }
 
     // ---------------------------------------------------------------- renderers
@@ -1127,20 +884,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public Transform probeAnchor { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public bool isVisible { get { return enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy; } }
-        public Matrix4x4 localToWorldMatrix { get { return transform.localToWorldMatrix; } }
-        public Matrix4x4 worldToLocalMatrix { get { return transform.worldToLocalMatrix; } }
 
         public Material sharedMaterial
         {
@@ -1191,12 +935,6 @@ namespace UnityEngine
             if (m_Block == null) m_Block = new MaterialPropertyBlock();
             properties.CopyTo(m_Block);
         }
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { SetPropertyBlock(properties); }
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            if (m_Block != null) m_Block.CopyTo(dest); else dest.Clear();
-        }
-        public bool HasPropertyBlock() { return m_Block != null && !m_Block.isEmpty; }
 
         /// <summary>Bounds in the space of the given transform (null: world space); false if there are none.</summary>
         internal virtual bool LocalBounds(out Bounds b, out Transform space)
@@ -1236,7 +974,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
 
         internal override bool LocalBounds(out Bounds b, out Transform space)
         {
@@ -1253,21 +990,6 @@ namespace UnityEngine
         Mesh m_Mesh;
         [NonSerialized] bool m_Owned;   // a clone shares the mesh and copies it again on its own first .mesh
         public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; m_Owned = false; } }
-        /// <summary>This filter's own copy of its mesh, made on first use as in Unity.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && !m_Owned)
-                {
-                    var copy = (Mesh)m_Mesh.CopyForInstantiate();
-                    copy.name = m_Mesh.name + " Instance";
-                    m_Mesh = copy; m_Owned = true;
-                }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_Owned = true; }
-        }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -1276,8 +998,6 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public SkinQuality quality { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
         public Transform[] bones
         {
             get { return (Transform[])m_Bones.Clone(); }
@@ -1306,17 +1026,12 @@ namespace UnityEngine
             for (int i = 0; i < s.subMeshCount; i++) mesh.SetIndices(s.GetIndices(i), s.GetTopology(i), i, false);
             mesh.bounds = s.bounds;
         }
-
-        readonly Dictionary<int, float> m_BlendShapes = new Dictionary<int, float>();
-        public float GetBlendShapeWeight(int index) { return m_BlendShapes.TryGetValue(index, out float w) ? w : 0f; }
-        public void SetBlendShapeWeight(int index, float value) { m_BlendShapes[index] = value; }
     }
 
     public sealed class LineRenderer : Renderer
     {
         Vector3[] m_Positions = new Vector3[2];
         AnimationCurve m_WidthCurve;
-        Gradient m_Gradient;
         float m_StartWidth = 1f, m_EndWidth = 1f;
 
         public LineRenderer() { shadowCastingMode = ShadowCastingMode.Off; }
@@ -1328,13 +1043,6 @@ namespace UnityEngine
         }
         public void SetPosition(int index, Vector3 position) { if (index >= 0 && index < m_Positions.Length) m_Positions[index] = position; }
         public Vector3 GetPosition(int index) { return index >= 0 && index < m_Positions.Length ? m_Positions[index] : Vector3.zero; }
-        public void SetPositions(Vector3[] positions) { Array.Copy(positions, m_Positions, Math.Min(positions.Length, m_Positions.Length)); }
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Length);
-            Array.Copy(m_Positions, positions, n);
-            return n;
-        }
 
         public float startWidth { get { return m_StartWidth; } set { m_StartWidth = value; m_WidthCurve = null; } }
         public float endWidth { get { return m_EndWidth; } set { m_EndWidth = value; m_WidthCurve = null; } }
@@ -1344,16 +1052,10 @@ namespace UnityEngine
             get { return m_WidthCurve ?? new AnimationCurve(new Keyframe(0f, m_StartWidth), new Keyframe(1f, m_EndWidth)); }
             set { m_WidthCurve = value; }
         }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get { return m_Gradient ?? (m_Gradient = new Gradient()); } set { m_Gradient = value; } }
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public bool generateLightingData { get; set; }
 
         internal override bool LocalBounds(out Bounds b, out Transform space)
         {
@@ -1369,36 +1071,6 @@ namespace UnityEngine
 
     public sealed class TrailRenderer : Renderer
     {
-        readonly List<Vector3> m_Points = new List<Vector3>();
-        AnimationCurve m_WidthCurve;
-        Gradient m_Gradient;
-        float m_StartWidth = 1f, m_EndWidth = 1f;
-
-        public float time { get; set; } = 5f;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public int positionCount { get { return m_Points.Count; } }
-        public Vector3 GetPosition(int index) { return index >= 0 && index < m_Points.Count ? m_Points[index] : Vector3.zero; }
-        public void SetPosition(int index, Vector3 position) { if (index >= 0 && index < m_Points.Count) m_Points[index] = position; }
-        public void AddPosition(Vector3 position) { m_Points.Add(position); }
-        public void Clear() { m_Points.Clear(); }
-        public float startWidth { get { return m_StartWidth; } set { m_StartWidth = value; m_WidthCurve = null; } }
-        public float endWidth { get { return m_EndWidth; } set { m_EndWidth = value; m_WidthCurve = null; } }
-        public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve
-        {
-            get { return m_WidthCurve ?? new AnimationCurve(new Keyframe(0f, m_StartWidth), new Keyframe(1f, m_EndWidth)); }
-            set { m_WidthCurve = value; }
-        }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get { return m_Gradient ?? (m_Gradient = new Gradient()); } set { m_Gradient = value; } }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public bool generateLightingData { get; set; }
     }
 
     // ---------------------------------------------------------------- lights, cameras, scene settings
@@ -1410,34 +1082,22 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public float shadowStrength { get; set; } = 1f;
         public float shadowBias { get; set; } = 0.05f;
         public float shadowNormalBias { get; set; } = 0.4f;
-        public float shadowNearPlane { get; set; } = 0.2f;
-        public LightRenderMode renderMode { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
-        public bool useColorTemperature { get; set; }
-        public float colorTemperature { get; set; } = 6570f;
-        public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
-        public uint renderingLayerMask { get; set; } = 1;
     }
 
     public static class Screen
     {
         public static int width = 1920, height = 1080;
-        public static float dpi = 96f;
-        public static bool fullScreen = true;
     }
 
     public sealed class Camera : Behaviour
     {
         public delegate void CameraCallback(Camera cam);
         /// <summary>Raised for each enabled camera after LateUpdate (the frame's culling point).</summary>
-        public static CameraCallback onPreCull, onPreRender, onPostRender;
+        public static CameraCallback onPreCull;
 
         static readonly List<Camera> s_Live = new List<Camera>();
 
@@ -1466,16 +1126,6 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera current { get { return null; } }
-        public static Camera[] allCameras { get { return s_Live.FindAll(c => c && c.isActiveAndEnabled).ToArray(); } }
-        public static int allCamerasCount { get { return allCameras.Length; } }
-        public static int GetAllCameras(Camera[] cameras)
-        {
-            Camera[] all = allCameras;
-            int n = Math.Min(all.Length, cameras.Length);
-            Array.Copy(all, cameras, n);
-            return n;
-        }
 
         float m_Aspect = -1f;
         public float fieldOfView { get; set; } = 60f;
@@ -1483,7 +1133,6 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public bool orthographic { get; set; }
@@ -1491,62 +1140,9 @@ namespace UnityEngine
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
-        public float[] layerCullDistances { get; set; } = new float[32];
         public int pixelWidth { get { return Math.Max(1, (int)(Screen.width * rect.width)); } }
         public int pixelHeight { get { return Math.Max(1, (int)(Screen.height * rect.height)); } }
-        public Rect pixelRect { get { return new Rect(rect.x * Screen.width, rect.y * Screen.height, pixelWidth, pixelHeight); } }
         public float aspect { get { return m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight; } set { m_Aspect = value; } }
-        public void ResetAspect() { m_Aspect = -1f; }
-
-        // Camera space here: x right, y up, z forward (distance along the view direction).
-        Vector3 ToLocal(Vector3 world) { return Quaternion.Inverse(transform.rotation) * (world - transform.position); }
-        Vector3 ToWorld(Vector3 local) { return transform.position + transform.rotation * local; }
-        float HalfH(float z) { return orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * z; }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 l = ToLocal(position);
-            float hh = HalfH(Mathf.Abs(l.z) < 1e-6f ? 1e-6f : l.z), hw = hh * aspect;
-            return new Vector3(0.5f + 0.5f * l.x / hw, 0.5f + 0.5f * l.y / hh, l.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position) { return ViewportToScreenPoint(WorldToViewportPoint(position)); }
-        public Vector3 ViewportToScreenPoint(Vector3 p)
-        {
-            Rect r = pixelRect;
-            return new Vector3(r.x + p.x * r.width, r.y + p.y * r.height, p.z);
-        }
-        public Vector3 ScreenToViewportPoint(Vector3 p)
-        {
-            Rect r = pixelRect;
-            return new Vector3((p.x - r.x) / r.width, (p.y - r.y) / r.height, p.z);
-        }
-        public Vector3 ViewportToWorldPoint(Vector3 p)
-        {
-            float hh = HalfH(p.z), hw = hh * aspect;
-            return ToWorld(new Vector3((p.x * 2f - 1f) * hw, (p.y * 2f - 1f) * hh, p.z));
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 p) { return ViewportToWorldPoint(ScreenToViewportPoint(p)); }
-        /// <summary>A ray from the near plane through the viewport point.</summary>
-        public Ray ViewportPointToRay(Vector3 p)
-        {
-            Vector3 a = ViewportToWorldPoint(new Vector3(p.x, p.y, nearClipPlane));
-            Vector3 b = ViewportToWorldPoint(new Vector3(p.x, p.y, nearClipPlane + 1f));
-            return new Ray(a, (b - a).normalized);
-        }
-        public Ray ScreenPointToRay(Vector3 p) { return ViewportPointToRay(ScreenToViewportPoint(p)); }
-
-        public enum MonoOrStereoscopicEye { Left, Right, Mono }
-        public void CalculateFrustumCorners(Rect viewport, float z, MonoOrStereoscopicEye eye, Vector3[] outCorners)
-        {
-            // Camera-space corners: bottom-left, top-left, top-right, bottom-right (z forward).
-            float hh = HalfH(z), hw = hh * aspect;
-            float x0 = (viewport.x * 2f - 1f) * hw, x1 = ((viewport.x + viewport.width) * 2f - 1f) * hw;
-            float y0 = (viewport.y * 2f - 1f) * hh, y1 = ((viewport.y + viewport.height) * 2f - 1f) * hh;
-            outCorners[0] = new Vector3(x0, y0, z); outCorners[1] = new Vector3(x0, y1, z);
-            outCorners[2] = new Vector3(x1, y1, z); outCorners[3] = new Vector3(x1, y0, z);
-        }
 
         /// <summary>The six frustum planes (left, right, bottom, top, near, far), normals pointing inward.</summary>
         internal Plane[] FrustumPlanes()
@@ -1580,7 +1176,6 @@ namespace UnityEngine
     public static class GeometryUtility
     {
         public static Plane[] CalculateFrustumPlanes(Camera camera) { return camera.FrustumPlanes(); }
-        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) { Array.Copy(camera.FrustumPlanes(), planes, 6); }
 
         /// <summary>False when the box lies wholly on the outer side of any plane.</summary>
         public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
@@ -1594,36 +1189,14 @@ namespace UnityEngine
             }
             return true;
         }
-
-        public static Bounds CalculateBounds(Vector3[] positions, Matrix4x4 transform)
-        {
-            if (positions == null || positions.Length == 0) return new Bounds();
-            Vector3 min = transform.MultiplyPoint3x4(positions[0]), max = min;
-            foreach (Vector3 v in positions) { Vector3 p = transform.MultiplyPoint3x4(v); min = Vector3.Min(min, p); max = Vector3.Max(max, p); }
-            return new Bounds((min + max) * 0.5f, max - min);
-        }
     }
 
     public static class RenderSettings
     {
         public static AmbientMode ambientMode = AmbientMode.Skybox;
         public static Color ambientLight = new Color(0.212f, 0.227f, 0.259f, 1f);
-        public static Color ambientSkyColor { get { return ambientLight; } set { ambientLight = value; } }
-        public static Color ambientEquatorColor = new Color(0.114f, 0.125f, 0.133f, 1f);
-        public static Color ambientGroundColor = new Color(0.047f, 0.043f, 0.035f, 1f);
         public static float ambientIntensity = 1f;
         public static SphericalHarmonicsL2 ambientProbe;
-        public static bool fog;
-        public static Color fogColor = new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static FogMode fogMode = FogMode.ExponentialSquared;
-        public static float fogDensity = 0.01f;
-        public static float fogStartDistance;
-        public static float fogEndDistance = 300f;
-        public static Material skybox;
-        public static Light sun;
-        public static float reflectionIntensity = 1f;
-        public static int reflectionBounces = 1;
-        public static Color subtractiveShadowColor = new Color(0.42f, 0.478f, 0.627f, 1f);
     }
 }
 
@@ -1640,8 +1213,6 @@ namespace UnityEngine.Rendering
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
     public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, Int = 5 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
 
     /// <summary>Nine RGB coefficients with value semantics (copy-on-write storage).</summary>
     public struct SphericalHarmonicsL2
@@ -1668,27 +1239,11 @@ namespace UnityEngine.Rendering
             if (rgb < 0 || rgb > 2 || k < 0 || k > 8) throw new IndexOutOfRangeException("Invalid index!");
         }
 
-        public void Clear() { m_C = null; }
-
         /// <summary>Uniform light: only the constant (L0) band changes.</summary>
         public void AddAmbientLight(Color color)
         {
             const float k = 3.5449077f;   // 2 * sqrt(pi): a constant colour projected onto the L0 basis
             this[0, 0] += color.r * k; this[1, 0] += color.g * k; this[2, 0] += color.b * k;
-        }
-
-        /// <summary>Plain: a directional light's L0 and L1 terms.</summary>
-        public void AddDirectionalLight(Vector3 direction, Color color, float intensityMultiplier)
-        {
-            Vector3 d = direction.normalized;
-            float c0 = 0.2820948f, c1 = 0.4886025f;
-            float[] basis = { c0, c1 * d.y, c1 * d.z, c1 * d.x };
-            for (int i = 0; i < 4; i++)
-            {
-                this[0, i] += color.r * intensityMultiplier * basis[i];
-                this[1, i] += color.g * intensityMultiplier * basis[i];
-                this[2, i] += color.b * intensityMultiplier * basis[i];
-            }
         }
     }
 }

@@ -13,8 +13,6 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
 
         [SerializeField] Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         [SerializeField] Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
@@ -111,14 +109,6 @@ namespace UnityEngine
                 anchoredPosition += Mul(d, m_Pivot);
             }
         }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            Vector2 s = m_SizeDelta;
-            s[i] = size - ParentRect.size[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
-            sizeDelta = s;
-        }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -127,29 +117,12 @@ namespace UnityEngine
         internal static Vector2 screenSize { get { return new Vector2(Screen.width, Screen.height); } }
 
         [SerializeField] RenderMode m_RenderMode;
-        [SerializeField] Camera m_Camera;
-        [SerializeField] float m_PlaneDistance = 100f;
-        [SerializeField] bool m_PixelPerfect;
-        [SerializeField] bool m_OverrideSorting;
         [SerializeField] int m_SortingOrder;
         [SerializeField] float m_ScaleFactor = 1f;
 
         public RenderMode renderMode { get { return m_RenderMode; } set { m_RenderMode = value; } }
-        public Camera worldCamera { get { return m_Camera; } set { m_Camera = value; } }
-        public float planeDistance { get { return m_PlaneDistance; } set { m_PlaneDistance = value; } }
-        public bool pixelPerfect { get { return m_PixelPerfect; } set { m_PixelPerfect = value; } }
-        public bool overrideSorting { get { return m_OverrideSorting; } set { m_OverrideSorting = value; } }
         public int sortingOrder { get { return m_SortingOrder; } set { m_SortingOrder = value; } }
         public float scaleFactor { get { return m_ScaleFactor; } set { m_ScaleFactor = value; } }
-
-        public bool isRootCanvas
-        {
-            get
-            {
-                Transform p = transform.parent;
-                return p == null || p.GetComponentInParent<Canvas>() == null;
-            }
-        }
     }
 }
 
@@ -165,19 +138,12 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
-        [SerializeField] protected Material m_Material;
         [SerializeField] Color m_Color = Color.white;
         [SerializeField] bool m_RaycastTarget = true;
 
         public virtual Color color { get { return m_Color; } set { m_Color = value; } }
-        public virtual Material material { get { return m_Material; } set { m_Material = value; } }
         public virtual bool raycastTarget { get { return m_RaycastTarget; } set { m_RaycastTarget = value; } }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
-        public Canvas canvas { get { return GetComponentInParent<Canvas>(); } }
-
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -192,7 +158,6 @@ namespace UnityEngine.UI
 
         [SerializeField] Sprite m_Sprite;
         [SerializeField] Type m_Type;
-        [SerializeField] bool m_PreserveAspect;
         [SerializeField] FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] float m_FillAmount = 1f;
         [SerializeField] bool m_FillClockwise = true;
@@ -200,7 +165,6 @@ namespace UnityEngine.UI
 
         public Sprite sprite { get { return m_Sprite; } set { m_Sprite = value; } }
         public Type type { get { return m_Type; } set { m_Type = value; } }
-        public bool preserveAspect { get { return m_PreserveAspect; } set { m_PreserveAspect = value; } }
         public FillMethod fillMethod { get { return m_FillMethod; } set { m_FillMethod = value; } }
         public float fillAmount { get { return m_FillAmount; } set { m_FillAmount = Mathf.Clamp01(value); } }
         public bool fillClockwise { get { return m_FillClockwise; } set { m_FillClockwise = value; } }
@@ -210,10 +174,8 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         [SerializeField] Texture m_Texture;
-        [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
 
         public Texture texture { get { return m_Texture; } set { m_Texture = value; } }
-        public Rect uvRect { get { return m_UVRect; } set { m_UVRect = value; } }
     }
 
     /// <summary>Sets its canvas's scale factor from the screen size, as Unity's scaler does each frame.</summary>
@@ -230,9 +192,7 @@ namespace UnityEngine.UI
         [SerializeField] float m_MatchWidthOrHeight;
 
         public ScaleMode uiScaleMode { get { return m_UiScaleMode; } set { m_UiScaleMode = value; Handle(); } }
-        public float scaleFactor { get { return m_ScaleFactor; } set { m_ScaleFactor = Mathf.Max(0.01f, value); Handle(); } }
         public Vector2 referenceResolution { get { return m_ReferenceResolution; } set { m_ReferenceResolution = value; Handle(); } }
-        public ScreenMatchMode screenMatchMode { get { return m_ScreenMatchMode; } set { m_ScreenMatchMode = value; Handle(); } }
         public float matchWidthOrHeight { get { return m_MatchWidthOrHeight; } set { m_MatchWidthOrHeight = value; Handle(); } }
 
         void OnEnable() { Handle(); }
