@@ -208,7 +208,7 @@ namespace RoR2
         public static IReadOnlyList<NetworkUser> readOnlyInstancesList { get { return instances; } }
         public LocalUser localUser;
         public BodyIndex bodyIndexPreference = BodyIndex.None;
-        public new bool isLocalPlayer { get { return localUser != null; } }
+        public bool isLocalPlayer { get { return localUser != null; } }
         void OnEnable() { instances.Add(this); if (localUser != null) localUser.currentNetworkUser = this; }
         void OnDisable() { instances.Remove(this); }
     }

@@ -472,10 +472,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Scene = new List<GameObject>();
         static readonly List<KeyValuePair<Object, float>> pendingDestroy = new List<KeyValuePair<Object, float>>();
-        static readonly List<Invocation> invokes = new List<Invocation>();
-        internal static event Action BeforeFixed, AfterFixed, BeforeUpdate, AfterLate;
-
-        sealed class Invocation { public MonoBehaviour target; public string method; public float at, repeat; }
+        internal static event Action AfterFixed, AfterLate;
 
         internal sealed class Messages
         {
@@ -642,7 +639,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>One frame of dt seconds: due fixed steps, Update, Invoke, LateUpdate, pre-cull, destroys.</summary>
+        /// <summary>One frame of dt seconds: due fixed steps, Update, LateUpdate, pre-cull, destroys.</summary>
         internal static void Frame(float dt)
         {
             // What was destroyed between frames is gone before this frame starts.
@@ -656,7 +653,6 @@ namespace UnityEngine
                 Time.time = Time.fixedTime;
                 Time.deltaTime = Time.fixedDeltaTime;
                 Time.inFixedTimeStep = true;
-                BeforeFixed?.Invoke();
                 Phase("FixedUpdate");
                 AfterFixed?.Invoke();
                 Time.inFixedTimeStep = false;
@@ -666,17 +662,7 @@ namespace UnityEngine
             Time.unscaledTime += dt;
             Time.realtimeSinceStartup += dt;
             Time.timeSinceLevelLoad += dt;
-            BeforeUpdate?.Invoke();
             Phase("Update");
-            foreach (Invocation i in invokes.ToArray())
-            {
-                if (i.at > Time.time + 1e-5f) continue;
-                if (!i.target) { invokes.Remove(i); continue; }
-                if (i.repeat > 0f) i.at += i.repeat; else invokes.Remove(i);
-                MethodInfo mi = i.target.GetType().GetMethod(i.method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                try { mi?.Invoke(i.target, null); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-            }
             Phase("LateUpdate");
             AfterLate?.Invoke();
             RunDestroys();
