@@ -169,7 +169,6 @@ namespace EntityStates
             characterMotor.velocity = v;
             characterMotor.Motor.ForceUnground();
             characterMotor.jumpCount++;
-            characterBody.OnJump();
         }
     }
 

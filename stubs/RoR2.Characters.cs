@@ -207,9 +207,8 @@ namespace RoR2
         public Transform modelTransform
         {
             get { return _modelTransform; }
-            set { _modelTransform = value; onModelChanged?.Invoke(value); }
+            set { _modelTransform = value; }
         }
-        public event Action<Transform> onModelChanged;
     }
 
     public class CharacterModel : MonoBehaviour
@@ -419,8 +418,6 @@ namespace RoR2
                 return bestFitRadius;
             }
         }
-        public event Action onJump;
-        public static event Action<CharacterBody> onBodyStartGlobal;
         static readonly List<CharacterBody> instances = new List<CharacterBody>();
         public static IReadOnlyList<CharacterBody> readOnlyInstancesList { get { return instances; } }
         void OnEnable() { instances.Add(this); }
@@ -453,7 +450,6 @@ namespace RoR2
         {
             RecalculateStats();
             if (healthComponent && healthComponent.health <= 0f && healthComponent.alive) healthComponent.health = maxHealth;
-            onBodyStartGlobal?.Invoke(this);
         }
 
         void FixedUpdate()
@@ -476,7 +472,6 @@ namespace RoR2
         public void MarkAllStatsDirty() { statsDirty = true; }
         public void SetAimTimer(float duration) { aimTimer = duration; }
         public bool RollCrit() { return Util.CheckRoll(crit, master); }
-        internal void OnJump() { onJump?.Invoke(); }
 
         public void RecalculateStats()
         {
@@ -600,7 +595,6 @@ namespace RoR2
             m_Alive = false;
             CharacterDeathBehavior death = GetComponent<CharacterDeathBehavior>();
             if (death) death.OnDeath();
-            if (body && body.master) body.master.OnBodyDeath(body);
             GlobalEventManager.RaiseDeath(report);
         }
 
@@ -630,12 +624,8 @@ namespace RoR2
         public TeamIndex teamIndex = TeamIndex.Monster;
         public bool isBoss;
         public Loadout loadout = new Loadout();
-        public Inventory inventory;
         CharacterBody body;
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
-        public event Action<CharacterBody> onBodyStart;
-        public event Action onBodyDeath;
-        public static event Action<CharacterMaster> onStartGlobal;
         static readonly List<CharacterMaster> instances = new List<CharacterMaster>();
         public static IReadOnlyList<CharacterMaster> readOnlyInstancesList { get { return instances; } }
         void OnEnable() { instances.Add(this); }
@@ -644,9 +634,7 @@ namespace RoR2
         void Awake()
         {
             playerCharacterMasterController = GetComponent<PlayerCharacterMasterController>();
-            inventory = GetComponent<Inventory>() ?? gameObject.AddComponent<Inventory>();
         }
-        void Start() { onStartGlobal?.Invoke(this); }
 
         public CharacterBody GetBody() { return body; }
 
@@ -665,18 +653,8 @@ namespace RoR2
             if (body.healthComponent) body.healthComponent.health = body.maxHealth;
             if (playerCharacterMasterController) playerCharacterMasterController.OnBodySpawned(body);
             foreach (var ai in GetComponents<CharacterAI.BaseAI>()) ai.body = body;
-            onBodyStart?.Invoke(body);
             return body;
         }
-
-        internal void OnBodyDeath(CharacterBody b)
-        {
-            onBodyDeath?.Invoke();
-        }
-    }
-
-    public class Inventory : NetworkBehaviour
-    {
     }
 
     public class PlayerCharacterMasterController : NetworkBehaviour

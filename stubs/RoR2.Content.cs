@@ -416,7 +416,6 @@ namespace RoR2
             var master = go.AddComponent<CharacterMaster>();
             master.bodyPrefab = (GameObject)Get("Prefabs/CharacterBodies/" + body);
             master.teamIndex = player ? TeamIndex.Player : TeamIndex.Monster;
-            go.AddComponent<Inventory>();
             if (player) go.AddComponent<PlayerCharacterMasterController>();
             else go.AddComponent<CharacterAI.BaseAI>();
             return go;

@@ -93,12 +93,14 @@ namespace PainMod.Tests
         public static void Press(KeyCode key) { held.Add(key); Driver.Press(key); }
         public static void Release(KeyCode key) { held.Remove(key); Driver.Release(key); }
 
-        /// <summary>Holds the key for the given seconds, releases it, then lets one frame run.</summary>
+        /// <summary>Holds the key for the given seconds, releases it, then runs two frames: a
+        /// frame is shorter than a fixed step, so two always hold one fixed step that sees the release.</summary>
         public static void Hold(KeyCode key, float seconds)
         {
             Press(key);
             Step(seconds);
             Release(key);
+            Driver.Frame();
             Driver.Frame();
         }
 
