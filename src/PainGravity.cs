@@ -490,6 +490,7 @@ namespace PainMod
             {
                 // The whole pull is paused, not just the clock, so the target does not keep
                 // accelerating toward the arrive check.
+                started += Time.fixedDeltaTime;
                 Vel = Compensate(Vector3.zero);
                 return;
             }

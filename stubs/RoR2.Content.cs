@@ -315,7 +315,6 @@ namespace RoR2
                 GameObject hb = Child(model.transform, "MainHurtbox", new Vector3(0f, height * 0.5f, 0f));
                 hb.layer = LayerIndex.entityPrecise.intVal;
                 var cap = hb.AddComponent<CapsuleCollider>();
-                cap.isTrigger = true;
                 cap.radius = radius;
                 cap.height = height;
                 var box = hb.AddComponent<HurtBox>();

@@ -493,11 +493,14 @@ namespace RoR2.Projectile
         public Transform target;
     }
 
-    /// <summary>Flies forward at its speed, toward its target when it has one.</summary>
+    /// <summary>Flies forward at its speed, toward its target when it has one, until it first
+    /// touches the world or a hurtbox of another team: there it deals its damage as its owner and
+    /// is destroyed.</summary>
     public class ProjectileSimple : MonoBehaviour
     {
         public float desiredForwardSpeed = 25f, lifetime = 8f;
         float age;
+        static readonly RaycastHit[] hits = new RaycastHit[32];
         void FixedUpdate()
         {
             age += Time.fixedDeltaTime;
@@ -505,7 +508,37 @@ namespace RoR2.Projectile
             ProjectileTargetComponent tc = GetComponent<ProjectileTargetComponent>();
             if (tc && tc.target)
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(tc.target.position - transform.position), 360f * Time.fixedDeltaTime);
-            transform.position += transform.forward * desiredForwardSpeed * Time.fixedDeltaTime;
+            Vector3 step = transform.forward * desiredForwardSpeed * Time.fixedDeltaTime;
+            if (!Contact(step)) transform.position += step;
+        }
+
+        bool Contact(Vector3 step)
+        {
+            ProjectileController pc = GetComponent<ProjectileController>();
+            SphereCollider sc = GetComponent<SphereCollider>();
+            int n = Physics.SphereCastNonAlloc(transform.position, sc ? sc.radius : 0f, step, hits, step.magnitude,
+                LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore);
+            int first = -1;
+            for (int i = 0; i < n; i++)
+            {
+                HurtBox hb = hits[i].collider.GetComponent<HurtBox>();
+                if (hb && (!hb.healthComponent || !hb.healthComponent.body || pc && pc.teamFilter
+                    && hb.healthComponent.body.teamComponent.teamIndex == pc.teamFilter.teamIndex)) continue;
+                if (first < 0 || hits[i].distance < hits[first].distance) first = i;
+            }
+            if (first < 0) return false;
+            RaycastHit hit = hits[first];
+            HurtBox box = hit.collider.GetComponent<HurtBox>();
+            ProjectileDamage pd = GetComponent<ProjectileDamage>();
+            if (box && pd)
+                box.healthComponent.TakeDamage(new DamageInfo
+                {
+                    attacker = pc ? pc.owner : null, inflictor = gameObject, damage = pd.damage, crit = pd.crit,
+                    force = step.normalized * pd.force, damageType = pd.damageType, damageColorIndex = pd.damageColorIndex,
+                    position = hit.distance > 0f ? hit.point : transform.position,
+                });
+            Destroy(gameObject);
+            return true;
         }
     }
 }

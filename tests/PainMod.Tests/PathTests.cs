@@ -44,6 +44,12 @@ namespace PainMod.Tests
             Game.Hold(KeyCode.C, 0.1f);
             Game.Step(0.2f);
             Assert.False(Live(ActorKind.Preta, pain));
+            // With the crosshair on a beetle, the beetle is the deployed Path's target.
+            CharacterBody beetle = Tough(new Vector3(3f, 0f, 11f));
+            Game.Aim(beetle.corePosition - pain.inputBank.aimOrigin);
+            Game.Hold(KeyCode.Alpha4, 0.1f);
+            Game.Step(0.1f);
+            Assert.Contains(Game.Log, l => l.StartsWith("PAIN_PATHS spawned Human") && l.EndsWith("target=BeetleBody"));
         }
 
         [Fact]
@@ -82,16 +88,23 @@ namespace PainMod.Tests
         public void AsuraSawsAPulledBeetleFiresMissilesAtItThenItsBeam()
         {
             CharacterBody pain = Game.Start();
-            CharacterBody beetle = Tough(new Vector3(0f, 0f, 8f));
+            CharacterBody beetle = Tough(new Vector3(4f, 0f, 12f));
+            Game.Aim(new Vector3(1f, 0f, 7f) - pain.inputBank.aimOrigin);
             Game.Hold(KeyCode.Alpha1, 0.1f);
-            Game.Step(1.2f);
+            Game.Step(1.3f);
+            // The saw takes the beetle as soon as Bansho starts pulling it, then hands it on to Pain.
+            Game.Aim(beetle.corePosition - pain.inputBank.aimOrigin);
             Game.Hold(KeyCode.LeftShift, 0.1f);
             Game.Step(1.1f);
             Assert.True(Game.Logged("PAIN_PATHS asura releases BeetleBody hits=6"));
+            Game.Step(0.5f);
+            Assert.True((beetle.transform.position - pain.transform.position).magnitude < 5f, beetle.transform.position + "");
             Assert.Contains(InstanceTracker.GetInstancesList<ProjectileController>(), p => p.owner == pain.gameObject
                 && p.GetComponent<ProjectileTargetComponent>().target == beetle.transform);
             Game.Step(2.3f);
             Assert.True(Game.DamageTo(beetle) >= (6f * Tuning.AsuraSawDamage.Value + Tuning.AsuraFinalDamage.Value) * pain.damage);
+            Assert.Contains(Game.Hits, h => h.victimBody == beetle && h.attackerBody == pain
+                && Mathf.Abs(h.damageDealt - Tuning.AsuraMissileDamage.Value * pain.damage) < 0.01f);
         }
 
         [Fact]
