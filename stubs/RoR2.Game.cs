@@ -519,16 +519,16 @@ namespace RoR2.Projectile
             int n = Physics.SphereCastNonAlloc(transform.position, sc ? sc.radius : 0f, step, hits, step.magnitude,
                 LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore);
             int first = -1;
+            HurtBox box = null;
             for (int i = 0; i < n; i++)
             {
                 HurtBox hb = hits[i].collider.GetComponent<HurtBox>();
                 if (hb && (!hb.healthComponent || !hb.healthComponent.body || pc && pc.teamFilter
                     && hb.healthComponent.body.teamComponent.teamIndex == pc.teamFilter.teamIndex)) continue;
-                if (first < 0 || hits[i].distance < hits[first].distance) first = i;
+                if (first < 0 || hits[i].distance < hits[first].distance) { first = i; box = hb; }
             }
             if (first < 0) return false;
             RaycastHit hit = hits[first];
-            HurtBox box = hit.collider.GetComponent<HurtBox>();
             ProjectileDamage pd = GetComponent<ProjectileDamage>();
             if (box && pd)
                 box.healthComponent.TakeDamage(new DamageInfo

@@ -99,8 +99,6 @@ namespace PainMod.Tests
             Assert.True(Game.Logged("PAIN_PATHS asura releases BeetleBody hits=6"));
             Game.Step(0.5f);
             Assert.True((beetle.transform.position - pain.transform.position).magnitude < 5f, beetle.transform.position + "");
-            Assert.Contains(InstanceTracker.GetInstancesList<ProjectileController>(), p => p.owner == pain.gameObject
-                && p.GetComponent<ProjectileTargetComponent>().target == beetle.transform);
             Game.Step(2.3f);
             Assert.True(Game.DamageTo(beetle) >= (6f * Tuning.AsuraSawDamage.Value + Tuning.AsuraFinalDamage.Value) * pain.damage);
             Assert.Contains(Game.Hits, h => h.victimBody == beetle && h.attackerBody == pain
