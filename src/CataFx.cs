@@ -416,7 +416,7 @@ namespace PainMod
                 // Per tick: 6 (big) or 5 along the front while expanding, then 3 until T + 2.5 s
                 // (big) or 8 s (small), then none.
                 int per = w < 1f ? (big ? 6 : 5) : (age < (big ? T + 2.5f : 8f) ? 3 : 0);
-                if (big && w < 1.15f)   // rim burst each tick
+                if (big && age < T * 1.15f)   // rim burst each tick until 15% past T
                     for (int i = 0; i < 15; i++)
                     {
                         float a = Random.Range(0f, 6.2831855f);

@@ -277,6 +277,8 @@ namespace PainMod
 			ChibakuEvent.Live.Remove(this);
 			foreach (var go in owned)
 				if (go) Destroy(go);
+			if (coreMat) Destroy(coreMat); if (massMat) Destroy(massMat);
+			if (corona && corona.GetComponent<Renderer>()) Destroy(corona.GetComponent<Renderer>().material);
 			// The server also releases every captured body here, so destroying the satellite
 			// before Release runs leaves nobody restrained.
 			if (NetworkServer.active)

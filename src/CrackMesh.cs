@@ -679,7 +679,7 @@ public static class CrackMesh {
                 var go2 = new GameObject("plate"); go2.transform.SetParent(root, false);
                 go2.AddComponent<MeshFilter>().sharedMesh = chunk;
                 var mr2 = go2.AddComponent<MeshRenderer>();
-                mr2.sharedMaterial = c.rubMat; mr2.shadowCastingMode = ShadowCastingMode.On;
+                mr2.sharedMaterial = c.plateMat; mr2.shadowCastingMode = ShadowCastingMode.On;
                 go2.transform.localScale = new Vector3((5f + 2.5f * Rnd()) / norm, 1.3f / norm, (4.2f + 2f * Rnd()) / norm);
                 go2.transform.localRotation = Quaternion.Euler(0f, Rnd() * 360f, 0f);
                 root.localScale = Vector3.zero;

@@ -77,7 +77,7 @@ namespace PainMod
     public sealed class SoulFxC : FxBase
     {
         static Material soulMat;
-        GameObject ghost; Material gm;
+        GameObject ghost; Material gm; Mesh baked;
         Vector3 basePos; Quaternion baseRot;
         float dur;
         Transform root;
@@ -86,6 +86,7 @@ namespace PainMod
         Vector3 grabPos;  // the shot’s position the instant it catches the shot
         float grabT = -1f; bool snapped;
         Transform handBone; // the healer’s actual hand in the victim’s body — the ghost rides it to the grip
+        void OnDestroy() { if (baked) Destroy(baked); if (gm) Destroy(gm); }
         protected override void Begin()
         {
             dur = Mathf.Max(0.5f, data.genericFloat);
@@ -112,7 +113,7 @@ namespace PainMod
                     if (s.enabled && s.sharedMesh && s.sharedMesh.vertexCount > big) { big = s.sharedMesh.vertexCount; smr = s; }
             if (smr)
             {
-                var baked = new Mesh();
+                baked = new Mesh();
                 smr.BakeMesh(baked);
                 ghost = new GameObject("soul");
                 // The world pose is set before parenting with worldPositionStays true, so the
@@ -366,7 +367,7 @@ namespace PainMod
         /// Instances add themselves in Begin and remove themselves in OnDestroy.
         /// </summary>
         public static readonly List<TongueFxC> All = new List<TongueFxC>();
-        void OnDestroy() { All.Remove(this); }
+        void OnDestroy() { All.Remove(this); if (m) Destroy(m); }
         PathActor king;
         protected override void Begin()
         {

@@ -1237,7 +1237,7 @@ namespace PainMod
                 if (close > 0.5f && !closeLogged) {
                     closeLogged = true; float q = 0f;
                     foreach (var l in allL) if (l && l != key && l != faceL && l != under
-                        && !fissure.Contains(l)) q += l.intensity * CloseDim;
+                        && !fissure.Contains(l)) q += l.intensity;
                     Plugin.Log.LogInfo("PAIN_CHAMBER close shot lights: others sum=" + q.ToString("0.00") + " (x" + CloseDim + ") key=" + (keyI0 * 0.12f).ToString("0.00") + " face=" + (faceI0 * 0.1f).ToString("0.00") + " closeKey=" + CloseKey + " amb=" + (Amb * CloseAmb) + " u=" + u.ToString("0.00"));
                 }
                 // Key drops to 12% and face fill to 10% of their baselines during the close shot.

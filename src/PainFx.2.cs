@@ -278,7 +278,7 @@ namespace PainMod
             }
             else
             {
-                int n = level == 3 ? 11 : 7;
+                int n = level >= 3 ? 11 : 7;
                 lenses = new GameObject[n]; lensOff = new float[n];
                 for (int i = 0; i < n; i++)
                 { lenses[i] = PainFx.MeshObj(transform, PainFx.Sphere, mat, "pocket" + i); lensOff[i] = UnityEngine.Random.Range(-.35f, .35f); }
@@ -286,12 +286,13 @@ namespace PainMod
             }
             float amp = level == 1 ? .5f : level == 2 ? 1.2f : 2.6f;
             // The shake reaches 20 units beyond the wave range.
-            RoR2.ShakeEmitter.CreateSimpleShakeEmitter(data.origin, new Wave { amplitude = amp, frequency = 20f }, level == 3 ? .55f : .3f, range + 20f, true);
+            RoR2.ShakeEmitter.CreateSimpleShakeEmitter(data.origin, new Wave { amplitude = amp, frequency = 20f }, level >= 3 ? .55f : .3f, range + 20f, true);
         }
 
         private GameObject[] lenses;
         private float[] lensOff;
         private Vector3 right;
+        void OnDestroy() { if (lensMat) Destroy(lensMat); }
 
         void LateUpdate()
         {
@@ -322,7 +323,7 @@ namespace PainMod
                 Vector3 a = Quaternion.AngleAxis(Mathf.Lerp(-half, half, lenses.Length == 1 ? .5f : i / (lenses.Length - 1f)) * .92f, Vector3.up) * Aim.Flat(dir);
                 // Scale grows with e, is varied by up to ±14% per pocket and is multiplied by
                 // fade.
-                float ws = Mathf.Lerp(1.5f, level == 3 ? 7.5f : 4.8f, e) * (1f + lensOff[i] * .4f) * fade;
+                float ws = Mathf.Lerp(1.5f, level >= 3 ? 7.5f : 4.8f, e) * (1f + lensOff[i] * .4f) * fade;
                 // The lensOff jitter shifts radius by up to ±2.8%, and height tracks the pocket
                 // size.
                 lenses[i].transform.position = data.origin + a * rad * (1f + lensOff[i] * .08f) + Vector3.up * (ws * .35f - .6f);
@@ -333,23 +334,23 @@ namespace PainMod
             if (u < 1f && Time.time >= nextRock)   // rocks thrown up along the sweep
             {
                 // At most one rock is thrown per frame, so a low frame rate throws fewer rocks.
-                nextRock = Time.time + (level == 3 ? .05f : .09f);
+                nextRock = Time.time + (level >= 3 ? .05f : .09f);
                 Vector3 ra = Quaternion.AngleAxis(UnityEngine.Random.Range(-half, half), Vector3.up) * Aim.Flat(dir);
                 RaycastHit h;
                 // The probe starts 3 units above the sweep front and reads 8 units down, against
                 // world geometry only.
                 if (Physics.Raycast(data.origin + ra * rad + Vector3.up * 3f, Vector3.down, out h, 8f, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-                    RockKit.Throw(h.point + Vector3.up * .3f, ra * UnityEngine.Random.Range(9f, 16f) + Vector3.up * UnityEngine.Random.Range(5f, 10f), UnityEngine.Random.Range(.25f, level == 3 ? .8f : .5f), UnityEngine.Random.Range(1.2f, 2f));
+                    RockKit.Throw(h.point + Vector3.up * .3f, ra * UnityEngine.Random.Range(9f, 16f) + Vector3.up * UnityEngine.Random.Range(5f, 10f), UnityEngine.Random.Range(.25f, level >= 3 ? .8f : .5f), UnityEngine.Random.Range(1.2f, 2f));
             }
             if (u < 1f && Time.time >= nextDust)
             {
                 // Each dust tick spawns 4 or 7 ground puffs at random angles on the current front.
-                nextDust = Time.time + (level == 3 ? .035f : .05f);
-                int n = level == 3 ? 7 : 4;
+                nextDust = Time.time + (level >= 3 ? .035f : .05f);
+                int n = level >= 3 ? 7 : 4;
                 for (int i = 0; i < n; i++)
                 {
                     Vector3 a = Quaternion.AngleAxis(UnityEngine.Random.Range(-half, half), Vector3.up) * Aim.Flat(dir);
-                    PainFx.GroundDust(data.origin + a * rad, a, level == 3 ? 4.2f : 2.8f, 1, level == 3 ? 16f : 11f);
+                    PainFx.GroundDust(data.origin + a * rad, a, level >= 3 ? 4.2f : 2.8f, 1, level >= 3 ? 16f : 11f);
                 }
             }
         }

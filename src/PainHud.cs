@@ -354,6 +354,8 @@ namespace PainMod
                 }
                 else
                 {
+                    // The game's cooldown number comes back once the shade goes.
+                    if (cataShade && cataShade.enabled && m2Icon && m2Icon.cooldownText) m2Icon.cooldownText.enabled = true;
                     if (cataShade) cataShade.enabled = false;
                     if (cataCd) cataCd.enabled = false;
                 }

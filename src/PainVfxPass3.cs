@@ -154,7 +154,7 @@ namespace PainMod {
         }
             // Runs on every instance, so each client plays the gesture locally.
             CharVisual v=CharVisual.Find(characterBody);
-            if(v&&v.Anim&&v.Anim["skla_s"]){
+            if(v&&v.Anim&&v.Anim["skl1_s"]){
                 if(compress)gest=new Gesture{clip="skl1_s",startF=10,endF=16,playSeconds=0.14f,duration=0.5f,fadeIn=0.05f,fadeOut=0.15f,fullBodyWhenStill=false};
                 else gest=new Gesture{clip="nut0",startF=0,endF=0,playSeconds=CastLen,duration=CastLen,fadeIn=0.12f,fadeOut=0.3f,fullBodyWhenStill=false};
                 if(!compress){Gesture g0=gest;gest.post=(cv,w)=>CastPose(cv,w,g0.Age);}

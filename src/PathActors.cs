@@ -507,6 +507,10 @@ namespace PainMod
             // object goes.
             flight = Mathf.Max(0.15f, data.genericFloat);
             life = muzzle ? 0.4f : flight + 0.6f;
+            // The rocket flies from origin to start, bending through the midpoint raised by a
+            // quarter of the distance.
+            start = data.origin; end = data.start;
+            bend = (start + end) * 0.5f + Vector3.up * (0.25f * Vector3.Distance(start, end));
             {
                 var pa = data.rootObject ? data.rootObject.GetComponent<PathActor>() : null;
                 if (pa) pa.Fired(data.origin);

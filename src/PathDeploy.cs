@@ -60,14 +60,23 @@ namespace PainMod
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            // fired makes the spawn happen once, 0.06 s after entry, and only on the server, which
-            // uses the deserialized fields.
+            // fired makes the spawn happen once, 0.06 s after entry or at an earlier exit, and only
+            // on the server, which uses the deserialized fields.
             if (!fired && fixedAge >= 0.06f)
             {
                 fired = true;
                 if (NetworkServer.active) PathActors.Deploy(characterBody, (PathId)path, point, aimDir, target, true);
             }
             if (isAuthority && fixedAge >= 0.15f) outer.SetNextStateToMain();
+        }
+
+        public override void OnExit()
+        {
+            // A skill that cuts the state short before 0.06 s still gets the Path its cooldown was
+            // charged for.
+            if (!fired && NetworkServer.active) PathActors.Deploy(characterBody, (PathId)path, point, aimDir, target, true);
+            fired = true;
+            base.OnExit();
         }
 
         public override InterruptPriority GetMinimumInterruptPriority() { return InterruptPriority.Any; }

@@ -805,7 +805,7 @@ public sealed class PressureFrontFx : FxBase
     /// </summary>
     private void OnDestroy()
     {
-        if (curtain) Object.Destroy(curtain); if (sheet) Object.Destroy(sheet);
+        if (curtain) Object.Destroy(curtain); if (sheet) Object.Destroy(sheet); if (sheenM) Object.Destroy(sheenM);
         if (band) Object.Destroy(band); if (bandM) Object.Destroy(bandM);
         for (int k = 0; k < 2; k++) { if (sh[k]) Object.Destroy(sh[k]); if (shM[k]) Object.Destroy(shM[k]); }
         if (lip) Object.Destroy(lip); if (lipM) Object.Destroy(lipM);

@@ -132,6 +132,7 @@ namespace PainMod
         public static bool Streaks8 = false, Ring8 = false;
         static ParticleSystem streaks; static Material streakMat, hazeMat;
         GameObject lens, ring, haze; Material hazeInst;
+        void OnDestroy() { if (hazeInst) Destroy(hazeInst); }
         Vector3 dir;
 
         public static void Prepare()
@@ -241,6 +242,7 @@ namespace PainMod
         public static float ArriveFlash = 2.2f, ArriveBurst = 1.1f, LensStart = 0.3f;
         static ParticleSystem streaks; static Material streakMat, hazeMat;
         GameObject lens, lens2, haze; Material hazeInst;
+        void OnDestroy() { if (hazeInst) Destroy(hazeInst); }
         Vector3 dir; float len; float nextStreak; float lastF;
         bool ended;
 

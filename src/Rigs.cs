@@ -480,6 +480,7 @@ namespace PainMod
             MeshData m = d.meshes[Mathf.Clamp(index, 0, d.meshes.Length - 1)];
             int n = m.v.Length / 3;
             var mesh = new Mesh { name = "Pain_" + m.name };
+            mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             Vector3[] vs = new Vector3[n], ns = new Vector3[n]; Vector2[] uv = new Vector2[n];
             for (int i = 0; i < n; i++)
             {

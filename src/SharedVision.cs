@@ -383,8 +383,8 @@ namespace PainMod
                     // pose.
                     if (cataK > 0.001f) CataArms(cv, cataK * (cata ? w : 1f), u, 0f);
                 };
-                if (!cataOn) gest.keepFadeIn = true;
-                v.PlayGesture(gest, cataOn ? 0.08f : 0.2f);
+                if (!cata) gest.keepFadeIn = true;
+                v.PlayGesture(gest, cata ? 0.08f : 0.2f);
             }
             Plugin.Log.LogInfo("PAIN_SHINRA charge start cooldownStopwatch=" + (activatorSkillSlot ? activatorSkillSlot.rechargeStopwatch.ToString("0.00") + " stock=" + activatorSkillSlot.stock : "-"));
             chargeSound = Snd.Sfx("ChargeLoop", gameObject);

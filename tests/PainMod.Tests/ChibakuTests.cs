@@ -22,7 +22,11 @@ namespace PainMod.Tests
             tough.RecalculateStats();
             // A shallow aim that meets the ground about 32 m ahead, inside the 24 to 44 m band.
             Game.Aim(new Vector3(0f, -0.045f, 1f));
+            // With the clips in his model, the cast and the compress play their gestures.
+            CharVisual look = CharVisual.Find(pain);
+            foreach (string clip in new[] { "nut0", "skl1_s" }) look.Anim.AddClip(new AnimationClip(), clip);
             Game.Hold(KeyCode.R, 0.1f);
+            Assert.Equal("nut0", look.Gest?.clip);
             Game.Step(0.5f);
             Ray aim = new Ray(pain.inputBank.aimOrigin, pain.inputBank.aimDirection);
             Vector3 cast = aim.GetPoint(aim.origin.y / -aim.direction.y);
@@ -39,6 +43,7 @@ namespace PainMod.Tests
             Assert.True(ticked >= 2f * Tuning.ChibakuTickDamage.Value * 0.5f * pain.damage, "ticks " + ticked);
 
             Game.Hold(KeyCode.R, 0.1f);
+            Assert.Equal("skl1_s", look.Gest?.clip);
             Game.Step(0.8f);
             Assert.True(s.compressAt >= 0f);
             Assert.False(beetle.healthComponent.alive);

@@ -150,8 +150,18 @@ namespace PainMod.Tests
             CharacterBody weak = Tough(new Vector3(-4f, 0f, 10f));
             weak.healthComponent.health = weak.healthComponent.fullHealth * 0.2f;
             Game.Hold(KeyCode.Alpha4, 0.1f);
+            // The soul drawn out is a mesh baked from the beetle's, and it goes with the effect.
+            Mesh soul = null;
+            for (int i = 0; i < 40 && !soul; i++)
+            {
+                Game.Step(0.1f);
+                SoulFxC fx = Object.FindObjectsOfType<SoulFxC>().FirstOrDefault();
+                if (fx) soul = fx.GetComponentInChildren<MeshFilter>().sharedMesh;
+            }
+            Assert.True(soul);
             Game.Step(4f);
             Assert.False(weak.healthComponent.alive);
+            Assert.False(soul);
 
             pain = Game.Start();
             CharacterBody full = Tough(new Vector3(-4f, 0f, 10f));
