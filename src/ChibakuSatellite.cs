@@ -278,7 +278,7 @@ namespace PainMod
 			foreach (var go in owned)
 				if (go) Destroy(go);
 			if (coreMat) Destroy(coreMat); if (massMat) Destroy(massMat);
-			if (corona && corona.GetComponent<Renderer>()) Destroy(corona.GetComponent<Renderer>().material);
+			if (corona) Destroy(corona.GetComponent<Renderer>().material);
 			// The server also releases every captured body here, so destroying the satellite
 			// before Release runs leaves nobody restrained.
 			if (NetworkServer.active)
