@@ -120,8 +120,8 @@ namespace PainMod
             Transform thighR = Bone("r thigh");
             // IsChildOf is true for the bone itself, so spine and thighs count in their own masks.
             // Without a spine, every upper entry is false.
-            upper = bones.Select(t => (bool)spine && t.IsChildOf(spine)).ToArray();
-            legs = bones.Select(t => (bool)thighL && t.IsChildOf(thighL) || (bool)thighR && t.IsChildOf(thighR)).ToArray();
+            upper = bones.Select(t => spine && t.IsChildOf(spine)).ToArray();
+            legs = bones.Select(t => thighL && t.IsChildOf(thighL) || thighR && t.IsChildOf(thighR)).ToArray();
             cachePos = new Vector3[bones.Length];
             cacheRot = new Quaternion[bones.Length];
             // Clearing current makes the next PlayLoop cross-fade, even to the clip already named.
@@ -625,7 +625,7 @@ namespace PainMod
         /// Uses the remote motion's grounded flag, and the motor only when there is no motion
         /// component.
         /// </summary>
-        public bool Grounded => (bool)body && Motion ? Motion.Grounded : (bool)body && body.characterMotor && body.characterMotor.isGrounded;
+        public bool Grounded => body && Motion ? Motion.Grounded : body && body.characterMotor && body.characterMotor.isGrounded;
 
         Quaternion presRot;
         bool presRotSet;
@@ -645,7 +645,7 @@ namespace PainMod
             if (cachePos == null || bones == null) InitRig();
             FollowSkin();
 
-            if (isDisplay || !(bool)body)
+            if (isDisplay || !body)
             {
                 // lobby: intro, then the second pose, then the idle loop
                 if (current == LobbyIntro && Time.time > lobbyPoseUntil - LobbyBlend
@@ -681,7 +681,7 @@ namespace PainMod
             // 900 degrees per second: a 180-degree change of Action.yaw takes 0.2 s.
             yawNow = Mathf.MoveTowardsAngle(yawNow, want, Time.deltaTime * 900f);
 
-            Quaternion bodyDir = (bool)body.characterDirection
+            Quaternion bodyDir = body.characterDirection
                 ? RoR2.Util.QuaternionSafeLookRotation(body.characterDirection.forward)
                 : body.gameObject.transform.rotation;
             // while riding, the rig follows the direction of travel
@@ -728,7 +728,7 @@ namespace PainMod
             Transform model = body.modelLocator ? body.modelLocator.modelParentTransform : null;
             // Presentation goes to this model's position, shifted by the foot's offset from the
             // model parent. The feet therefore land on body.footPosition wherever the parent sits.
-            Presentation.position = (bool)model
+            Presentation.position = model
                 ? transform.position + (body.footPosition - model.position)
                 : body.footPosition;
             // A smoothstep of wallBlend, so the slide onto the wall eases in and out.
@@ -1027,7 +1027,7 @@ namespace PainMod
             if (!clip) { Gest = null; return; }
 
             bool ground = Grounded;
-            float speedSq = (bool)body && Motion ? new Vector2(Motion.Velocity.x, Motion.Velocity.z).sqrMagnitude : 0f;
+            float speedSq = body && Motion ? new Vector2(Motion.Velocity.x, Motion.Velocity.z).sqrMagnitude : 0f;
             // a committed gesture yields its tail when the player moves off
             if (g.commit && age > g.Play && speedSq > 4f && g.duration - age > TailYield)
             {
@@ -1695,7 +1695,7 @@ namespace PainMod
         float hoverLean;
         bool hoverWasOn;
 
-        public bool Flying => (bool)body && !isDisplay && PainFlight.Flying(body);
+        public bool Flying => body && !isDisplay && PainFlight.Flying(body);
 
         void Hover()
         {

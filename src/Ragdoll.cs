@@ -34,7 +34,7 @@ public static class Ragdoll {
 		pres.SetParent(null, true);
 		if (v.Anim) v.Anim.Stop();
 		v.Dying = true;
-		((MonoBehaviour)v).enabled = false;
+		v.enabled = false;
 		if (v.Rig) v.Rig.localPosition = Vector3.zero;
 
 		Dictionary<string, Rigidbody> bodies = new Dictionary<string, Rigidbody>();
@@ -52,16 +52,16 @@ public static class Ragdoll {
 			// capsule along the bone's dominant axis toward its first leading child, or up at the ends
 			Transform child = null;
 			foreach (Transform c in t) if (c.childCount > 0 || c.name.Contains("hand") || c.name.Contains("foot")) { child = c; break; }
-			CapsuleCollider c2 = t.gameObject.AddComponent<CapsuleCollider>();
+			CapsuleCollider capsule = t.gameObject.AddComponent<CapsuleCollider>();
 			float len = child ? child.localPosition.magnitude : 0.18f;
 			float sc = Mathf.Max(0.01f, t.lossyScale.x);
 			// Dividing by the bone's x scale keeps the world radius: at scale 0.5, 0.13 becomes
 			// 0.26 locally.
-			c2.radius = (pr[0] == "pelvis" || pr[0] == "spine1" ? 0.13f : pr[0] == "head" ? 0.11f : 0.06f) / sc;
-			c2.height = Mathf.Max(c2.radius * 2f, len);
+			capsule.radius = (pr[0] == "pelvis" || pr[0] == "spine1" ? 0.13f : pr[0] == "head" ? 0.11f : 0.06f) / sc;
+			capsule.height = Mathf.Max(capsule.radius * 2f, len);
 			Vector3 dir = child ? child.localPosition.normalized : Vector3.up;
-			c2.direction = Mathf.Abs(dir.x) > Mathf.Abs(dir.y) ? (Mathf.Abs(dir.x) > Mathf.Abs(dir.z) ? 0 : 2) : (Mathf.Abs(dir.y) > Mathf.Abs(dir.z) ? 1 : 2);
-			c2.center = dir * len * 0.5f;
+			capsule.direction = Mathf.Abs(dir.x) > Mathf.Abs(dir.y) ? (Mathf.Abs(dir.x) > Mathf.Abs(dir.z) ? 0 : 2) : (Mathf.Abs(dir.y) > Mathf.Abs(dir.z) ? 1 : 2);
+			capsule.center = dir * len * 0.5f;
 
 			bodies[pr[0]] = rb;
 

@@ -372,7 +372,6 @@ namespace PainMod
                 {
                     // A costume with its own extra bones: they join the same skeleton.
                     var all = bones.ToList();
-                    Transform[] extra = new Transform[sd.bones.Length];
                     for (int i = 0; i < sd.bones.Length; i++)
                     {
                         BoneData sb = sd.bones[i];
@@ -385,7 +384,6 @@ namespace PainMod
                         t.localRotation = Q(sb.rest.q);
                         t.localScale = V(sb.rest.s);
                         all.Add(t);
-                        extra[i] = t;
                     }
                     bindBones = all.ToArray();
                 }
