@@ -66,7 +66,7 @@ namespace PainMod
 
         bool chainKnown;
         float anchorW;
-        float anchorD;
+        float anchorTipFwd;
 
         Transform tBase2;
         Vector3 tipScale0;
@@ -91,7 +91,7 @@ namespace PainMod
 
         public Transform FaceTarget;
         float kingYaw;
-        bool groundKnownK;
+        bool kingGroundKnown;
         float kingGround;
 
         Transform[] guns;               // the two front launchers
@@ -129,7 +129,7 @@ namespace PainMod
         bool rigRotKnown;
 
         float nextShot, finalAt, biteReady;
-        float logicT;
+        float retargetAt;
         int bites, missiles;
         bool finalDone;
         bool grabbed, judged;
@@ -322,7 +322,7 @@ namespace PainMod
                 // once at 4.6 s, the moment NarakaTick bites. Revival: it opens at 0.6–0.9 s,
                 // shuts at 2–2.15 s, opens at 3.2–3.35 s and shuts at 3.7–4.0 s. A withdrawing
                 // normal head keeps it shut.
-                float k2 = withdrawing && !revival ? 0f
+                float jawOpen = withdrawing && !revival ? 0f
                     : revival ? (age < 2f ? Mathf.Clamp01((age - 0.6f) / 0.3f)
                         : age < 3.2f ? Mathf.Clamp01(1f - (age - 2f) / 0.15f)
                         : age < 3.7f ? Mathf.Clamp01((age - 3.2f) / 0.15f)
@@ -331,7 +331,7 @@ namespace PainMod
                 // Reset to the rest rotation first, so the 26 degree opening is applied to a known
                 // base and cannot compound across frames.
                 jaw.localRotation = jawRest;
-                jaw.rotation = Quaternion.AngleAxis(-26f * k2, enma.right) * jaw.rotation;
+                jaw.rotation = Quaternion.AngleAxis(-26f * jawOpen, enma.right) * jaw.rotation;
             }
             // Keeps the tongue at the offset captured against the head bone, after this frame's
             // moves.
@@ -468,7 +468,7 @@ namespace PainMod
             // With no chain or no usable segment, anchoring is off for this frame.
             if (chainB.Count == 0 || !ChainPoint(chainA, chainB, mouth, out Vector3 q)) { anchorW = 0; return; }
             float tipFwd = Vector3.Dot(chainB[chainB.Count - 1].position - mouth, fwd);
-            anchorD = tipFwd;
+            anchorTipFwd = tipFwd;
             if (TongueClip9)
             {
                 TongueClip(mouth, q, tipFwd);
@@ -599,7 +599,7 @@ namespace PainMod
                     p.ChainFind();
                     if (ChainPoint(p.chainA, p.chainB, m, out Vector3 cp))
                         bones += " meshGap=" + (cp - m).magnitude.ToString("0.000")
-                            + " out=" + p.anchorW.ToString("0.00") + " tipFwd=" + p.anchorD.ToString("0.00")
+                            + " out=" + p.anchorW.ToString("0.00") + " tipFwd=" + p.anchorTipFwd.ToString("0.00")
                             + (TongueClip9 && p.chainO.Count > 0 ? " clipK=" + p.clipK + " tipVis=" + p.clipVis.ToString("0.00")
                             + " rootGap=" + Mathf.Max(p.tongueBase ? (p.tongueBase.position - m).magnitude : 0,
                                 p.chainO[0] ? (p.chainO[0].position - m).magnitude : 0,
@@ -718,7 +718,7 @@ namespace PainMod
                 new Vector3(0, 0, -4.8f),
                 new Vector3(-5.2f, 0, -3.2f), new Vector3(5.2f, 0, -3.2f),
             };
-            float body = base.transform.position.y;
+            float actorY = base.transform.position.y;
             float bestScore = 1e9f;
             Vector3 fwd = Aim.Flat(base.transform.forward), side = Vector3.Cross(Vector3.up, fwd);
             // Each stand needs at least 4 of its 5 ground rays to hit. Score = height spread +
@@ -736,7 +736,7 @@ namespace PainMod
                 }
                 if (n < 4) continue;
                 // flatness first, then closeness to the actor's height, with the centre stand preferred
-                float s = (hi - lo) + 0.5f * Mathf.Abs(mean / n - body) + (c.z == -6.5f && c.x == 0 ? 0f : 0.6f);
+                float s = (hi - lo) + 0.5f * Mathf.Abs(mean / n - actorY) + (c.z == -6.5f && c.x == 0 ? 0f : 0.6f);
                 // If no stand qualifies, kingBaseL keeps its previous value.
                 if (s < bestScore) { bestScore = s; kingBaseL = c; }
             }
@@ -754,8 +754,8 @@ namespace PainMod
                 return Physics.Raycast(w + Vector3.up * 8f, Vector3.down, out RaycastHit h, 30f,
                         LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? (float?)h.point.y : null;
             }
-            if (groundKnownK) return kingGround;
-            groundKnownK = true;
+            if (kingGroundKnown) return kingGround;
+            kingGroundKnown = true;
             ChooseKingBase();
             Vector3 o = base.transform.TransformPoint(kingBaseL);
             Vector3 fwd = Aim.Flat(base.transform.forward), side = Vector3.Cross(Vector3.up, fwd);
@@ -1908,10 +1908,10 @@ namespace PainMod
         void DogTick(float age)
         {
             // Retargets when the target dies, and every 1.5 s anyway.
-            if (!target || !target.healthComponent || !target.healthComponent.alive || age > logicT)
+            if (!target || !target.healthComponent || !target.healthComponent.alive || age > retargetAt)
             {
                 target = PickDogTarget();
-                logicT = age + 1.5f;
+                retargetAt = age + 1.5f;
             }
             // The 0.05 s margin lets a step that falls just after leapUntil still run the landing.
             // The landing sets leapUntil to -1, which ends it.
@@ -1960,7 +1960,7 @@ namespace PainMod
                 Plugin.Log.LogInfo("PAIN_PATHS dog leap d=" + d.ToString("0") + " dy=" + (land.y - pos.y).ToString("0.0"));
                 return;
             }
-            if (DogSmooth9) DogSteer9(flat, d, reach);
+            if (DogSmooth9) DogSteer(flat, d, reach);
             else
             {
                 if (d > reach)
@@ -2021,7 +2021,7 @@ namespace PainMod
         /// DogYawAcc9, sqrt(2·a·err); and DogYawLin9 per degree. Example: 30° off gives min(540,
         /// 379, 300) = 300°/s.
         /// </summary>
-        void DogFace9(Vector3 at)
+        void DogFace(Vector3 at)
         {
             float dt = Time.fixedDeltaTime;
             Vector3 to = at - base.transform.position;
@@ -2040,10 +2040,10 @@ namespace PainMod
         }
 
         /// <summary>
-        /// DogAttempt9 picks the mode: 3 is the straight chase with DogFace9 turning, 2 is handled
-        /// below, and any other value goes to DogSteer9a.
+        /// DogAttempt9 picks the mode: 3 is the straight chase with DogFace turning, 2 is handled
+        /// below, and any other value goes to DogSteerAlongFacing.
         /// </summary>
-        void DogSteer9(Vector3 flat, float d, float reach)
+        void DogSteer(Vector3 flat, float d, float reach)
         {
             if (DogAttempt9 == 3)
             {
@@ -2060,12 +2060,12 @@ namespace PainMod
                     Vector3 sep = Separation();
                     if (sep.sqrMagnitude > 0.01f) DogGround(pos + sep * Time.fixedDeltaTime);
                 }
-                DogFace9(target.corePosition);
+                DogFace(target.corePosition);
                 return;
             }
             if (DogAttempt9 != 2)
             {
-                DogSteer9a(flat, d, reach);
+                DogSteerAlongFacing(flat, d, reach);
                 return;
             }
             float dt = Time.fixedDeltaTime;
@@ -2104,7 +2104,7 @@ namespace PainMod
         /// Moves along its own facing. The turn rate limit falls from DogTurnSlow9 at rest to
         /// DogTurnRun9 at full speed.
         /// </summary>
-        void DogSteer9a(Vector3 flat, float d, float reach)
+        void DogSteerAlongFacing(Vector3 flat, float d, float reach)
         {
             float dt = Time.fixedDeltaTime;
             Vector3 p = base.transform.position;

@@ -33,7 +33,7 @@ namespace PainMod
         {
             for (var k = 0; k < 6; k++)
             {
-                var holder = new GameObject("PainPath_" + (ActorKind)(byte)k);
+                var holder = new GameObject("PainPath_" + (ActorKind)k);
                 holder.AddComponent<NetworkIdentity>();
                 var nt = holder.AddComponent<NetworkTransform>();
                 nt.transformSyncMode = NetworkTransform.TransformSyncMode.SyncTransform;
@@ -45,7 +45,7 @@ namespace PainMod
                 nt.interpolateRotation = 1f;
                 var a = holder.AddComponent<PathActor>();
                 a.kindId = (byte)k;
-                prefabs[k] = R2API.PrefabAPI.InstantiateClone(holder, "PainPath_" + (ActorKind)(byte)k, true);
+                prefabs[k] = R2API.PrefabAPI.InstantiateClone(holder, "PainPath_" + (ActorKind)k, true);
                 Object.Destroy(holder);
                 Plugin.NetworkPrefabs.Add(prefabs[k]);
             }
@@ -92,12 +92,12 @@ namespace PainMod
                     }
                     else col.enabled = false;
                 }
-                var cm0 = body.GetComponent<CharacterMotor>();
-                if (cm0)
+                var motor = body.GetComponent<CharacterMotor>();
+                if (motor)
                 {
                     // With both motors off and the rigidbody kinematic, the body stays where it is
                     // placed.
-                    cm0.enabled = false;
+                    motor.enabled = false;
                     var kc = body.GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
                     if (kc) kc.enabled = false;
                 }
@@ -205,21 +205,21 @@ namespace PainMod
 
             // Walls and roofs: look for ground under points pulled back toward the
             // camera, smallest offsets first, then the nearest ground node.
-            float[] keep = new float[] { 0f, 0.9f, 2f, 3.5f };
-            for (int i = 0; i < keep.Length; i++)
+            float[] pullBack = new float[] { 0f, 0.9f, 2f, 3.5f };
+            for (int i = 0; i < pullBack.Length; i++)
             {
                 // On a wall the zero offset would drop from against the wall itself, so only
                 // pulled-back points are tried.
-                if (wall && keep[i] == 0f) continue;
+                if (wall && pullBack[i] == 0f) continue;
                 Vector3 drop;
                 // Each probe starts 0.5 m above the pulled-back point so the downward ray can find
                 // the floor under it.
-                if (!Drop(hit + away * keep[i] + Vector3.up * 0.5f, out drop)) continue;
+                if (!Drop(hit + away * pullBack[i] + Vector3.up * 0.5f, out drop)) continue;
                 // A dropped point may drift past the hit, so 6 m beyond range is allowed.
                 if ((drop - o).magnitude > range + 6f) continue;
                 if (Fits(drop)) { foot = drop; return true; }
             }
-            var ng = (bool)RoR2.SceneInfo.instance
+            var ng = RoR2.SceneInfo.instance
                 ? RoR2.SceneInfo.instance.groundNodes : null;
             if (ng)
             {
@@ -314,9 +314,9 @@ namespace PainMod
                 // Naraka faces its owner, other kinds face the target, or along the aim when there
                 // is none. A zero-length facing falls back to the aim.
                 Vector3 fc = p == PathId.Naraka ? Aim.Flat(o - where)
-                    : (bool)bodyT ? Aim.Flat(bodyT.corePosition - where) : flat;
+                    : bodyT ? Aim.Flat(bodyT.corePosition - where) : flat;
                 if (fc.sqrMagnitude < 0.01f) fc = flat;
-                Spawn((ActorKind)(byte)p, owner, where, fc, bodyT, 1f, false);
+                Spawn((ActorKind)p, owner, where, fc, bodyT, 1f, false);
                 return;
             }
             // 38 m cap on distance from the owner's feet (38 squared is 1444).
@@ -350,19 +350,18 @@ namespace PainMod
             }
             if (p != PathId.Human)        // the step back sets its own arrival height
                 where = Combat.Ground(where + Vector3.up * 2f, 40f);
-            var tBody = bodyT;
-            Vector3 face = tBody ? Aim.Flat(tBody.corePosition - where) : flat;
+            Vector3 face = bodyT ? Aim.Flat(bodyT.corePosition - where) : flat;
             if (p == PathId.Naraka)
             {
                 // Naraka replaces the spot above: 4.5 m past the target (or the aim point) on the
                 // owner's line, 2 m to the right, facing back at the owner.
-                Vector3 fwd = tBody ? tBody.footPosition : point;
+                Vector3 fwd = bodyT ? bodyT.footPosition : point;
                 var foe = Aim.Flat(fwd - o);
                 where = Combat.Ground(fwd + foe * 4.5f
                     + Vector3.Cross(Vector3.up, foe) * 2f + Vector3.up * 2f, 40f);
                 face = Aim.Flat(o - where);
             }
-            Spawn((ActorKind)(byte)p, owner, where, face, tBody, 1f, false);
+            Spawn((ActorKind)p, owner, where, face, bodyT, 1f, false);
         }
 
         public static PathActor Spawn(ActorKind k, CharacterBody owner, Vector3 at,

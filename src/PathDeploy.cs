@@ -32,10 +32,10 @@ namespace PainMod
                 // while still keeping the target from AimPoint.
                 if (path != (byte)PathId.Preta)
                 {
-                    Vector3 cp; string cf;
-                    cursorOk = PathActors.CursorPoint(characterBody, ray, out cp, out cf);
+                    Vector3 cp; string why;
+                    cursorOk = PathActors.CursorPoint(characterBody, ray, out cp, out why);
                     point = cursorOk ? cp : PathActors.Fallback(characterBody, ray);
-                    if (!cursorOk) Plugin.Log.LogInfo("PAIN_PATHS cursor fallback: " + cf);
+                    if (!cursorOk) Plugin.Log.LogInfo("PAIN_PATHS cursor fallback: " + why);
                 }
                 // The cooldown starts on the authority at entry, before the server spawns
                 // anything.

@@ -50,11 +50,11 @@ namespace PainMod
 
         public float Cooldown(PathId p)
         {
-            GenericSkill n = body && body.skillLocator ? body.skillLocator.special : null;
+            GenericSkill special = body && body.skillLocator ? body.skillLocator.special : null;
             float c = BaseCooldown(p);
             // Follows the special slot's cooldown modifiers. Example: base 10 s, scale 0.8, flat 1
             // → 7 s. The result never drops below 0.5 s.
-            if (n) c = c * n.cooldownScale - n.flatCooldownReduction;
+            if (special) c = c * special.cooldownScale - special.flatCooldownReduction;
             return Mathf.Max(0.5f, c);
         }
 
