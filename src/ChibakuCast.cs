@@ -75,7 +75,7 @@ namespace PainMod {
         /// A recast only compresses a satellite at least 2.7 s plus the tuned delay old. A negative
         /// compressAt means no compress is scheduled yet.
         /// </summary>
-        public static bool CanRecast(CharacterBody b){var s=For(b);return s!=null&&s.Age>=2.7f+Tuning.ChibakuMinRecast.Value&&s.compressAt<0f;}
+        public static bool CanRecast(CharacterBody b){var s=For(b);return s!=null&&s.Age>=ChibakuSatellite.SettleTime+Tuning.ChibakuMinRecast.Value&&s.compressAt<0f;}
         }
     public sealed class ChibakuCast : BaseSkillState {
         public bool compress;
@@ -86,7 +86,7 @@ namespace PainMod {
         /// <summary>
         /// 0.5 + 2.7 - 0.12 = 3.08 s, so CastLen is 4.23 s.
         /// </summary>
-        public static float SignAt=SpawnT+2.7f-0.12f,SignIn=0.16f;
+        public static float SignAt=SpawnT+ChibakuSatellite.SettleTime-0.12f,SignIn=0.16f;
         public static float CastLen=SignAt+1.15f;
         Gesture gest;
         public static Vector3 PalmTarget(CharVisual v){
@@ -122,21 +122,20 @@ namespace PainMod {
                     CharVisual cv=CharVisual.Find(characterBody);
                     Transform upr=cv?cv.Bone("r upperarm"):null;
                     from=upr?upr.position+Vector3.up*0.8f+Aim.Flat(ray.direction)*0.22f:characterBody.corePosition+Vector3.up*1.4f;
-                    float rng=Tuning.ChibakuRange.Value;
-                    Vector3 aim=Combat.AimHit(ray,characterBody,rng,out RaycastHit ah,false)?ah.point:Combat.Ground(ray.origin+Aim.Flat(ray.direction)*35f+Vector3.up*20f,120f);
-                    Vector3 head=characterBody.footPosition;
-                    Vector3 flatOff=new Vector3(aim.x-head.x,0,aim.z-head.z);
+                    Vector3 aim=Combat.AimHit(ray,characterBody,Tuning.ChibakuRange.Value,out RaycastHit ah,false)?ah.point:Combat.Ground(ray.origin+Aim.Flat(ray.direction)*35f+Vector3.up*20f,120f);
+                    Vector3 feet=characterBody.footPosition;
+                    Vector3 flatOff=new Vector3(aim.x-feet.x,0,aim.z-feet.z);
                     float off=flatOff.magnitude;
                     // The horizontal distance from the feet is clamped to 24–44 m. For example, an
                     // aim 10 m away is pushed out to 24 m in the same direction.
                     if(off<24f||off>44f){Vector3 dir=off>0.1f?flatOff/off:Aim.Flat(ray.direction);
-                        aim=Combat.Ground(head+dir*Mathf.Clamp(off,24f,44f)+Vector3.up*25f,80f);
+                        aim=Combat.Ground(feet+dir*Mathf.Clamp(off,24f,44f)+Vector3.up*25f,80f);
                         }
                     to=aim+Vector3.up*Tuning.ChibakuHeight.Value;
                     // Under a ceiling the satellite sits 4 m below the hit so it does not clip
                     // into it.
-                    if(Physics.Raycast(aim+Vector3.up,Vector3.up,out RaycastHit hih,Tuning.ChibakuHeight.Value,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))
-                        to=hih.point-Vector3.up*4f;
+                    if(Physics.Raycast(aim+Vector3.up,Vector3.up,out RaycastHit ceiling,Tuning.ChibakuHeight.Value,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))
+                        to=ceiling.point-Vector3.up*4f;
                     bool airborne=(characterMotor&&!characterMotor.isGrounded)||PainFlight.Flying(characterBody);
                     // When airborne, or when the target would rise less than 6 m, a fixed arc of
                     // 24 m out and 17 m up is used. A wall shortens it, but never below 3 m.

@@ -26,7 +26,7 @@ namespace PainMod
 		/// Copied from V8Seat in Awake, so changing the static later never switches a live instance
 		/// between the two look paths.
 		/// </summary>
-		bool v8;
+		bool layered;
 		float nextScan;
 		float nextTick;
 		int crushTicks;
@@ -88,8 +88,8 @@ namespace PainMod
 		{
 			get
 			{
-				// v8：离散阶梯层随 f 外推
-				float r = v8 ? VisR(Formation) : Mathf.Lerp(RMin, RMax, Mathf.Sqrt(Formation));
+				// 离散阶梯层随 f 外推
+				float r = layered ? VisR(Formation) : Mathf.Lerp(RMin, RMax, Mathf.Sqrt(Formation));
 				if (compressAt >= 0f)
 				{
 					float c = Mathf.Clamp01((Age - compressAt) / CrushTime);
@@ -262,7 +262,7 @@ namespace PainMod
 		{
 			// Registered for the whole life; OnDestroy removes it.
 			ChibakuEvent.Live.Add(this);
-			v8 = V8Seat;
+			layered = V8Seat;
 		}
 
 		void Start()
@@ -627,15 +627,15 @@ namespace PainMod
 
 				// A repeated call does nothing after the first.
 				Meshes();
-				// Chunks need v8, Chunks8 and a chunk kit. Otherwise v8 layers or v7 plates are
+				// Chunks need layered, Chunks8 and a chunk kit. Otherwise layers or plates are
 				// built, both needing the plate meshes.
-				if (v8 && Chunks8 && RockKit.Chunks != null && RockKit.Chunks.Length > 0)
+				if (layered && Chunks8 && RockKit.Chunks != null && RockKit.Chunks.Length > 0)
 				{
-					BuildChunks8();
+					BuildChunks();
 				}
-				else if (sPlate != null && v8)
+				else if (sPlate != null && layered)
 				{
-					BuildLayers8();
+					BuildLayers();
 				}
 				else if (sPlate != null)
 				{
@@ -714,8 +714,8 @@ namespace PainMod
 			}
 			catch (System.Exception ex) { Plugin.Log.LogWarning("PAIN_CHIBAKU look " + ex.Message); }
 		}
-		// v8 离散阶梯：三层随 f 外推；每层子件打乱顺序，在该层窗口内依次到位
-		void BuildLayers8()
+		// 离散阶梯：三层随 f 外推；每层子件打乱顺序，在该层窗口内依次到位
+		void BuildLayers()
 		{
 			int n = sPlate.Length;
 			// The rnd draws below come in a fixed order, so adding a draw reshuffles every later
@@ -778,7 +778,7 @@ namespace PainMod
 		}
 
 		// chunks 模式：每层按球面均匀方向铺放碎块
-		void BuildChunks8()
+		void BuildChunks()
 		{
 
 			var rnd = new System.Random(13);
@@ -800,7 +800,7 @@ namespace PainMod
 					int j = rnd.Next(i + 1); int t = order[i]; order[i] = order[j]; order[j] = t;
 				}
 				// 碎块尺寸：按该层面积均分到 n 块的覆盖长度
-				float size8 = R * Mathf.Sqrt(4f / n) * ChunkCover8;
+				float chunkSize = R * Mathf.Sqrt(4f / n) * ChunkCover8;
 				for (int k = 0; k < n; k++)
 				{
 					int code = order[k];
@@ -814,33 +814,32 @@ namespace PainMod
 					var mesh = chunks[rnd.Next(chunks.Length)];
 					{
 						// Dividing the bounding diagonal by about √3 gives 1 for a unit cube.
-						// sizeE then brings every mesh to size8 with ±15% jitter.
+						// sizeE then brings every mesh to chunkSize with ±15% jitter.
 						float extent = Mathf.Max(0.05f, mesh.bounds.size.magnitude / 1.73f);
-						float sizeE = size8 / extent * (0.85f + 0.3f * (float)rnd.NextDouble());
+						float sizeE = chunkSize / extent * (0.85f + 0.3f * (float)rnd.NextDouble());
 						var pivot = new GameObject("chunk" + layer + "_" + code).transform;
 						pivot.SetParent(shell, false);
 						var m = new GameObject("mesh");
 						m.transform.SetParent(pivot, false);
 						m.AddComponent<MeshFilter>().sharedMesh = mesh;
 						m.AddComponent<MeshRenderer>().sharedMaterial = sRockMat ? sRockMat : RockKit.Mat;
-						var ddir = dir;
-						var away = new Vector3(ddir.x, 0f, ddir.z);
+						var away = new Vector3(dir.x, 0f, dir.z);
 						away = away.sqrMagnitude > 0.01f ? away.normalized : Vector3.right;
 						if (ownerDir.sqrMagnitude > 0.01f && Vector3.Dot(away, ownerDir) < 0.1f)
 							away = (away + ownerDir * 1.4f).normalized;
 						float arrive = Mathf.Lerp(LayerW0[layer], LayerW1[layer], (k + 1f) / n);
-						var qq = Quaternion.LookRotation(ddir, Mathf.Abs(ddir.y) > 0.95f ? Vector3.forward : Vector3.up)
+						var qq = Quaternion.LookRotation(dir, Mathf.Abs(dir.y) > 0.95f ? Vector3.forward : Vector3.up)
 										 * Quaternion.AngleAxis((float)rnd.NextDouble() * 360f, Vector3.forward);   // 朝外对齐 + 绕自轴随机
 						plates.Add(new Plate
 						{
-							pivot = pivot, bc = Vector3.zero, dir = ddir, q = qq,
+							pivot = pivot, bc = Vector3.zero, dir = dir, q = qq,
 							spin = UnityEngine.Random.rotation, arrive = 2.8f + arrive * span,
 							startOff = away * UnityEngine.Random.Range(12f, 30f),
 							buckle = UnityEngine.Random.Range(0.12f, 0.3f),
 							buckleAxis = UnityEngine.Random.onUnitSphere,
-							fallVel = ddir * UnityEngine.Random.Range(4f, 9f),
+							fallVel = dir * UnityEngine.Random.Range(4f, 9f),
 							layer = layer, sc = sizeE * extent * 0.3f, isChunk = true,
-							seat = ddir * (R - sizeE * extent * 0.5f * ChunkSink8),
+							seat = dir * (R - sizeE * extent * 0.5f * ChunkSink8),
 							cscale = new Vector3(sizeE, sizeE, sizeE * ChunkFlat8),
 						});
 						pivot.gameObject.SetActive(false);
@@ -850,7 +849,7 @@ namespace PainMod
 			Plugin.Log.LogInfo("PAIN_CHIBAKU v8 chunks layers=" + LayerR8.Length + " pieces=" + plates.Count);
 		}
 		// 每层落成后合并为一个网格
-		void CombineLayers8(float age, int closed, float sk, bool comp)
+		void CombineLayers(float age, int closed, float sk, bool comp)
 		{
 			for (int layer = 0; layer < combined.Length && layer < LayerR8.Length; layer++)
 			{
@@ -895,7 +894,7 @@ namespace PainMod
 			}
 		}
 		// 当前填充球半径：落位中的层之内，最后向整球半径收束
-		float FillR8(float age, float f)
+		float FillRadius(float age, float f)
 		{
 			int c = 0;
 			while (c < LayerR8.Length - 1 && f > LayerW1[c]) c++;
@@ -910,7 +909,7 @@ namespace PainMod
 			float ss = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((f - SphereFrom8) / (1f - SphereFrom8)));
 			return Mathf.Lerp(last, RMax * (Chunks8 ? ChunkSkin8 : Skin8), ss);
 		}
-		void Look8(float age, float f, Vector3 c, bool comp, float ca)
+		void LayeredLook(float age, float f, Vector3 c, bool comp, float ca)
 		{
 			var g = Ground;
 			var ishell = shell ? Quaternion.Inverse(shell.rotation) : Quaternion.identity;
@@ -924,10 +923,10 @@ namespace PainMod
 			if (mass)
 			{
 				float fr = age < SettleTime || (comp && ca > BreakAt) ? 0f
-						 : FillR8(age, f) * sq;
+						 : FillRadius(age, f) * sq;
 				mass.transform.position = c;
 				mass.transform.localScale = Vector3.one * fr * 2f;
-				mass.transform.rotation = Quaternion.identity;   // v8：填充球不旋转
+				mass.transform.rotation = Quaternion.identity;   // 填充球不旋转
 				if (Combat.Trace != null && Time.time >= nextFillLog)
 				{
 					nextFillLog = Time.time + 0.5f;
@@ -973,7 +972,7 @@ namespace PainMod
 				float overshoot = loc > Contact8 ? 1f - Dip8 * Mathf.Sin(Mathf.Clamp01((loc - Contact8) / (1f - Contact8)) * Mathf.PI) : 1f;  // 触壳后轻微下沉再回弹
 				float atEnd = pl.layer == LayerR8.Length - 1 && !pl.isChunk ? Mathf.Lerp(1f, Sink8, ss) : 1f;
 
-				Vector3 center = pl.isChunk ? pl.seat : pl.q * ((pl.bc - sCentre) * pl.sc);   // v8：各层自带比例，与 f 解耦
+				Vector3 center = pl.isChunk ? pl.seat : pl.q * ((pl.bc - sCentre) * pl.sc);   // 各层自带比例，与 f 解耦
 				Vector3 centre = center * overshoot * atEnd * (1f - (pl.buckle + 0.15f) * kick);
 				var from = g + pl.startOff - c;
 				// A 7 m arc rises above the straight path and peaks at mid-flight. Positions are
@@ -992,11 +991,11 @@ namespace PainMod
 					// The spread eases out over the first 0.35 s. The drop adds a gravity-like
 					// term, capped at 40 m, and pieces with larger buckle fall and spin faster.
 					float w = 1f - Mathf.Pow(1f - Mathf.Clamp01(cr / 0.35f), 2f);
-					float mass8 = 0.75f + pl.buckle * 2.2f;
+					float weight = 0.75f + pl.buckle * 2.2f;
 					var dir = pl.dir;
 					if (dir.y > 0f) dir.y *= 0.15f;   // 向上分量压低：碎块水平散开，不向上冲
-					tp += ishell * (dir * (CrumbleSpread * w) + Vector3.down * Mathf.Min(40f, CrumbleDrop * cr + 4.9f * mass8 * cr * cr));
-					tr = Quaternion.AngleAxis(cr * 55f * mass8, pl.buckleAxis) * tr;
+					tp += ishell * (dir * (CrumbleSpread * w) + Vector3.down * Mathf.Min(40f, CrumbleDrop * cr + 4.9f * weight * cr * cr));
+					tr = Quaternion.AngleAxis(cr * 55f * weight, pl.buckleAxis) * tr;
 				}
 				pl.pivot.localPosition = tp;
 				pl.pivot.localRotation = tr;
@@ -1024,21 +1023,21 @@ namespace PainMod
 				// 飞行中避让镜头
 				if (!comp && loc < 1f)
 				{
-					var rnd = m.GetComponent<Renderer>();
-					if (rnd)
+					var rend = m.GetComponent<Renderer>();
+					if (rend)
 					{
-						var b = rnd.bounds;
+						var b = rend.bounds;
 						var push = CamClear.Need(b.center, b.extents.magnitude * 0.8f, out _);
 						if (push.sqrMagnitude > 1e-6f) pl.pivot.position += push;
 					}
 				}
 			}
 
-			if (Chunks8) CombineLayers8(age, closed, ss, comp);
+			if (Chunks8) CombineLayers(age, closed, ss, comp);
 
-			foreach (var cut in denseParts)
+			foreach (var part in denseParts)
 			{
-				if (cut) cut.gameObject.SetActive(false);
+				if (part) part.gameObject.SetActive(false);
 			}
 
 			// 地面飞起的碎石
@@ -1081,14 +1080,14 @@ namespace PainMod
 					Vector3.up * UnityEngine.Random.Range(2f, 6f), UnityEngine.Random.Range(2f, 4f), 2f);
 			}
 
-			float rr2 = VisR(f);
+			float visR = VisR(f);
 			foreach (var rk in rocks)
 			{
 				if (!rk.t) continue;
 				float w = Mathf.Clamp01((Time.time - rk.t0) / rk.dur);
 				float e = w * w;
 				// A seated rock hides once the shell has grown past about 1.16 × its radius.
-				bool over = rk.rad < rr2 * 0.86f && w >= 1f;   // 壳已长过落位点：碎石藏起来
+				bool over = rk.rad < visR * 0.86f && w >= 1f;   // 壳已长过落位点：碎石藏起来
 				if (over && !comp) { rk.t.gameObject.SetActive(false); continue; }
 				var target = c + rk.dir * rk.rad * sq * (1f - 0.2f * kick);
 				if (cr > 0f)
@@ -1217,7 +1216,7 @@ namespace PainMod
 			if (!owner) return;
 			var ni = GetComponent<NetworkIdentity>();
 			int idx = CrushLineForce >= 0 ? CrushLineForce
-				: (int)(((uint)(ni ? ni.netId.Value : 0)) % (uint)CrushLines.Length);
+				: (int)((ni ? ni.netId.Value : 0) % (uint)CrushLines.Length);
 			var k = CrushLines[idx % CrushLines.Length];
 			bool posted = Snd.Voice(owner, k, 1.8f, false);
 			Plugin.Log.LogInfo("PAIN_CHIBAKU crush voice " + k + " posted=" + posted);
@@ -1260,8 +1259,8 @@ namespace PainMod
 				// shell.
 				shell.rotation = Quaternion.Euler(0f, age * 4f, 0f);
 			}
-			// v8 returns here; the rest is the v7 look.
-			if (v8) { Look8(age, f, c, comp, ca); CompressFx(c, R, Ground, comp, ca); return; }
+			// The layered look returns here; the rest is the plate look.
+			if (layered) { LayeredLook(age, f, c, comp, ca); CompressFx(c, R, Ground, comp, ca); return; }
 
 			if (Combat.Trace != null && !roundLogged && f >= 1f && !comp)
 			{
@@ -1309,12 +1308,12 @@ namespace PainMod
 				{
 					// 碎裂塌落：外散后下坠
 					float w = 1f - Mathf.Pow(1f - Mathf.Clamp01(cr / 0.35f), 2f);
-					float mass8 = 0.75f + pl.buckle * 2.2f;
+					float weight = 0.75f + pl.buckle * 2.2f;
 					// 向上分量压低：碎块水平散开，不向上冲
 					var dir = pl.dir;
 					if (dir.y > 0f) dir.y *= 0.15f;
-					tp += ishell * (dir * (CrumbleSpread * w) + Vector3.down * Mathf.Min(40f, CrumbleDrop * cr + 4.9f * mass8 * cr * cr));
-					tr = UnityEngine.Quaternion.AngleAxis(cr * 55f * mass8, pl.buckleAxis) * tr;
+					tp += ishell * (dir * (CrumbleSpread * w) + Vector3.down * Mathf.Min(40f, CrumbleDrop * cr + 4.9f * weight * cr * cr));
+					tr = UnityEngine.Quaternion.AngleAxis(cr * 55f * weight, pl.buckleAxis) * tr;
 				}
 				pl.pivot.localPosition = tp;
 				pl.pivot.localRotation = tr;
@@ -1325,10 +1324,10 @@ namespace PainMod
 				// 飞行中避让镜头
 				if (!comp && loc < 1f)
 				{
-					var rnd = m.GetComponent<Renderer>();
-					if (rnd)
+					var rend = m.GetComponent<Renderer>();
+					if (rend)
 					{
-						var b = rnd.bounds;
+						var b = rend.bounds;
 						var push = CamClear.Need(b.center, b.extents.magnitude * 0.8f, out _);
 						if (push.sqrMagnitude > 1e-6f) pl.pivot.position += push;
 					}

@@ -921,7 +921,7 @@ namespace PainMod
 
             if (Detail) {
                 try {
-                    Detail07(iron2, woodDark, ironMat);
+                    AddDetail(iron2, woodDark, ironMat);
                 } catch (Exception e) {
                     Plugin.Log.LogWarning("PAIN_CHAMBER detail07 " + e.Message);
                 }
@@ -986,7 +986,7 @@ namespace PainMod
 
         // Ribs around the drum, iron fittings on each leg, and slack cables
         // from behind the shoulders down to points around the rim.
-        private void Detail07(Material ironDark, Material iron, Material cable)
+        private void AddDetail(Material ironDark, Material iron, Material cable)
         {
             Material rail = Lit(new Color(0.1f, 0.09f, 0.085f), 0.25f);
             for (int i = 0; i < Ribs; i++) {
@@ -1107,7 +1107,7 @@ namespace PainMod
         {
             // Rotates a bone about a world-space axis on top of its current pose. Missing bones
             // are ignored, and call order matters because rotations compose.
-            void W(string bone, Vector3 axis, float deg)
+            void Turn(string bone, Vector3 axis, float deg)
             {
                 if (bones.TryGetValue(bone, out Transform bt))
                     bt.rotation = Quaternion.AngleAxis(deg, axis) * bt.rotation;
@@ -1157,19 +1157,19 @@ namespace PainMod
                 Vector3 fwd = nagato.forward, right = nagato.right;
                 // slow breathing sway; neck and head ease back as the cast begins
                 float wob = Mathf.Sin(Time.time * 1.4f), give = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((u - 0.32f) / 0.2f));
-                W("spine", right, 6f + wob * 1.2f);
-                W("spine1", right, 14f - give * 10f + wob * 2f);
-                W("neck", right, 9f - give * 15f);
-                W("head", right, 7f - give * 11f);
+                Turn("spine", right, 6f + wob * 1.2f);
+                Turn("spine1", right, 14f - give * 10f + wob * 2f);
+                Turn("neck", right, 9f - give * 15f);
+                Turn("head", right, 7f - give * 11f);
                 // without the clip: arms folded in at the body
-                if (!clip) { W("l upperarm", fwd, 62f); W("r upperarm", fwd, -62f); W("l upperarm", right, -38f);
-                             W("r upperarm", right, -38f); W("l forearm", right, -55f); W("r forearm", right, -55f); }
+                if (!clip) { Turn("l upperarm", fwd, 62f); Turn("r upperarm", fwd, -62f); Turn("l upperarm", right, -38f);
+                             Turn("r upperarm", right, -38f); Turn("l forearm", right, -55f); Turn("r forearm", right, -55f); }
                 // with the clip: ease the arms from hanging down into the sampled seal pose
                 if (clip) {
                     // a is the full hanging offset before the seal and none once it completes.
                     float a = 1 - seal;
-                    W("neck", right, -10f * a);
-                    W("head", right, -12f * a);
+                    Turn("neck", right, -10f * a);
+                    Turn("head", right, -12f * a);
                     foreach (var h in new[]{("l upperarm","l forearm","l hand",-1f),("r upperarm","r forearm","r hand",1f)})
                     if (bones.TryGetValue(h.Item1, out Transform ua) && bones.TryGetValue(h.Item2, out Transform fa) && bones.TryGetValue(h.Item3, out Transform hd)) {
                         Vector3 side = right * h.Item4;
