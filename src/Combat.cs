@@ -15,8 +15,8 @@ public static class Combat {
 			return false;
 		CharacterBody victim = hurt.healthComponent.body;
 		// The body's team is used when it has one, else the hurtbox's. A match on either rejects.
-		int teamFromBody = victim && victim.teamComponent ? (int)victim.teamComponent.teamIndex : (int)hurt.teamIndex;
-		if (teamFromBody == (int)attacker.teamComponent.teamIndex || hurt.teamIndex == attacker.teamComponent.teamIndex)
+		int victimTeam = victim && victim.teamComponent ? (int)victim.teamComponent.teamIndex : (int)hurt.teamIndex;
+		if (victimTeam == (int)attacker.teamComponent.teamIndex || hurt.teamIndex == attacker.teamComponent.teamIndex)
 			return false;
 		return FriendlyFireManager.ShouldDirectHitProceed(hurt.healthComponent, attacker.teamComponent.teamIndex);
 	}
@@ -24,8 +24,8 @@ public static class Combat {
 	public static bool TargetBody(CharacterBody victim, CharacterBody attacker) {
 		if (!victim || !attacker || victim == attacker || !victim.healthComponent || !victim.healthComponent.alive || !attacker.teamComponent)
 			return false;
-		int vt = victim.teamComponent ? (int)victim.teamComponent.teamIndex : -1;
-		if (vt == (int)attacker.teamComponent.teamIndex)
+		int victimTeam = victim.teamComponent ? (int)victim.teamComponent.teamIndex : -1;
+		if (victimTeam == (int)attacker.teamComponent.teamIndex)
 			return false;
 		return FriendlyFireManager.ShouldDirectHitProceed(victim.healthComponent, attacker.teamComponent.teamIndex);
 	}
@@ -249,9 +249,7 @@ public static class Combat {
 		List<HurtBox> list = new List<HurtBox>(best.Values);
 		list.Sort((x, y) => {
 			// nearest surface, not the origin position
-			Vector3 dx = Point(x, origin) - origin;
-			float sx = dx.sqrMagnitude;
-			return sx.CompareTo((Point(y, origin) - origin).sqrMagnitude);
+			return (Point(x, origin) - origin).sqrMagnitude.CompareTo((Point(y, origin) - origin).sqrMagnitude);
 		});
 		return list;
 	}

@@ -136,9 +136,9 @@ namespace PainMod
                         {
                             // Each octave has twice as many cells across as down, like the 256x128
                             // texture, so a cell is about 42.7 pixels square in every octave.
-                            float fx2 = x / 256f * Rs[o], fy = y / 128f * Rb[o];
-                            int x0 = (int)fx2, y0 = (int)fy;
-                            float tx = Mathf.SmoothStep(0, 1, fx2 - x0), ty = Mathf.SmoothStep(0, 1, fy - y0);
+                            float fx = x / 256f * Rs[o], fy = y / 128f * Rb[o];
+                            int x0 = (int)fx, y0 = (int)fy;
+                            float tx = Mathf.SmoothStep(0, 1, fx - x0), ty = Mathf.SmoothStep(0, 1, fy - y0);
                             // At the last lattice cell x1 and y1 wrap to 0, so opposite edges
                             // match and the noise tiles under Repeat wrapping.
                             int x1 = (x0 + 1) % Rs[o], y1 = (y0 + 1) % Rb[o];

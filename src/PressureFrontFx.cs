@@ -97,7 +97,7 @@ public sealed class PressureFrontFx : FxBase
     private readonly Color[][] shc = new Color[2][];
     private readonly Material[] shM = new Material[2];
     private readonly MeshFilter[] shF = new MeshFilter[2];
-    private float curHb = 5f;
+    private float curHs = 5f;
     // The lip up-stroke and the displaced wake behind the front.
     private Mesh lip; private Vector3[] lv; private Color[] lcol; private Material lipM; private MeshFilter lf;
     private Mesh wake; private Vector3[] wv; private Color[] wcol;
@@ -145,13 +145,13 @@ public sealed class PressureFrontFx : FxBase
         ground = new float[N + 1]; groundIn = new float[N + 1];
 
         // Refraction curtain at the leading face.
-        Material flat = PainFx.Distort;
+        Material distort = PainFx.Distort;
         curtain = NewStrip(out cv);
         var gCurtain = new GameObject("frontRefraction");
         gCurtain.transform.SetParent(transform, false);
         cf = gCurtain.AddComponent<MeshFilter>(); cf.sharedMesh = curtain;
         var crCurtain = gCurtain.AddComponent<MeshRenderer>();
-        crCurtain.sharedMaterial = flat != null ? flat : PainFx.EdgeMat;
+        crCurtain.sharedMaterial = distort != null ? distort : PainFx.EdgeMat;
         crCurtain.shadowCastingMode = ShadowCastingMode.Off; crCurtain.receiveShadows = false;
 
         // A soft translucent sheet just behind the curtain.
@@ -188,7 +188,7 @@ public sealed class PressureFrontFx : FxBase
         }
 
         // The lip up-stroke and the displaced wake.
-        try { BuildLayersAC(); }
+        try { BuildLipAndWake(); }
         catch (System.Exception e) { Plugin.Log.LogWarning("PAIN_FRONT layersAC " + e.Message); }
 
         if (!radial) AirLook();
@@ -404,8 +404,8 @@ public sealed class PressureFrontFx : FxBase
                 v[i * rows + k] = new Vector3(p.x, gy + 0.15f + BandH[k] * Hs * wig * bvis, p.z) - transform.position;
                 float a = BandA[k] * fade * bvis * aMul * (k == 5 ? 0.6f + 0.4f * scal : 1f)
                     * (radial ? 1f : DirFade[k]);
-                float sh = RowShade[k];
-                col[i * rows + k] = new Color(sh, sh, sh, a);
+                float shade = RowShade[k];
+                col[i * rows + k] = new Color(shade, shade, shade, a);
             }
         }
     }
@@ -651,8 +651,8 @@ public sealed class PressureFrontFx : FxBase
             shF[k].gameObject.SetActive(bvis > 0.01f);
         }
         // The crest spray below reads this band height.
-        curHb = Hs;
-        if (lip != null) UpdateLayersAC(age, front, moving);
+        curHs = Hs;
+        if (lip != null) UpdateLipAndWake(age, front, moving);
 
         bool air = !radial && AirRefract;
         // The curtain and the sheet only ever show for a cone. The curtain also needs AirRefract.
@@ -688,9 +688,9 @@ public sealed class PressureFrontFx : FxBase
         }
 
         // ------- live play -------
-        float ageNorm = front / R;
+        float frontFrac = front / R;
         // Particles spawned near the end of travel live half as long as those at launch.
-        float life_ = Mathf.Lerp(1f, 0.5f, ageNorm);   // particles near the end of travel live shorter
+        float lifeMul = Mathf.Lerp(1f, 0.5f, frontFrac);   // particles near the end of travel live shorter
 
         if (Time.time >= nextEmit)
         {
@@ -709,12 +709,12 @@ public sealed class PressureFrontFx : FxBase
                 if (radial) p.y = GroundY(p);
                 else if (!GroundAt(p, out p.y)) continue;
                 float throwv = Mathf.Max(frontSpeed, 6f) * UnityEngine.Random.Range(0.45f, 1.05f);
-                float reach = radial ? 0.8f + 0.9f * ageNorm : 1f;   // near beads thrown short
+                float reach = radial ? 0.8f + 0.9f * frontFrac : 1f;   // near beads thrown short
 
                 if (radial) Fx.One(PressureFront.Torrent,
                     p + Vector3.up * UnityEngine.Random.Range(0.4f, topB * 0.42f),
                     d * throwv + Vector3.up * UnityEngine.Random.Range(0.3f, 3.5f),
-                    UnityEngine.Random.Range(9f, 21f) * reach, UnityEngine.Random.Range(0.8f, 1.6f) * life_, 0.4f);
+                    UnityEngine.Random.Range(9f, 21f) * reach, UnityEngine.Random.Range(0.8f, 1.6f) * lifeMul, 0.4f);
                 else Fx.One(PressureFront.Torrent,   // directional: low lateral spray
                     p + Vector3.up * UnityEngine.Random.Range(0.15f, 0.6f),
                     d * throwv * 0.8f + Vector3.up * UnityEngine.Random.Range(0.1f, 0.5f),
@@ -730,10 +730,10 @@ public sealed class PressureFrontFx : FxBase
                 Vector3 p = data.origin + d * behind;
                 p.y = GroundY(p);
                 float throwv = Mathf.Max(frontSpeed, 6f) * UnityEngine.Random.Range(0.55f, 0.95f);
-                Fx.One(PressureFront.Torrent, p + Vector3.up * UnityEngine.Random.Range(curHb * 0.6f, curHb * 1.5f),
+                Fx.One(PressureFront.Torrent, p + Vector3.up * UnityEngine.Random.Range(curHs * 0.6f, curHs * 1.5f),
                     d * throwv + Vector3.up * UnityEngine.Random.Range(1.2f, radial ? 4.5f : 2.6f),
-                    UnityEngine.Random.Range(radial ? 10f : 4f, radial ? 19f : 7.5f) * (radial ? 0.8f + 0.7f * ageNorm : 1f),
-                    UnityEngine.Random.Range(0.7f, 1.25f) * life_, 0.4f);
+                    UnityEngine.Random.Range(radial ? 10f : 4f, radial ? 19f : 7.5f) * (radial ? 0.8f + 0.7f * frontFrac : 1f),
+                    UnityEngine.Random.Range(0.7f, 1.25f) * lifeMul, 0.4f);
             }
 
             // Soft dirt haze trailing behind.
@@ -744,7 +744,7 @@ public sealed class PressureFrontFx : FxBase
                 if (GroundAt(p, out p.y))
                     Fx.One(PressureFront.Haze, p + Vector3.up * UnityEngine.Random.Range(0.5f, 2.5f),
                         d * UnityEngine.Random.Range(0.5f, 2f), UnityEngine.Random.Range(radial ? 9f : 4f, radial ? 16f : 7f),
-                        UnityEngine.Random.Range(1.4f, 2.4f) * life_, 0.1f);
+                        UnityEngine.Random.Range(1.4f, 2.4f) * lifeMul, 0.1f);
             }
         }
 
@@ -875,7 +875,7 @@ public sealed class PressureFrontFx : FxBase
     }
 
     // Lip up-stroke along the front, and the wake: rings that settle onto the ground as the front passes.
-    private void UpdateLayersAC(float age, float front, bool moving)
+    private void UpdateLipAndWake(float age, float front, bool moving)
     {
         float vis = Mathf.Clamp01(age / 0.15f) * (moving
             ? 1f : Mathf.Clamp01(1f - (age - T) / 0.4f));
@@ -975,7 +975,7 @@ public sealed class PressureFrontFx : FxBase
         // The radial wake holds until 6.5 s after travel ends and is gone 2 s later, one second
         // before life runs out. The cone wake holds 4 s and fades over 1.5 s, inside its 6 s
         // margin.
-        float vis2 = radial ? Mathf.Clamp01(1f - (age - T - fade) / 2f)
+        float wakeVis = radial ? Mathf.Clamp01(1f - (age - T - fade) / 2f)
             : Mathf.Clamp01(1f - (age - T - fade) / 1.5f);
         for (int i = 0; i < wcol.Length; i++)
         {
@@ -996,15 +996,15 @@ public sealed class PressureFrontFx : FxBase
                 e *= Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((wr[i] - R * 0.12f) / (R * 0.06f)));
             }
             wcol[i] = new Color(1f, 1f, 1f, wSteep[i] ? 0f
-                : e * vis2 * (radial ? 0.62f : 0.55f));
+                : e * wakeVis * (radial ? 0.62f : 0.55f));
         }
-        wake.colors = wcol; wakeGo.SetActive(vis2 > 0.01f);
-        if (fiss != null) CrackMesh.Reveal(fiss, front - 1f, vis2 * 0.9f);
+        wake.colors = wcol; wakeGo.SetActive(wakeVis > 0.01f);
+        if (fiss != null) CrackMesh.Reveal(fiss, front - 1f, wakeVis * 0.9f);
 
         // The resting rocks shrink away as the wake fades.
-        if (vis2 < 1f)
+        if (wakeVis < 1f)
             foreach (Transform t in rest)
-                if (t) t.localScale *= Mathf.Lerp(0.9f, 1f, vis2);
+                if (t) t.localScale *= Mathf.Lerp(0.9f, 1f, wakeVis);
         if (age < T + 2f && UnityEngine.Random.value < (radial ? 0.7f : 0.35f) * lod)
         {
             Vector3 d = RandDir();
@@ -1017,7 +1017,7 @@ public sealed class PressureFrontFx : FxBase
     }
 
     // Build the lip, the wake and (radial only) the fissures once per cast.
-    private void BuildLayersAC()
+    private void BuildLipAndWake()
     {
         int rows = LipOff.Length;
         lip = new Mesh(); lip.MarkDynamic();

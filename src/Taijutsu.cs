@@ -115,7 +115,7 @@ namespace PainMod
         private float recvDelay;
         private Vector3 pushFrom;
         private Vector3 pushEnd;
-        private bool push8;
+        private bool coilPush;
         private float pre;
 
         public static float SwingLead = 0.07f;
@@ -140,7 +140,7 @@ namespace PainMod
         public static float PushHead = 1f;
         public static float PushBlend = 0.24f;
         private Vector3 lunge;
-        private static Spec[] ground06;
+        private static Spec[] groundCma02;
 
         public static bool AirRanged = true;
         public static float Kick2Stop = 0.16f;
@@ -209,18 +209,18 @@ namespace PainMod
         // faster attack speed = shorter play and tail.
         private float Scale { get { return Tuning.M1Speed.Value / UnityEngine.Mathf.Max(0.1f, attackSpeedStat); } }
 
-        private static Spec[] Ground06
+        private static Spec[] GroundCma02
         {
             get
             {
-                if (ground06 == null)
+                if (groundCma02 == null)
                 {
                     // Array.Clone is shallow, so the Spec objects stay shared with Ground and only
                     // slot 3 differs. The copy is built once, on first read.
-                    ground06 = (Spec[])Ground.Clone();
-                    ground06[3] = Cma02Kick;
+                    groundCma02 = (Spec[])Ground.Clone();
+                    groundCma02[3] = Cma02Kick;
                 }
-                return ground06;
+                return groundCma02;
             }
         }
 
@@ -242,7 +242,7 @@ namespace PainMod
                 }
                 if (Hit4 == 2)
                 {
-                    return Ground06;
+                    return GroundCma02;
                 }
                 return Ground;
             }
@@ -253,20 +253,20 @@ namespace PainMod
             base.OnEnter();
             if (isAuthority)
             {
-                air = (!!characterMotor && !characterMotor.isGrounded);
+                air = (characterMotor && !characterMotor.isGrounded);
                 // air bundle chains only to air bundle; a ground leftover can't bleed in.
                 stage = (Time.time - lastEnd < 0.8f && lastAir == air) ? nextStage : 0;
                 Ray aim = GetAimRay();
                 Vector3 dir = aim.direction; dir.y = 0f;
                 // Aiming straight up or down leaves almost no horizontal direction, so the body's
                 // facing is used instead.
-                if (dir.sqrMagnitude < 1e-4f) dir = !!characterDirection ? characterDirection.forward : Vector3.forward;
+                if (dir.sqrMagnitude < 1e-4f) dir = characterDirection ? characterDirection.forward : Vector3.forward;
                 yaw = Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg;
                 if (stage == 0)
                 {
                     // a nearby suspended target turns the opener into Impale.
                     CharacterBody held = HeldInFront(characterBody, aim);
-                    if (!!held)
+                    if (held)
                     {
                         impale = true;
                         impaleTarget = held.gameObject;
@@ -286,40 +286,40 @@ namespace PainMod
                 spec.chainSkip = SpinChainSkip;
                 spec.preEase = SpinEase;
             }
-            // Only the ground finisher uses push8. Air and impale pushes keep the other pose.
-            push8 = V8Push && spec.push && !air && !impale && !Old05;
-            pre = push8 ? PushPre8 : spec.pre;
+            // Only the ground finisher uses coilPush. Air and impale pushes keep the other pose.
+            coilPush = V8Push && spec.push && !air && !impale && !Old05;
+            pre = coilPush ? PushPre8 : spec.pre;
             // Example: M1Speed 1 and attack speed 2 give Scale 0.5, so a 0.24 s wind-up lands the
             // hit at 0.12 s.
             hitAge = pre * Scale;
-            if (impale && !!impaleTarget)
+            if (impale && impaleTarget)
             {
                 CharacterBody t = impaleTarget.GetComponent<CharacterBody>();
-                if (!!t)
+                if (t)
                 {
                     PainGravity.SnapHold(t);
                     // Deadline from now is Impale's 0.12 + 0.22 = 0.34 s times Scale, plus 0.45 s.
                     // It uses spec.pre, not the push-adjusted pre.
                     BanshoRelease.DrawIn[t] = Time.fixedTime + (spec.pre + spec.post) * Scale + 0.45f;
-                    if (!!characterDirection)
+                    if (characterDirection)
                     {
-                        Vector3 face2 = t.corePosition - characterBody.corePosition; face2.y = 0f;
-                        if (face2.sqrMagnitude > 0.01f) yaw = Mathf.Atan2(face2.x, face2.z) * Mathf.Rad2Deg;
+                        Vector3 toTarget = t.corePosition - characterBody.corePosition; toTarget.y = 0f;
+                        if (toTarget.sqrMagnitude > 0.01f) yaw = Mathf.Atan2(toTarget.x, toTarget.z) * Mathf.Rad2Deg;
                     }
                 }
             }
-            if (isAuthority && !impale && !!characterMotor)
+            if (isAuthority && !impale && characterMotor)
             {
                 Vector3 fwd = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-                HurtBox anim = null;
-                // 99 means nothing was found. With no target, anim stays null and the first branch
+                HurtBox nearest = null;
+                // 99 means nothing was found. With no target, nearest stays null and the first branch
                 // is skipped.
                 float near = 99f;
                 foreach (HurtBox h in Combat.Front(characterBody, characterBody.footPosition, fwd, LungeRange, 40f, -1.5f, air ? 4f : 3f))
                 {
                     // Suspended bodies never draw a lunge. The check on PainBuffs.Suspended keeps
                     // a null buff from reaching HasBuff.
-                    if (!!h.healthComponent && !!h.healthComponent.body && !!PainBuffs.Suspended && h.healthComponent.body.HasBuff(PainBuffs.Suspended))
+                    if (h.healthComponent && h.healthComponent.body && PainBuffs.Suspended && h.healthComponent.body.HasBuff(PainBuffs.Suspended))
                     {
                         continue;
                     }
@@ -328,32 +328,32 @@ namespace PainMod
                     if (gap.magnitude < near)
                     {
                         near = gap.magnitude;
-                        anim = h;
+                        nearest = h;
                     }
                 }
                 // Lunge speed covers the gap left after 55% of reach by the hit time, capped at
                 // LungeMax. Example: target 5 away, reach 3, hitAge 0.24 gives remain 3.35 and
                 // speed 13.96, capped to 13.
                 float remain = near - Tuning.M1Reach.Value * 0.55f;
-                if (!!anim && remain > 0.3f)
+                if (nearest && remain > 0.3f)
                 {
                     lunge = fwd * Mathf.Min(LungeMax, remain / Mathf.Max(0.08f, hitAge));
                 }
-                else if (GroundStep && !air && !(!!anim && near <= 1.4f))
+                else if (GroundStep && !air && !(nearest && near <= 1.4f))
                 {
                     // closer: small forward step so the strike visibly makes contact.
                     lunge = fwd * Mathf.Min(StepMax, StepIn / Mathf.Max(0.08f, hitAge));
                 }
-                else if (!air && spec.push && !Old05 && !(!!anim && near <= 0.9f))
+                else if (!air && spec.push && !Old05 && !(nearest && near <= 0.9f))
                 {
                     lunge = fwd * Mathf.Min(StepMax, PushStep / Mathf.Max(0.08f, hitAge));
                 }
             }
-            // Uses the possibly replaced wind-up, so push8 stretches the whole state.
+            // Uses the possibly replaced wind-up, so coilPush stretches the whole state.
             duration = (pre + spec.post) * Scale;
             enterFixed = Time.fixedTime;
             click = new OneClick(chained);
-            if (!!characterDirection)
+            if (characterDirection)
                 characterDirection.forward = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
             // The aim timers outlast the state by 0.5 s and 0.3 s.
             characterBody.SetAimTimer(duration + 0.5f);
@@ -362,7 +362,7 @@ namespace PainMod
             if (!air) ComboSlow.Set(characterBody, duration, -1f);
 
             CharVisual viz = CharVisual.Find(characterBody);
-            if (!!viz && !!viz.Anim && !!viz.Anim[spec.clip])
+            if (viz && viz.Anim && viz.Anim[spec.clip])
             {
                 // Clip frames run at 30 per second, and the hit-to-end section takes 0.9 of its
                 // scaled time. Example: cmb01 at Scale 1 gives 0.24 + 7/30 * 0.9 = 0.45 s.
@@ -394,9 +394,9 @@ namespace PainMod
                     // The locals fix the gesture and hit time for the closure. Each later
                     // assignment to gest.post replaces the earlier one, so only the last matching
                     // pose hook runs.
-                    Gesture g0 = gest;
-                    float hA0 = hitAge;
-                    gest.post = (CharVisual cv, float w) => ThrustPose(cv, w, g0, hA0);
+                    Gesture thrustGest = gest;
+                    float thrustHit = hitAge;
+                    gest.post = (CharVisual cv, float w) => ThrustPose(cv, w, thrustGest, thrustHit);
                 }
                 if (spec.cut && !Old05)
                 {
@@ -404,8 +404,8 @@ namespace PainMod
                     {
                         gest.capeFlare = CutCape;
                     }
-                    Gesture g1 = gest; float hA1 = hitAge;
-                    gest.post = (CharVisual cv, float w) => CutPose(cv, w, g1, hA1);
+                    Gesture cutGest = gest; float cutHit = hitAge;
+                    gest.post = (CharVisual cv, float w) => CutPose(cv, w, cutGest, cutHit);
                     viz.Slash(Mathf.Max(0f, hitAge - CutIn - 0.03f), hitAge + CutFollow);
                 }
                 if (spec.spin)
@@ -416,29 +416,29 @@ namespace PainMod
                         gest.yawDeg = SpinYaw;
                     }
                 }
-                if (push8)
+                if (coilPush)
                 {
-                    Gesture g9 = gest; float hA9 = hitAge;
+                    Gesture pushGest = gest; float pushHit = hitAge;
                     gest.post = (CharVisual cv, float w) =>
                     {
                         ShinraCharge.Square(cv, w);
-                        PushLoad8(cv, w, g9, hA9);
+                        CoilPushLoad(cv, w, pushGest, pushHit);
                         cv.LevelHead(w * PushHead, true);
-                        PushArm8(cv, w, g9, hA9);
+                        CoilPushArm(cv, w, pushGest, pushHit);
                     };
                 }
                 else if (spec.push)
                 {
-                    Gesture g5 = gest; float hA5 = hitAge; bool air5 = air; bool head5 = !air && !Old05;
+                    Gesture pushGest = gest; float pushHit = hitAge; bool pushAir = air; bool levelHead = !air && !Old05;
                     // In the four-hit ground chain, a chained push starts its load at PushLoadFrom
                     // instead of 0.
-                    float from5 = !air && chained && Hit4 == 0 && !Old05 ? PushLoadFrom : 0f;
+                    float loadFrom = !air && chained && Hit4 == 0 && !Old05 ? PushLoadFrom : 0f;
                     gest.post = (CharVisual cv, float w) =>
                     {
-                        if (!air5) ShinraCharge.Square(cv, w);
-                        if (head5) { PushLoad(cv, w, g5, hA5, from5); cv.LevelHead(w * PushHead, true); }
-                        PushArm(cv, w, g5, hA5);
-                        if (air5 && !Old05) MirrorRightArm(cv, w, g5, hA5);
+                        if (!pushAir) ShinraCharge.Square(cv, w);
+                        if (levelHead) { PushLoad(cv, w, pushGest, pushHit, loadFrom); cv.LevelHead(w * PushHead, true); }
+                        PushArm(cv, w, pushGest, pushHit);
+                        if (pushAir && !Old05) MirrorRightArm(cv, w, pushGest, pushHit);
                     };
                 }
                 if (spec.push && air)
@@ -495,7 +495,7 @@ namespace PainMod
                                 hitAge, ThrustHold, false, 0f);
                         else
                             viz.ShowReceiver(duration + 0.1f, impale || spec.thrust,
-                                impale && !!impaleTarget ? impaleTarget.GetComponent<CharacterBody>() : null,
+                                impale && impaleTarget ? impaleTarget.GetComponent<CharacterBody>() : null,
                                 hitAge, 0.55f, spec.leftHand && !impale, spec.cut && !impale ? CutLen : 0f);
                     }
                 }
@@ -530,7 +530,7 @@ namespace PainMod
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if (isAuthority && air && !!characterMotor && !PainFlight.Flying(characterBody))
+            if (isAuthority && air && characterMotor && !PainFlight.Flying(characterBody))
             {
                 Vector3 v = characterMotor.velocity;
                 // Airborne strikes cap the fall at 1.5 per second and bleed 10% of horizontal
@@ -540,7 +540,7 @@ namespace PainMod
             }
 
             // lunge drives horizontal speed until the hit, then damps it.
-            if (isAuthority && lunge != Vector3.zero && !!characterMotor)
+            if (isAuthority && lunge != Vector3.zero && characterMotor)
             {
                 // The lunge sets horizontal velocity every tick until the hit. It then cuts speed
                 // to 20% once and clears itself, so the cut runs a single time.
@@ -565,7 +565,7 @@ namespace PainMod
             {
                 recvDelay = 0f;
                 CharVisual viz = CharVisual.Find(characterBody);
-                if (!!viz) viz.ShowReceiver(duration - fixedAge + 0.1f, false, null,
+                if (viz) viz.ShowReceiver(duration - fixedAge + 0.1f, false, null,
                     Mathf.Max(0.02f, hitAge - fixedAge), 0.55f, false, 0f);
             }
 
@@ -598,9 +598,9 @@ namespace PainMod
                 if (spec.push)
                 {
                     CharVisual viz = CharVisual.Find(characterBody);
-                    Transform wrist = !!viz ? viz.Bone("l hand") : null;
+                    Transform wrist = viz ? viz.Bone("l hand") : null;
                     Vector3 fwd = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-                    Vector3 at = !!wrist ? wrist.position : characterBody.corePosition;
+                    Vector3 at = wrist ? wrist.position : characterBody.corePosition;
                     if (air && AirRanged && !Old05)
                     {
                         pushFrom = at;
@@ -611,7 +611,7 @@ namespace PainMod
                         // AirPush.Server.
                         if (NetworkServer.active) Strike();
                     }
-                    else if (push8)
+                    else if (coilPush)
                     {
                         Fx.Local(PainFx.Wave, at, PushWave8, at + fwd, 1020f);
                     }
@@ -623,13 +623,13 @@ namespace PainMod
             }
 
             // air strike that reaches the ground hands back to the ground chain.
-            if (isAuthority && air && fired && fixedAge > 0.08f && !!characterMotor
+            if (isAuthority && air && fired && fixedAge > 0.08f && characterMotor
                 && characterMotor.isGrounded && !PainFlight.Flying(characterBody))
             {
                 // Ending the gesture here stops the air pose from playing on after landing. Stage
                 // 0 and lastAir false make the next attack open the ground chain.
                 CharVisual vz = CharVisual.Find(characterBody);
-                if (!!vz && gest != null) vz.EndGesture(gest, 0.1f);
+                if (vz && gest != null) vz.EndGesture(gest, 0.1f);
                 lastEnd = Time.time;
                 lastAir = false;
                 nextStage = 0;
@@ -695,7 +695,7 @@ namespace PainMod
             foreach (HurtBox h in Combat.Front(self, self.footPosition, fwd,
                 Tuning.M1Reach.Value + 0.6f, 62f, -1.2f, 3.2f))
             {
-                CharacterBody b = !!h && !!h.healthComponent ? h.healthComponent.body : null;
+                CharacterBody b = h && h.healthComponent ? h.healthComponent.body : null;
                 if (!b || !h.healthComponent.alive) continue;
                 float sqr = (b.corePosition - self.corePosition).sqrMagnitude;
                 if (sqr < bestSqr) { bestSqr = sqr; best = b; }
@@ -716,7 +716,7 @@ namespace PainMod
 
             cv.KneeDip(dip, w);
             Transform spine1 = cv.Bone("spine1");
-            if (!!spine1) spine1.rotation = Quaternion.AngleAxis(back * w, side) * spine1.rotation;
+            if (spine1) spine1.rotation = Quaternion.AngleAxis(back * w, side) * spine1.rotation;
         }
 
         private static void PushArm(CharVisual cv, float w, Gesture g, float hitAt)
@@ -742,20 +742,20 @@ namespace PainMod
                      weight);
         }
 
-        private static float Thr8(float a, float hitAt)
+        private static float ThrustRamp(float a, float hitAt)
         {
             // Ramps 0 to 1 over the PushThrust8 seconds that end at the hit. Example: a hit at
             // 0.44 with 0.09 ramps from 0.35 to 0.44.
             return Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((a - (hitAt - PushThrust8)) / PushThrust8));
         }
-        private static void PushLoad8(CharVisual cv, float w, Gesture g, float hitAt)
+        private static void CoilPushLoad(CharVisual cv, float w, Gesture g, float hitAt)
         {
             if (!cv || w <= 0.001f) return;
             Vector3 side = Vector3.Cross(Vector3.up, cv.Fwd);
             float t = g.Age;
             // The wind-up is full at 55% of the time before the thrust starts.
             float wind = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / Mathf.Max(0.05f, (hitAt - PushThrust8) * 0.55f)));
-            float thrust = Thr8(t, hitAt);
+            float thrust = ThrustRamp(t, hitAt);
             float recover = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - hitAt) / 0.2f));
             // Lean goes from a back lean of PushBackLean8 while winding, to PushLean at the
             // thrust, then settles to PushLeanHold.
@@ -765,13 +765,13 @@ namespace PainMod
 
             cv.KneeDip(PushDip * Mathf.Max(wind * 0.6f, thrust) * (1f - recover), w);
             Transform spine1 = cv.Bone("spine1");
-            if (!!spine1) spine1.rotation =
+            if (spine1) spine1.rotation =
                 Quaternion.AngleAxis(-coil * w, Vector3.up)
                 * Quaternion.AngleAxis(back * w, side)
                 * spine1.rotation;
         }
 
-        private static void PushArm8(CharVisual cv, float w, Gesture g, float hitAt)
+        private static void CoilPushArm(CharVisual cv, float w, Gesture g, float hitAt)
         {
             if (!cv || w <= 0.001f) return;
             Vector3 fwd = cv.Fwd, side = Vector3.Cross(Vector3.up, fwd);
@@ -782,7 +782,7 @@ namespace PainMod
             float reach = (elbow.position - left.position).magnitude + (wrist.position - elbow.position).magnitude;
             Vector3 shoulders = (left.position + right.position) * 0.5f + Vector3.down * 0.1f;
             float t = g.Age;
-            float thrust = Thr8(t, hitAt);
+            float thrust = ThrustRamp(t, hitAt);
             float weight = w * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / Mathf.Max(0.04f, (hitAt - PushThrust8) * 0.45f)));
 
             Vector3 charge = left.position + Vector3.down * 0.22f + fwd * 0.12f + side * 0.1f;
@@ -833,7 +833,7 @@ namespace PainMod
             float keep = w * (1f - rel);
             cv.KneeDip(CutDip * Mathf.Max(inT * (1f - outT * 0.3f), 0f), keep);
             Transform spine1 = cv.Bone("spine1");
-            if (!!spine1) spine1.rotation =
+            if (spine1) spine1.rotation =
                 Quaternion.AngleAxis((CutCoil * inT * (1f - outT) - CutUnwind * outT) * keep, Vector3.up)
                 * Quaternion.AngleAxis((CutLean * outT - CutBack * inT * (1f - outT)) * keep, side)
                 * spine1.rotation;
@@ -857,29 +857,29 @@ namespace PainMod
             if (!cv || w <= 0.001f) return;
             ShinraCharge.Square(cv, w);
             Vector3 fwd = cv.Fwd, side = Vector3.Cross(Vector3.up, fwd);
-            Transform rRow = cv.Bone("r upperarm"), lRow = cv.Bone("l upperarm");
-            if (!rRow || !lRow) return;
+            Transform rU = cv.Bone("r upperarm"), lU = cv.Bone("l upperarm");
+            if (!rU || !lU) return;
             float t = g.Age;
             // Same timing shape as the cut: the drive ends at the hit, holds for ThrustHold, then
             // releases over ThrustOut.
             float inW = Mathf.Max(0.02f, hitAt - ThrustIn);
             float rise = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / inW));
             float at = Mathf.Clamp01((t - inW) / ThrustIn); at = 1f - (1f - at) * (1f - at);
-            float out_ = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - hitAt - ThrustHold) / ThrustOut));
-            float keep = w * (1f - out_);
+            float release = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - hitAt - ThrustHold) / ThrustOut));
+            float keep = w * (1f - release);
 
-            Vector3 shoulders = (rRow.position + lRow.position) * 0.5f;
-            Vector3 cocked = rRow.position + side * 0.3f + Vector3.up * 0.06f - fwd * 0.4f;
+            Vector3 shoulders = (rU.position + lU.position) * 0.5f;
+            Vector3 cocked = rU.position + side * 0.3f + Vector3.up * 0.06f - fwd * 0.4f;
             Vector3 extended = shoulders + fwd * 0.85f + Vector3.down * 0.08f + side * 0.5f;
             Vector3 reach = Vector3.Lerp(cocked, extended, at);
             Vector3 support = reach - fwd * 0.24f - side * 0.1f + Vector3.down * 0.03f;
-            cv.ArmTo("r", Vector3.Lerp(rRow.position + Vector3.down * 0.5f, reach, rise),
-                    rRow.position + side * 0.45f + Vector3.down * 0.35f, keep, Vector3.up, fwd);
-            cv.ArmTo("l", Vector3.Lerp(lRow.position + Vector3.down * 0.5f, support, rise),
-                    lRow.position - side * 0.3f + Vector3.down * 0.4f, keep, Vector3.up, fwd);
+            cv.ArmTo("r", Vector3.Lerp(rU.position + Vector3.down * 0.5f, reach, rise),
+                    rU.position + side * 0.45f + Vector3.down * 0.35f, keep, Vector3.up, fwd);
+            cv.ArmTo("l", Vector3.Lerp(lU.position + Vector3.down * 0.5f, support, rise),
+                    lU.position - side * 0.3f + Vector3.down * 0.4f, keep, Vector3.up, fwd);
 
             Transform spine1 = cv.Bone("spine1");
-            if (!!spine1) spine1.rotation =
+            if (spine1) spine1.rotation =
                 Quaternion.AngleAxis((-16f * (1f - at) * rise + 10f * at) * keep, Vector3.up)
                 * Quaternion.AngleAxis((10f * at * keep - 6f * (1f - at) * rise * keep), side) * spine1.rotation;
         }
@@ -894,8 +894,8 @@ namespace PainMod
             if (impale)
             {
                 hits = new List<HurtBox>();
-                CharacterBody target = !!impaleTarget ? impaleTarget.GetComponent<CharacterBody>() : null;
-                if (!!target && !!target.mainHurtBox) hits.Add(target.mainHurtBox);
+                CharacterBody target = impaleTarget ? impaleTarget.GetComponent<CharacterBody>() : null;
+                if (target && target.mainHurtBox) hits.Add(target.mainHurtBox);
             }
             else if (air)
             {
@@ -912,7 +912,7 @@ namespace PainMod
             // hit stop on a landed strike.
             if (connect > 0 && gest != null)
                 gest.Pause(impale ? HitStopImpale
-                    : push8 ? PushHitStop8
+                    : coilPush ? PushHitStop8
                     : spec.push ? HitStopFinisher : Kick2 ? Kick2Stop : HitStop);
 
             // camera shake, biggest on impale and the finisher.
@@ -929,7 +929,7 @@ namespace PainMod
                 int done = 0;
                 foreach (HurtBox h in hits)
                 {
-                    if (!!h && !!h.healthComponent)
+                    if (h && h.healthComponent)
                     {
                         // done counts only valid health components, so at most four bodies get
                         // bursts and dust.
@@ -938,18 +938,18 @@ namespace PainMod
                             Vector3 at = OnBody(h, me);
                             CharacterBody vb = h.healthComponent.body;
 
-                            if (push8) Fx.Local(PushImpactFx.Prefab, at, PushImpactFx.Size, at + fwd);
+                            if (coilPush) Fx.Local(PushImpactFx.Prefab, at, PushImpactFx.Size, at + fwd);
                             else if (!impale) Fx.Local(PainFx.Burst, at, spec.push ? 0.55f
                                 : Kick2 ? Kick2Burst : spec.kick || spec.cut ? 0.5f : 0.32f,
                                 at + fwd);
-                            if (!air && !!vb) PainFx.GroundDust(vb.footPosition + fwd * 0.2f, fwd,
+                            if (!air && vb) PainFx.GroundDust(vb.footPosition + fwd * 0.2f, fwd,
                                 spec.push ? 1.1f : 0.6f, spec.push ? 2 : 1, spec.push ? 5f : 3f);
                             if (impale) ImpaleSpray(at, fwd);
                         }
                     }
                 }
 
-                if (push8)
+                if (coilPush)
                 {
                     // PushSfx8 is comma-separated, and empty names are skipped.
                     foreach (string n in PushSfx8.Split(','))
@@ -976,12 +976,12 @@ namespace PainMod
                     Vector3 d = Quaternion.AngleAxis((k / 5f - 0.5f) * 2f * Mathf.Rad2Deg, Vector3.up) * fwd;
                     PainFx.GroundDust(c + d * 0.8f, d, 0.8f, 1, 6f);
                 }
-                // With push8, the miss sound plays only when nothing was hit.
-                if (!push8) Snd.Sfx("Shinra1", gameObject);
+                // With coilPush, the miss sound plays only when nothing was hit.
+                if (!coilPush) Snd.Sfx("Shinra1", gameObject);
                 else if (connect == 0) Snd.Sfx(PushMiss8, gameObject);
             }
 
-            if (isAuthority && air && !!characterMotor && !PainFlight.Flying(characterBody))
+            if (isAuthority && air && characterMotor && !PainFlight.Flying(characterBody))
             {
                 Vector3 v = characterMotor.velocity;
                 // The air push replaces all velocity with a backward hop of 4 and a lift of 5.
@@ -996,7 +996,7 @@ namespace PainMod
         // hit point on the victim's body, nudged toward the attacker.
         private static Vector3 OnBody(HurtBox h, CharacterBody me)
         {
-            CharacterBody b = !!h && !!h.healthComponent ? h.healthComponent.body : null;
+            CharacterBody b = h && h.healthComponent ? h.healthComponent.body : null;
             if (!b) return Combat.Point(h, me.corePosition);
             Vector3 mid = b.corePosition;
             Vector3 to = me.corePosition - mid; to.y = 0f;
@@ -1054,11 +1054,11 @@ namespace PainMod
             bool crit = me.RollCrit();
             int landed = 0;
             List<HurtBox> hits;
-            if (impale && !!impaleTarget)
+            if (impale && impaleTarget)
             {
                 hits = new List<HurtBox>();
                 CharacterBody target = impaleTarget.GetComponent<CharacterBody>();
-                if (!!target && !!target.mainHurtBox) hits.Add(target.mainHurtBox);
+                if (target && target.mainHurtBox) hits.Add(target.mainHurtBox);
             }
             else if (air)
             {
@@ -1074,14 +1074,14 @@ namespace PainMod
                 Vector3 point = Combat.Point(h, me.corePosition);
                 // Set before each Deal, giving names like "M1.air2" or "M1.3".
                 Combat.Source = impale ? "M1.impale" : "M1." + (air ? "air" : "") + (stage + 1);
-                CharacterBody victim = !!h.healthComponent ? h.healthComponent.body : null;
+                CharacterBody victim = h.healthComponent ? h.healthComponent.body : null;
                 if (Combat.Deal(me, h, point, Coef, Tuning.M1Proc.Value, crit, Vector3.zero,
                     DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Primary))
                 {
                     landed++;
-                    if (!impale && !push8)
+                    if (!impale && !coilPush)
                         Fx.Emit(Fx.Hit, OnBody(h, me), spec.push ? 1.4f : Kick2 ? Kick2Spark : spec.kick || spec.cut ? 1.25f : 1f, fwd);
-                    if (!!victim && h.healthComponent.alive)
+                    if (victim && h.healthComponent.alive)
                     {
                         if (spec.push)
                         {
@@ -1094,8 +1094,8 @@ namespace PainMod
                         {
                             PainGravity.Carry(victim, Tuning.BanshoCarry.Value);
                             CharVisual viz = CharVisual.Find(me);
-                            Transform hand = !!viz ? viz.Bone("r hand") : null;
-                            Vector3 from = !!hand ? hand.position : me.corePosition + fwd * 0.5f + Vector3.up * 0.2f;
+                            Transform hand = viz ? viz.Bone("r hand") : null;
+                            Vector3 from = hand ? hand.position : me.corePosition + fwd * 0.5f + Vector3.up * 0.2f;
                             Fx.EmitRoot(PainFx.Impale, victim.corePosition, victim.radius, from, 0f, victim.gameObject);
                         }
                         else if (!PainGravity.Held(victim))
@@ -1128,7 +1128,7 @@ namespace PainMod
                 HashSet<HealthComponent> struck = new HashSet<HealthComponent>();
                 foreach (HurtBox h in hits)
                 {
-                    if (!!h && !!h.healthComponent) struck.Add(h.healthComponent);
+                    if (h && h.healthComponent) struck.Add(h.healthComponent);
                 }
                 AirPush.Server(me, pushFrom, pushEnd, crit, struck, Coef);
             }
