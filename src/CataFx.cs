@@ -138,7 +138,7 @@ namespace PainMod
                     // with NoOverhang, a hit on a steep face or on a surface
                     // with more world below it is rejected — drop the vertex
                     // instead of snapping to it
-                    bool ceiling = hit && CrackMesh.NoOverhang && (rh.normal.y < .6f
+                    bool rejected = hit && CrackMesh.NoOverhang && (rh.normal.y < .6f
                         || Physics.Raycast(rh.point + Vector3.down * .3f, Vector3.down, 40f,
                                            LayerIndex.world.mask, QueryTriggerInteraction.Ignore));
                     // The probe starts radius·0.5 + 10 above the grid point and reaches radius +
@@ -147,7 +147,7 @@ namespace PainMod
                     w = hit ? rh.point + rh.normal * lift : w;
                     // 1000 m lifts the vertex far past the height limit tested below (at least 6
                     // m), so every quad touching it is skipped.
-                    if (ceiling) w.y += 1000f;    // marker: drop this vertex
+                    if (rejected) w.y += 1000f;    // marker: drop this vertex
                     // Vertices are local to centre, where the object is placed, so the height
                     // tests below measure from the epicentre.
                     pos.Add(w - centre);          // local vertex
@@ -182,7 +182,7 @@ namespace PainMod
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             go.transform.position = centre;
-            var mf = go.AddComponent<MeshFilter>(); mf.sharedMesh = mesh;
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
             var mr = go.AddComponent<MeshRenderer>(); mr.sharedMaterial = mat;
             mr.shadowCastingMode = ShadowCastingMode.Off; mr.receiveShadows = false;
             return go;
@@ -329,7 +329,7 @@ namespace PainMod
             float R2 = R * f;
             // decals fade out between life−6 s and life−2 s
             float wallFade = Mathf.Clamp01((life - 2f - Age) / 4f);
-            bool hideDecals = false;
+            bool hideDome = false;
             // The second crack layer reaches its 0.9 alpha once the front passes 0.3 R.
             if (cracks2M != null) cracks2M.SetColor("_TintColor", new Color(1,1,1,
                 Mathf.Clamp01(R2 / (R * .3f)) * wallFade * .9f));
@@ -343,16 +343,16 @@ namespace PainMod
                 // camera 40 m straight above counts as 80 m away, which is inside, so the dome
                 // parts hide.
                 dv.y /= DomeFlat;   // camera inside the flattened hemisphere
-                hideDecals = dv.magnitude < R2 * 1.03f;
+                hideDome = dv.magnitude < R2 * 1.03f;
             }
             // The dome lingers 0.15 s past T, then hides.
-            if (dome) { dome.transform.localScale = new Vector3(1, big ? DomeFlat : 1f, 1) * Mathf.Max(.01f, R2 * 2); dome.SetActive(age < T + .15f && !hideDecals); }
+            if (dome) { dome.transform.localScale = new Vector3(1, big ? DomeFlat : 1f, 1) * Mathf.Max(.01f, R2 * 2); dome.SetActive(age < T + .15f && !hideDome); }
             if (skin) {
                 skin.SetActive(!wallOffChib);
                 if (!wallOffChib) skin.transform.localScale = new Vector3(1, big ? DomeFlat : 1f, 1) * Mathf.Max(.01f, R2 * 2.02f);
                 // Skin alpha drops to 20% of its starting value at w = 1.
                 skinM.SetColor("_TintColor", new Color(.92f, .92f, .96f, (big ? .12f : .26f) * (1 - w * .8f)));
-                skin.SetActive(!wallOffChib && age < T + .15f && !hideDecals); }
+                skin.SetActive(!wallOffChib && age < T + .15f && !hideDome); }
 
             // expanding ring rides the front, fading as it expands
             if (ringGo) { ringGo.transform.position = data.origin + Vector3.up * .6f;
@@ -444,7 +444,7 @@ namespace PainMod
         GameObject lens, fall;
         float R;                                   // the coming front's radius
         bool hasFrom;
-        float acc1, acc2;
+        float fallAcc, debrisAcc;
 
         protected override void Begin()
         {
@@ -482,14 +482,14 @@ namespace PainMod
                 fall.SetActive(Age < .5f);
                 // The accumulator spawns 60 particles per second whatever the frame rate, and the
                 // leftover fraction carries to the next frame.
-                acc1 += Time.deltaTime * 60f;
-                while (acc1 >= 1f) { acc1 -= 1f;
+                fallAcc += Time.deltaTime * 60f;
+                while (fallAcc >= 1f) { fallAcc -= 1f;
                     Fx.One(PressureFront.Torrent, p + Random.insideUnitSphere * Mathf.Lerp(3f, 12f, v),
                            Vector3.down * Random.Range(25f, 45f), Random.Range(1.5f, 3.5f), .45f, 0f); }
             }
             // ground debris rising across the area
-            acc2 += Time.deltaTime * 110f;
-            while (acc2 >= 1f) { acc2 -= 1f;
+            debrisAcc += Time.deltaTime * 110f;
+            while (debrisAcc >= 1f) { debrisAcc -= 1f;
                 // 110 per second by the same accumulator, spread within 0.8 R of the target.
                 var d = Random.insideUnitCircle * R * .8f;
                 Fx.One(PressureFront.Torrent, data.origin + new Vector3(d.x, .5f, d.y),

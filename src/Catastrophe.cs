@@ -33,9 +33,9 @@ namespace PainMod
             if (!b || !PainFlight.Flying(b)) return false;
             float alt = PainFlight.AltitudeAboveTerrain(b.footPosition, 600f);
             if (alt < Tuning.CataAltitude.Value || alt > 900f) return false;
-            var t = b.inputBank;
-            if (!t) return false;
-            var ray = new Ray(t.aimOrigin, t.aimDirection);
+            var bank = b.inputBank;
+            if (!bank) return false;
+            var ray = new Ray(bank.aimOrigin, bank.aimDirection);
             // Elevation below the horizon in degrees, positive when aiming down: a direction.y of
             // −0.5 gives 30°. The clamp keeps Asin defined if y drifts just past ±1.
             float el = -Mathf.Asin(Mathf.Clamp(ray.direction.y, -1f, 1f)) * Mathf.Rad2Deg;

@@ -88,7 +88,7 @@ namespace PainMod
             ringObj.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
             ringObj.transform.position = data.origin + Vector3.up * 0.15f;
 
-            var dust = Fx.Particles(transform, Fx.SmokeMat, new Color(0.72f, 0.64f, 0.54f, 0.6f), 2.6f, 0.95f, 6f * 1f, 30);
+            var dust = Fx.Particles(transform, Fx.SmokeMat, new Color(0.72f, 0.64f, 0.54f, 0.6f), 2.6f, 0.95f, 6f, 30);
             var sh = dust.shape; sh.shapeType = ParticleSystemShapeType.Circle; sh.radius = br * 0.45f; sh.rotation = new Vector3(-90f, 0f, 0f);
             dust.transform.rotation = Quaternion.identity; dust.transform.position = data.origin + Vector3.up * 0.6f;
             var main = dust.main; main.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.28f); main.gravityModifier = -0.05f;

@@ -20,7 +20,7 @@ public static class CrackMesh {
     static Texture2D LipProfile {  // each fissure's one-sided raised lip
         get {
             // Unity's bool check also rebuilds the texture if it has been destroyed.
-            if ((bool)lipProfile) return lipProfile;
+            if (lipProfile) return lipProfile;
             lipProfile = new Texture2D(64, 4, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Clamp };
             var lp = new Color[256];
             for (int x = 0; x < 64; x++) {
@@ -40,7 +40,7 @@ public static class CrackMesh {
     // flank, with alpha falling off toward the edges.
     static Texture2D Profile {
         get {
-            if ((bool)profile) return profile;
+            if (profile) return profile;
             profile = new Texture2D(64, 4, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Clamp };
             var px = new Color[64 * 4];
             for (int x = 0; x < 64; x++) {
@@ -71,8 +71,8 @@ public static class CrackMesh {
             // V counts points along the strip. Every texture row is the same, so clamping leaves
             // the profile unchanged.
             uv.Add(new Vector2(0f, i)); uv.Add(new Vector2(1f, i));
-            float rng = new Vector2(p.x - centre.x, p.z - centre.z).magnitude;
-            rr.Add(rng); rr.Add(rng);
+            float dist = new Vector2(p.x - centre.x, p.z - centre.z).magnitude;
+            rr.Add(dist); rr.Add(dist);
             // Two triangles join the previous vertex pair to this one.
             if (i > 0) tri.AddRange(new[] { b - 2, b, b - 1, b - 1, b, b + 1 });
         }
@@ -201,18 +201,18 @@ public static class CrackMesh {
             float ang = (i + (float)rng.NextDouble() * 0.9f) / n * Mathf.PI * 2f;
             float len = R * (0.25f + (float)rng.NextDouble() * 0.6f);
             // Primaries begin 14 to 22% of R out from the centre.
-            float a0 = R * (0.14f + (float)rng.NextDouble() * 0.08f);
+            float r0 = R * (0.14f + (float)rng.NextDouble() * 0.08f);
             float wscale = 0.55f + (float)rng.NextDouble() * 0.75f;
-            Branch(rng, centre, centre + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * a0, ang, len, WidthMax * wscale,
+            Branch(rng, centre, centre + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * r0, ang, len, WidthMax * wscale,
                 widthMul, step, 0, v, uv, tri, rr, rubble);
         }
         // hairlines: short thin cracks filling the gaps between major rays
         for (int i = 0; i < Hairlines; i++) {
             float ang = (float)rng.NextDouble() * Mathf.PI * 2f;
-            float a0 = R * (0.16f + 0.7f * (float)rng.NextDouble());
+            float r0 = R * (0.16f + 0.7f * (float)rng.NextDouble());
             // Depth 2 means hairlines neither drop rubble nor branch. They are 3 to 10% of R long
             // and head up to ±1.2 rad off radial.
-            Branch(rng, centre, centre + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * a0, ang + ((float)rng.NextDouble() - 0.5f) * 2.4f,
+            Branch(rng, centre, centre + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * r0, ang + ((float)rng.NextDouble() - 0.5f) * 2.4f,
                 R * (0.03f + 0.07f * (float)rng.NextDouble()), 0.22f, widthMul, step * 0.6f, 2, v, uv, tri, rr, rubble);
         }
 
@@ -340,8 +340,8 @@ public static class CrackMesh {
             float th = (i + (float)rng.NextDouble() * 0.7f) / FracRadials * Mathf.PI * 2f;
             thetas[i] = th;
             float len = R * (0.38f + (float)rng.NextDouble() * 0.52f) * (i % 3 == 0 ? 1f : 0.75f);  // every third radial runs full length
-            float a0 = R * (0.03f + (float)rng.NextDouble() * 0.04f);
-            Straight(rng, centre, centre + new Vector3(Mathf.Cos(th), 0f, Mathf.Sin(th)) * a0, th, len,
+            float r0 = R * (0.03f + (float)rng.NextDouble() * 0.04f);
+            Straight(rng, centre, centre + new Vector3(Mathf.Cos(th), 0f, Mathf.Sin(th)) * r0, th, len,
                 FracWidth * (0.75f + 0.5f * (float)rng.NextDouble()), 0.07f, widthMul, step, true,
                 v, uv, tri, rr, rubble, R);
         }
@@ -709,7 +709,7 @@ public static class CrackMesh {
                 var t = c.rub[i];
                 // Pieces that have already been destroyed are skipped through Unity's object bool
                 // check.
-                if (!(bool)t) continue;
+                if (!t) continue;
                 float s = Mathf.Clamp01((front - c.rubR[i]) / 3f) * fade;
                 t.localScale = Vector3.one * c.rubS[i] * s;
             }

@@ -63,7 +63,7 @@ namespace PainMod
         }
     }
 
-    /// <summary>The V8 fracture mask: the same build, finer, with more rays and rings.</summary>
+    /// <summary>The fracture mask: the same build, finer, with more rays and rings.</summary>
     public static class FractureTex8
     {
         private static Texture2D tex;

@@ -62,8 +62,7 @@ namespace PainMod
                 for (int x = 0; x < n; x++)
                 {
                     float r = Vector2.Distance(new Vector2(x, y), new Vector2(c, c)) / c;
-                    float a = f(r);
-                    px[y * n + x] = new Color(1f, 1f, 1f, a);
+                    px[y * n + x] = new Color(1f, 1f, 1f, f(r));
                 }
             // Clamp stops bilinear sampling from bleeding the opposite edge into the rim.
             t.SetPixels(px); t.Apply(); t.wrapMode = TextureWrapMode.Clamp;
@@ -143,14 +142,14 @@ namespace PainMod
         {
             var m = Transparent(true);
             // Each call builds a new material, so callers that fire often should keep the result.
-            m.mainTexture = tex ? tex : (Texture)Soft;
+            m.mainTexture = tex ? tex : Soft;
             return m;
         }
         // Alpha-blended version of the same thing.
         public static Material AlphaTex(Texture tex)
         {
             var m = Transparent(false);
-            m.mainTexture = tex ? tex : (Texture)Soft;
+            m.mainTexture = tex ? tex : Soft;
             return m;
         }
 
@@ -372,8 +371,7 @@ namespace PainMod
             // from is destroyed at once, before any of its components reach Start.
             var proto = go.InstantiateClone(name, false);
             UnityEngine.Object.DestroyImmediate(go);
-            var def = new EffectDef(proto);
-            Effects.Add(def); return proto;
+            Effects.Add(new EffectDef(proto)); return proto;
         }
 
         // genericFloat carries an effect-specific magnitude; color optionally overrides the effect's tint.

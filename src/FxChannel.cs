@@ -25,16 +25,16 @@ namespace PainMod
             if (fist)
             {
                 fistGo = new GameObject("fist"); fistGo.transform.SetParent(transform, false);
-                var m = new GameObject("mesh"); m.transform.SetParent(fistGo.transform, false);
-                m.AddComponent<MeshFilter>().sharedMesh = fist;
-                m.AddComponent<MeshRenderer>().sharedMaterial = fistMat;
+                var meshGo = new GameObject("mesh"); meshGo.transform.SetParent(fistGo.transform, false);
+                meshGo.AddComponent<MeshFilter>().sharedMesh = fist;
+                meshGo.AddComponent<MeshRenderer>().sharedMaterial = fistMat;
                 var b = fist.bounds;
                 // Normalizes the mesh so its bounds extents have magnitude 1.4. For example, 0.7
                 // gives sc = 2. The 0.01 floor avoids dividing by zero on a degenerate mesh.
                 float sc = 1.4f / Mathf.Max(0.01f, b.extents.magnitude);
-                m.transform.localScale = Vector3.one * sc;
+                meshGo.transform.localScale = Vector3.one * sc;
                 // Moves the mesh's bounds centre onto the fist pivot.
-                m.transform.localPosition = -b.center * sc;
+                meshGo.transform.localPosition = -b.center * sc;
             }
             ShakeEmitter.CreateSimpleShakeEmitter(data.origin, new Wave { amplitude = 1.4f, frequency = 25f }, 0.35f, 40f, true);
             Util.PlaySound("Play_Pain_S_Shinra1", gameObject);
@@ -407,8 +407,7 @@ namespace PainMod
             lr.sharedMaterial = m; lr.positionCount = 20; lr.useWorldSpace = true;
             lr.numCapVertices = 6; lr.numCornerVertices = 3;
             lr.alignment = LineAlignment.View;
-            var wc = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(0.25f, 0.8f), new Keyframe(0.85f, 0.42f), new Keyframe(1f, 0.12f)); // stays a cord in mid-flay: no black dot at the far end
-            lr.widthCurve = wc;
+            lr.widthCurve = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(0.25f, 0.8f), new Keyframe(0.85f, 0.42f), new Keyframe(1f, 0.12f)); // stays a cord in mid-flay: no black dot at the far end
             Util.PlaySound("Play_Pain_S_BanshoMass", gameObject);
             if (PathActor.MouthFix9) Draw(king ? king.MouthNow : data.origin); // immediate frame-1 placement
         }

@@ -366,7 +366,7 @@ namespace PainMod
             float size = Mathf.Clamp(data.scale, .4f, 3f);
             // If start equals origin, the normalized vector is zero and the dust and grit scatter
             // in random directions only.
-            Vector3 n = (data.start - data.origin); n = n.normalized;
+            Vector3 n = (data.start - data.origin).normalized;
             // dust cone and grit along the impact normal
             for (int i = 0; i < Mathf.RoundToInt(8 * size); i++)
                 Fx.One(PainFx.DustPool, data.origin + Random.insideUnitSphere * .4f * size, (n + Random.insideUnitSphere) * 3.5f * size, Random.Range(1f, 2f) * size, Random.Range(.7f, 1.3f), 1f);
