@@ -192,22 +192,22 @@ namespace PainMod
             var dir = aimDir; dir.y = 0;
             if (characterDirection && dir.sqrMagnitude > 0.001f) characterDirection.forward = dir.normalized;
             var visual = CharVisual.Find(characterBody);
-            bool big9 = Big9 && level >= 3;
+            bool bigPose = Big9 && level >= 3;
             if (visual && visual.Anim && visual.Anim["cmr10"])
             {
                 gest = new Gesture
                 {
                     clip = "cmr10", startF = 12f, endF = 27f, playSeconds = 0.3f,
-                    tailF = 44f, tailSeconds = 0.3f, duration = big9 ? BigPose.Len : 0.65f, fadeIn = big9 ? 0.05f : 0.04f, fadeOut = big9 ? 0.2f : 0.15f,
+                    tailF = 44f, tailSeconds = 0.3f, duration = bigPose ? BigPose.Len : 0.65f, fadeIn = bigPose ? 0.05f : 0.04f, fadeOut = bigPose ? 0.2f : 0.15f,
                     fullBodyWhenStill = false,
                 };
                 // The gesture is copied into a local so the pose reads the Age of this gesture
                 // object, not whatever the field holds later.
-                if (big9) { var g0 = gest; gest.post = (cv, w) => BigPose.Apply(cv, w, g0.Age); }
+                if (bigPose) { var g0 = gest; gest.post = (cv, w) => BigPose.Apply(cv, w, g0.Age); }
                 visual.PlayGesture(gest, 0.04f);
             }
             StunHide.Ensure();                                              // 放つ中もスタン表示は抑止
-            if (big9)
+            if (bigPose)
             {
                 BigPose.Effects(characterBody, aimDir);
                 Snd.Voice(characterBody, "BanshoMass", 1.2f, false, 1, false);
@@ -317,7 +317,7 @@ namespace PainMod
         {
             var self = characterBody;
             var flat = Aim.Flat(aimDir);
-            int started = 0, skipped = 0;
+            int started = 0, index = 0;
             float dist = Tuning.BanshoHoldDistance.Value;
             int count = targets.Count;
             // 複合 = 行先を術者の周囲のリングに割り当てる
@@ -351,11 +351,10 @@ namespace PainMod
                     }
                     slots.Add(new Vector2(ring, a));
                     var bearing = Quaternion.Euler(0f, myYaw + a, 0f) * Vector3.forward;
-                    var cb0 = cb;
                     float extra = ring * 2.2f; // 外側のリングほど遠く
                     // The destination is re-evaluated while pulling. If the caster is gone, the
                     // target stays where it is.
-                    Func<Vector3> dest = () => (self && cb0) ? RingPoint(self, cb0, bearing, extra) : (cb0 ? cb0.corePosition : Vector3.zero);
+                    Func<Vector3> dest = () => (self && cb) ? RingPoint(self, cb, bearing, extra) : (cb ? cb.corePosition : Vector3.zero);
                     var g = PainGravity.Pull(self, cb, dest, Tuning.BanshoSpeed.Value, 0.06f, DamageSource.Utility, "X.mass", OnArrive, suspend: false);
                     if (g) { started++; Fx.Emit(PainFx.Pull, self.corePosition + v.normalized * 0.8f + Vector3.up * 0.2f, 0.7f, cb.corePosition); PathActors.NotifyPull(self, cb, g); }
                 }
@@ -365,36 +364,35 @@ namespace PainMod
             foreach (var go in targets)
             {
                 var cb = go ? go.GetComponent<CharacterBody>() : null;
-                if (!cb || !Eligible(self, cb)) { skipped++; continue; }
+                if (!cb || !Eligible(self, cb)) { index++; continue; }
                 // 複数対象なら手の前で円状にずらす
                 Vector3 side = Vector3.zero;
                 if (mass && count > 1)
                 {
-                    float th = (float)skipped / (float)count * Mathf.PI * 2f;
+                    float th = (float)index / count * Mathf.PI * 2f;
                     float sr = Mathf.Min(1.6f, 0.5f + count * 0.12f);
                     side = new Vector3(Mathf.Cos(th) * sr, Mathf.Sin(th) * sr * 0.45f, Mathf.Sin(th) * sr * 0.5f);
                 }
                 float lift = cb.characterMotor ? 0.35f : 0.8f;
-                var off2 = side;
                 Func<Vector3> dest = () =>
                 {
                     if (!self) return cb ? cb.corePosition : Vector3.zero;
                     var fwd = Aim.Flat(self.inputBank ? self.inputBank.aimDirection : flat);
-                    var side2 = Vector3.Cross(Vector3.up, fwd);
+                    var right = Vector3.Cross(Vector3.up, fwd);
                     float r = cb ? Mathf.Clamp(cb.radius, 0.4f, 4f) : 0.6f;
                     // DrawIn holds a Time.fixedTime deadline per body. Before that deadline a
                     // shorter push and side offset are used.
                     bool fading = cb && DrawIn.TryGetValue(cb, out var until) && Time.fixedTime < until;
                     float push = fading ? 0.45f : dist;            // 前へ出す量
-                    float side3 = fading ? 0.8f + r * 0.45f : 0.9f + r * 0.6f; // 横へずらす量
+                    float sideShift = fading ? 0.8f + r * 0.45f : 0.9f + r * 0.6f; // 横へずらす量
                     var p = mass ? self.corePosition + fwd * (dist + r) + Vector3.up * lift
-                        : self.corePosition + fwd * (self.radius + push + r) + side2 * side3
-                            + Vector3.up * Mathf.Max(0f, r - 1f) * 0.5f + side2 * off2.x + Vector3.up * off2.y + fwd * off2.z;
-                    var carry = cb ? PainGravity.Get(cb) : null;
+                        : self.corePosition + fwd * (self.radius + push + r) + right * sideShift
+                            + Vector3.up * Mathf.Max(0f, r - 1f) * 0.5f + right * side.x + Vector3.up * side.y + fwd * side.z;
+                    var grav = cb ? PainGravity.Get(cb) : null;
                     // 担がれている敵は持ち上げ、地面から離す
-                    if ((fading || (carry && carry.carry)) && !mass)
+                    if ((fading || (grav && grav.carry)) && !mass)
                     {
-                        p += Vector3.up * ImpaleUp + fwd * ImpaleOut + side2 * ImpaleSide;
+                        p += Vector3.up * ImpaleUp + fwd * ImpaleOut + right * ImpaleSide;
                         // The probe starts 1 above the point and keeps the target at least r +
                         // ImpaleClear above the ground.
                         if (Physics.Raycast(p + Vector3.up, Vector3.down, out var hit, r + ImpaleClear + 1.5f,
@@ -412,7 +410,7 @@ namespace PainMod
                     Fx.EmitRoot(PainFx.Hold, cb.corePosition, mass ? 0.55f : 1f, cb.corePosition, Tuning.BanshoHold.Value + 0.9f, cb.gameObject);
                     PathActors.NotifyPull(self, cb, g);
                 }
-                skipped++;
+                index++;
             }
             Plugin.Log.LogInfo("PAIN_BANSHO pull mass=" + mass + " started=" + started + "/" + targets.Count);
         }

@@ -16,7 +16,7 @@ namespace PainMod
         public CharVisual v;
         public float start;
         private Quaternion n0, h0;
-        private bool cap;
+        private bool captured;
 
         private void LateUpdate()
         {
@@ -34,7 +34,7 @@ namespace PainMod
             Quaternion rw = Quaternion.LookRotation(v.Fwd, Vector3.up);
             // The first frame's pose is stored relative to the flattened facing, so the held pose
             // follows the character's yaw.
-            if (!cap) { cap = true;
+            if (!captured) { captured = true;
                 n0 = Quaternion.Inverse(rw) * nk.rotation;
                 h0 = Quaternion.Inverse(rw) * hd.rotation; }
             // Weight goes from 0 (held pose) to 1 (animated pose) by WorldTo8 of the shot. With
@@ -67,7 +67,7 @@ namespace PainMod
         /// <summary>
         /// Only world and default layers count as solid for view tests.
         /// </summary>
-        private static int Mask => (int)LayerIndex.world.mask | (int)LayerIndex.defaultLayer.mask;
+        private static int Mask => LayerIndex.world.mask | LayerIndex.defaultLayer.mask;
 
         public static EyesOpenShot Current;
         public static float KingCone = 40f, KingPenalty = 0f;
@@ -252,15 +252,14 @@ namespace PainMod
             if (!ok) { Plugin.Log.LogInfo("PAIN_EYESHOT skipped (no clear view of the face)"); Destroy(gameObject); return; }
 
             // PRE-HIDE nearby renderers straddling the face->camera view
-            Vector3 fromC = c;
-            Vector3 toSon = Want(yawOff, D0);
-            var vr = new Ray(fromC, (toSon - c).normalized);
-            float vLen = (toSon - c).magnitude;
-            Vector3 up = Vector3.up, left = Vector3.Cross(up, (c - toSon).normalized).normalized;
+            Vector3 shotPos = Want(yawOff, D0);
+            var vr = new Ray(c, (shotPos - c).normalized);
+            float vLen = (shotPos - c).magnitude;
+            Vector3 up = Vector3.up, left = Vector3.Cross(up, (c - shotPos).normalized).normalized;
             foreach (var r in near)
             {
                 Bounds b2 = r.bounds; b2.Expand(0.5f);
-                bool blk = b2.Contains(toSon) || (b2.IntersectRay(vr, out float t)
+                bool blk = b2.Contains(shotPos) || (b2.IntersectRay(vr, out float t)
                                                   && t < vLen + 0.1f);
                 // If the centre ray misses, it also tests rays from the camera to nine points
                 // around the face, 0.5 sideways and -0.4 to 0.35 vertically, against bounds grown
@@ -271,8 +270,8 @@ namespace PainMod
                                   Vector3 m = c + left * dx + up * dy;
                                   Bounds b3 = r.bounds; b3.Expand(0.2f);
                                   if (!b3.IntersectRay(
-                                          new Ray(toSon, (m - toSon).normalized), out float t2)
-                                      || t2 >= (m - toSon).magnitude + 0.1f) continue;
+                                          new Ray(shotPos, (m - shotPos).normalized), out float t2)
+                                      || t2 >= (m - shotPos).magnitude + 0.1f) continue;
                                   blk = true; break;
                               } }
                 if (!blk) continue;
@@ -391,7 +390,7 @@ namespace PainMod
         private void HideInFrame(float d)
         {
             Plane[] fru = GeometryUtility.CalculateFrustumPlanes(cam);
-            float van = d + HideBeyond;
+            float hideRange = d + HideBeyond;
             Vector3 ec = cam.transform.position;
             foreach (CharacterBody b in CharacterBody.readOnlyInstancesList)
                 if (b && b != body && b.modelLocator && b.modelLocator.modelTransform)
@@ -401,7 +400,7 @@ namespace PainMod
                             Bounds rb = r.bounds;
                             // Other characters and particles are hidden only within d + HideBeyond
                             // of the camera. The owner's actors below are hidden at any distance.
-                            if (rb.SqrDistance(ec) > van * van) continue;
+                            if (rb.SqrDistance(ec) > hideRange * hideRange) continue;
                             if (!GeometryUtility.TestPlanesAABB(fru, rb)) continue;   // behind/beside the eye: never a wall between
                             r.enabled = false;
                             hidden.Add(r);
@@ -420,7 +419,7 @@ namespace PainMod
                 if (r && r.enabled && !own.Contains(r))
                 {
                     Bounds rb = r.bounds;
-                    if (rb.SqrDistance(ec) > van * van) continue;
+                    if (rb.SqrDistance(ec) > hideRange * hideRange) continue;
                     if (!GeometryUtility.TestPlanesAABB(fru, rb)) continue;
                     r.enabled = false;
                     hidden.Add(r);

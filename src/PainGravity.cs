@@ -88,8 +88,7 @@ namespace PainMod
             if (!b) return 1f;
             if (b.isChampion || b.isBoss) return 0.16f; // never "free"; 0 would make the mod no-op on them
             // Scaled by the body's own mass.
-            float m = Combat.Mass(b);
-            return Mathf.Clamp(Mathf.Sqrt(150f / Mathf.Max(1f, m)), 0.28f, 1f);
+            return Mathf.Clamp(Mathf.Sqrt(150f / Mathf.Max(1f, Combat.Mass(b))), 0.28f, 1f);
         }
 
         private static PainGravity Ensure(CharacterBody b)
@@ -178,8 +177,7 @@ namespace PainMod
             if (!NetworkServer.active || !victim || !owner ||
                 !victim.healthComponent || !victim.healthComponent.alive) return null;
             PainGravity g = Ensure(victim);
-            int prio = breakHold ? 2 : 1;
-            if (!g.Take(prio, false)) return null;
+            if (!g.Take(breakHold ? 2 : 1, false)) return null;
             g.owner = owner;
             g.mode = GravMode.Repel;
             g.source = src; g.tag = tag;
@@ -583,8 +581,7 @@ namespace PainMod
             dest.y += Mathf.Sin((now - arriveAt) * 7f) * 0.06f; // tiny visibility bob
             // Velocity is proportional to the offset. 1 unit away gives 10, or 14 when carried,
             // capped at 40, or 60 when carried.
-            Vector3 v = Vector3.ClampMagnitude((dest - c) * (carry ? 14f : 10f), carry ? 60f : 40f);
-            Vel = Compensate(v);
+            Vel = Compensate(Vector3.ClampMagnitude((dest - c) * (carry ? 14f : 10f), carry ? 60f : 40f));
         }
 
         // Drag toward the orbit anchor, with the lift capped for heavier bodies.
@@ -606,14 +603,13 @@ namespace PainMod
                 return;
             }
             // The grip holds, it doesn't lift.
-            float capArc = disp >= 0.6f ? 999f : (disp >= 0.4f ? 6f : 2.5f);
-            if (t.y - startY > capArc) t.y = startY + capArc;
+            float maxLift = disp >= 0.6f ? 999f : (disp >= 0.4f ? 6f : 2.5f);
+            if (t.y - startY > maxLift) t.y = startY + maxLift;
             to = t - c;
             // Example: disp 0.5 gives a cap of 17, disp 1 gives 26. The speed is three times the
             // offset up to that cap.
             float speedMax = Mathf.Lerp(8f, 26f, disp);
-            Vector3 v = Vector3.ClampMagnitude(to * 3f, speedMax);
-            Vel = Compensate(v);
+            Vel = Compensate(Vector3.ClampMagnitude(to * 3f, speedMax));
         }
 
         // Launch flight: one wall impact with damage and a damped bounce, bowling into other

@@ -70,7 +70,7 @@ namespace PainMod
         public CharacterBody owner; public Vector3 a; public Vector3 b; public bool crit;
         public float coef;
         public readonly HashSet<HealthComponent> hit = new HashSet<HealthComponent>();
-        float t0 = -1f, last;
+        float t0 = -1f, lastFront;
         readonly List<HurtBox> found = new List<HurtBox>();
         int landed;
 
@@ -78,7 +78,7 @@ namespace PainMod
         {
             if (!owner || !NetworkServer.active) { Destroy(gameObject); return; }
             // The start time is taken on the first physics step, not at creation.
-            if (t0 < 0f) { t0 = Time.fixedTime; last = 0f; }
+            if (t0 < 0f) { t0 = Time.fixedTime; lastFront = 0f; }
             Vector3 seg = b - a;
             float len = seg.magnitude;
             // A zero-length line has no direction, so it ends here before dividing by len.
@@ -90,23 +90,23 @@ namespace PainMod
             found.Clear();
             // Sweeps only the stretch between the last front and the new one. The 0.05 m floor
             // keeps the capsule from collapsing to a point once the front stops moving.
-            Combat.Capsule(owner, a + dir * last, a + dir * Mathf.Max(front, last + 0.05f), AirPush.Radius, found, hit);
-            last = front;
-            foreach (var hp in found)
+            Combat.Capsule(owner, a + dir * lastFront, a + dir * Mathf.Max(front, lastFront + 0.05f), AirPush.Radius, found, hit);
+            lastFront = front;
+            foreach (var hb in found)
             {
                 // hit.Add fails for a health component already struck, so several hurtboxes on one
                 // body give one hit.
-                if (!hp || !hp.healthComponent || !hit.Add(hp.healthComponent)) continue;
+                if (!hb || !hb.healthComponent || !hit.Add(hb.healthComponent)) continue;
                 Combat.Source = "M1.airpush.ranged";
-                CharacterBody v = hp.healthComponent.body;
-                Vector3 at = Combat.Point(hp, a + dir * front);
-                if (Combat.Deal(owner, hp, at, coef, M1Proc.Value, crit, Vector3.zero))
+                CharacterBody v = hb.healthComponent.body;
+                Vector3 at = Combat.Point(hb, a + dir * front);
+                if (Combat.Deal(owner, hb, at, coef, M1Proc.Value, crit, Vector3.zero))
                 {
                     landed++;
                     Fx.Emit(Fx.Hit, v ? v.corePosition : at, 1.4f, at - dir);
                     // Knockback only goes to living victims, along the line tilted 0.25 upward
                     // before normalising.
-                    if (v && hp.healthComponent.alive)
+                    if (v && hb.healthComponent.alive)
                         PainGravity.Repel(owner, v, (dir + Vector3.up * 0.25f).normalized * M1Launch.Value * Taijutsu.FinisherKnock, 0.8f, 0.8f,
                             DamageSource.Primary, "M1.push");
                     Combat.Trace?.Invoke("AIRPUSH hit victim=" + (v ? v.name : "?") + " dist=" + Vector3.Distance(a, at).ToString("0.0") + " lineLen=" + len.ToString("0.0"));

@@ -69,11 +69,11 @@ namespace PainMod
                 {
                     Transform d = m.dots[i]; d.position = pts[i];
                     if (cam) d.rotation = cam.transform.rotation;
-                    float q = cam ? Vector3.Distance(cam.transform.position, pts[i]) : 10f;
+                    float camDist = cam ? Vector3.Distance(cam.transform.position, pts[i]) : 10f;
                     // The dot grows with camera distance so it stays readable: 20m gives 0.3, the
                     // 1.1 cap is reached at about 73m, and under 10m it stays at the 0.15 floor.
                     // With no camera it uses 10m, which is 0.15.
-                    d.localScale = Vector3.one * Mathf.Clamp(q * 0.015f, 0.15f, 1.1f) * fade;
+                    d.localScale = Vector3.one * Mathf.Clamp(camDist * 0.015f, 0.15f, 1.1f) * fade;
                 }
             }
             // Removal happens in a second pass because changing the dictionary while enumerating
@@ -268,9 +268,9 @@ namespace PainMod
             // The first rotation lines the fingers up with the forearm-to-hand axis. The second
             // twists about that axis so the hand's up points toward palmTo.
             ha.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(fi, ax), k) * ha.rotation;
-            Vector3 ha2 = Vector3.ProjectOnPlane(ha.rotation * Vector3.up, ax), want = Vector3.ProjectOnPlane(palmTo, ax);
-            if (ha2.sqrMagnitude > 0.0001f && want.sqrMagnitude > 0.0001f)
-                ha.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(ha2, want, ax) * k, ax) * ha.rotation;
+            Vector3 handUp = Vector3.ProjectOnPlane(ha.rotation * Vector3.up, ax), want = Vector3.ProjectOnPlane(palmTo, ax);
+            if (handUp.sqrMagnitude > 0.0001f && want.sqrMagnitude > 0.0001f)
+                ha.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(handUp, want, ax) * k, ax) * ha.rotation;
         }
         public static void CataArms8(CharVisual v, float k, float up, float slam)
         {
@@ -329,11 +329,11 @@ namespace PainMod
             Vector3 sh = urA.position - ulA.position;
             Vector3 flat = sh; flat.y = 0;
             float torsoYaw = Vector3.SignedAngle(flat, right, Vector3.up);
-            float shLat = Vector3.SignedAngle(Vector3.ProjectOnPlane(sh, fwd), right, fwd);
+            float shoulderRoll = Vector3.SignedAngle(Vector3.ProjectOnPlane(sh, fwd), right, fwd);
             Transform lt = v.Bone("l thigh"), rt = v.Bone("r thigh");
             float hipYaw = 0f;
             if (lt && rt) { Vector3 hip = rt.position - lt.position; hip.y = 0; hipYaw = Vector3.SignedAngle(hip, right, Vector3.up); }
-            string o = "SYM torsoYaw=" + torsoYaw.ToString("0.0") + " shoulderRoll=" + shLat.ToString("0.0") + " hipYaw=" + hipYaw.ToString("0.0");
+            string o = "SYM torsoYaw=" + torsoYaw.ToString("0.0") + " shoulderRoll=" + shoulderRoll.ToString("0.0") + " hipYaw=" + hipYaw.ToString("0.0");
             foreach (string s in new[] { "l", "r" })
             {
                 Transform ua = v.Bone(s + " upperarm"), fa = v.Bone(s + " forearm"), ha = v.Bone(s + " hand");
@@ -395,18 +395,18 @@ namespace PainMod
             // The 0.05s delay keeps the Catastrophic blend from starting on the first tick.
             cataOn = Catastrophe.Available(characterBody) && fixedAge > 0.05f;
             cataK = Mathf.MoveTowards(cataK, cataOn ? 1f : 0f, Time.fixedDeltaTime * 4f); // ~0.25s
-            int now = Level;
+            int lv = Level;
             // shownLevel starts at 0, so level 1 is recorded silently. Sound and burst fire only
             // on reaching 2 or 3.
-            if (now != shownLevel)
+            if (lv != shownLevel)
             {
-                shownLevel = now;
-                if (now > 1)
+                shownLevel = lv;
+                if (lv > 1)
                 {
-                    Snd.Sfx(now == 3 ? "ChargeFull" : "ChargeStep", gameObject);
+                    Snd.Sfx(lv == 3 ? "ChargeFull" : "ChargeStep", gameObject);
                     CharVisual v = CharVisual.Find(characterBody);
                     Transform hand = v ? v.Bone("l hand") : null;
-                    Fx.Local(PainFx.Burst, hand ? hand.position : characterBody.corePosition, now == 3 ? 0.9f : 0.55f, characterBody.corePosition);
+                    Fx.Local(PainFx.Burst, hand ? hand.position : characterBody.corePosition, lv == 3 ? 0.9f : 0.55f, characterBody.corePosition);
                 }
             }
             // Only the authority reads input and picks the next state. released stops a second
@@ -420,10 +420,10 @@ namespace PainMod
                     released = true;
                     Ray ray = GetAimRay();
                     // Level 4 marks the Catastrophic release.
-                    ShinraRelease r = new ShinraRelease { level = Catastrophic ? 4 : now, aimOrigin = ray.origin, aimDir = ray.direction };
+                    ShinraRelease r = new ShinraRelease { level = Catastrophic ? 4 : lv, aimOrigin = ray.origin, aimDir = ray.direction };
                     if (r.level == 4) Catastrophe.Target(characterBody, ray, out r.groundPoint);
                     // A focus target is picked only for a level-1 release.
-                    if (now == 1)
+                    if (lv == 1)
                     {
                         CharacterBody t = ShinraRelease.FocusTarget(characterBody, ray);
                         r.target = t ? t.gameObject : null;

@@ -171,7 +171,6 @@ namespace PainMod
                 if (!t) t = FocusTarget(caster, new Ray(aimOrigin, aimDir));
                 if (t && t.mainHurtBox)
                 {
-                    var hp = t.corePosition;
                     var away = t.corePosition - caster.corePosition;
                     // The direction points away from the caster, falling back to the aim within
                     // 0.1 m. It is then blended halfway toward the aim and lifted 0.12 in the air
@@ -179,7 +178,7 @@ namespace PainMod
                     var d = away.sqrMagnitude > 1e-2f ? away.normalized : dir;
                     d = (Vector3.Lerp(d, dir, 0.5f) + Vector3.up * (air ? 0.12f : 0.42f)).normalized;
                     Combat.Source = "M2.1";
-                    if (Combat.Deal(caster, t.mainHurtBox, hp, Tuning.ShinraL1Damage.Value, 1f, crit,
+                    if (Combat.Deal(caster, t.mainHurtBox, t.corePosition, Tuning.ShinraL1Damage.Value, 1f, crit,
                         Vector3.zero, DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Secondary)) hits++;
                     // Knockback only applies to targets that survived the hit.
                     if (t.healthComponent && t.healthComponent.alive)
@@ -229,8 +228,7 @@ namespace PainMod
                         Vector3.zero, DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Secondary)) hits++;
                     if (vbody && hb.healthComponent.alive)
                     {
-                        var tod = toP;
-                        var away = tod.sqrMagnitude > 1e-2f ? tod.normalized : dir;
+                        var away = toP.sqrMagnitude > 1e-2f ? toP.normalized : dir;
                         var aim = Vector3.Lerp(dir, away, 0.45f);
                         // Grounded targets get a flattened direction with a fixed upward lift, so
                         // they leave the ground. Airborne targets get only a small upward bias.
