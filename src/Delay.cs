@@ -16,22 +16,22 @@ namespace PainMod
                 UnityEngine.Object.DontDestroyOnLoad(g);
                 inst = g.AddComponent<Delay>();
             }
-            inst.q.Add(new System.Collections.Generic.KeyValuePair<float, System.Action>(
+            inst.queue.Add(new System.Collections.Generic.KeyValuePair<float, System.Action>(
                 UnityEngine.Time.time + after, a));
         }
-        private readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<float, System.Action>> q
+        private readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<float, System.Action>> queue
             = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<float, System.Action>>();
         private void FixedUpdate()
         {
             // Walks backwards so RemoveAt leaves lower indices valid. Entries queued by an action
             // land beyond i and wait for a later step.
-            for (var i = q.Count - 1; i >= 0; i--)
+            for (var i = queue.Count - 1; i >= 0; i--)
             {
-                if (UnityEngine.Time.time < q[i].Key) continue;
-                var act = q[i].Value;
+                if (UnityEngine.Time.time < queue[i].Key) continue;
+                var act = queue[i].Value;
                 // Removed before it runs, so an action that throws is logged once and never
                 // retried.
-                q.RemoveAt(i);
+                queue.RemoveAt(i);
                 try { act(); }
                 catch (System.Exception e) { Plugin.Log.LogWarning("PAIN_DELAY " + e.Message); }
             }

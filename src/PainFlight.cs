@@ -134,7 +134,7 @@ public sealed class PainFlight : MonoBehaviour
     {
         // The ray starts 0.2 above the feet so ground they have sunk into still counts. That
         // offset is taken back off the distance.
-        if (!Physics.Raycast(p + Vector3.up * 0.2f, Vector3.down, out var hit, range, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return 9999f;
+        if (!Physics.Raycast(p + Vector3.up * 0.2f, Vector3.down, out var hit, range, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return 9999f;
         return hit.distance - 0.2f;
     }
 }
@@ -187,9 +187,9 @@ public sealed class Levitate : EntityStates.BaseState
         base.FixedUpdate();
         if (!base.isAuthority || !base.characterMotor) return;
         var bank = base.inputBank;
-        var fp = PainFlight.For(base.characterBody);
+        var f = PainFlight.For(base.characterBody);
         // Land on the ground by going down into it, not with W
-        if (fp && fp.Descending && base.fixedAge > 0.25f && (base.characterMotor.isGrounded || PainFlight.AltitudeAboveTerrain(base.characterBody.footPosition, 5f) < Levitate.LandHeight))
+        if (f && f.Descending && base.fixedAge > 0.25f && (base.characterMotor.isGrounded || PainFlight.AltitudeAboveTerrain(base.characterBody.footPosition, 5f) < Levitate.LandHeight))
         {
             var vd = base.characterMotor.velocity;
             // At least 8 downward, so she reaches the ground once gravity returns.

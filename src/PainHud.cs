@@ -361,12 +361,12 @@ namespace PainMod
                 }
                 // --- path cooldown bar above the first extra skill slot (extraFirst) ---
                 var ex = b.GetComponent<ExtraSkillSlots.ExtraSkillLocator>();
-                var r1 = ex ? ex.extraFirst : null;
-                if (hud && r1 && (!rIcon || rIcon.targetSkill != r1))
+                var firstExtra = ex ? ex.extraFirst : null;
+                if (hud && firstExtra && (!rIcon || rIcon.targetSkill != firstExtra))
                 {
                     rIcon = null;
                     foreach (var ic in hud.GetComponentsInChildren<RoR2.UI.SkillIcon>(true))
-                        if (ic.targetSkill == r1) { rIcon = ic; break; }
+                        if (ic.targetSkill == firstExtra) { rIcon = ic; break; }
                 }
                 if (rIcon && rIcon.isActiveAndEnabled)
                 {
@@ -379,8 +379,8 @@ namespace PainMod
                         bar.anchorMax = bar.anchorMin = rt.anchorMin; bar.pivot = new Vector2(0.5f, 0.5f);
                     }
                     // Icon size in parent-local units, including the icon's own scale.
-                    float skLocal = rt.rect.width * rt.localScale.x, iconLocal = rt.rect.height * rt.localScale.y;
-                    float face = skLocal * 0.8f, gap = skLocal * 0.08f;
+                    float iconWidth = rt.rect.width * rt.localScale.x, iconHeight = rt.rect.height * rt.localScale.y;
+                    float face = iconWidth * 0.8f, gap = iconWidth * 0.08f;
                     bar.gameObject.SetActive(true); bar.SetAsLastSibling();
                     bar.pivot = new Vector2(0f, 0.5f);
                     // With an icon 100 wide: face 80, gap 8, bar 5 * 80 + 4 * 8 = 432 wide.
@@ -388,7 +388,7 @@ namespace PainMod
                     // This takes the icon's left edge whatever its pivot. With width 100 and
                     // pivot.x 0.5 the edge is x - 50; with pivot.x 0 it is x. The bar is raised by
                     // AltRow icon heights, e.g. 100 * 1.85 = 185.
-                    bar.localPosition = new Vector3(rt.localPosition.x - skLocal * 0.5f - (rt.pivot.x - 0.5f) * skLocal, rt.localPosition.y + iconLocal * AltRow, 0);
+                    bar.localPosition = new Vector3(rt.localPosition.x - iconWidth * 0.5f - (rt.pivot.x - 0.5f) * iconWidth, rt.localPosition.y + iconHeight * AltRow, 0);
                     var sel = SixPaths.For(b);
                     for (int i = 0; i < 5; i++)
                     {

@@ -47,9 +47,9 @@ namespace PainMod
                     }
                 }
                 catch { }
-                int[] o = CharVisual.SkinOrder;
+                int[] order = CharVisual.SkinOrder;
                 // An out-of-range skin index is tested as 0.
-                bool kid = CharVisual.IsKid(skin >= 0 && skin < o.Length ? o[skin] : 0);
+                bool kid = CharVisual.IsKid(skin >= 0 && skin < order.Length ? order[skin] : 0);
                 // Packs body, language and kid into one number. For example, body 5, language 1
                 // and kid give (5×2+1)×2+1 = 23.
                 int key = ((int)body * 2 + (int)lang) * 2 + (kid ? 1 : 0);

@@ -98,7 +98,7 @@ namespace PainMod
         {
             VoiceProbe p = For(b);
             if (!p || id == 0) return;
-            p.watch.Add(new W { ev = ev, id = id, postT = UnityEngine.Time.time });
+            p.watch.Add(new Watched { ev = ev, id = id, postT = UnityEngine.Time.time });
         }
 
         /// <summary>
@@ -134,7 +134,7 @@ namespace PainMod
             // Walking backwards lets RemoveAt run inside the loop.
             for (int i = watch.Count - 1; i >= 0; i--)
             {
-                W w = watch[i];
+                Watched w = watch[i];
                 if (Snd.Playing(w.id, out int ms))
                 {
                     Plugin.Log.LogInfo("PAIN_VOICE audible " + w.ev + " id=" + w.id + " posMs=" + ms + " t=" + Time.time.ToString("0.00"));
@@ -148,8 +148,8 @@ namespace PainMod
             }
         }
 
-        sealed class W { public string ev; public uint id; public float postT; }
-        readonly List<W> watch = new List<W>();
+        sealed class Watched { public string ev; public uint id; public float postT; }
+        readonly List<Watched> watch = new List<Watched>();
     }
 
     public static class PrimaryVoice
@@ -164,7 +164,7 @@ namespace PainMod
         {
             if (!body) return;
             int id = body.GetInstanceID();
-            if (!state.TryGetValue(id, out St s)) state[id] = s = new St();
+            if (!state.TryGetValue(id, out SwingState s)) state[id] = s = new SwingState();
             if (stage == 0)
             {
                 bool on = Random.value < PrimaryVoiceChance.Value;
@@ -180,10 +180,10 @@ namespace PainMod
             Combat.Trace?.Invoke("PRIMARYVOICE played " + key + " stage=" + stage);
         }
 
-        static readonly Dictionary<int, St> state = new Dictionary<int, St>();
+        static readonly Dictionary<int, SwingState> state = new Dictionary<int, SwingState>();
         /// <summary>
         /// A last value of -999 lets the first swing pass any cooldown.
         /// </summary>
-        sealed class St { public float last = -999f; public int target = -1; }
+        sealed class SwingState { public float last = -999f; public int target = -1; }
     }
 }

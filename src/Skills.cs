@@ -191,18 +191,18 @@ namespace PainMod
             var death = body.GetComponent<CharacterDeathBehavior>();
             if (death)
             {
-                var l2 = new List<EntityStateMachine>(death.idleStateMachine ?? new EntityStateMachine[0]);
-                l2.Add(m);
-                death.idleStateMachine = l2.ToArray();
+                var deathList = new List<EntityStateMachine>(death.idleStateMachine ?? new EntityStateMachine[0]);
+                deathList.Add(m);
+                death.idleStateMachine = deathList.ToArray();
             }
             if (hurtIdle)
             {
                 var h = body.GetComponent<SetStateOnHurt>();
                 if (h)
                 {
-                    var l3 = new List<EntityStateMachine>(h.idleStateMachine ?? new EntityStateMachine[0]);
-                    l3.Add(m);
-                    h.idleStateMachine = l3.ToArray();
+                    var hurtList = new List<EntityStateMachine>(h.idleStateMachine ?? new EntityStateMachine[0]);
+                    hurtList.Add(m);
+                    h.idleStateMachine = hurtList.ToArray();
                 }
             }
         }

@@ -12,7 +12,7 @@ namespace PainMod { public static class Tuning {
     public static ConfigEntry<float> BanshoCarry, BanshoTapTime, BanshoRange, BanshoSpeed, BanshoHold, BanshoCooldown, BanshoMassCooldown, BanshoPullRadius, BanshoDamage;
     public static ConfigEntry<float> BanshoHoldDistance; public static ConfigEntry<int> BanshoPullMax;
     public static ConfigEntry<float> BanshoLevelRadius; public static ConfigEntry<bool> BanshoHighlight;
-    // 0.9.0 number keys
+    // number keys
     public static ConfigEntry<bool> PathKeysOn; public static ConfigEntry<KeyboardShortcut>[] PathKey;
     public static ConfigEntry<float> AsuraCooldown, AnimalCooldown, PretaCooldown, HumanCooldown, NarakaCooldown, AsuraMissileDamage, AsuraFinalDamage, AsuraSawDamage, AsuraDuration, DogBiteDamage, DogDuration, PretaDuration, PretaRadius, HumanDamage, HumanExecute, NarakaDamage, NarakaDuration; public static ConfigEntry<float> ChibakuHoldTime, ChibakuCooldown, ChibakuRadius, ChibakuMaxTime, ChibakuMinRecast, ChibakuTickDamage, ChibakuCrushDamage, ChibakuHeight, ChibakuRange;
     public static ConfigEntry<float> ReviveHealth, ReviveProtect; public static ConfigEntry<bool> ReviveCinematic;
@@ -77,7 +77,7 @@ namespace PainMod { public static class Tuning {
         // Unity's KeyCode.Alpha1 is 49, so 49+p binds the digit keys 1 to 5 by default. The Path
         // order in PathIcons.Names decides which digit deploys which Path. Names must hold at
         // least five entries or this loop throws.
-        for(int p=0;p<5;p++){ PathKey[p]=c.Bind("Path keys", PathIcons.Names[p]+" Path key", new BepInEx.Configuration.KeyboardShortcut((UnityEngine.KeyCode)(49+p)), "Deploys the "+PathIcons.Names[p]+" Path (keyboard)."); }
+        for(int p=0;p<5;p++){ PathKey[p]=c.Bind("Path keys", PathIcons.Names[p]+" Path key", new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.Alpha1+p), "Deploys the "+PathIcons.Names[p]+" Path (keyboard)."); }
         BanshoDamage=c.Bind("X Bansho Tenin","Damage",1f,"On arrival."); BanshoHoldDistance=c.Bind("X Bansho Tenin","Hold distance",1.8f,"Gap in metres between his body and the held target's surface.");
         AsuraCooldown=c.Bind("Paths","Asura cooldown",18f,""); AnimalCooldown=c.Bind("Paths","Animal cooldown",28f,""); PretaCooldown=c.Bind("Paths","Preta cooldown",20f,""); HumanCooldown=c.Bind("Paths","Human cooldown",16f,""); NarakaCooldown=c.Bind("Paths","Naraka cooldown",24f,"");
         AsuraMissileDamage=c.Bind("Paths","Asura missile damage",1.2f,""); AsuraFinalDamage=c.Bind("Paths","Asura final shot damage",8f,""); AsuraSawDamage=c.Bind("Paths","Asura saw-tail damage per hit",1.4f,""); AsuraDuration=c.Bind("Paths","Asura duration",6f,"");
