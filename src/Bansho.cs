@@ -21,7 +21,7 @@ namespace PainMod
         // 段階2の半径倍率と上限体数
         public static float MidRadiusFrac = 0.5f;
         public static int MidMax = 8;
-        public static bool Radius9 = true;
+        public static bool UseLevelRadius = true;
         // 充填中に右腕を上げる動作の位置
         public static float RaiseUp = 0.32f;
         public static float RaiseFwd = 0.5f;
@@ -33,7 +33,7 @@ namespace PainMod
         /// 35 at level 3.
         /// </summary>
         public static float RadiusFor(int lv) => Tuning.BanshoPullRadius.Value * (lv >= 3 ? 1f : MidRadiusFrac)
-            + (Radius9 && Tuning.BanshoLevelRadius != null ? Tuning.BanshoLevelRadius.Value : 0f);
+            + (UseLevelRadius && Tuning.BanshoLevelRadius != null ? Tuning.BanshoLevelRadius.Value : 0f);
         /// <summary>
         /// For example, with a cap of 20, level 2 pulls at most 8. With a cap of 5, both levels
         /// pull 5.
@@ -179,7 +179,7 @@ namespace PainMod
         public static float ImpaleUp = 1.2f, ImpaleOut = 0.6f, ImpaleSide = 0.5f, ImpaleClear = 1.2f;
 
         /// <summary>最大段階で専用ポーズと演出を使う</summary>
-        public static bool Big9 = true;
+        public static bool UseBigPose = true;
         float duration = 0.55f;
 
         public override void OnEnter()
@@ -192,7 +192,7 @@ namespace PainMod
             var dir = aimDir; dir.y = 0;
             if (characterDirection && dir.sqrMagnitude > 0.001f) characterDirection.forward = dir.normalized;
             var visual = CharVisual.Find(characterBody);
-            bool bigPose = Big9 && level >= 3;
+            bool bigPose = UseBigPose && level >= 3;
             if (visual && visual.Anim && visual.Anim["cmr10"])
             {
                 gest = new Gesture
@@ -419,11 +419,11 @@ namespace PainMod
         {
             if (!g || !g.owner || !g.body || !g.body.mainHurtBox) return;
             // The source is set before Deal so the arrival damage carries the pull tag.
-            Combat.Source = g.tag + ".arrive";
+            Combat.Source = g.sourceTag + ".arrive";
             Combat.Deal(g.owner, g.body.mainHurtBox, g.Core, Tuning.BanshoDamage.Value, 0.5f, false, Vector3.zero,
                 DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Utility);
             // Mass arrivals skip the per-target burst.
-            if (g.tag != "X.mass") Fx.Emit(PainFx.Burst, g.Core, 0.5f, g.Core + Vector3.up);
+            if (g.sourceTag != "X.mass") Fx.Emit(PainFx.Burst, g.Core, 0.5f, g.Core + Vector3.up);
         }
 
         /// <summary>
@@ -458,7 +458,7 @@ namespace PainMod
     /// <summary>最大段階の解放ポーズ: 両腕を突き出して保持し、最後に引き戻す。</summary>
     public static class BigPose
     {
-        public static float Spread9 = 25f;
+        public static float Spread = 25f;
         public static float Len = 0.75f;
         public static float Thrust = 0.1f;
         public static float HoldEnd = 0.34f;
@@ -491,9 +491,9 @@ namespace PainMod
                 if (!upper || !fore || !hand) continue;
                 var shoulder = upper.position;
                 float len = (fore.position - upper.position).magnitude + (hand.position - fore.position).magnitude;
-                // Each arm turns outward by Spread9, with the left arm negative.
-                var dir = Spread9 > 0f ? Quaternion.AngleAxis(sign * Spread9, Vector3.up) * fwd : fwd;
-                var reach = Spread9 > 0f ? shoulder + dir * Reach * len + Vector3.down * ChestDrop
+                // Each arm turns outward by Spread, with the left arm negative.
+                var dir = Spread > 0f ? Quaternion.AngleAxis(sign * Spread, Vector3.up) * fwd : fwd;
+                var reach = Spread > 0f ? shoulder + dir * Reach * len + Vector3.down * ChestDrop
                     : shoulder + fwd * Reach * len - side * sign * InTo + Vector3.down * ChestDrop;
                 var back = shoulder + fwd * (len * DrawBack) - side * sign * (InTo * 0.6f) + Vector3.down * (ChestDrop + 0.1f);
                 // The hand moves to reach as thrust rises, then on to back as draw rises.

@@ -1569,8 +1569,8 @@ namespace PainMod
                 }
                 // In the slow variant, rxn0 runs at its normal rate (11 frames per 0.8 s) for
                 // RevFall0 after emerging, reaching frame 7.56 at 0.55 s. The last frames are then
-                // stretched by RxnSlow8 and shaped by RxnPow8.
-                if (EyesOpenShot.V8Tilt && EyesOpenShot.RxnSlow8 > 1.01f && Anim && Action != null && Action.clip == "rxn0")
+                // stretched by RxnSlow and shaped by RxnPow.
+                if (EyesOpenShot.ShotTilt && EyesOpenShot.RxnSlow > 1.01f && Anim && Action != null && Action.clip == "rxn0")
                 {
                     AnimationState rxn = Anim["rxn0"];
                     if (rxn)
@@ -1581,7 +1581,7 @@ namespace PainMod
                         float frame = since <= split
                             ? 11f * Mathf.Max(0f, since) / 0.8f
                             : Mathf.Lerp(splitF, 11f, Mathf.Pow(Mathf.SmoothStep(0f, 1f,
-                                Mathf.Clamp01((since - split) / ((0.8f - split) * EyesOpenShot.RxnSlow8))), EyesOpenShot.RxnPow8));
+                                Mathf.Clamp01((since - split) / ((0.8f - split) * EyesOpenShot.RxnSlow))), EyesOpenShot.RxnPow));
                         rxn.speed = 0f;
                         rxn.time = frame / 30f;
                     }
@@ -1611,16 +1611,16 @@ namespace PainMod
                 float shot = (t - RevEmerge - RevFall0) / EyesOpenShot.Dur;
                 if (shot > -0.6f && shot < 1.2f)
                 {
-                    float bow = TiltBow * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(EyesOpenShot.V8Tilt
-                        ? (shot - EyesOpenShot.TiltFrom8) / (EyesOpenShot.TiltTo8 - EyesOpenShot.TiltFrom8)
+                    float bow = TiltBow * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(EyesOpenShot.ShotTilt
+                        ? (shot - EyesOpenShot.TiltFrom) / (EyesOpenShot.TiltTo - EyesOpenShot.TiltFrom)
                         : (shot - 0.12f) / 0.7f)));
                     Transform neck = Bone("neck");
                     Transform head = Bone("head");
                     Vector3 right = Presentation.right;
-                    if (EyesOpenShot.V8Tilt && EyesOpenShot.HoldHead8 && neck && head)
+                    if (EyesOpenShot.ShotTilt && EyesOpenShot.HoldHead && neck && head)
                     {
                         // Neck and head freeze at their pose from the moment the shot starts. They
-                        // are released back to the animated pose as shot reaches TiltTo8.
+                        // are released back to the animated pose as shot reaches TiltTo.
                         if (shot >= 0f && !tiltCaptured)
                         {
                             tiltCaptured = true;
@@ -1629,7 +1629,7 @@ namespace PainMod
                         }
                         if (tiltCaptured)
                         {
-                            float k = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(shot / EyesOpenShot.TiltTo8));
+                            float k = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(shot / EyesOpenShot.TiltTo));
                             neck.localRotation = Quaternion.Slerp(tiltNeck0, neck.localRotation, k);
                             head.localRotation = Quaternion.Slerp(tiltHead0, head.localRotation, k);
                         }

@@ -23,7 +23,7 @@ namespace PainMod
 		bool crushed;
 		bool released;
 		/// <summary>
-		/// Copied from V8Seat in Awake, so changing the static later never switches a live instance
+		/// Copied from UseLayers in Awake, so changing the static later never switches a live instance
 		/// between the two look paths.
 		/// </summary>
 		bool layered;
@@ -44,29 +44,29 @@ namespace PainMod
 		public const float BreakAt = 0.32f;    // 碎裂开始
 		public static float SnapShake = 4.5f;   // 合拢瞬间的震屏幅度
 		public static bool Boom = true;         // 合拢炸响
-		public static bool V8Seat = true;
-		public static float Fly8 = 1.5f;
-		public static float Contact8 = 0.8f;
-		public static float Dip8 = 0.07f;
-		public static float SphereFrom8 = 0.88f;
-		public static float Skin8 = 1f;
-		public static float Sink8 = 0.95f;       // 最外层的嵌入比例
-		public static float FillDark8 = 0.72f;   // 填充球颜色的起始亮度比例
-		public static int MaxRocks8 = 70;
-		public static readonly float[] LayerR8 = { 0.45f, 0.74f, 1f };     // 内/中/外层半径
+		public static bool UseLayers = true;
+		public static float FlyTime = 1.5f;
+		public static float ContactAt = 0.8f;
+		public static float Dip = 0.07f;
+		public static float LayeredSphereFrom = 0.88f;
+		public static float LayeredSkin = 1f;
+		public static float OuterSink = 0.95f;       // 最外层的嵌入比例
+		public static float FillDark = 0.72f;   // 填充球颜色的起始亮度比例
+		public static int LayeredMaxRocks = 70;
+		public static readonly float[] LayerR = { 0.45f, 0.74f, 1f };     // 内/中/外层半径
 		public static readonly float[] LayerW0 = { 0f, 0.3f, 0.6f };       // 三层到位窗口起点
 		public static readonly float[] LayerW1 = { 0.3f, 0.6f, 0.9f };     // 三层到位窗口终点
 		public static float CoronaSize = 2.8f;
 		public static float CoronaAlpha = 1f;
 		public static float CoronaFadeFrom = 0.35f;
 		public static float CoronaFadeLen = 1.1f;
-		public static bool Chunks8 = false;
-		public static float ChunkSkin8 = 0.95f;
-		public static Color ChunkFill8 = new Color(0.36f, 0.3f, 0.25f, 1f);
-		public static readonly int[] ChunkN8 = { 24, 36, 48 };
-		public static float ChunkCover8 = 1.8f;
-		public static float ChunkFlat8 = 0.72f;
-		public static float ChunkSink8 = 0.3f;
+		public static bool UseChunks = false;
+		public static float ChunkSkin = 0.95f;
+		public static Color ChunkFill = new Color(0.36f, 0.3f, 0.25f, 1f);
+		public static readonly int[] ChunkCount = { 24, 36, 48 };
+		public static float ChunkCover = 1.8f;
+		public static float ChunkFlat = 0.72f;
+		public static float ChunkSink = 0.3f;
 		public static readonly string[] CrushLines = { "Suffer", "Judgment", "Justice" };
 		public static int CrushLineForce = -1;
 		const float cs0 = 0.6f;
@@ -239,15 +239,15 @@ namespace PainMod
 
 		/// <summary>
 		/// Inside window i the radius lerps from the previous layer's radius (RMin for the first)
-		/// to LayerR8[i] × RMax. Past the last window it holds RMax. The windows must be in
+		/// to LayerR[i] × RMax. Past the last window it holds RMax. The windows must be in
 		/// ascending order. Example: f 0.15 is halfway from 2.6 to 6.075, about 4.34.
 		/// </summary>
 		public static float VisR(float f)
 		{
 			float r = RMin;
-			for (int i = 0; i < LayerR8.Length; i++)
+			for (int i = 0; i < LayerR.Length; i++)
 			{
-				float target = LayerR8[i] * RMax;
+				float target = LayerR[i] * RMax;
 				if (f <= LayerW1[i])
 				{
 					float t = Mathf.Clamp01((f - LayerW0[i]) / Mathf.Max(0.001f, LayerW1[i] - LayerW0[i]));
@@ -262,7 +262,7 @@ namespace PainMod
 		{
 			// Registered for the whole life; OnDestroy removes it.
 			ChibakuEvent.Live.Add(this);
-			layered = V8Seat;
+			layered = UseLayers;
 		}
 
 		void Start()
@@ -627,9 +627,9 @@ namespace PainMod
 
 				// A repeated call does nothing after the first.
 				Meshes();
-				// Chunks need layered, Chunks8 and a chunk kit. Otherwise layers or plates are
+				// Chunks need layered, UseChunks and a chunk kit. Otherwise layers or plates are
 				// built, both needing the plate meshes.
-				if (layered && Chunks8 && RockKit.Chunks != null && RockKit.Chunks.Length > 0)
+				if (layered && UseChunks && RockKit.Chunks != null && RockKit.Chunks.Length > 0)
 				{
 					BuildChunks();
 				}
@@ -725,7 +725,7 @@ namespace PainMod
 			var ownerDir = owner ? new Vector3(transform.position.x - owner.corePosition.x, 0f,
 											   transform.position.z - owner.corePosition.z) : Vector3.zero;
 			if (ownerDir.sqrMagnitude > 0.01f) ownerDir.Normalize();
-			for (int layer = 0; layer < LayerR8.Length; layer++)
+			for (int layer = 0; layer < LayerR.Length; layer++)
 			{
 				// 每层随机倾斜，三层不对齐
 				var tilt = Quaternion.Euler((float)rnd.NextDouble() * 40f - 20f,
@@ -740,7 +740,7 @@ namespace PainMod
 				}
 				// The per-layer scale puts the average vertex on that layer's radius. Example: the
 				// inner layer at 0.45 × 13.5 = 6.075, divided by 0.76, gives about 8.0.
-				float sc = LayerR8[layer] * RMax / Mathf.Max(0.01f, sRadius * sShell);
+				float sc = LayerR[layer] * RMax / Mathf.Max(0.01f, sRadius * sShell);
 				for (int k = 0; k < order.Count; k++)
 				{
 					int code = order[k];
@@ -774,7 +774,7 @@ namespace PainMod
 				}
 			}
 			if (massMat) massCol0 = massMat.color;
-			Plugin.Log.LogInfo("PAIN_CHIBAKU v8 layers=" + LayerR8.Length + " plates=" + plates.Count + " perLayer=" + (2 * n));
+			Plugin.Log.LogInfo("PAIN_CHIBAKU v8 layers=" + LayerR.Length + " plates=" + plates.Count + " perLayer=" + (2 * n));
 		}
 
 		// chunks 模式：每层按球面均匀方向铺放碎块
@@ -787,11 +787,11 @@ namespace PainMod
 			var ownerDir = owner ? new Vector3(transform.position.x - owner.corePosition.x, 0f,
 											   transform.position.z - owner.corePosition.z) : Vector3.zero;
 			if (ownerDir.sqrMagnitude > 0.01f) ownerDir.Normalize();
-			for (int layer = 0; layer < LayerR8.Length; layer++)
+			for (int layer = 0; layer < LayerR.Length; layer++)
 			{
 				// Layers past the last entry reuse the last count.
-				int n = ChunkN8[Mathf.Min(layer, ChunkN8.Length - 1)];
-				float R = LayerR8[layer] * RMax;
+				int n = ChunkCount[Mathf.Min(layer, ChunkCount.Length - 1)];
+				float R = LayerR[layer] * RMax;
 				var tilt = Quaternion.Euler((float)rnd.NextDouble() * 360f, (float)rnd.NextDouble() * 360f, 0f);
 				var order = new List<int>();
 				for (int i = 0; i < n; i++) order.Add(i);
@@ -800,7 +800,7 @@ namespace PainMod
 					int j = rnd.Next(i + 1); int t = order[i]; order[i] = order[j]; order[j] = t;
 				}
 				// 碎块尺寸：按该层面积均分到 n 块的覆盖长度
-				float chunkSize = R * Mathf.Sqrt(4f / n) * ChunkCover8;
+				float chunkSize = R * Mathf.Sqrt(4f / n) * ChunkCover;
 				for (int k = 0; k < n; k++)
 				{
 					int code = order[k];
@@ -839,24 +839,24 @@ namespace PainMod
 							buckleAxis = UnityEngine.Random.onUnitSphere,
 							fallVel = dir * UnityEngine.Random.Range(4f, 9f),
 							layer = layer, sc = sizeE * extent * 0.3f, isChunk = true,
-							seat = dir * (R - sizeE * extent * 0.5f * ChunkSink8),
-							cscale = new Vector3(sizeE, sizeE, sizeE * ChunkFlat8),
+							seat = dir * (R - sizeE * extent * 0.5f * ChunkSink),
+							cscale = new Vector3(sizeE, sizeE, sizeE * ChunkFlat),
 						});
 						pivot.gameObject.SetActive(false);
 					}
 				}
 			}
-			Plugin.Log.LogInfo("PAIN_CHIBAKU v8 chunks layers=" + LayerR8.Length + " pieces=" + plates.Count);
+			Plugin.Log.LogInfo("PAIN_CHIBAKU v8 chunks layers=" + LayerR.Length + " pieces=" + plates.Count);
 		}
 		// 每层落成后合并为一个网格
 		void CombineLayers(float age, int closed, float sk, bool comp)
 		{
-			for (int layer = 0; layer < combined.Length && layer < LayerR8.Length; layer++)
+			for (int layer = 0; layer < combined.Length && layer < LayerR.Length; layer++)
 			{
 				// A layer is merged 0.05 s after its window closes; the outer layer waits until
 				// the shell is fully closed. Only chunk pieces are merged.
 				if (!comp && age >= 2.8f + LayerW1[layer] * Tuning.ChibakuMaxTime.Value + 0.05f
-							 && (layer < LayerR8.Length - 1 || sk >= 1f) && combined[layer] == null)
+							 && (layer < LayerR.Length - 1 || sk >= 1f) && combined[layer] == null)
 				{
 					var list = new List<CombineInstance>();
 					// Vertices go into shell space and the merged object is parented to the shell,
@@ -897,17 +897,17 @@ namespace PainMod
 		float FillRadius(float age, float f)
 		{
 			int c = 0;
-			while (c < LayerR8.Length - 1 && f > LayerW1[c]) c++;
+			while (c < LayerR.Length - 1 && f > LayerW1[c]) c++;
 			float prev = LayerW0[c], span = LayerW1[c] - LayerW0[c];
 			float t = Mathf.Clamp01((f - prev) / Mathf.Max(0.001f, span));
 			// In the first window the fill grows from the core size to 85% of the inner layer.
-			// Afterwards it sits at 88% of the layer just completed. From SphereFrom8 on it blends
-			// toward the full skin radius. Example with Skin8 at 1: f 0.94 gives 0.74 × 13.5 ×
+			// Afterwards it sits at 88% of the layer just completed. From LayeredSphereFrom on it blends
+			// toward the full skin radius. Example with LayeredSkin at 1: f 0.94 gives 0.74 × 13.5 ×
 			// 0.88 ≈ 8.79, lerped halfway to 13.5, about 11.15.
-			float last = c == 0 ? Mathf.Lerp(cs0, LayerR8[0] * RMax * 0.85f, Mathf.Pow(t, 0.7f))
-								: LayerR8[c - 1] * RMax * 0.88f;
-			float ss = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((f - SphereFrom8) / (1f - SphereFrom8)));
-			return Mathf.Lerp(last, RMax * (Chunks8 ? ChunkSkin8 : Skin8), ss);
+			float last = c == 0 ? Mathf.Lerp(cs0, LayerR[0] * RMax * 0.85f, Mathf.Pow(t, 0.7f))
+								: LayerR[c - 1] * RMax * 0.88f;
+			float ss = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((f - LayeredSphereFrom) / (1f - LayeredSphereFrom)));
+			return Mathf.Lerp(last, RMax * (UseChunks ? ChunkSkin : LayeredSkin), ss);
 		}
 		void LayeredLook(float age, float f, Vector3 c, bool comp, float ca)
 		{
@@ -916,7 +916,7 @@ namespace PainMod
 			float kick = comp ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(ca / CrushTime)) : 0f;
 			float cr = comp ? Mathf.Max(0f, ca - BreakAt) : 0f;
 			float col = Mathf.Clamp01((cr - CrumbleFrom) / CrumbleLen);
-			float ss = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((f - SphereFrom8) / (1f - SphereFrom8)));
+			float ss = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((f - LayeredSphereFrom) / (1f - LayeredSphereFrom)));
 			float sq = comp ? Squeeze(Mathf.Clamp01(ca / CrushTime)) : 1f;   // 填充球走同一条收缩曲线
 
 			// 填充球：碎裂后不留残影
@@ -938,20 +938,20 @@ namespace PainMod
 				mass.SetActive(fr > 0.01f && (!comp || ca < BreakAt));
 				if (massMat)
 				{
-					massMat.color = Chunks8
-						? ChunkFill8
-						: massCol0 * Mathf.Lerp(FillDark8, 1f, ss);
-					if (Chunks8 && massMat.mainTextureScale.x > 1.5f) massMat.mainTextureScale = new Vector2(1.2f, 1f);
+					massMat.color = UseChunks
+						? ChunkFill
+						: massCol0 * Mathf.Lerp(FillDark, 1f, ss);
+					if (UseChunks && massMat.mainTextureScale.x > 1.5f) massMat.mainTextureScale = new Vector2(1.2f, 1f);
 				}
 			}
 
 			int closed = 0;
-			for (int i = 0; i < LayerR8.Length; i++)
+			for (int i = 0; i < LayerR.Length; i++)
 				if (age >= 2.8f + LayerW1[i] * Tuning.ChibakuMaxTime.Value) closed = i + 1;   // 已落成的层数
 			foreach (var pl in plates)
 			{
 				if (!pl.pivot) continue;
-				float t0 = pl.arrive - Fly8;
+				float t0 = pl.arrive - FlyTime;
 				// Inner layers covered by two newer layers are hidden, and by one newer layer once
 				// the shell is closed. All of them reappear for the crush.
 				bool gone = pl.layer + 2 < closed || (pl.layer + 1 < closed && ss >= 1f && !comp);
@@ -963,14 +963,14 @@ namespace PainMod
 				pl.pivot.gameObject.SetActive(!comp || ca <= 2.52f);
 				// Pieces still in flight when compression starts jump to their seats. Pieces that
 				// had not taken off stay hidden.
-				float loc = comp && age < pl.arrive ? 1f : Mathf.Clamp01((age - t0) / Fly8);
-				// The flight reaches the seat at Contact8 of its time; the rest of the time is the
+				float loc = comp && age < pl.arrive ? 1f : Mathf.Clamp01((age - t0) / FlyTime);
+				// The flight reaches the seat at ContactAt of its time; the rest of the time is the
 				// dip.
-				float u = Mathf.Clamp01(loc / Contact8);
+				float u = Mathf.Clamp01(loc / ContactAt);
 				float eu = u * u * (3f - 2f * u);
 				// Example: halfway through the dip (loc 0.9) the piece sits at 0.93 of its radius.
-				float overshoot = loc > Contact8 ? 1f - Dip8 * Mathf.Sin(Mathf.Clamp01((loc - Contact8) / (1f - Contact8)) * Mathf.PI) : 1f;  // 触壳后轻微下沉再回弹
-				float atEnd = pl.layer == LayerR8.Length - 1 && !pl.isChunk ? Mathf.Lerp(1f, Sink8, ss) : 1f;
+				float overshoot = loc > ContactAt ? 1f - Dip * Mathf.Sin(Mathf.Clamp01((loc - ContactAt) / (1f - ContactAt)) * Mathf.PI) : 1f;  // 触壳后轻微下沉再回弹
+				float atEnd = pl.layer == LayerR.Length - 1 && !pl.isChunk ? Mathf.Lerp(1f, OuterSink, ss) : 1f;
 
 				Vector3 center = pl.isChunk ? pl.seat : pl.q * ((pl.bc - sCentre) * pl.sc);   // 各层自带比例，与 f 解耦
 				Vector3 centre = center * overshoot * atEnd * (1f - (pl.buckle + 0.15f) * kick);
@@ -1014,7 +1014,7 @@ namespace PainMod
 					m.localScale = Vector3.one * pl.sc;
 				}
 				// 落位扬尘
-				if (!pl.seated && loc >= Contact8 && !comp)
+				if (!pl.seated && loc >= ContactAt && !comp)
 				{
 					pl.seated = true;
 					SeatDust(shell ? shell.TransformPoint(center) : c + center,
@@ -1033,7 +1033,7 @@ namespace PainMod
 				}
 			}
 
-			if (Chunks8) CombineLayers(age, closed, ss, comp);
+			if (UseChunks) CombineLayers(age, closed, ss, comp);
 
 			foreach (var part in denseParts)
 			{
@@ -1044,7 +1044,7 @@ namespace PainMod
 			if (age > 2.3f && !comp && Time.time >= nextRock)
 			{
 				// Refill stops once the shell starts closing.
-				if (rocks.Count < (Chunks8 ? 12 : MaxRocks8) && f < SphereFrom8)   // 外壳闭合后不再补充
+				if (rocks.Count < (UseChunks ? 12 : LayeredMaxRocks) && f < LayeredSphereFrom)   // 外壳闭合后不再补充
 				{
 					nextRock = Time.time + Mathf.Lerp(0.09f, 0.06f, f);
 					var sp = UnityEngine.Random.insideUnitCircle * Tuning.ChibakuRadius.Value * 0.55f;

@@ -180,8 +180,8 @@ public static class CrackMesh {
     public static float WidthMax = 1.1f, BranchP = 0.3f;
     public static int FracRadials = 20, FracChords = 30, FracPlates = 22;
     public static float FracFadeOut = 0.2f, FracWidth = 2.1f, FracSpur = 0.08f;
-    public static int Frac8MainMin = 6, Frac8Plates = 12, Frac8LipMax = 120;
-    public static float Frac8Width = 8.5f, Frac8Lip = 0.45f, Frac8Reach = 0.9f, Frac8Taper = 0.75f, Frac8LipW = 0.2f;
+    public static int FissureMin = 6, FissurePlates = 12, FissureLipMax = 120;
+    public static float FissureWidth = 8.5f, FissureLipScale = 0.45f, FissureReach = 0.9f, FissureTaper = 0.75f, FissureLipWidth = 0.2f;
 
     public static Cracks Build(Vector3 centre, float R, int seed, int rays, float widthMul) {
         // One generator feeds every roll in the bake, including the recursive branches and the
@@ -477,7 +477,7 @@ public static class CrackMesh {
     // A few wide fissures from the centre, each bending at a handful of kinks,
     // forking once or twice late in its run, with a raised lip strip along one
     // side, rock lips along the near section and rock plates between fissures.
-    public static Cracks BuildFracture8(Vector3 centre, float R, int seed, float widthMul) {
+    public static Cracks BuildFissures(Vector3 centre, float R, int seed, float widthMul) {
         var rng = new System.Random(seed);
         float Rnd() => (float)rng.NextDouble();
         var v = new List<Vector3>(); var uv = new List<Vector2>(); var tri = new List<int>(); var rr = new List<float>();
@@ -487,14 +487,14 @@ public static class CrackMesh {
         // every GroundPath call, so it is set back to two below, before the other bakes run again.
         MinPts = 4;
         var lv = new List<Vector3>(); var luv = new List<Vector2>(); var ltri = new List<int>(); var lrr = new List<float>();
-        int mains = Frac8MainMin + rng.Next(2);
+        int mains = FissureMin + rng.Next(2);
         float[] thetas = new float[mains];
         var lips = new List<KeyValuePair<Vector3, Vector3>>();  // position, outward side
         for (int i = 0; i < mains; i++) {
             float th = (i + Rnd() * 0.5f) / mains * Mathf.PI * 2f;
             thetas[i] = th;
-            float reach = R * Frac8Reach * (0.4f + 0.6f * Rnd());
-            float w0 = Frac8Width * (0.85f + 0.35f * Rnd());
+            float reach = R * FissureReach * (0.4f + 0.6f * Rnd());
+            float w0 = FissureWidth * (0.85f + 0.35f * Rnd());
             float lipSide = Rnd() < 0.5f ? -1f : 1f;
             var lipPts = new List<Vector3>(); var lipW = new List<float>();
             // Four to eight kink segments.
@@ -517,7 +517,7 @@ public static class CrackMesh {
             for (int s = 0; s < forks; s++) forkAt.Add(0.6f + 0.25f * Rnd());
             while (done < reach) {
                 float prog = done / reach;
-                float wd = Mathf.Max(0.05f, Mathf.Lerp(w0, 0.05f, Mathf.Pow(prog, Frac8Taper)) * (0.85f + 0.3f * Rnd()));
+                float wd = Mathf.Max(0.05f, Mathf.Lerp(w0, 0.05f, Mathf.Pow(prog, FissureTaper)) * (0.85f + 0.3f * Rnd()));
                 pts.Add(pos); width.Add(wd * widthMul);
                 Vector3 fwd = new Vector3(Mathf.Cos(dir), 0f, Mathf.Sin(dir));
                 Vector3 side = Vector3.Cross(Vector3.up, fwd);
@@ -525,13 +525,13 @@ public static class CrackMesh {
                     // The lip is at least 0.25 wide and otherwise a fifth of the fissure. It sits
                     // at the fissure's edge plus 30% of its own width. For example, a width of 8
                     // gives lw 1.6 and an offset of 4.48.
-                    float lw = Mathf.Max(0.25f, wd * widthMul * Frac8LipW);
+                    float lw = Mathf.Max(0.25f, wd * widthMul * FissureLipWidth);
                     lipPts.Add(pos + side * lipSide * (wd * widthMul * 0.5f + lw * 0.3f));
                     lipW.Add(lw);
                 }
                 // Rock lips fall mostly near the centre: 85% of points in the first 30% of the
                 // run, 35% up to half way, and 3% after that. The cap counts across all fissures.
-                if (lips.Count < Frac8LipMax && Rnd() < (prog < 0.3f ? 0.85f : prog < 0.5f ? 0.35f : 0.03f)) {
+                if (lips.Count < FissureLipMax && Rnd() < (prog < 0.3f ? 0.85f : prog < 0.5f ? 0.35f : 0.03f)) {
                     float sd = Rnd() < 0.5f ? -1f : 1f;
                     lips.Add(new KeyValuePair<Vector3, Vector3>(
                         pos + side * sd * (wd * widthMul * 0.5f + 0.25f + 0.3f * Rnd()) + fwd * (Rnd() - 0.5f) * step, side * sd));
@@ -651,12 +651,12 @@ public static class CrackMesh {
                 rubR.Add(dist);
                 // For example, at the centre (near = 1) with the random factor at 1, the scale is
                 // 0.45 × 1.5 = 0.675 before widthMul.
-                rubS.Add(Frac8Lip * (0.7f + 0.8f * near) * (0.8f + 0.5f * Rnd()) * widthMul);
+                rubS.Add(FissureLipScale * (0.7f + 0.8f * near) * (0.8f + 0.5f * Rnd()) * widthMul);
                 lipCount++;
             }
             if (!plateMesh) { var tmp = GameObject.CreatePrimitive(PrimitiveType.Cube); plateMesh = UnityEngine.Object.Instantiate(tmp.GetComponent<MeshFilter>().sharedMesh); UnityEngine.Object.Destroy(tmp); }
             if (!c.plateMat) { c.plateMat = new Material(RockKit.Mat); c.plateMat.color = new Color(0.48f, 0.43f, 0.37f); }
-            for (int k = 0; k < Frac8Plates; k++) {
+            for (int k = 0; k < FissurePlates; k++) {
                 int i = k % mains;
                 // Wrapped gap to the next fissure; plates sit 25 to 75% of the way across it.
                 float gap = (thetas[(i + 1) % mains] - thetas[i] + 6.2831855f) % 6.2831855f;

@@ -64,7 +64,7 @@ namespace PainMod
     }
 
     /// <summary>The fracture mask: the same build, finer, with more rays and rings.</summary>
-    public static class FractureTex8
+    public static class FineFractureTex
     {
         private static Texture2D tex;
 

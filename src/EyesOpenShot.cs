@@ -11,7 +11,7 @@ namespace PainMod
     /// and neck pose already set for the frame.
     /// </summary>
     [DefaultExecutionOrder(2000)]
-    public sealed class ShotHead8 : MonoBehaviour
+    public sealed class ShotHeadHold : MonoBehaviour
     {
         public CharVisual v;
         public float start;
@@ -21,7 +21,7 @@ namespace PainMod
         private void LateUpdate()
         {
             EyesOpenShot owner = EyesOpenShot.Current;
-            if (!v || !owner || !EyesOpenShot.V8Tilt || !EyesOpenShot.WorldHold8)
+            if (!v || !owner || !EyesOpenShot.ShotTilt || !EyesOpenShot.WorldHold)
             { Destroy(this); return; }
             Transform nk = v.Bone("neck"), hd = v.Bone("head");
             if (!nk || !hd) return;
@@ -37,9 +37,9 @@ namespace PainMod
             if (!captured) { captured = true;
                 n0 = Quaternion.Inverse(rw) * nk.rotation;
                 h0 = Quaternion.Inverse(rw) * hd.rotation; }
-            // Weight goes from 0 (held pose) to 1 (animated pose) by WorldTo8 of the shot. With
+            // Weight goes from 0 (held pose) to 1 (animated pose) by WorldTo of the shot. With
             // 1.45 s and 0.86 that is about 1.25 s.
-            float w = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(sh / EyesOpenShot.WorldTo8));
+            float w = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(sh / EyesOpenShot.WorldTo));
             // Read before the neck is rotated. Moving the neck carries the child head, so the
             // animated head rotation must be saved first.
             Quaternion keep = hd.rotation;
@@ -77,14 +77,14 @@ namespace PainMod
         public static float Dur = 1.45f, D0 = 1.0f, D1 = 0.58f, Low = 0.07f;
 
         public static float Fov = 24f;
-        public static bool  V8Tilt = true;
-        public static bool  HoldHead8 = false;
-        public static bool  WorldHold8 = true;
-        public static float WorldTo8 = 0.86f;
-        public static float TiltFrom8 = -0.05f;
-        public static float TiltTo8 = 0.99f;
-        public static float RxnSlow8 = 1.0f;
-        public static float RxnPow8 = 1.6f;
+        public static bool  ShotTilt = true;
+        public static bool  HoldHead = false;
+        public static bool  WorldHold = true;
+        public static float WorldTo = 0.86f;
+        public static float TiltFrom = -0.05f;
+        public static float TiltTo = 0.99f;
+        public static float RxnSlow = 1.0f;
+        public static float RxnPow = 1.6f;
         // Extra reach past the shot distance within which renderers in
         // frame are hidden while the cam is up
         public static float HideBeyond = 5f;
@@ -193,9 +193,9 @@ namespace PainMod
             if (!head || !body) { Destroy(gameObject); return; }
             // The head hold is added only when both switches are on, and it gets the same start
             // time as the shot.
-            if (V8Tilt && WorldHold8 && rig)
+            if (ShotTilt && WorldHold && rig)
             {
-                ShotHead8 hold = rig.gameObject.AddComponent<ShotHead8>();
+                ShotHeadHold hold = rig.gameObject.AddComponent<ShotHeadHold>();
                 hold.v = rig; hold.start = start;
             }
 

@@ -377,7 +377,7 @@ namespace PainMod
             All.Add(this);
             // Root the tongue AT its mouth every frame — but resolve WHICH mouth properly first: the owner
             // netid, then the King NEAREST the event origin.
-            if (PathActor.MouthFix9 && data.genericUInt != 0)
+            if (PathActor.RibbonsAtLips && data.genericUInt != 0)
             {
                 var owner = Util.FindNetworkObject(new NetworkInstanceId(data.genericUInt));
                 var pa = owner ? owner.GetComponent<PathActor>() : null;
@@ -386,9 +386,9 @@ namespace PainMod
             }
             if (!king)
             {
-                // The search radius doubles under MouthFix9. With no Naraka in range, king stays
+                // The search radius doubles under RibbonsAtLips. With no Naraka in range, king stays
                 // null and the tongue roots at data.origin.
-                float best = PathActor.MouthFix9 ? 40f : 20f;
+                float best = PathActor.RibbonsAtLips ? 40f : 20f;
                 foreach (var a in PathActors.Live)
                 {
                     if (!a || a.Kind != ActorKind.Naraka) continue;
@@ -396,7 +396,7 @@ namespace PainMod
                     if (d < best) { best = d; king = a; }
                 }
             }
-            if (king && PathActor.MouthFix9) king.AddRibbon(this); // parented-ribbon path: seat NOT suppressed
+            if (king && PathActor.RibbonsAtLips) king.AddRibbon(this); // parented-ribbon path: seat NOT suppressed
             if (king && root && !king.revival) king.FaceTarget = root; // whip lick: face the fetched target
             var go = new GameObject("tongue"); go.transform.SetParent(transform, false);
             lr = go.AddComponent<LineRenderer>();
@@ -409,18 +409,18 @@ namespace PainMod
             lr.alignment = LineAlignment.View;
             lr.widthCurve = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(0.25f, 0.8f), new Keyframe(0.85f, 0.42f), new Keyframe(1f, 0.12f)); // stays a cord in mid-flay: no black dot at the far end
             Util.PlaySound("Play_Pain_S_BanshoMass", gameObject);
-            if (PathActor.MouthFix9) Draw(king ? king.MouthNow : data.origin); // immediate frame-1 placement
+            if (PathActor.RibbonsAtLips) Draw(king ? king.MouthNow : data.origin); // immediate frame-1 placement
         }
         /// <summary>
-        /// Legacy path: redraws in Update from Mouth. Under MouthFix9, drawing moves to LateUpdate
+        /// Legacy path: redraws in Update from Mouth. Under RibbonsAtLips, drawing moves to LateUpdate
         /// with MouthNow.
         /// </summary>
-        void Update() { if (!PathActor.MouthFix9) Draw(king ? king.Mouth : data.origin); } // legacy seat
+        void Update() { if (!PathActor.RibbonsAtLips) Draw(king ? king.Mouth : data.origin); } // legacy seat
         void LateUpdate()
         {
             // Fallback seat in case nothing ribbon-parented this tongue (no mouth found at spawn, or a
             // missing ribbon array): after EVERY LateUpdate seat (world-pin + ribbons), idempotent per frame.
-            if (PathActor.MouthFix9 && drawnFrame != Time.frameCount) Draw(king ? king.MouthNow : data.origin);
+            if (PathActor.RibbonsAtLips && drawnFrame != Time.frameCount) Draw(king ? king.MouthNow : data.origin);
         }
         int drawnFrame = -1;
         public void Draw(Vector3 origin)
@@ -436,9 +436,9 @@ namespace PainMod
             {
                 float f = i / 19f;
                 Vector3 p = Vector3.Lerp(origin, Vector3.Lerp(origin, target, grow), f);
-                // The arch peaks 1.4 units up at the middle. Under MouthFix9, sideways sway is
+                // The arch peaks 1.4 units up at the middle. Under RibbonsAtLips, sideways sway is
                 // zero at the root and full from f = 0.125 on.
-                p += Vector3.up * Mathf.Sin(f * Mathf.PI) * 1.4f + Vector3.Cross(Vector3.up, (target - origin).normalized) * Mathf.Sin(f * 9f + Age * 12f) * 0.15f * (1f - f) * (PathActor.MouthFix9 ? Mathf.Clamp01(f * 8f) : 1f); // sway damped at the seated end so the root isn't swept sideways across the face
+                p += Vector3.up * Mathf.Sin(f * Mathf.PI) * 1.4f + Vector3.Cross(Vector3.up, (target - origin).normalized) * Mathf.Sin(f * 9f + Age * 12f) * 0.15f * (1f - f) * (PathActor.RibbonsAtLips ? Mathf.Clamp01(f * 8f) : 1f); // sway damped at the seated end so the root isn't swept sideways across the face
                 lr.SetPosition(i, p);
             }
             lr.widthMultiplier = 1.3f * fade;

@@ -22,7 +22,7 @@ namespace PainMod {
                 if (!NetworkServer.active || r == null || !r.victimBody) return;
                 var g = PainGravity.Get(r.victimBody);
                 if (!g) return;
-                string tag = g.tag;
+                string tag = g.sourceTag;
                 if (g.enabled && g.mode != GravMode.None) g.EndControl(false);
                 Watch(r.victimBody, tag);
             } catch (Exception e) { Plugin.Log.LogWarning("PAIN_DEATH guard " + e.Message); }

@@ -22,7 +22,7 @@ public sealed class PainFlight : MonoBehaviour
     public bool releaseRequired;
     public bool wasAirborne;
     public float descendHeld;
-    public bool rawPrev;
+    public bool sprintWasDown;
     public bool sprintBlocked;
     public bool Descending;
     public float levitatingSince = -1;
@@ -103,13 +103,13 @@ public sealed class PainFlight : MonoBehaviour
         {
             // A fresh press restarts the hold timer, so earlier presses never add up toward
             // descending.
-            if (sprint && !f.rawPrev) { f.descendHeld = 0f; f.sprintBlocked = false; }
+            if (sprint && !f.sprintWasDown) { f.descendHeld = 0f; f.sprintBlocked = false; }
             f.descendHeld = sprint ? f.descendHeld + dt : 0f;
             // Once held past DescendHold, sprint means descend and body sprinting is cleared until
             // the button is let go.
             if (sprint && f.descendHeld > DescendHold) f.sprintBlocked = true;
             if (!sprint) f.sprintBlocked = false;
-            f.rawPrev = sprint;
+            f.sprintWasDown = sprint;
             // Jump overrides descend while both are held.
             f.Descending = f.descendHeld > DescendHold && !jump;
             if (f.sprintBlocked && b.isSprinting) b.isSprinting = false;

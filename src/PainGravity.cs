@@ -27,7 +27,7 @@ namespace PainMod
         public GravMode mode = GravMode.None;
         public int priority;
         public DamageSource source = DamageSource.Secondary;
-        public string tag = "";
+        public string sourceTag = "";
         public Func<Vector3> anchor;
         public float speed;
         public float holdSeconds;
@@ -154,7 +154,7 @@ namespace PainMod
             g.noSuspend = !suspend;
             g.anchor = anchor;
             g.speed = speed; g.holdSeconds = hold;
-            g.source = src; g.tag = tag; g.onArrive = onArrive;
+            g.source = src; g.sourceTag = tag; g.onArrive = onArrive;
             g.disp = Displacement(victim);
             // Champions and bosses arrive after 4.5 units of path length, however far the anchor
             // is.
@@ -180,7 +180,7 @@ namespace PainMod
             if (!g.Take(breakHold ? 2 : 1, false)) return null;
             g.owner = owner;
             g.mode = GravMode.Repel;
-            g.source = src; g.tag = tag;
+            g.source = src; g.sourceTag = tag;
             g.impactCoef = impactCoef; g.bowlCoef = bowlCoef;
             g.disp = Displacement(victim);
             // disp is applied here once, so the caller's velocity is the unscaled intent. A disp
@@ -209,7 +209,7 @@ namespace PainMod
             g.owner = owner;
             g.mode = GravMode.Restrain;
             g.anchor = anchor;
-            g.source = src; g.tag = tag; g.orbitSlot = slot;
+            g.source = src; g.sourceTag = tag; g.orbitSlot = slot;
             g.disp = Displacement(victim);
             g.endAt = until;
             g.BeginHold();
@@ -453,7 +453,7 @@ namespace PainMod
             {
                 // The tag is read before control ends so a body that died under control can be
                 // passed on with it.
-                if (mode != GravMode.None) { string t = tag; EndControl(false); if (body && hc && !hc.alive) PainDeathGuard.Watch(body, t); }
+                if (mode != GravMode.None) { string t = sourceTag; EndControl(false); if (body && hc && !hc.alive) PainDeathGuard.Watch(body, t); }
                 return;
             }
             float now = Time.fixedTime;
@@ -663,7 +663,7 @@ namespace PainMod
                     // 20, a speed of 42 gives (42 - 12) / 30 = 1.
                     float k = Mathf.Clamp01((prevSpeed - Tuning.ImpactSpeed.Value * 0.6f) / 30f);
                     Vector3 p = hit.point;
-                    Combat.Source = tag + ".wall";
+                    Combat.Source = sourceTag + ".wall";
                     // Damage ranges from 35% of the full amount at k = 0 to 100% at k = 1.
                     if (owner) Combat.DealRaw(owner, hc, p, Tuning.ImpactDamage.Value * impactCoef * (0.35f + 0.65f * k), 0.5f,
                                    false, Vector3.zero, source, DamageType.Generic);
@@ -674,7 +674,7 @@ namespace PainMod
                     Trace?.Invoke("GRAV impact " + Name(body) + " speed=" + prevSpeed.ToString("0.0") + " lost=" + lost.ToString("0.0") +
                                       " angle=" + Vector3.Angle(-prevVel, hit.normal).ToString("0") + " k=" + k.ToString("0.00") +
                                       " at=" + V(p) + " collider=" + (hit.collider ? hit.collider.name : "?"));
-                    Plugin.Log.LogInfo("PAIN_WALL impact " + tag + " " + Name(body) + " speed=" + prevSpeed.ToString("0.0") +
+                    Plugin.Log.LogInfo("PAIN_WALL impact " + sourceTag + " " + Name(body) + " speed=" + prevSpeed.ToString("0.0") +
                                        " lost=" + lost.ToString("0.0") + " incidence=" + Vector3.Angle(-prevVel, hit.normal).ToString("0") + "deg");
                 }
             }
@@ -699,7 +699,7 @@ namespace PainMod
                     // cannot keep hitting each other.
                     if (vg && vg.enabled && vg.mode == GravMode.Repel && vg.bowled.Contains(hc)) continue;
                     bowled.Add(hb.healthComponent);
-                    Combat.Source = tag + ".crash";
+                    Combat.Source = sourceTag + ".crash";
                     Combat.DealRaw(owner, hb.healthComponent, hb.transform.position,
                                    Tuning.BowlDamage.Value * bowlCoef, 0.5f, false, Vector3.zero, source,
                                    DamageType.Generic);
@@ -707,7 +707,7 @@ namespace PainMod
                     // breakHold false means priority 1, so a chained launch never displaces a
                     // Pull, Hold, Restrain or priority-2 Repel.
                     PainGravity cg = Repel(owner, v, moved / Mathf.Max(0.2f, Displacement(v)) * Displacement(v),
-                                           impactCoef * 0.7f, bowlCoef * 0.5f, source, tag + ".crash", false);
+                                           impactCoef * 0.7f, bowlCoef * 0.5f, source, sourceTag + ".crash", false);
                     // The struck body starts with this one already counted, so it cannot crash
                     // back into it.
                     if (cg) cg.bowled.Add(hc);

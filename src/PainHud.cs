@@ -42,7 +42,7 @@ namespace PainMod
         static Sprite thinRing, markRing;
 
         // Height of the path bar above the extra skill slot, in icon heights.
-        public static float AltRow = 1.85f;
+        public static float PathBarRow = 1.85f;
 
         static Sprite Ring()
         {
@@ -387,8 +387,8 @@ namespace PainMod
                     bar.sizeDelta = new Vector2(face * 5 + gap * 4, face);
                     // This takes the icon's left edge whatever its pivot. With width 100 and
                     // pivot.x 0.5 the edge is x - 50; with pivot.x 0 it is x. The bar is raised by
-                    // AltRow icon heights, e.g. 100 * 1.85 = 185.
-                    bar.localPosition = new Vector3(rt.localPosition.x - iconWidth * 0.5f - (rt.pivot.x - 0.5f) * iconWidth, rt.localPosition.y + iconHeight * AltRow, 0);
+                    // PathBarRow icon heights, e.g. 100 * 1.85 = 185.
+                    bar.localPosition = new Vector3(rt.localPosition.x - iconWidth * 0.5f - (rt.pivot.x - 0.5f) * iconWidth, rt.localPosition.y + iconHeight * PathBarRow, 0);
                     var sel = SixPaths.For(b);
                     for (int i = 0; i < 5; i++)
                     {

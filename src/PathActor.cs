@@ -311,7 +311,7 @@ namespace PainMod
             Sample(tongueAnim, "hola1", t, false);
             // Captured right after sampling, before anything moves the head, so the offset matches
             // the clip's own tongue placement.
-            if (TongueRig9) TongueCapture();
+            if (TongueRig) TongueCapture();
             EnmaClear(age);
             EnmaHold(age);
             EnmaFace(age);        // after the stand, so it turns the whole thing whole
@@ -335,8 +335,8 @@ namespace PainMod
             }
             // Keeps the tongue at the offset captured against the head bone, after this frame's
             // moves.
-            if (TongueRig9) TongueFollowHead();
-            if (TongueRig9) TongueAnchor();
+            if (TongueRig) TongueFollowHead();
+            if (TongueRig) TongueAnchor();
             // Must run after the clip, anchor and jaw steps, because it reads where the lips ended
             // up.
             MouthAfterPose();
@@ -358,10 +358,10 @@ namespace PainMod
         /// </summary>
         public uint NetId { get { NetworkIdentity n = GetComponent<NetworkIdentity>(); return n ? n.netId.Value : 0; } }
         /// <summary>
-        /// Falls back to the estimated Mouth while MouthFix9 is off, or until MouthAfterPose has
+        /// Falls back to the estimated Mouth while RibbonsAtLips is off, or until MouthAfterPose has
         /// found both lip bones.
         /// </summary>
-        public Vector3 MouthNow { get { return MouthFix9 && mouthNowKnown ? mouthNow : Mouth; } }
+        public Vector3 MouthNow { get { return RibbonsAtLips && mouthNowKnown ? mouthNow : Mouth; } }
         public Vector3 LipMid { get { return lipC00 && lipC10 ? (lipC00.position + lipC10.position) * 0.5f : Mouth; } }
         /// <summary>
         /// Vector3.zero when no tongue base bone was found.
@@ -462,21 +462,21 @@ namespace PainMod
             if (!lipC00 || !lipC10 || !tongueSmr) return;
             ChainFind();
             Vector3 fwd = enma ? enma.forward : base.transform.forward;
-            // Mouth point: the midpoint of the two lip bones, pulled back by MouthInset9 scaled
+            // Mouth point: the midpoint of the two lip bones, pulled back by MouthInset scaled
             // with EnmaScale.
-            Vector3 mouth = (lipC00.position + lipC10.position) * 0.5f - fwd * MouthInset9 * EnmaScale;
+            Vector3 mouth = (lipC00.position + lipC10.position) * 0.5f - fwd * MouthInset * EnmaScale;
             // With no chain or no usable segment, anchoring is off for this frame.
             if (chainB.Count == 0 || !ChainPoint(chainA, chainB, mouth, out Vector3 q)) { anchorW = 0; return; }
             float tipFwd = Vector3.Dot(chainB[chainB.Count - 1].position - mouth, fwd);
             anchorTipFwd = tipFwd;
-            if (TongueClip9)
+            if (ClipTongue)
             {
                 TongueClip(mouth, q, tipFwd);
                 return;
             }
             // Blends from no pull to full pull as the tip comes out. With EnmaScale 2.3 this runs
             // from tipFwd 0.345 to 2.07.
-            anchorW = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(AnchorIn9 * EnmaScale, AnchorOut9 * EnmaScale, tipFwd));
+            anchorW = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(AnchorIn * EnmaScale, AnchorOut * EnmaScale, tipFwd));
             tongue.position += (mouth - q) * anchorW;
         }
 
@@ -520,7 +520,7 @@ namespace PainMod
                 if (chainO[i]) chainO[i].position = i <= k ? mouth : chainW[i];
             // Tip visibility from 0 to 1. With EnmaScale 2.3 it fades in from tipFwd -0.23 to
             // 1.035.
-            clipVis = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(TipHideIn9 * EnmaScale, TipHideOut9 * EnmaScale, tipFwd));
+            clipVis = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(TipHideIn * EnmaScale, TipHideOut * EnmaScale, tipFwd));
             Transform body = baseTr && baseTr != chainO[0] && chainO[0].IsChildOf(baseTr) ? baseTr : chainO[0];
             if (body)
             {
@@ -540,7 +540,7 @@ namespace PainMod
             Vector3 fwd = enma ? enma.forward : base.transform.forward;
             // Same formula as the mouth point in TongueAnchor, read after the tongue has moved and
             // the jaw has turned.
-            mouthNow = (lipC00.position + lipC10.position) * 0.5f - fwd * MouthInset9 * EnmaScale;
+            mouthNow = (lipC00.position + lipC10.position) * 0.5f - fwd * MouthInset * EnmaScale;
             mouthNowKnown = true;
         }
 
@@ -551,11 +551,11 @@ namespace PainMod
 
         /// <summary>
         /// Walks backwards so removing a destroyed ribbon does not skip the next one. Nothing is
-        /// drawn while MouthFix9 is off.
+        /// drawn while RibbonsAtLips is off.
         /// </summary>
         void DrawRibbons()
         {
-            if (!MouthFix9) return;
+            if (!RibbonsAtLips) return;
             for (int i = Ribbons.Count - 1; i >= 0; i--)
             {
                 TongueFxC t = Ribbons[i];
@@ -577,7 +577,7 @@ namespace PainMod
         static void TracePreCull(Camera cam)
         {
             // Only the main camera, and at most once per frame.
-            if (!TongueTrace9 || cam != Camera.main || traceFrame == Time.frameCount) return;
+            if (!TongueTrace || cam != Camera.main || traceFrame == Time.frameCount) return;
             traceFrame = Time.frameCount;
             foreach (PathActor p in PathActors.Live)
             {
@@ -600,7 +600,7 @@ namespace PainMod
                     if (ChainPoint(p.chainA, p.chainB, m, out Vector3 cp))
                         bones += " meshGap=" + (cp - m).magnitude.ToString("0.000")
                             + " out=" + p.anchorW.ToString("0.00") + " tipFwd=" + p.anchorTipFwd.ToString("0.00")
-                            + (TongueClip9 && p.chainO.Count > 0 ? " clipK=" + p.clipK + " tipVis=" + p.clipVis.ToString("0.00")
+                            + (ClipTongue && p.chainO.Count > 0 ? " clipK=" + p.clipK + " tipVis=" + p.clipVis.ToString("0.00")
                             + " rootGap=" + Mathf.Max(p.tongueBase ? (p.tongueBase.position - m).magnitude : 0,
                                 p.chainO[0] ? (p.chainO[0].position - m).magnitude : 0,
                                 p.tBase2 ? (p.tBase2.position - m).magnitude : 0).ToString("0.000") : "");
@@ -791,10 +791,10 @@ namespace PainMod
             // Turns head and tongue together about the head bone toward the face target.
             Vector3 pivot = headRef ? headRef.position : enma.position;
             Vector3 before = enma.position;
-            if (KingYawSweep9 > 0f && !withdrawing)
+            if (KingYawSweep > 0f && !withdrawing)
             {
                 // deterministic sweep in place of a target
-                kingYaw = KingYawSweep9 * Mathf.Sin(Age * KingSweepRate9);
+                kingYaw = KingYawSweep * Mathf.Sin(Age * KingSweepRate);
             }
             else if (FaceTarget && !withdrawing)
             {
@@ -1923,7 +1923,7 @@ namespace PainMod
             // Without a target, mode 2 glides to a stop on its velocity. The other smooth modes
             // except 3 coast along the facing, and the rest stay in place while their velocity
             // decays.
-            if (!target && DogSmooth9 && DogAttempt9 == 2)
+            if (!target && DogSmooth && DogSteerMode == 2)
             {
                 dogVel = Vector3.MoveTowards(dogVel, Vector3.zero, 30f * Time.fixedDeltaTime);
                 DogGround(base.transform.position + new Vector3(dogVel.x, 0f, dogVel.z) * Time.fixedDeltaTime);
@@ -1931,9 +1931,9 @@ namespace PainMod
             }
             if (!target)
             {
-                if (DogSmooth9 && DogAttempt9 != 3)
+                if (DogSmooth && DogSteerMode != 3)
                 {
-                    dogSpeed = Mathf.MoveTowards(dogSpeed, 0f, DogBrake9 * 0.7f * Time.fixedDeltaTime);
+                    dogSpeed = Mathf.MoveTowards(dogSpeed, 0f, DogBrake * 0.7f * Time.fixedDeltaTime);
                     dogVel = Aim.Flat(base.transform.forward) * dogSpeed;
                     DogGround(base.transform.position + dogVel * Time.fixedDeltaTime);
                     return;
@@ -1960,7 +1960,7 @@ namespace PainMod
                 Plugin.Log.LogInfo("PAIN_PATHS dog leap d=" + d.ToString("0") + " dy=" + (land.y - pos.y).ToString("0.0"));
                 return;
             }
-            if (DogSmooth9) DogSteer(flat, d, reach);
+            if (DogSmooth) DogSteer(flat, d, reach);
             else
             {
                 if (d > reach)
@@ -2017,8 +2017,8 @@ namespace PainMod
         }
 
         /// <summary>
-        /// Turn rate is capped three ways: DogYawMax9; the rate that can still brake to zero at
-        /// DogYawAcc9, sqrt(2·a·err); and DogYawLin9 per degree. Example: 30° off gives min(540,
+        /// Turn rate is capped three ways: DogYawMax; the rate that can still brake to zero at
+        /// DogYawAcc, sqrt(2·a·err); and DogYawLin per degree. Example: 30° off gives min(540,
         /// 379, 300) = 300°/s.
         /// </summary>
         void DogFace(Vector3 at)
@@ -2031,8 +2031,8 @@ namespace PainMod
             float yaw = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
             float err = to.sqrMagnitude < 0.0001f ? 0f : Mathf.DeltaAngle(yaw, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
             float abs = Mathf.Abs(err);
-            float want = Mathf.Sign(err) * Mathf.Min(DogYawMax9, Mathf.Sqrt(2f * DogYawAcc9 * abs), DogYawLin9 * abs);
-            dogYawRate = Mathf.MoveTowards(dogYawRate, want, DogYawAcc9 * dt);
+            float want = Mathf.Sign(err) * Mathf.Min(DogYawMax, Mathf.Sqrt(2f * DogYawAcc * abs), DogYawLin * abs);
+            dogYawRate = Mathf.MoveTowards(dogYawRate, want, DogYawAcc * dt);
             float step = dogYawRate * dt;
             // Never steps past the goal angle.
             if (err != 0f && Mathf.Sign(step) == Mathf.Sign(err) && Mathf.Abs(step) > abs) step = err;
@@ -2040,12 +2040,12 @@ namespace PainMod
         }
 
         /// <summary>
-        /// DogAttempt9 picks the mode: 3 is the straight chase with DogFace turning, 2 is handled
+        /// DogSteerMode picks the mode: 3 is the straight chase with DogFace turning, 2 is handled
         /// below, and any other value goes to DogSteerAlongFacing.
         /// </summary>
         void DogSteer(Vector3 flat, float d, float reach)
         {
-            if (DogAttempt9 == 3)
+            if (DogSteerMode == 3)
             {
                 Vector3 pos = base.transform.position;
                 if (d > reach)
@@ -2063,7 +2063,7 @@ namespace PainMod
                 DogFace(target.corePosition);
                 return;
             }
-            if (DogAttempt9 != 2)
+            if (DogSteerMode != 2)
             {
                 DogSteerAlongFacing(flat, d, reach);
                 return;
@@ -2074,15 +2074,15 @@ namespace PainMod
             if (d > reach)
             {
                 float speed = Mathf.Min(13f, d * 3f);
-                // Slows over the last DogEaseIn9 metres. With a gap of 0.6 and full speed 13,
+                // Slows over the last DogEaseIn metres. With a gap of 0.6 and full speed 13,
                 // speed is 8.5.
-                if (gap < DogEaseIn9) speed = Mathf.Min(speed, Mathf.Lerp(DogEaseMin9, speed, gap / DogEaseIn9));
+                if (gap < DogEaseIn) speed = Mathf.Min(speed, Mathf.Lerp(DogEaseMin, speed, gap / DogEaseIn));
                 dogVel = Vector3.MoveTowards(dogVel, flat.normalized * speed, 60f * dt);
                 DogGround(p + dogVel * dt + Separation() * dt);
             }
             else
             {
-                dogVel = Vector3.MoveTowards(dogVel, Vector3.zero, DogSettle9 * dt);
+                dogVel = Vector3.MoveTowards(dogVel, Vector3.zero, DogSettle * dt);
                 // Inside reach, any motion toward the target is removed, so the dog does not push
                 // into it.
                 if (Vector3.Dot(dogVel, flat) > 0f)
@@ -2097,12 +2097,12 @@ namespace PainMod
             Vector3 face = sp > 2f ? Vector3.Slerp(toward, dogVel.normalized, Mathf.Clamp01((sp - 2f) / 6f) * 0.6f) : toward;
             float cur = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
             float goal = Mathf.Atan2(face.x, face.z) * Mathf.Rad2Deg;
-            base.transform.rotation = Quaternion.Euler(0f, Mathf.SmoothDampAngle(cur, goal, ref dogYawVel, DogFaceTime9, DogFaceMax9, dt), 0f);
+            base.transform.rotation = Quaternion.Euler(0f, Mathf.SmoothDampAngle(cur, goal, ref dogYawVel, DogFaceTime, DogFaceMax, dt), 0f);
         }
 
         /// <summary>
-        /// Moves along its own facing. The turn rate limit falls from DogTurnSlow9 at rest to
-        /// DogTurnRun9 at full speed.
+        /// Moves along its own facing. The turn rate limit falls from DogTurnSlow at rest to
+        /// DogTurnRun at full speed.
         /// </summary>
         void DogSteerAlongFacing(Vector3 flat, float d, float reach)
         {
@@ -2113,19 +2113,19 @@ namespace PainMod
             float goal = Mathf.Atan2(flat.x, flat.z) * Mathf.Rad2Deg;
             float cur = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
             float off = Mathf.Abs(Mathf.DeltaAngle(cur, goal));
-            float turnMax = Mathf.Lerp(DogTurnSlow9, DogTurnRun9, Mathf.Clamp01(dogSpeed / DogMax9));
-            float yaw = Mathf.SmoothDampAngle(cur, goal, ref dogYawVel, DogTurnTime9, turnMax, dt);
+            float turnMax = Mathf.Lerp(DogTurnSlow, DogTurnRun, Mathf.Clamp01(dogSpeed / DogMaxSpeed));
+            float yaw = Mathf.SmoothDampAngle(cur, goal, ref dogYawVel, DogTurnTime, turnMax, dt);
             base.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
             float gap = d - reach;
-            // Wanted speed is 1.5 m/s plus DogApproach9 per metre of gap, capped at DogMax9, and
+            // Wanted speed is 1.5 m/s plus DogApproach per metre of gap, capped at DogMaxSpeed, and
             // zero inside reach.
-            float want = gap > 0f ? Mathf.Min(DogMax9, gap * DogApproach9 + 1.5f) : 0f;
+            float want = gap > 0f ? Mathf.Min(DogMaxSpeed, gap * DogApproach + 1.5f) : 0f;
             // Cut down when the target is well off the facing: the cut starts at 50° and reaches
-            // DogBehindSlow9 at 140°. Example: 95° off gives 0.675x.
-            want *= Mathf.Lerp(1f, DogBehindSlow9, Mathf.Clamp01((off - 50f) / 90f));
-            // Accelerates at 55% of DogAccel9 from rest and at full rate from 4 m/s; brakes at
-            // DogBrake9.
-            float rate = want > dogSpeed ? DogAccel9 * Mathf.Lerp(0.55f, 1f, Mathf.Clamp01(dogSpeed / 4f)) : DogBrake9;
+            // DogBehindSlow at 140°. Example: 95° off gives 0.675x.
+            want *= Mathf.Lerp(1f, DogBehindSlow, Mathf.Clamp01((off - 50f) / 90f));
+            // Accelerates at 55% of DogAccel from rest and at full rate from 4 m/s; brakes at
+            // DogBrake.
+            float rate = want > dogSpeed ? DogAccel * Mathf.Lerp(0.55f, 1f, Mathf.Clamp01(dogSpeed / 4f)) : DogBrake;
             dogSpeed = Mathf.MoveTowards(dogSpeed, want, rate * dt);
             // Inside reach, speed is capped at 6 m/s per metre of the 1.2 m allowance left, so it
             // is 0 once 1.2 m inside.
@@ -2268,15 +2268,15 @@ namespace PainMod
         bool running = true;
 
         public static float EnmaScale = 2.3f;
-        public static bool MouthFix9 = true, TongueRig9 = true, TongueTrace9 = false;
-        public static float MouthInset9 = 0f;
-        public static float KingYawSweep9 = 0f;     // deterministic yaw sweep for testing the aim path
-        public static float KingSweepRate9 = 2.4f;
+        public static bool RibbonsAtLips = true, TongueRig = true, TongueTrace = false;
+        public static float MouthInset = 0f;
+        public static float KingYawSweep = 0f;     // deterministic yaw sweep for testing the aim path
+        public static float KingSweepRate = 2.4f;
         static readonly System.Text.RegularExpressions.Regex HandBone =
             new System.Text.RegularExpressions.Regex(@" hand\d+$");
-        public static float AnchorIn9 = 0.15f, AnchorOut9 = 0.9f;
-        public static bool TongueClip9 = true;
-        public static float TipHideIn9 = -0.10f, TipHideOut9 = 0.45f;
+        public static float AnchorIn = 0.15f, AnchorOut = 0.9f;
+        public static bool ClipTongue = true;
+        public static float TipHideIn = -0.10f, TipHideOut = 0.45f;
         static int traceFrame = -1;
         public static float KingTurn = 140f;
         public static float KingMaxTilt = 22f;
@@ -2301,24 +2301,24 @@ namespace PainMod
         public static float PulseScale = 0.045f;                  // size bump on impact
         public static float PulseRim = 0.16f;                     // rim flare on impact
         public static float HumanRunSpeed = 13f;
-        public static int DogAttempt9 = 2;
-        public static float DogFaceTime9 = 0.07f;
-        public static float DogFaceMax9 = 720f;
-        public static float DogEaseIn9 = 1.2f;
-        public static float DogEaseMin9 = 4f;
-        public static float DogSettle9 = 110f;
-        public static float DogYawAcc9 = 2400f;
-        public static float DogYawMax9 = 540f;
-        public static float DogYawLin9 = 10f;
-        public static bool DogSmooth9 = false;
-        public static float DogTurnRun9 = 300f;
-        public static float DogTurnSlow9 = 560f;
-        public static float DogTurnTime9 = 0.1f;
-        public static float DogAccel9 = 34f;
-        public static float DogBrake9 = 42f;
-        public static float DogMax9 = 13f;
-        public static float DogApproach9 = 2.4f;
-        public static float DogBehindSlow9 = 0.35f;
+        public static int DogSteerMode = 2;
+        public static float DogFaceTime = 0.07f;
+        public static float DogFaceMax = 720f;
+        public static float DogEaseIn = 1.2f;
+        public static float DogEaseMin = 4f;
+        public static float DogSettle = 110f;
+        public static float DogYawAcc = 2400f;
+        public static float DogYawMax = 540f;
+        public static float DogYawLin = 10f;
+        public static bool DogSmooth = false;
+        public static float DogTurnRun = 300f;
+        public static float DogTurnSlow = 560f;
+        public static float DogTurnTime = 0.1f;
+        public static float DogAccel = 34f;
+        public static float DogBrake = 42f;
+        public static float DogMaxSpeed = 13f;
+        public static float DogApproach = 2.4f;
+        public static float DogBehindSlow = 0.35f;
         public static float LeapTime = 0.7f;
         public static float LeapArc = 4.5f;
     }

@@ -14,7 +14,7 @@ namespace PainMod
         static Texture2D bandTex, sheenTex;
 
         public static bool Fracture = true;
-        public static bool V8Cracks = true;
+        public static bool WideFissures = true;
         // Start: initial fraction of the radius, 0<=Start<1. Pow: growth curve exponent.
         public static float Start = 0.08f, Pow = 1.45f, DirT = 1.3f;
 

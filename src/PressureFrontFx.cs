@@ -197,7 +197,7 @@ public sealed class PressureFrontFx : FxBase
         try
         {
             cracksM = Fx.AlphaTex(radial && PressureFront.Fracture
-                ? (PressureFront.V8Cracks ? FractureTex8.Tex : FractureTex.Tex) : CrackTex.Tex);
+                ? (PressureFront.WideFissures ? FineFractureTex.Tex : FractureTex.Tex) : CrackTex.Tex);
             cracksM.renderQueue = 2991;
             cracks = CataFx.GroundDecal(data.origin, R * 0.97f, cracksM, radial ? 30 : 22, 0.10f);
             cracks.transform.SetParent(transform, true);
@@ -1096,15 +1096,15 @@ public sealed class PressureFrontFx : FxBase
         {
             try
             {
-                fiss = PressureFront.Fracture && PressureFront.V8Cracks
-                    ? CrackMesh.BuildFracture8(data.origin, R * 0.92f, UnityEngine.Random.Range(1, 99999), 1.3f)
+                fiss = PressureFront.Fracture && PressureFront.WideFissures
+                    ? CrackMesh.BuildFissures(data.origin, R * 0.92f, UnityEngine.Random.Range(1, 99999), 1.3f)
                     : PressureFront.Fracture
                         ? CrackMesh.BuildFracture(data.origin, R * 0.92f, UnityEngine.Random.Range(1, 99999), 1.3f)
                         : CrackMesh.Build(data.origin, R * 0.92f, UnityEngine.Random.Range(1, 99999), 7, 1.3f);
                 if (fiss != null && fiss.go)
                 {
                     fiss.go.transform.SetParent(transform, true);
-                    fiss.mat.SetColor("_TintColor", PressureFront.V8Cracks
+                    fiss.mat.SetColor("_TintColor", PressureFront.WideFissures
                         ? new Color(1.5f, 1.2f, 0.95f, 0.9f) : new Color(2.6f, 2f, 1.5f, 0.62f));
                 }
             }

@@ -10,7 +10,7 @@ namespace PainMod
     /// It needs no VFX assets; the outline pulses in strength while the pull lasts.
     public static class PullHighlight
     {
-        public static bool On9 = true;
+        public static bool Enabled = true;
         public static Color Col = new Color(0.68f, 0.45f, 1f, 1f);
         public static float Strength = 0.85f;
         public static float Pulse = 0.15f;
@@ -63,7 +63,7 @@ namespace PainMod
         static void UpdateInner(BanshoCharge bc)
         {
             // Any disabling condition removes the outlines already shown.
-            if (!On9 || bc == null || Tuning.BanshoHighlight == null || !Tuning.BanshoHighlight.Value) { Clear(); return; }
+            if (!Enabled || bc == null || Tuning.BanshoHighlight == null || !Tuning.BanshoHighlight.Value) { Clear(); return; }
 
             if (Time.unscaledTime >= nextScan)
             {

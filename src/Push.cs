@@ -129,7 +129,7 @@ namespace PainMod
         public static float Size = 1f;
         public static float LensMax = 1.15f, RingMax = 3.4f, RingThin = 0.16f, HazeA = 0.10f;
         public static float T = 0.22f;
-        public static bool Streaks8 = false, Ring8 = false;
+        public static bool ShowStreaks = false, ShowRing = false;
         static ParticleSystem streaks; static Material streakMat, hazeMat;
         GameObject lens, ring, haze; Material hazeInst;
         void OnDestroy() { if (hazeInst) Destroy(hazeInst); }
@@ -169,7 +169,7 @@ namespace PainMod
             // Scale is floored at 0.4 so tiny scales still show.
             float s = Mathf.Max(0.4f, data.scale);
             Quaternion q = Quaternion.LookRotation(dir, Vector3.up);
-            if (Streaks8)
+            if (ShowStreaks)
             {
                 for (int i = 0; i < 10; i++)
                 {
@@ -182,7 +182,7 @@ namespace PainMod
                         0.12f * s * Random.Range(0.8f, 1.2f), Random.Range(0.12f, 0.20f));
                 }
             }
-            if (Streaks8)
+            if (ShowStreaks)
             {
                 for (int i = 0; i < 8; i++)
                 {
@@ -216,7 +216,7 @@ namespace PainMod
                 float sz = Mathf.Lerp(0.6f, RingMax, re) * s;
                 ring.transform.position = data.origin + dir * (0.6f * re * s);
                 ring.transform.localScale = new Vector3(sz, sz, RingThin * s * rf);
-                ring.SetActive(Ring8 && rf > 0.02f);
+                ring.SetActive(ShowRing && rf > 0.02f);
             }
             if (haze)
             {

@@ -128,8 +128,8 @@ namespace PainMod
     public sealed class ShinraCharge : BaseSkillState
     {
         public static float CataV = 42f, CataReach = 0.58f, CataFwd = 0.30f, RaiseTopF = 4f;
-        public static bool V8Arms = true;
-        public static float CataStraight = 0.998f, CataV8 = 45f, CataFwd8 = 0.18f;
+        public static bool StraightArms = true;
+        public static float CataStraight = 0.998f, CataArmsV = 45f, CataArmsFwd = 0.18f;
         public static float HeadLevel = 1f;
         private Gesture gest;
         private int shownLevel;
@@ -181,7 +181,7 @@ namespace PainMod
         // Catastrophic Tensei: os dois bracos sobem do repouso ate o topo de um cone amplo; o slam baixa os bracos pra frente.
         public static void CataArms(CharVisual v, float k, float up, float slam)
         {
-            if (V8Arms) { CataArms8(v, k, up, slam); return; }
+            if (StraightArms) { CataArmsStraight(v, k, up, slam); return; }
             if (!v || k <= 0.001f) return;
             Vector3 fwd = v.Fwd, right = Vector3.Cross(Vector3.up, fwd);
             Square(v, k); v.LevelHead(k * HeadLevel); // cabeca vira pra frente
@@ -272,7 +272,7 @@ namespace PainMod
             if (handUp.sqrMagnitude > 0.0001f && want.sqrMagnitude > 0.0001f)
                 ha.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(handUp, want, ax) * k, ax) * ha.rotation;
         }
-        public static void CataArms8(CharVisual v, float k, float up, float slam)
+        public static void CataArmsStraight(CharVisual v, float k, float up, float slam)
         {
             if (!v || k <= 0.001f) return;
             Vector3 fwd = v.Fwd, right = Vector3.Cross(Vector3.up, fwd);
@@ -295,7 +295,7 @@ namespace PainMod
                 // len is 99.8% of upper plus lower arm length, so the target sits just short of
                 // full reach and the arm ends nearly straight.
                 float len = ((fa.position - ua.position).magnitude + (ha.position - fa.position).magnitude) * CataStraight;
-                Vector3 top = (Quaternion.AngleAxis(-sgn * CataV8, fwd) * Vector3.up + fwd * CataFwd8).normalized;
+                Vector3 top = (Quaternion.AngleAxis(-sgn * CataArmsV, fwd) * Vector3.up + fwd * CataArmsFwd).normalized;
                 Vector3 rest = (Vector3.down + right * sgn * 0.12f + fwd * 0.1f).normalized;
                 Vector3 c = alv + Vector3.Slerp(rest, top, eo) * len;
                 Vector3 low = alv + (fwd * 0.82f + Vector3.down * 0.57f + right * sgn * 0.1f).normalized * len;

@@ -8,8 +8,8 @@ namespace PainMod
 {
     public sealed class Taijutsu : EntityStates.BaseSkillState
     {
-        // Five-hit experiment: on = Ground05 chain with the extra thrust hit.
-        public static bool Old05 = false;
+        // Five-hit experiment: on = GroundThrust chain with the extra thrust hit.
+        public static bool OldChain = false;
         // 0 = four-hit chain, 2 = cma02 kick variant, otherwise the spin chain.
         public static int Hit4 = 0;
 
@@ -40,7 +40,7 @@ namespace PainMod
 
         public static readonly Spec Cma02Kick = new Spec { clip = "cma02", s = 0f, hit = 8f, e = 14f, tail = 24f, pre = 0.26f, post = 0.34f, swing = "SwingL", flow = true, kick = true, chainSkip = 0.3f, preEase = 1.3f };
 
-        public static readonly Spec[] Ground05 = new Spec[]
+        public static readonly Spec[] GroundThrust = new Spec[]
         {
             new Spec { clip = "cmb01", s = 2f,  hit = 11f, e = 18f, tail = 34f, pre = 0.24f, post = 0.30f, swing = "SwingS" },
             new Spec { clip = "cmb00", s = 0f,  hit = 5f,  e = 14f, tail = 30f, pre = 0.17f, post = 0.34f, swing = "SwingM" },
@@ -161,18 +161,18 @@ namespace PainMod
         public static float PushDip = 0.07f;
         public static float PushStep = 0.5f;
 
-        public static bool V8Push = true;
-        public static float PushPre8 = 0.44f;
-        public static float PushThrust8 = 0.09f;
-        public static float PushCoil8 = 14f;
-        public static float PushBackLean8 = 4f;
-        public static float PushReach8 = 0.97f;
-        public static float PushHitStop8 = 0.1f;
-        public static float PushWave8 = 3f;
-        public static float PushSide8 = 0.3f;
-        public static float PushUp8 = -0.08f;
-        public static string PushSfx8 = "Shinra2,Impact";
-        public static string PushMiss8 = "Shinra1";
+        public static bool CoilPush = true;
+        public static float CoilPushPre = 0.44f;
+        public static float CoilPushThrust = 0.09f;
+        public static float CoilPushYaw = 14f;
+        public static float CoilPushBackLean = 4f;
+        public static float CoilPushReach = 0.97f;
+        public static float CoilPushHitStop = 0.1f;
+        public static float CoilPushWave = 3f;
+        public static float CoilPushSide = 0.3f;
+        public static float CoilPushUp = -0.08f;
+        public static string CoilPushSfx = "Shinra2,Impact";
+        public static string CoilPushMiss = "Shinra1";
 
         public static float AirMirror = 1f;
         public static float MirrorRelease = 0.07f;
@@ -202,7 +202,7 @@ namespace PainMod
             {
                 // The shorter 0.6 chain point applies only to the cut strike on the ground in the
                 // four-hit chain.
-                return spec != null && spec.cut && !air && !Old05 && Hit4 == 0 ? CutChainAt : ChainAt;
+                return spec != null && spec.cut && !air && !OldChain && Hit4 == 0 ? CutChainAt : ChainAt;
             }
         }
 
@@ -232,9 +232,9 @@ namespace PainMod
                 {
                     return Air;
                 }
-                if (Old05)
+                if (OldChain)
                 {
-                    return Ground05;
+                    return GroundThrust;
                 }
                 if (Hit4 == 0)
                 {
@@ -287,8 +287,8 @@ namespace PainMod
                 spec.preEase = SpinEase;
             }
             // Only the ground finisher uses coilPush. Air and impale pushes keep the other pose.
-            coilPush = V8Push && spec.push && !air && !impale && !Old05;
-            pre = coilPush ? PushPre8 : spec.pre;
+            coilPush = CoilPush && spec.push && !air && !impale && !OldChain;
+            pre = coilPush ? CoilPushPre : spec.pre;
             // Example: M1Speed 1 and attack speed 2 give Scale 0.5, so a 0.24 s wind-up lands the
             // hit at 0.12 s.
             hitAge = pre * Scale;
@@ -344,7 +344,7 @@ namespace PainMod
                     // closer: small forward step so the strike visibly makes contact.
                     lunge = fwd * Mathf.Min(StepMax, StepIn / Mathf.Max(0.08f, hitAge));
                 }
-                else if (!air && spec.push && !Old05 && !(nearest && near <= 0.9f))
+                else if (!air && spec.push && !OldChain && !(nearest && near <= 0.9f))
                 {
                     lunge = fwd * Mathf.Min(StepMax, PushStep / Mathf.Max(0.08f, hitAge));
                 }
@@ -398,7 +398,7 @@ namespace PainMod
                     float thrustHit = hitAge;
                     gest.post = (CharVisual cv, float w) => ThrustPose(cv, w, thrustGest, thrustHit);
                 }
-                if (spec.cut && !Old05)
+                if (spec.cut && !OldChain)
                 {
                     if (CutCape != 0f)
                     {
@@ -429,16 +429,16 @@ namespace PainMod
                 }
                 else if (spec.push)
                 {
-                    Gesture pushGest = gest; float pushHit = hitAge; bool pushAir = air; bool levelHead = !air && !Old05;
+                    Gesture pushGest = gest; float pushHit = hitAge; bool pushAir = air; bool levelHead = !air && !OldChain;
                     // In the four-hit ground chain, a chained push starts its load at PushLoadFrom
                     // instead of 0.
-                    float loadFrom = !air && chained && Hit4 == 0 && !Old05 ? PushLoadFrom : 0f;
+                    float loadFrom = !air && chained && Hit4 == 0 && !OldChain ? PushLoadFrom : 0f;
                     gest.post = (CharVisual cv, float w) =>
                     {
                         if (!pushAir) ShinraCharge.Square(cv, w);
                         if (levelHead) { PushLoad(cv, w, pushGest, pushHit, loadFrom); cv.LevelHead(w * PushHead, true); }
                         PushArm(cv, w, pushGest, pushHit);
-                        if (pushAir && !Old05) MirrorRightArm(cv, w, pushGest, pushHit);
+                        if (pushAir && !OldChain) MirrorRightArm(cv, w, pushGest, pushHit);
                     };
                 }
                 if (spec.push && air)
@@ -474,7 +474,7 @@ namespace PainMod
                     // The 0.06 floor applies at high attack speed.
                     blend = Mathf.Max(0.06f, Mathf.Min((chained ? 0.16f : 0.12f) * Scale, hitAge * 0.75f));
                 }
-                else if (spec.push && chained && !Old05)
+                else if (spec.push && chained && !OldChain)
                 {
                     blend = Mathf.Max(0.05f, Mathf.Min(PushBlend * Scale, hitAge * 0.95f));
                 }
@@ -574,7 +574,7 @@ namespace PainMod
                 fired = true;
                 // Damage is dealt only on the server. Weight runs on every peer for local
                 // feedback, and on the authority it also sets air velocity.
-                if (NetworkServer.active && !(spec.push && air && AirRanged && !Old05)) Strike();
+                if (NetworkServer.active && !(spec.push && air && AirRanged && !OldChain)) Strike();
                 Weight();
 
                 if (isAuthority)
@@ -601,7 +601,7 @@ namespace PainMod
                     Transform wrist = viz ? viz.Bone("l hand") : null;
                     Vector3 fwd = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
                     Vector3 at = wrist ? wrist.position : characterBody.corePosition;
-                    if (air && AirRanged && !Old05)
+                    if (air && AirRanged && !OldChain)
                     {
                         pushFrom = at;
                         pushEnd = AirPush.End(characterBody, GetAimRay(), at);
@@ -613,7 +613,7 @@ namespace PainMod
                     }
                     else if (coilPush)
                     {
-                        Fx.Local(PainFx.Wave, at, PushWave8, at + fwd, 1020f);
+                        Fx.Local(PainFx.Wave, at, CoilPushWave, at + fwd, 1020f);
                     }
                     else
                     {
@@ -744,9 +744,9 @@ namespace PainMod
 
         private static float ThrustRamp(float a, float hitAt)
         {
-            // Ramps 0 to 1 over the PushThrust8 seconds that end at the hit. Example: a hit at
+            // Ramps 0 to 1 over the CoilPushThrust seconds that end at the hit. Example: a hit at
             // 0.44 with 0.09 ramps from 0.35 to 0.44.
-            return Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((a - (hitAt - PushThrust8)) / PushThrust8));
+            return Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((a - (hitAt - CoilPushThrust)) / CoilPushThrust));
         }
         private static void CoilPushLoad(CharVisual cv, float w, Gesture g, float hitAt)
         {
@@ -754,14 +754,14 @@ namespace PainMod
             Vector3 side = Vector3.Cross(Vector3.up, cv.Fwd);
             float t = g.Age;
             // The wind-up is full at 55% of the time before the thrust starts.
-            float wind = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / Mathf.Max(0.05f, (hitAt - PushThrust8) * 0.55f)));
+            float wind = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / Mathf.Max(0.05f, (hitAt - CoilPushThrust) * 0.55f)));
             float thrust = ThrustRamp(t, hitAt);
             float recover = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - hitAt) / 0.2f));
-            // Lean goes from a back lean of PushBackLean8 while winding, to PushLean at the
+            // Lean goes from a back lean of CoilPushBackLean while winding, to PushLean at the
             // thrust, then settles to PushLeanHold.
-            float back = Mathf.Lerp(Mathf.Lerp(0f, -PushBackLean8, wind), PushLean, thrust);
+            float back = Mathf.Lerp(Mathf.Lerp(0f, -CoilPushBackLean, wind), PushLean, thrust);
             back = Mathf.Lerp(back, PushLeanHold, recover);
-            float coil = PushCoil8 * wind * (1f - thrust);
+            float coil = CoilPushYaw * wind * (1f - thrust);
 
             cv.KneeDip(PushDip * Mathf.Max(wind * 0.6f, thrust) * (1f - recover), w);
             Transform spine1 = cv.Bone("spine1");
@@ -783,10 +783,10 @@ namespace PainMod
             Vector3 shoulders = (left.position + right.position) * 0.5f + Vector3.down * 0.1f;
             float t = g.Age;
             float thrust = ThrustRamp(t, hitAt);
-            float weight = w * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / Mathf.Max(0.04f, (hitAt - PushThrust8) * 0.45f)));
+            float weight = w * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / Mathf.Max(0.04f, (hitAt - CoilPushThrust) * 0.45f)));
 
             Vector3 charge = left.position + Vector3.down * 0.22f + fwd * 0.12f + side * 0.1f;
-            Vector3 past = shoulders + fwd * (PushReach8 * reach) + Vector3.up * PushUp8 + side * PushSide8;
+            Vector3 past = shoulders + fwd * (CoilPushReach * reach) + Vector3.up * CoilPushUp + side * CoilPushSide;
             Vector3 limp = left.position + Vector3.down * 0.35f - side * 0.3f - fwd * 0.55f;
             Vector3 point = left.position + Vector3.down * 0.6f - side * 0.35f + fwd * 0.1f;
             cv.ArmTo("l", Vector3.Lerp(charge, past, thrust), Vector3.Lerp(limp, point, thrust), weight);
@@ -912,7 +912,7 @@ namespace PainMod
             // hit stop on a landed strike.
             if (connect > 0 && gest != null)
                 gest.Pause(impale ? HitStopImpale
-                    : coilPush ? PushHitStop8
+                    : coilPush ? CoilPushHitStop
                     : spec.push ? HitStopFinisher : Kick2 ? Kick2Stop : HitStop);
 
             // camera shake, biggest on impale and the finisher.
@@ -951,8 +951,8 @@ namespace PainMod
 
                 if (coilPush)
                 {
-                    // PushSfx8 is comma-separated, and empty names are skipped.
-                    foreach (string n in PushSfx8.Split(','))
+                    // CoilPushSfx is comma-separated, and empty names are skipped.
+                    foreach (string n in CoilPushSfx.Split(','))
                     {
                         if (n.Length > 0) Snd.Sfx(n, gameObject);
                     }
@@ -978,7 +978,7 @@ namespace PainMod
                 }
                 // With coilPush, the miss sound plays only when nothing was hit.
                 if (!coilPush) Snd.Sfx("Shinra1", gameObject);
-                else if (connect == 0) Snd.Sfx(PushMiss8, gameObject);
+                else if (connect == 0) Snd.Sfx(CoilPushMiss, gameObject);
             }
 
             if (isAuthority && air && characterMotor && !PainFlight.Flying(characterBody))
@@ -1122,7 +1122,7 @@ namespace PainMod
                 }
             }
 
-            if (spec.push && air && AirRanged && !Old05)
+            if (spec.push && air && AirRanged && !OldChain)
             {
                 // One entry per health component, however many of its hurtboxes the cone returned.
                 HashSet<HealthComponent> struck = new HashSet<HealthComponent>();
