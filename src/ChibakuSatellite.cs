@@ -69,7 +69,6 @@ namespace PainMod
 		public static float ChunkSink = 0.3f;
 		public static readonly string[] CrushLines = { "Suffer", "Judgment", "Justice" };
 		public static int CrushLineForce = -1;
-		const float cs0 = 0.6f;
 		public float Age => Time.time - born;
 		/// <summary>
 		/// Done turns true 6.5 s after compression, half a second before FixedUpdate destroys the
@@ -571,7 +570,7 @@ namespace PainMod
 			var cc = core.transform.position;
 			var tocam = (cc - cam.transform.position).normalized;
 			float R = cs * 0.5f;
-			corona.transform.position = cc + tocam * R * cs0;   // 放在核心前方
+			corona.transform.position = cc + tocam * R * 0.6f;   // 放在核心前方
 			corona.transform.rotation = cam.transform.rotation * Quaternion.AngleAxis(age * 5f, Vector3.forward);
 			corona.transform.localScale = Vector3.one * R * 2f * CoronaSize;
 			var rr = corona.GetComponent<Renderer>();
@@ -904,7 +903,7 @@ namespace PainMod
 			// Afterwards it sits at 88% of the layer just completed. From LayeredSphereFrom on it blends
 			// toward the full skin radius. Example with LayeredSkin at 1: f 0.94 gives 0.74 × 13.5 ×
 			// 0.88 ≈ 8.79, lerped halfway to 13.5, about 11.15.
-			float last = c == 0 ? Mathf.Lerp(cs0, LayerR[0] * RMax * 0.85f, Mathf.Pow(t, 0.7f))
+			float last = c == 0 ? Mathf.Lerp(0.6f, LayerR[0] * RMax * 0.85f, Mathf.Pow(t, 0.7f))
 								: LayerR[c - 1] * RMax * 0.88f;
 			float ss = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((f - LayeredSphereFrom) / (1f - LayeredSphereFrom)));
 			return Mathf.Lerp(last, RMax * (UseChunks ? ChunkSkin : LayeredSkin), ss);
@@ -1063,7 +1062,7 @@ namespace PainMod
 						t = rgo.transform, start = start,
 						dir = UnityEngine.Random.onUnitSphere,
 						t0 = Time.time, dur = dur,
-						size = UnityEngine.Random.Range(cs0, 1.7f) * Mathf.Lerp(0.9f, 1.5f, f),
+						size = UnityEngine.Random.Range(0.6f, 1.7f) * Mathf.Lerp(0.9f, 1.5f, f),
 						spin = UnityEngine.Random.rotation, rad = VisR(f2) * 0.97f,
 					};
 					rk.fall = rk.dir * UnityEngine.Random.Range(3f, 8f);
@@ -1129,9 +1128,9 @@ namespace PainMod
 		{
 			float k = Mathf.Clamp(s, 0.2f, 3f);
 			for (int i = 0; i < 3; i++)
-				Fx.One(PainFx.DustPool, at + UnityEngine.Random.insideUnitSphere * cs0 * k,
+				Fx.One(PainFx.DustPool, at + UnityEngine.Random.insideUnitSphere * 0.6f * k,
 					(outward * UnityEngine.Random.Range(1.5f, RiseHeight) + UnityEngine.Random.insideUnitSphere * 1.2f) * k,
-					UnityEngine.Random.Range(1.2f, 2.2f) * k, UnityEngine.Random.Range(cs0, 1.1f));
+					UnityEngine.Random.Range(1.2f, 2.2f) * k, UnityEngine.Random.Range(0.6f, 1.1f));
 			for (int i = 0; i < 3; i++)
 				Fx.One(PainFx.GritPool, at, (outward + UnityEngine.Random.insideUnitSphere * 0.8f) * UnityEngine.Random.Range(4f, 8f) * k, UnityEngine.Random.Range(0.08f, 0.16f), UnityEngine.Random.Range(0.4f, 0.7f), 0f);
 		}
@@ -1271,7 +1270,7 @@ namespace PainMod
 			{
 				float ms = Mathf.Clamp01((age - SettleTime) / 1.2f);
 				float fr = age < SettleTime || (comp && ca > BreakAt) ? 0f
-						 : Mathf.Lerp(cs0, R * Mathf.Lerp(MassFrac, SphereSkin, sk), ms * ms * (3f - 2f * ms));
+						 : Mathf.Lerp(0.6f, R * Mathf.Lerp(MassFrac, SphereSkin, sk), ms * ms * (3f - 2f * ms));
 				mass.transform.position = c;
 				mass.transform.localScale = Vector3.one * fr * 2f;
 				mass.transform.rotation = Quaternion.Euler(age * 7f, age * 11f, 0f);
